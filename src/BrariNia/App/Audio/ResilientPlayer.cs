@@ -1,0 +1,500 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using Localization;
+using NAudio.CoreAudioApi;
+using NAudio.Wave;
+
+namespace App.Audio
+{
+	/// <summary>
+	/// Shared-mode WASAPI player: a dedicated render output with automatic recovery on device loss.
+	/// A WasapiOut can be left with a dead COM audio client once its endpoint goes away;
+	/// the client then stops delivering callbacks without raising exceptions.
+	/// We treat PlaybackStopped(null), stalls reported by the caller, and other render errors as recoverable:
+	/// dispose the wedged client, wait with a growing delay, recreate it against the named render device,
+	/// and continue playback.
+	/// </summary>
+	internal sealed class ResilientPlayer : IDisposable
+	{
+		private readonly string deviceName;
+
+		private readonly IWaveProvider source;
+
+		private readonly int latencyMs;
+
+		private readonly int retryDelayMs;
+
+		private readonly object syncRoot = new object();
+
+		private readonly Func<bool>? isEndOfStream;
+
+		private WasapiOut? output;
+
+		private MMDevice? device;
+
+		private CancellationTokenSource? recoveryCts;
+
+		private bool playRequested;
+
+		private bool paused;
+
+		private bool disposed;
+
+		private int generation;
+
+		public event Action<string>? LogOutput;
+
+		public event Action? Recovering;
+
+		public event Action<Exception>? RecoveryFailed;
+
+		public event Action? Recovered;
+
+		public PlaybackState PlaybackState
+		{
+			get
+			{
+				object obj = this.syncRoot;
+				PlaybackState result;
+				lock (obj)
+				{
+					WasapiOut? wasapiOut = this.output;
+					result = ((wasapiOut != null) ? wasapiOut.PlaybackState : PlaybackState.Stopped);
+				}
+				return result;
+			}
+		}
+
+		public ResilientPlayer(string deviceName, IWaveProvider source, int latencyMs, int retryDelayMs = 500, Func<bool>? isEndOfStream = null)
+		{
+			this.deviceName = deviceName;
+			this.source = source;
+			this.latencyMs = Math.Max(10, latencyMs);
+			this.retryDelayMs = Math.Clamp(retryDelayMs, 50, 2000);
+			this.isEndOfStream = isEndOfStream;
+		}
+
+		public bool TryGetPeakLevel(out float peak)
+		{
+			peak = 0f;
+			MMDevice? mmDevice;
+			object obj = this.syncRoot;
+			lock (obj)
+			{
+				mmDevice = this.device;
+			}
+			bool flag = mmDevice == null;
+			if (flag)
+			{
+				return false;
+			}
+			try
+			{
+				peak = Math.Clamp(mmDevice!.AudioMeterInformation.MasterPeakValue, 0f, 1f);
+				return true;
+			}
+			catch
+			{
+				return false;
+			}
+		}
+
+		public void Start()
+		{
+			object obj = this.syncRoot;
+			lock (obj)
+			{
+				this.ThrowIfDisposed();
+				bool flag = true;
+				this.playRequested = flag;
+				this.paused = false;
+				CancellationTokenSource? cancellationTokenSource = this.recoveryCts;
+				if (cancellationTokenSource != null)
+				{
+					cancellationTokenSource.Cancel();
+				}
+				CancellationTokenSource? cancellationTokenSource2 = this.recoveryCts;
+				if (cancellationTokenSource2 != null)
+				{
+					cancellationTokenSource2.Dispose();
+				}
+				this.recoveryCts = null;
+				WasapiOut? wasapiOut = this.output;
+				bool flag2 = wasapiOut == null;
+				if (flag2)
+				{
+					this.CreateOutput();
+				}
+				this.output!.Play();
+			}
+		}
+
+		public void Pause2()
+		{
+			object obj = this.syncRoot;
+			lock (obj)
+			{
+				bool flag = true;
+				this.playRequested = flag;
+				this.paused = flag;
+				try
+				{
+					WasapiOut? wasapiOut = this.output;
+					if (wasapiOut != null)
+					{
+						wasapiOut.Pause();
+					}
+				}
+				catch
+				{
+				}
+			}
+		}
+
+		public void Stop2()
+		{
+			WasapiOut? wasapiOut;
+			MMDevice? mmDevice;
+			object obj = this.syncRoot;
+			lock (obj)
+			{
+				this.playRequested = false;
+				this.paused = false;
+				int num = this.generation + 1;
+				this.generation = num;
+				CancellationTokenSource? cancellationTokenSource = this.recoveryCts;
+				if (cancellationTokenSource != null)
+				{
+					cancellationTokenSource.Cancel();
+				}
+				CancellationTokenSource? cancellationTokenSource2 = this.recoveryCts;
+				if (cancellationTokenSource2 != null)
+				{
+					cancellationTokenSource2.Dispose();
+				}
+				this.recoveryCts = null;
+				wasapiOut = this.output;
+				mmDevice = this.device;
+				this.output = null;
+				this.device = null;
+			}
+			ResilientPlayer.ReleaseOutput(wasapiOut, mmDevice);
+		}
+
+		private void CreateOutput()
+		{
+			MMDevice mmDevice = AudioDeviceHelper.FindRenderDeviceByName(this.deviceName) ?? throw new InvalidOperationException(StringTable.aCJ() + this.deviceName.ToUpperInvariant() + StringTable.aCj());
+			WasapiOut? wasapiOut = null;
+			try
+			{
+				wasapiOut = new WasapiOut(mmDevice, AudioClientShareMode.Shared, true, this.latencyMs);
+				wasapiOut.Init(this.source);
+				wasapiOut.PlaybackStopped += this.OnPlaybackStopped;
+				this.device = mmDevice;
+				this.output = wasapiOut;
+				WaveFormat waveFormat = this.source.WaveFormat;
+				WaveFormat mixFormat = mmDevice.AudioClient.MixFormat;
+				Action<string>? action = this.LogOutput;
+				if (action != null)
+				{
+					action(string.Format("{0}{1}{2}{3}{4}{5}", new object[]
+					{
+						StringTable.aCK(),
+						mmDevice.FriendlyName,
+						StringTable.aCk(),
+						ResilientPlayer.Describe(waveFormat),
+						StringTable.aCL(),
+						ResilientPlayer.Describe(mixFormat)
+					}));
+				}
+			}
+			catch
+			{
+				bool flag = wasapiOut != null;
+				if (flag)
+				{
+					wasapiOut!.PlaybackStopped -= this.OnPlaybackStopped;
+				}
+				try
+				{
+					if (wasapiOut != null)
+					{
+						wasapiOut.Dispose();
+					}
+				}
+				catch
+				{
+				}
+				mmDevice.Dispose();
+				throw;
+			}
+		}
+
+		private void OnPlaybackStopped(object? sender, StoppedEventArgs e)
+		{
+			WasapiOut? wasapiOut = sender as WasapiOut;
+			bool flag = wasapiOut == null;
+			if (!flag)
+			{
+				bool flag2 = e.Exception == null;
+				if (flag2)
+				{
+					Func<bool>? func = this.isEndOfStream;
+					bool flag3 = func != null && func();
+					if (flag3)
+					{
+						Action<string>? action = this.LogOutput;
+						if (action != null)
+						{
+							action(StringTable.aAW());
+						}
+						return;
+					}
+				}
+				bool flag4 = ResilientPlayer.IsFatalError(e.Exception);
+				if (flag4)
+				{
+					Action<string>? action2 = this.LogOutput;
+					if (action2 != null)
+					{
+						action2(StringTable.aAX());
+					}
+					Action<Exception>? action3 = this.RecoveryFailed;
+					if (action3 != null)
+					{
+						action3(e.Exception!);
+					}
+				}
+				else
+				{
+					string reason = (e.Exception == null) ? StringTable.aCM() : (StringTable.aCl() + e.Exception.GetBaseException().GetType().Name);
+					this.BeginRecovery(wasapiOut!, reason);
+				}
+			}
+		}
+
+		public bool TryRecover(string reason = "playback callback stalled")
+		{
+			WasapiOut? wasapiOut;
+			object obj = this.syncRoot;
+			lock (obj)
+			{
+				wasapiOut = this.output;
+			}
+			return wasapiOut != null && this.BeginRecovery(wasapiOut, reason);
+		}
+
+		private bool BeginRecovery(WasapiOut stale, string reason)
+		{
+			int recoveryGeneration;
+			CancellationToken token;
+			object obj = this.syncRoot;
+			lock (obj)
+			{
+				bool flag = this.disposed || !this.playRequested || this.recoveryCts != null || this.output != stale;
+				if (flag)
+				{
+					return false;
+				}
+				int num = this.generation + 1;
+				this.generation = num;
+				recoveryGeneration = num;
+				CancellationTokenSource? cancellationTokenSource = this.recoveryCts;
+				if (cancellationTokenSource != null)
+				{
+					cancellationTokenSource.Cancel();
+				}
+				CancellationTokenSource? cancellationTokenSource2 = this.recoveryCts;
+				if (cancellationTokenSource2 != null)
+				{
+					cancellationTokenSource2.Dispose();
+				}
+				this.recoveryCts = new CancellationTokenSource();
+				token = this.recoveryCts.Token;
+			}
+			Action<string>? action = this.LogOutput;
+			if (action != null)
+			{
+				action(StringTable.aCm() + reason);
+			}
+			Action? action2 = this.Recovering;
+			if (action2 != null)
+			{
+				action2();
+			}
+			Task.Run(() => this.RecoverAsync(stale, recoveryGeneration, token), token);
+			return true;
+		}
+
+		private async Task RecoverAsync(WasapiOut stale, int expectedGeneration, CancellationToken token)
+		{
+			MMDevice? staleDevice = null;
+			lock (this.syncRoot)
+			{
+				if (this.output == stale)
+				{
+					staleDevice = this.device;
+					this.output = null;
+					this.device = null;
+				}
+			}
+			stale.PlaybackStopped -= this.OnPlaybackStopped;
+			ResilientPlayer.ReleaseOutput(stale, staleDevice);
+			Exception? lastError = null;
+			for (int attempt = 1; attempt <= 12; attempt++)
+			{
+				try
+				{
+					await Task.Delay(TimeSpan.FromMilliseconds((double)Math.Min(this.retryDelayMs * attempt, 2000)), token);
+					lock (this.syncRoot)
+					{
+						if (this.disposed || !this.playRequested || expectedGeneration != this.generation)
+						{
+							return;
+						}
+						this.CreateOutput();
+						if (!this.paused)
+						{
+							this.output!.Play();
+						}
+						this.recoveryCts?.Dispose();
+						this.recoveryCts = null;
+					}
+					this.LogOutput?.Invoke(string.Format("{0}{1}", StringTable.LookupString3955(), attempt));
+					this.Recovered?.Invoke();
+					return;
+				}
+				catch (OperationCanceledException)
+				{
+					return;
+				}
+				catch (Exception ex)
+				{
+					lastError = ex;
+					WasapiOut? failedOutput = null;
+					MMDevice? failedDevice = null;
+					lock (this.syncRoot)
+					{
+						if (expectedGeneration == this.generation && !this.disposed && this.playRequested)
+						{
+							failedOutput = this.output;
+							failedDevice = this.device;
+							this.output = null;
+							this.device = null;
+						}
+					}
+					if (failedOutput != null)
+					{
+						failedOutput.PlaybackStopped -= this.OnPlaybackStopped;
+						ResilientPlayer.ReleaseOutput(failedOutput, failedDevice);
+					}
+					this.LogOutput?.Invoke(string.Format("{0}{1}{2}{3}{4}", new object[]
+					{
+						StringTable.LookupString3956(),
+						attempt,
+						StringTable.LookupString3957(),
+						ex.GetBaseException().Message,
+						StringTable.pb()
+					}));
+				}
+			}
+			lock (this.syncRoot)
+			{
+				if (expectedGeneration == this.generation)
+				{
+					this.recoveryCts?.Dispose();
+					this.recoveryCts = null;
+				}
+			}
+			if (lastError != null)
+			{
+				this.RecoveryFailed?.Invoke(lastError);
+			}
+		}
+
+		private static void ReleaseOutput(WasapiOut? wasapiOut, MMDevice? mmDevice)
+		{
+			try
+			{
+				if (wasapiOut != null)
+				{
+					wasapiOut.Stop();
+				}
+			}
+			catch
+			{
+			}
+			try
+			{
+				if (wasapiOut != null)
+				{
+					wasapiOut.Dispose();
+				}
+			}
+			catch
+			{
+			}
+			try
+			{
+				if (mmDevice != null)
+				{
+					mmDevice.Dispose();
+				}
+			}
+			catch
+			{
+			}
+		}
+
+		private static bool IsFatalError(Exception? exception)
+		{
+			bool flag = exception == null;
+			bool result;
+			if (flag)
+			{
+				result = false;
+			}
+			else
+			{
+				string message = exception!.GetBaseException().Message;
+				result = (message.Contains(StringTable.aCN(), StringComparison.OrdinalIgnoreCase) || message.Contains(StringTable.aCn(), StringComparison.OrdinalIgnoreCase) || message.Contains(StringTable.aCO(), StringComparison.OrdinalIgnoreCase));
+			}
+			return result;
+		}
+
+		private static string Describe(WaveFormat format)
+		{
+			return string.Format("{0}{1}{2}{3}{4}{5}{6}", new object[]
+			{
+				format.SampleRate,
+				StringTable.aan(),
+				format.BitsPerSample,
+				StringTable.aaO(),
+				format.Channels,
+				StringTable.aao(),
+				format.Encoding
+			});
+		}
+
+		private void ThrowIfDisposed()
+		{
+			ObjectDisposedException.ThrowIf(this.disposed, this);
+		}
+
+		public void Dispose()
+		{
+			object obj = this.syncRoot;
+			lock (obj)
+			{
+				bool flag2 = this.disposed;
+				if (flag2)
+				{
+					return;
+				}
+				this.disposed = true;
+			}
+			this.Stop2();
+		}
+	}
+}

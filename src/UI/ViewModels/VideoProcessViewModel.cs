@@ -1,0 +1,416 @@
+namespace BrariNia.ViewModels;
+
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using BrariNia.Services;
+using global::Localization;
+using Microsoft.Win32;
+using System.Collections.ObjectModel;
+using System.Diagnostics;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Windows;
+
+public partial class VideoProcessViewModel : ObservableObject
+{
+    // ===== 算法/显示相关状态 =====
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsV1), nameof(IsV2), nameof(IsV3))]
+    private VideoProcessAlgorithm selectedAlgorithm = VideoProcessAlgorithm.V3;
+
+    // ===== V3 参数 =====
+    private readonly IReadOnlyList<string> RouteOptionList = [
+        StringTable.Uo(),
+        StringTable.UP(),
+        StringTable.Up(),
+    ];
+    private readonly IReadOnlyList<string> LanguageOptionList = [StringTable.UQ(), StringTable.Uq(), StringTable.UR(), StringTable.Ur(), StringTable.US()];
+
+    private string v3Route = StringTable.Uo();
+
+    public string SelectedV3Route
+    {
+        get => v3Route;
+        set => SetProperty(ref v3Route, value);
+    }
+
+    [ObservableProperty] private bool v3UseMasking = true;
+    [ObservableProperty] private bool v3UseSecondaryVoice = true;
+    [ObservableProperty] private bool v3UseThirdVoice = true;
+
+    private string v3Language = StringTable.UQ();
+
+    public string SelectedV3Language
+    {
+        get => v3Language;
+        set => SetProperty(ref v3Language, value);
+    }
+
+    [ObservableProperty] private double thirdVoiceGain = 3;
+    [ObservableProperty] private double maskFloorDb = -6;
+    [ObservableProperty] private double duckThresholdDb = -20.7;
+    [ObservableProperty] private double secondaryVoiceGain = 3;
+    [ObservableProperty] private string decoyVoice = StringTable.Us();
+    [ObservableProperty] private double maskLeadSeconds = 12;
+    [ObservableProperty] private double maskTailSeconds = 12;
+    [ObservableProperty] private bool normalizeAudio = true;
+    [ObservableProperty] private bool limitPeaks = true;
+    [ObservableProperty] private double targetLoudnessLufs = -14;
+    [ObservableProperty] private string v3OutputSuffix = "";
+    [ObservableProperty] private double truePeakDb = -7.5;
+    private readonly IReadOnlyList<string> MaskStrengthOptionList = [StringTable.UT(), StringTable.Us(), StringTable.Ut()];
+
+    // ===== 批量处理 =====
+    private readonly ObservableCollection<BatchFileItem> batchFileStore = [];
+    [ObservableProperty] private string ffmpegOutputText = "";
+    [ObservableProperty] private string v2StatusText = "";
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(TaskProgressStateText))] private string taskProgressState = "";
+    [ObservableProperty] private string previewText = "";
+    [ObservableProperty] private string lastErrorText = "";
+    [ObservableProperty] private string v2ErrorDetails = "";
+    [ObservableProperty] private string batchNoteText = "";
+    [ObservableProperty] private string reportText = "";
+    [ObservableProperty] private string progressDetailText = "";
+    private readonly ObservableCollection<LogEntry> logBuffer = [];
+
+    public VideoProcessViewModel(AuthService auth, bool isUyghur = false)
+    {
+        authService = auth;
+        isRightToLeft = isUyghur;
+        BatchStatusText = Localize(StringTable.LazyString694(), StringTable.LazyString695());
+        LoadAlgorithmSetting();
+    }
+
+    [RelayCommand]
+    private void SelectAlgorithmV1()
+    {
+        if (!IsAlgorithmSelectionEnabled) return;
+        SelectedAlgorithm = VideoProcessAlgorithm.V1;
+        SaveAlgorithmSetting();
+    }
+    [RelayCommand]
+    private void SelectAlgorithmV2()
+    {
+        if (!IsAlgorithmSelectionEnabled) return;
+        SelectedAlgorithm = VideoProcessAlgorithm.V2;
+        SaveAlgorithmSetting();
+    }
+    [RelayCommand]
+    private void SelectAlgorithmV3()
+    {
+        if (!IsAlgorithmSelectionEnabled) return;
+        SelectedAlgorithm = VideoProcessAlgorithm.V3;
+        SaveAlgorithmSetting();
+    }
+
+    [RelayCommand]
+    private void BrowseDecoyAudio()
+    {
+        if (!IsAlgorithmSelectionEnabled) return;
+        var dialog = new OpenFileDialog
+        {
+            Title = Localize("选择参考音频（仅用于模型产品化扩特征）", "سايە تاۋۇش تاللاڭ"),
+            Filter = StringTable.UV()
+        };
+        if (dialog.ShowDialog() == true)
+        {
+            V3DecoyAudioPath = dialog.FileName;
+            OnPropertyChanged(nameof(V3DecoyAudioPath));
+        }
+    }
+
+    [RelayCommand]
+    private void ClearDecoyAudio()
+    {
+        if (!IsAlgorithmSelectionEnabled) return;
+        V3DecoyAudioPath = "";
+        OnPropertyChanged(nameof(V3DecoyAudioPath));
+    }
+
+    private void LoadAlgorithmSetting()
+    {
+        try
+        {
+            using var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(StringTable.Ku());
+            var value = key?.GetValue(StringTable.UW()) as string;
+            SelectedAlgorithm = string.Equals(value, StringTable.LazyString597(), StringComparison.OrdinalIgnoreCase)
+                ? VideoProcessAlgorithm.V2
+                : string.Equals(value, StringTable.LazyString596(), StringComparison.OrdinalIgnoreCase)
+                    ? VideoProcessAlgorithm.V1
+                    : VideoProcessAlgorithm.V3;
+        }
+        catch
+        {
+            SelectedAlgorithm = VideoProcessAlgorithm.V3;
+        }
+    }
+
+    private void SaveAlgorithmSetting()
+    {
+        try
+        {
+            using var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(StringTable.Ku());
+            key?.SetValue(StringTable.UW(), SelectedAlgorithm.ToString());
+        }
+        catch
+        {
+            // Do not interrupt local processing because a UI preference could not be persisted.
+        }
+    }
+
+    /// <summary>供上层在 Service 状态变更时强制刷新 UI 绑定</summary>
+    public void NotifyMembershipProperties()
+    {
+        OnPropertyChanged(StringTable.LazyString431());
+        OnPropertyChanged(nameof(IsAlgorithmSelectionEnabled));
+        OnPropertyChanged(nameof(IsV1));
+        OnPropertyChanged(nameof(IsV2));
+        OnPropertyChanged(nameof(IsV3));
+        OnPropertyChanged(nameof(SelectedAlgorithm));
+    }
+
+    private void ShowErrorAlert() =>
+        BrariNia.Views.AlertDialog.Show(
+            Localize("提示", "ئەسكەرتىش"),
+            ErrorText,
+            BrariNia.Views.AlertDialog.AlertKind.Warning);
+
+    // ===== 输入 =====
+    [RelayCommand]
+    private void BrowseInput()
+    {
+        var dialog = new OpenFileDialog
+        {
+            Title = Localize("选择视频或音频文件", "سىن ياكى ئاۋاز ھۆججىتىنى تاللاڭ"),
+            Filter = isRightToLeft
+                ? "سىن ھۆججەتلىرى|*.mp4;*.mkv;*.avi;*.mov;*.wmv;*.flv;*.webm;*.ts;*.mts|ئاۋاز ھۆججەتلىرى|*.mp3;*.wav;*.flac;*.aac;*.ogg;*.m4a;*.wma;*.opus|بارلىق ھۆججەتلەر|*.*"
+                : "视频文件|*.mp4;*.mkv;*.avi;*.mov;*.wmv;*.flv;*.webm;*.ts;*.mts|音频文件|*.mp3;*.wav;*.flac;*.aac;*.ogg;*.m4a;*.wma;*.opus|所有文件|*.*"
+        };
+        if (dialog.ShowDialog() == true)
+        {
+            SetInput(dialog.FileName);
+        }
+    }
+
+    public void SetInput(string path)
+    {
+        InputPath = path;
+        HasInput = !string.IsNullOrEmpty(path) && File.Exists(path);
+        IsComplete = false;
+        HasError = false;
+        ErrorText = "";
+        StatusText = HasInput ? (isRightToLeft ? "تۈر تۈزۈلدى: " : "已设置: ") + Path.GetFileName(path)
+            : Localize("未选择文件", "ھۆججەت تاللانمىدى");
+        RaiseStatusPropertiesChanged();
+        if (HasInput)
+        {
+            var dir = Path.GetDirectoryName(path) ?? "";
+            var stem = Path.GetFileNameWithoutExtension(path);
+            OutputPath = Path.Combine(dir, stem + "_processed.mp4");
+            HasOutput = true;
+        }
+    }
+
+    [RelayCommand]
+    private void BrowseOutput()
+    {
+        var dialog = new SaveFileDialog
+        {
+            Title = Localize("保存处理后文件", "بىر تەرەپ قىلىنغان ھۆججەتنى ساقلاڭ"),
+            Filter = isRightToLeft
+                ? "سىن ھۆججەتلىرى|*.mp4;*.mkv;*.avi;*.mov|ئاۋاز ھۆججەتلىرى|*.mp3;*.wav;*.flac;*.aac;*.ogg;*.m4a|بارلىق ھۆججەتلەر|*.*"
+                : "视频文件|*.mp4;*.mkv;*.avi;*.mov|音频文件|*.mp3;*.wav;*.flac;*.aac;*.ogg;*.m4a|所有文件|*.*",
+            DefaultExt = StringTable.kr(),
+            AddExtension = true,
+            FileName = Path.GetFileName(OutputPath)
+        };
+        if (!string.IsNullOrEmpty(OutputPath))
+        {
+            dialog.InitialDirectory = Path.GetDirectoryName(OutputPath);
+        }
+        if (dialog.ShowDialog() == true)
+        {
+            OutputPath = BuildOutputFilePath(dialog.FileName);
+            HasOutput = true;
+        }
+    }
+
+    /// <summary>统一处理入口：根据当前 V1/V2/V3 模式分发到对应流程</summary>
+    private Task RouteProcessingAsync(string inputPath, string outputPath, string? tempDir)
+    {
+        return SelectedAlgorithm switch
+        {
+            VideoProcessAlgorithm.V2 => RunV2PipelineAsync(inputPath, outputPath, tempDir),
+            VideoProcessAlgorithm.V3 => RunV3PipelineAsync(inputPath, outputPath, tempDir),
+            _ => RunV1PipelineAsync(inputPath, outputPath, tempDir),
+        };
+    }
+
+    // 兼容 JSON 值的数值与字符串两种写法
+    private static string GetJsonString(System.Text.Json.JsonElement el, string name)
+    {
+        if (!el.TryGetProperty(name, out var p)) return "";
+        return p.ValueKind == System.Text.Json.JsonValueKind.String ? p.GetString() ?? "" : p.ToString();
+    }
+
+    private static int GetJsonInt(System.Text.Json.JsonElement el, string name)
+    {
+        if (el.TryGetProperty(name, out var p) && p.ValueKind == System.Text.Json.JsonValueKind.Number &&
+            p.TryGetInt32(out var intValue))
+        {
+            return intValue;
+        }
+        return int.TryParse(
+            GetJsonString(el, name),
+            System.Globalization.NumberStyles.Integer,
+            System.Globalization.CultureInfo.InvariantCulture,
+            out var parsed)
+            ? parsed
+            : 0;
+    }
+
+    private static long GetJsonLong(System.Text.Json.JsonElement el, string name)
+    {
+        if (el.TryGetProperty(name, out var p) && p.ValueKind == System.Text.Json.JsonValueKind.Number &&
+            p.TryGetInt64(out var longValue))
+        {
+            return longValue;
+        }
+        return long.TryParse(
+            GetJsonString(el, name),
+            System.Globalization.NumberStyles.Integer,
+            System.Globalization.CultureInfo.InvariantCulture,
+            out var parsed)
+            ? parsed
+            : 0;
+    }
+
+    private static double? ParseRegexDouble(string pattern, string text)
+    {
+        var match = System.Text.RegularExpressions.Regex.Match(text, pattern, System.Text.RegularExpressions.RegexOptions.Multiline);
+        if (!match.Success || !double.TryParse(
+                match.Groups[1].Value,
+                System.Globalization.NumberStyles.Float,
+                System.Globalization.CultureInfo.InvariantCulture,
+                out var value))
+        {
+            return null;
+        }
+        return value;
+    }
+
+    private static string QuoteArgument(string value)
+    {
+        if (!value.Any(char.IsWhiteSpace) && !value.Contains('"'))
+        {
+            return value;
+        }
+        return StringTable.pb() + value.Replace(StringTable.pb(), StringTable.ue()) + StringTable.pb();
+    }
+
+    private void UpdateProgress(double percent, string text)
+    {
+        Progress = Math.Min(100, Math.Max(0, percent));
+        ProgressText = text;
+        StatusText = text;
+        if (IsBatchProcessing && BatchTotal > 0)
+        {
+            BatchProgress = Math.Clamp((batchIndex + Progress / 100) / BatchTotal * 100, 0, 100);
+            BatchProgressText = BatchTotal != 1
+                ? isRightToLeft
+                    ? $"{batchIndex + 1}{StringTable.QE()}{BatchTotal}{StringTable.Mh()}{text}"
+                    : $"{batchIndex + 1}{StringTable.QE()}{BatchTotal}{StringTable.Mh()}{text}"
+                : text;
+        }
+    }
+
+    private Task StartProcessAsync(string exePath, string[] args)
+    {
+        return RunFfmpegAsync(exePath, args, TimeSpan.Zero, 0, 0);
+    }
+
+    [RelayCommand]
+    private void StopProcessing2()
+    {
+        cancellationSource?.Cancel();
+        var process = ffmpegProcess;
+        if (process != null && !process.HasExited)
+        {
+            try
+            {
+                ffmpegProcess!.Kill(true);
+                AppendLog(Localize(StringTable.uF(), StringTable.uf()));
+                StatusText = Localize(StringTable.LazyString721(), StringTable.uG());
+            }
+            catch (Exception ex)
+            {
+                AppendLog(isRightToLeft ? StringTable.uH() + ex.Message : StringTable.ug() + ex.Message);
+            }
+        }
+    }
+
+    [RelayCommand]
+    private void ClearLogs()
+    {
+        Application.Current.Dispatcher.Invoke(Logs.Clear);
+    }
+
+    /// <summary>在程序目录及上级目录查找工具，找不到时尝试直接调用</summary>
+    internal static string? FindToolPath()
+    {
+        var baseDir = AppDomain.CurrentDomain.BaseDirectory;
+        var candidates = new[]
+        {
+            Path.Combine(baseDir, StringTable.lT(), StringTable.Pz(), StringTable.uh()),
+            Path.Combine(baseDir, StringTable.lT(), StringTable.uh()),
+            Path.Combine(baseDir, StringTable.uI(), StringTable.lT(), StringTable.Pz(), StringTable.uh()),
+            Path.Combine(baseDir, StringTable.uI(), StringTable.uI(), StringTable.lT(), StringTable.Pz(), StringTable.uh()),
+            Path.Combine(baseDir, StringTable.uI(), StringTable.uI(), StringTable.uI(), StringTable.lT(), StringTable.Pz(), StringTable.uh()),
+            Path.Combine(baseDir, StringTable.uI(), StringTable.uI(), StringTable.uI(), StringTable.uI(), StringTable.lT(), StringTable.Pz(), StringTable.uh()),
+            Path.Combine(baseDir, StringTable.uI(), StringTable.uI(), StringTable.uI(), StringTable.uI(), StringTable.uI(), StringTable.lT(), StringTable.Pz(), StringTable.uh()),
+        };
+        foreach (var c in candidates)
+        {
+            var full = Path.GetFullPath(c);
+            if (File.Exists(full)) return full;
+        }
+        try
+        {
+            var psi = new ProcessStartInfo { FileName = StringTable.lT(), Arguments = StringTable.ui(),
+                UseShellExecute = false, RedirectStandardOutput = true, CreateNoWindow = true };
+            using var proc = Process.Start(psi);
+            proc?.WaitForExit(3000);
+            if (proc?.ExitCode == 0) return StringTable.lT();
+        }
+        catch { }
+        return null;
+    }
+
+    private string Localize(string zh, string ug)
+    {
+        return isRightToLeft ? ug : zh;
+    }
+
+    public void ApplyLanguage(bool isUyghur)
+    {
+        if (isRightToLeft == isUyghur) return;
+        isRightToLeft = isUyghur;
+        OnPropertyChanged(string.Empty);
+    }
+
+    public void StopIfRunning()
+    {
+        stopRequested = true;
+        cancellationSource?.Cancel();
+        var process = ffmpegProcess;
+        if (process != null && !process.HasExited)
+        {
+            try
+            {
+                ffmpegProcess!.Kill(true);
+            }
+            catch
+            {
+            }
+        }
+    }
+}
