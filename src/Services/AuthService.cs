@@ -12,6 +12,15 @@ namespace BrariNia.Services;
 /// </summary>
 public class AuthService
 {
+    public const string SessionCodeValid = "OK";
+    public const string SessionCodeNoAccess = "no_access";
+    public const string SessionCodeInvalid = "session_invalid";
+    public const string SessionCodeLoggedOut = "logged_out";
+    public const string SessionCodeDeviceConflict = "device_conflict";
+    public const string SessionCodeConnectionError = "connection_error";
+    public const string SessionCodeServerError = "server_error";
+    public const string SessionCodeAccountBanned = "account_blocked";
+
     private readonly ApiService _api;
     private readonly SettingsService _settings;
     private readonly SemaphoreSlim _usageHeartbeatGate = new(1, 1);

@@ -606,6 +606,36 @@ public partial class ApiService
 	            }
 	        }
 
+		        private async Task<T?> PostAsync<T>(string url, object payload, int attempts = 1, string? clientProduct = null)
+		        {
+		            var body = JsonSerializer.SerializeToUtf8Bytes(payload);
+		            for (var attempt = 1; ; attempt++)
+		            {
+		                try
+		                {
+		                    using var request = new HttpRequestMessage(HttpMethod.Post, url)
+		                    {
+		                        Content = new ByteArrayContent(body)
+		                    };
+		                    request.Content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json") { CharSet = "utf-8" };
+		                    ApplyClientAuthHeaders(request, body, clientProduct);
+		                    using var response = await _http.SendAsync(request);
+		                    return Deserialize<T>(response, await response.Content.ReadAsStringAsync());
+		                }
+		                catch (Exception ex) when (attempt < attempts && ex is HttpRequestException or TaskCanceledException)
+		                {
+		                }
+		            }
+		        }
+
+		        private async Task<T?> GetAsync<T>(string url)
+		        {
+		            using var request = new HttpRequestMessage(HttpMethod.Get, url);
+		            ApplyClientAuthHeaders(request, Array.Empty<byte>());
+		            using var response = await _http.SendAsync(request);
+		            return Deserialize<T>(response, await response.Content.ReadAsStringAsync());
+		        }
+
 		        private void EnsureClientCertificatePayload(Dictionary<string, object?> payload)
 		        {
 		            payload["clientKeyId"] = _clientIdentity.KeyId;

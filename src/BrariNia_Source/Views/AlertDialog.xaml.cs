@@ -98,7 +98,7 @@ public partial class AlertDialog : Window
     }
 
     private static bool IsUyghurMode()
-        => string.Equals(App.SettingsService.Settings.Language, "ug-CN", System.StringComparison.OrdinalIgnoreCase);
+        => string.Equals(App.SettingsService?.Settings.Language, "ug-CN", System.StringComparison.OrdinalIgnoreCase);
 
     private static void ApplyKind(AlertDialog dlg, AlertKind kind)
     {

@@ -368,3 +368,45 @@ public static class UiLocalizationService
         return false;
     }
 }
+
+/// <summary>界面语言（zh-CN / ug-CN）与对应字体的切换。</summary>
+public static class LanguageSwitchService
+{
+    public const string ChineseLanguage = "zh-CN";
+    public const string UyghurLanguage = "ug-CN";
+    public const string Uyghur = UyghurLanguage;
+    /// <summary>确认弹窗的取消按钮文字；AlertDialog 会在维吾尔语界面自行换成译文。</summary>
+    public const string ConfirmButtonFont = "取消";
+
+    public static readonly FontFamily ChineseFont = new("Microsoft YaHei UI, Microsoft YaHei");
+    public static readonly FontFamily ChineseHeadingFont = new("Microsoft YaHei, Microsoft YaHei UI");
+    public static readonly FontFamily UyghurFont = new("Microsoft Uighur, Microsoft YaHei UI");
+    public static readonly FontFamily UyghurBoldFont = new("Microsoft Uighur Bold, Microsoft Uighur");
+
+    public static bool IsUyghur(string? language) =>
+        string.Equals(language?.Trim(), UyghurLanguage, StringComparison.OrdinalIgnoreCase);
+
+    public static string ToggleLanguage(string? language) => IsUyghur(language) ? ChineseLanguage : UyghurLanguage;
+
+    /// <summary>所有已打开窗口改用该语言的正文字体。</summary>
+    public static void ApplyTypography(string language)
+    {
+        var font = IsUyghur(language) ? UyghurFont : ChineseFont;
+        foreach (Window window in Application.Current.Windows)
+            window.FontFamily = font;
+    }
+
+    public static void ApplyLanguage(SettingsService settings, string language)
+    {
+        settings.Settings.Language = language;
+        settings.SaveSettings();
+        App.ApplyLanguageCulture(language);
+        ApplyTypography(language);
+        App.AppViewModel?.ApplyLanguage(language);
+        if (Application.Current.MainWindow is { } main)
+        {
+            UiLocalizationService.ApplyWindowChrome(main);
+            UiLocalizationService.Apply(main);
+        }
+    }
+}

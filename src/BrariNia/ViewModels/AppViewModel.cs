@@ -1,0 +1,34 @@
+using BrariNia.Services;
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace BrariNia.ViewModels;
+
+/// <summary>主窗口的内容：未登录时为登录页，登录后为主界面。</summary>
+public partial class AppViewModel : ObservableObject, IDisposable
+{
+    private readonly AuthService _auth;
+    private readonly SettingsService _settings;
+    private readonly ApiService _api;
+    private readonly UpdateService _update;
+
+    [ObservableProperty]
+    private object? _currentViewModel;
+
+    public AppViewModel(AuthService auth, SettingsService settings, ApiService api, UpdateService update)
+    {
+        _auth = auth;
+        _settings = settings;
+        _api = api;
+        _update = update;
+    }
+
+    public void ApplyLanguage(string language)
+    {
+    }
+
+    public void Dispose()
+    {
+        (CurrentViewModel as IDisposable)?.Dispose();
+        CurrentViewModel = null;
+    }
+}
