@@ -1,3 +1,4 @@
+using System.Windows;
 using BrariNia.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 
@@ -20,15 +21,31 @@ public partial class AppViewModel : ObservableObject, IDisposable
         _settings = settings;
         _api = api;
         _update = update;
+        _auth.SessionChanged += OnSessionChanged;
+        ShowCurrent();
+    }
+
+    private void OnSessionChanged() => Application.Current?.Dispatcher.BeginInvoke(ShowCurrent);
+
+    private void ShowCurrent()
+    {
+        if (!_auth.IsLoggedIn && CurrentViewModel is LoginViewModel)
+            return;
+        (CurrentViewModel as LoginViewModel)?.Dispose();
+        CurrentViewModel = _auth.IsLoggedIn
+            ? null
+            : new LoginViewModel(_auth, _api, _settings.Settings.BackendBase, _settings.Settings.LastAdminId);
     }
 
     public void ApplyLanguage(string language)
     {
+        (CurrentViewModel as LoginViewModel)?.ApplyLanguage(language);
     }
 
     public void Dispose()
     {
-        (CurrentViewModel as IDisposable)?.Dispose();
+        _auth.SessionChanged -= OnSessionChanged;
+        (CurrentViewModel as LoginViewModel)?.Dispose();
         CurrentViewModel = null;
     }
 }
