@@ -1,5 +1,7 @@
 #!/usr/bin/env bash
-# Builds the app and runs the tests.
+# Builds the native DSP core and the app, then runs the tests.
 set -euo pipefail
 cd "$(dirname "$0")"
+cmake -S native/draderex_core -B native/draderex_core/build -DCMAKE_BUILD_TYPE=Release
+cmake --build native/draderex_core/build --config Release
 dotnet test tests/BrariNia.Tests
