@@ -42,4 +42,27 @@ public static class StringTable
     public static string AiLeaseAlgorithm() => "ES256";
     public static string AiLeaseMissing() => "没有有效的音频授权，请重新登录后再试";
     public static string AiLeaseRejected() => "音频授权校验未通过，错误码 ";
+
+    // 音频引擎：录音器（AudioRecorder）
+    public static string aan() => "Hz/";
+    public static string aaO() => "bit/";
+    public static string aao() => "ch/";
+    public static string Oo() => " | ";
+
+    // 音频引擎：背景音乐与音效链（BgmSampleProvider、StereoEffectChain、LevelMeterProvider）
+    public static string DiagReadCalls() => "读取 ";
+    public static string DiagShortReads() => "，欠载 ";
+    public static string DiagShortMilliseconds() => "，欠载 ms ";
+
+    // 音频引擎：启动失败的阶段说明（ErrorFormatter），中文 / 维吾尔文
+    public static string StartStageGeneric() => "音频启动失败：";
+    public static string StartStageGenericUg() => "ئاۋاز قوزغىتىش مەغلۇپ بولدى: ";
+    public static string StartStageDevice() => "虚拟声卡不可用：";
+    public static string StartStageDeviceUg() => "ۋىرتۇئال ئاۋاز كارتىسىنى ئىشلەتكىلى بولمايدۇ: ";
+    public static string StartStageEngine() => "音频引擎初始化失败：";
+    public static string StartStageEngineUg() => "ئاۋاز ماتورىنى قوزغىتىش مەغلۇپ بولدى: ";
+    public static string StartStageCapture() => "麦克风启动失败：";
+    public static string StartStageCaptureUg() => "مىكروفوننى قوزغىتىش مەغلۇپ بولدى: ";
+    public static string StartStageOutput() => "声卡输出启动失败：";
+    public static string StartStageOutputUg() => "ئاۋاز كارتىسى چىقىرىشىنى قوزغىتىش مەغلۇپ بولدى: ";
 }

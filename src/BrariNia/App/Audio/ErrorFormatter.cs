@@ -1,0 +1,50 @@
+global using StartupException = App.Audio.ErrorFormatter;
+
+using Localization;
+
+namespace App.Audio;
+
+/// <summary>
+/// 音频启动失败：包住原始异常，记下失败时所处的 <see cref="Grade"/>，并给出中文 / 维吾尔文说明。
+/// 引擎抛出的本异常再经页面包装时保留引擎记下的阶段。
+/// </summary>
+public sealed class ErrorFormatter : Exception
+{
+    private ErrorFormatter(Exception inner, Grade stage)
+        : base(Text(stage, inner, false), inner)
+    {
+        Stage = stage;
+    }
+
+    /// <summary>失败时所处的启动阶段。</summary>
+    public Grade Stage { get; }
+
+    public static ErrorFormatter Create(Exception exception, Grade stage) =>
+        exception as ErrorFormatter ?? new ErrorFormatter(exception, stage);
+
+    public static ErrorFormatter A(Exception exception, Grade stage) => Create(exception, stage);
+
+    public static ErrorFormatter Describe(Exception exception, Grade stage) => Create(exception, stage);
+
+    public static ErrorFormatter Analyze(Exception exception, Grade stage) => Create(exception, stage);
+
+    /// <summary>界面文本：阶段说明加原始原因。</summary>
+    public string ToDisplayString(bool uyghur) => Text(Stage, InnerException!, uyghur);
+
+    public string A(bool uyghur) => ToDisplayString(uyghur);
+
+    public string Localized(bool uyghur) => ToDisplayString(uyghur);
+
+    private static string Text(Grade stage, Exception inner, bool uyghur)
+    {
+        string prefix = stage switch
+        {
+            Grade.Value1 => uyghur ? StringTable.StartStageDeviceUg() : StringTable.StartStageDevice(),
+            Grade.Value2 => uyghur ? StringTable.StartStageEngineUg() : StringTable.StartStageEngine(),
+            Grade.Value3 => uyghur ? StringTable.StartStageCaptureUg() : StringTable.StartStageCapture(),
+            Grade.Value4 => uyghur ? StringTable.StartStageOutputUg() : StringTable.StartStageOutput(),
+            _ => uyghur ? StringTable.StartStageGenericUg() : StringTable.StartStageGeneric()
+        };
+        return prefix + inner.Message;
+    }
+}
