@@ -38,7 +38,8 @@ public sealed class AudioPeakMeter : IDisposable
                 TimeSpan.FromMilliseconds(100));
         }
 
-        TryStartFallbackMeter();
+        if (!TryStartPassiveCapture())
+            TryStartFallbackMeter();
     }
 
     public void Stop()
