@@ -1,6 +1,8 @@
 #!/usr/bin/env bash
-# Builds the app and the stand-in backend, then runs the tests.
+# Builds the native DSP core, the app and the stand-in backend, then runs the tests.
 set -euo pipefail
 cd "$(dirname "$0")"
+cmake -S native/draderex_core -B native/draderex_core/build -DCMAKE_BUILD_TYPE=Release
+cmake --build native/draderex_core/build --config Release
 dotnet build stubs/Backend
 dotnet test tests/BrariNia.Tests
