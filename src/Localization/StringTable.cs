@@ -292,4 +292,15 @@ public static class StringTable
     public static string LookupString3996() => "ئورنىتىش مەغلۇپ بولدى";
     public static string LookupString3997() => "声卡驱动安装失败或已取消";
     public static string LookupString3998() => "ئاۋاز كارتىسى قوزغاتقۇچىنى ئورنىتىش مەغلۇپ بولدى ياكى بىكار قىلىندى";
+    // 音频页面：抖音音频中转、视频号直播音频、日志净化
+
+    // 摄像头助手、虚拟摄像头
+
+    // 视频处理
+
+    // 抖音视频下载、环境检测
+
+    // 首页、账户、会员中心、设置
+
+    // 主界面
 }
