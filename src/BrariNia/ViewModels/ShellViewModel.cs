@@ -151,7 +151,7 @@ public partial class ShellViewModel : ObservableObject, IDisposable
 
     public string ThemeButtonIcon => IsDarkTheme
         ? "\uE708"
-        : "\uE707";
+        : "\uE706";
 
     public string ThemeTooltip => IsDarkTheme
         ? L("切换为浅色主题", "ئاچ تېما بويىچە ئالماشتۇرۇش")
@@ -164,7 +164,7 @@ public partial class ShellViewModel : ObservableObject, IDisposable
     public string SvipRemainingText => FormatSimpleRemaining(CurrentUser?.SvipExpireTime);
     public string VideoDayPassRemainingText => CurrentUser?.VideoDayPassDownloadsRemaining is { } remain
         ? (_uyghur ? $" {remain} قېتىم" : $" {remain} 次")
-        : (_uyghur ? "未开通" : "未开通");
+        : (_uyghur ? "ئېچىلمىغان" : "未开通");
     public string AccessStateText => ResolveAccessStateText();
     public string AccessStateDetailText => ResolveAccessStateDetailText();
 
@@ -317,16 +317,16 @@ public partial class ShellViewModel : ObservableObject, IDisposable
             AlertDialog.AlertKind.Warning);
     }
 
-    private string FormatSimpleRemaining(string? expireText)
+    internal string FormatSimpleRemaining(string? expireText)
     {
         if (string.IsNullOrWhiteSpace(expireText))
         {
-            return _uyghur ? "未开通" : "未开通";
+            return _uyghur ? "ئېچىلمىغان" : "未开通";
         }
 
         if (!DateTime.TryParse(expireText.Replace(' ', 'T'), out var expireAt))
         {
-            return _uyghur ? "未开通" : "未开通";
+            return _uyghur ? "ئېچىلمىغان" : "未开通";
         }
 
         var diff = expireAt - DateTime.Now;
@@ -470,7 +470,7 @@ public partial class ShellViewModel : ObservableObject, IDisposable
         var remaining = CurrentUser?.TrialRemaining;
         if (remaining == null || remaining.Value.TotalSeconds <= 0)
         {
-            TrialCountdownText = _uyghur ? "試用期已結束" : "试用期已结束";
+            TrialCountdownText = _uyghur ? "سىناق مۇددىتى ئاخىرلاشتى" : "试用期已结束";
             OnPropertyChanged(nameof(AccessStateDetailText));
             _trialTimer?.Stop();
             OnPropertyChanged(nameof(IsTrialUser));
@@ -907,7 +907,10 @@ public partial class ShellViewModel : ObservableObject, IDisposable
         OpenVipCenter(product);
     }
 
-    private static string? MapNavTagToRenewProduct(string? navId)
+    /// <summary>导航标识即页面名。</summary>
+    private static string Tag(string page) => page;
+
+    internal static string? MapNavTagToRenewProduct(string? navId)
     {
         if (navId == Tag("VideoAudioChange") || navId == Tag("VideoDownload"))
             return LibUuyun.ProductDrm;
@@ -1094,8 +1097,8 @@ public partial class ShellViewModel : ObservableObject, IDisposable
                         {
                             _expiryNoticeShown = false;
                             AlertDialog.Show(
-                                L("授权已到期", "ھوقۇق مۇددىتى ئۆتتى"),
-                                L("当前已无监控权限，请先续费后继续执行推流或监控。", "نۆۋەتتە كۆزەتكۈچ ھوقۇقى قالمىدى، داۋاملاشتۇرۇش ئۈچۈن ئۆتىدىن سۈرۈم سېلىپ ئاندىن ئىجرا قىلىڭ."),
+                                L("授权已开通", "ھوقۇق ئېچىلدى"),
+                                L("当前授权已生效，可继续执行推流或监控。", "نۆۋەتتىكى ھوقۇق كۈچكە ئىگە بولدى، ئىتتىرىش ياكى كۆزىتىشنى داۋاملاشتۇرالايسىز."),
                                 AlertDialog.AlertKind.Info);
                             if (ActiveNavId == Tag("VipCenter"))
                             {
@@ -1288,6 +1291,8 @@ public partial class ShellViewModel : ObservableObject, IDisposable
         _authMonitorTimer?.Stop();
         _authMonitorTimer?.Dispose();
         _authMonitorTimer = null;
+        _trialTimer?.Stop();
+        _vipVm.Dispose();
         _dashboardVm.Dispose();
         _douyinAudioVm.Dispose();
         _douyinVideoVm.Dispose();
@@ -1306,4 +1311,16 @@ public partial class ShellViewModel : ObservableObject, IDisposable
         };
         return _cameraAssistantView;
     }
+}
+
+/// <summary>续费时会员中心认得的套餐标识（见 VipCenterViewModel.SetPaymentProduct）。</summary>
+public static class LibUuyun
+{
+    public const string ProductDrm = "vip";
+    public const string ProductVideoLive = "svip";
+}
+
+public static class AuthorizationProducts
+{
+    public const string Camera = "video_day_small";
 }
