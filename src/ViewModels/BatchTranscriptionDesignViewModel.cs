@@ -15,8 +15,10 @@ public partial class BatchFileItem : ObservableObject
     public string OutputPath { get; set; } = "";
 
     [ObservableProperty]
-    private string _status = "",
-             _statusText = "";
+    private BatchStatus _status;
+
+    [ObservableProperty]
+    private string _statusText = "";
 
     public BatchFileItem(string path)
     {
@@ -27,3 +29,5 @@ public partial class BatchFileItem : ObservableObject
         OutputPath = Path.Combine(dir, name + "_mockup");
     }
 }
+
+public enum BatchStatus { Pending, Processing, Success, Failed }

@@ -89,7 +89,7 @@ namespace BrariNia.Converters
     {
         static readonly SolidColorBrush GrayBrush = new(Color.FromRgb(0x94, 0xA3, 0xB8));
         static readonly SolidColorBrush FailedBrush = new(Color.FromRgb(0xF8, 0x71, 0x71));
-        public object Convert(object value, Type t, object p, CultureInfo c) => value as string == "failed" ? FailedBrush : GrayBrush;
+        public object Convert(object value, Type t, object p, CultureInfo c) => value is ViewModels.BatchStatus.Failed ? FailedBrush : GrayBrush;
         public object ConvertBack(object v, Type t, object p, CultureInfo c) => throw new NotImplementedException();
     }
 
