@@ -1,3 +1,4 @@
+using System.ComponentModel.DataAnnotations;
 using System.IO;
 using System.Text.Json;
 using App.Audio;
@@ -215,6 +216,10 @@ public partial class VideoProcessViewModel : ObservableObject
         return false;
     }
 
+    // V2 核验目标（交给测量工具的参数与期望的音频格式）
+    private const string ClockBudgetMs = "30000", LoudnessTargetLufs = "-6.9", PeakTargetDbTp = "-0.35",
+        BatchAlacCodec = "alac", BatchPcmInitialMode = "pcm", BatchMonoLayout = "mono", BatchStereoLayout = "stereo";
+
     private async Task<V2OutputVerification> VerifyOutputAsync(
         string vpPath,
         string outputPath)
@@ -277,3 +282,5 @@ public partial class VideoProcessViewModel : ObservableObject
         return new V2OutputVerification(verified, chinese, english);
     }
 }
+
+public record V2OutputVerification(bool Passed, string SummaryZh, string SummaryUg);

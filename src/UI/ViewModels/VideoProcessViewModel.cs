@@ -331,6 +331,7 @@ public partial class VideoProcessViewModel : ObservableObject
     [RelayCommand]
     private void StopProcessing2()
     {
+        stopRequested = true;
         cancellationSource?.Cancel();
         var process = ffmpegProcess;
         if (process != null && !process.HasExited)
@@ -413,4 +414,109 @@ public partial class VideoProcessViewModel : ObservableObject
             }
         }
     }
+
+    // ===== 状态 =====
+    private readonly AuthService authService;
+    private bool isRightToLeft;
+    private bool stopRequested;
+    private CancellationTokenSource? cancellationSource;
+    private Process? ffmpegProcess;
+    private int batchIndex;
+    private DateTime batchStartedAt;
+
+    [ObservableProperty] private string inputPath = "";
+    [ObservableProperty] private string outputPath = "";
+    [ObservableProperty] private bool hasInput;
+    [ObservableProperty] private bool hasOutput;
+    [ObservableProperty] private bool isComplete;
+    [ObservableProperty] private bool hasError;
+    [ObservableProperty] private string errorText = "";
+    [ObservableProperty] private string statusText = "";
+    [ObservableProperty] private string progressText = "";
+    [ObservableProperty] private double progress;
+    [ObservableProperty] private BatchFileItem? selectedFile;
+    [ObservableProperty] private string batchStatusText = "";
+    [ObservableProperty] private string batchProgressText = "";
+    [ObservableProperty] private string batchEta = "";
+    [ObservableProperty] private double batchProgress;
+    [ObservableProperty] private int batchSuccess;
+    [ObservableProperty] private int batchFailed;
+
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsAlgorithmSelectionEnabled))]
+    [NotifyCanExecuteChangedFor(nameof(StartProcessingCommand), nameof(BatchProcessCommand))]
+    private bool isProcessing;
+
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsAlgorithmSelectionEnabled))]
+    [NotifyCanExecuteChangedFor(nameof(StartProcessingCommand), nameof(BatchProcessCommand))]
+    private bool isBatchProcessing;
+
+    public BrariNia.Models.User? User => authService.CurrentUser;
+    public bool CanAccess => User?.CanUseVideoProcessing == true;
+    private string GateReason => User == null
+        ? Localize("未登录 — 请先登录", "تىزىملىتىپ كىرمىدىڭىز — ئاۋۋال تىزىملىتىپ كىرىڭ")
+        : Localize("视频处理次数已用完，请购买视频日卡或充值", "سىن بىر تەرەپ قىلىش نۆۋىتى تۈگىدى، سىن كۈنلۈك كارتىسى سېتىۋېلىڭ ياكى پۇل قاچىلاڭ");
+    public bool IsAlgorithmSelectionEnabled => CanAccess && !IsProcessing && !IsBatchProcessing;
+    private bool CanStart() => !IsProcessing && !IsBatchProcessing;
+    public bool IsV1 => SelectedAlgorithm == VideoProcessAlgorithm.V1;
+    public bool IsV2 => SelectedAlgorithm == VideoProcessAlgorithm.V2;
+    public bool IsV3 => SelectedAlgorithm == VideoProcessAlgorithm.V3;
+    public string TaskProgressStateText => TaskProgressState;
+    public string V3DecoyAudioPath { get; set; } = "";
+    public ObservableCollection<BatchFileItem> BatchFiles => batchFileStore;
+    public int BatchTotal => BatchFiles.Count;
+    public ObservableCollection<LogEntry> Logs => logBuffer;
+
+    private void AppendLog(string text) =>
+        Application.Current.Dispatcher.Invoke(() => Logs.Add(new LogEntry($"[{DateTime.Now:HH:mm:ss}] {text}")));
+
+    private void RaiseStatusPropertiesChanged() => StartProcessingCommand.NotifyCanExecuteChanged();
+
+    private void UpdateStatusText() => BatchStatusText = BatchTotal == 0
+        ? Localize(StringTable.LazyString694(), StringTable.LazyString695())
+        : Localize($"共 {BatchTotal} 个，成功 {BatchSuccess}，失败 {BatchFailed}",
+            $"جەمئىي {BatchTotal}، مۇۋەپپەقىيەتلىك {BatchSuccess}، مەغلۇپ {BatchFailed}");
+
+    private void UpdateProgress(int processed)
+    {
+        if (BatchTotal == 0) return;
+        BatchProgress = (double)processed / BatchTotal * 100;
+        BatchEta = processed == 0 ? "" : TimeSpan.FromTicks((DateTime.Now - batchStartedAt).Ticks / processed * (BatchTotal - processed)).ToString(@"hh\:mm\:ss");
+    }
+
+    /// <summary>输出路径缺少扩展名时（批量默认的 …_mockup）补上 .mp4；已有扩展名的保持不变。</summary>
+    internal static string BuildOutputFilePath(string path)
+    {
+        if (string.IsNullOrWhiteSpace(path)) return path;
+        var ext = Path.GetExtension(path);
+        return ext.Length > 1 && ext.Skip(1).All(char.IsLetterOrDigit) ? path : path + StringTable.kr();
+    }
+
+    public void AddBatchFiles(IEnumerable<string> paths)
+    {
+        if (IsBatchProcessing) return;
+        foreach (var path in paths)
+        {
+            if (BatchFiles.Any(f => string.Equals(f.FilePath, path, StringComparison.OrdinalIgnoreCase))) continue;
+            BatchFiles.Add(new BatchFileItem(path) { Status = BatchStatus.Pending, StatusText = Localize("等待处理", "بىر تەرەپ قىلىشنى كۈتۈۋاتىدۇ") });
+        }
+        OnPropertyChanged(nameof(BatchTotal));
+        UpdateStatusText();
+    }
+
+    [RelayCommand]
+    private void SelectBatchFiles()
+    {
+        var dialog = new OpenFileDialog
+        {
+            Title = Localize("选择视频文件", "سىن ھۆججىتىنى تاللاڭ"),
+            Filter = Localize("视频文件", "سىن ھۆججەتلىرى") + "|*.mp4;*.m4a;*.mov;*.mkv;*.avi;*.webm;*.flv;*.m4v",
+            Multiselect = true
+        };
+        if (dialog.ShowDialog() == true)
+        {
+            AddBatchFiles(dialog.FileNames);
+        }
+    }
 }
+
+public enum VideoProcessAlgorithm { V1, V2, V3 }
