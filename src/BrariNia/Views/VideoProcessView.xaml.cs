@@ -45,6 +45,8 @@ public partial class VideoProcessView : System.Windows.Controls.UserControl
         var accepted = files.Where(IsVideoFile).ToArray();
         if (accepted.Length == 0) return;
         vm.AddBatchFiles(accepted);
+        PreviewPlayer.Source = new Uri(accepted[0]);
+        PreviewPlayer.Play();
     }
 
     private void DropZone_Click(object sender, MouseButtonEventArgs e)
