@@ -339,9 +339,9 @@ public static class StringTable
     public static string LazyString596() => "V1";
     public static string LazyString597() => "V2";
     public static string LazyString431() => "User";
-    // FFmpeg 查找：<程序目录>\ffmpeg\bin\ffmpeg.exe、<程序目录>\ffmpeg\ffmpeg.exe、上级目录（最多 5 级），最后 PATH 中的 ffmpeg
-    public static string lT() => "ffmpeg";
-    public static string Pz() => "bin";
+    // FFmpeg 查找：<程序目录>\tools\ffmpeg\ffmpeg.exe（设置页与环境检测打开的文件夹）、<程序目录>\tools\ffmpeg.exe、上级目录（最多 5 级）
+    public static string lT() => "tools";
+    public static string Pz() => "ffmpeg";
     public static string uh() => "ffmpeg.exe";
     public static string uI() => "..";
     public static string ui() => "-version";

@@ -5,18 +5,18 @@ namespace BrariNia.Tests;
 public class VideoProcessTests
 {
     [Fact]
-    public void FindToolPath_PrefersBinFolderThenToolFolder()
+    public void FindToolPath_PrefersFfmpegFolderThenToolsFolder()
     {
-        var tools = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ffmpeg");
-        var inBin = Path.Combine(tools, "bin", "ffmpeg.exe");
+        var tools = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tools");
+        var inFolder = Path.Combine(tools, "ffmpeg", "ffmpeg.exe");
         var inTools = Path.Combine(tools, "ffmpeg.exe");
-        Directory.CreateDirectory(Path.GetDirectoryName(inBin)!);
+        Directory.CreateDirectory(Path.GetDirectoryName(inFolder)!);
         try
         {
             File.WriteAllText(inTools, "");
-            File.WriteAllText(inBin, "");
-            Assert.Equal(inBin, VideoProcessViewModel.FindToolPath());
-            File.Delete(inBin);
+            File.WriteAllText(inFolder, "");
+            Assert.Equal(inFolder, VideoProcessViewModel.FindToolPath());
+            File.Delete(inFolder);
             Assert.Equal(inTools, VideoProcessViewModel.FindToolPath());
         }
         finally
