@@ -295,6 +295,24 @@ public static class StringTable
     // 音频页面：抖音音频中转、视频号直播音频、日志净化
 
     // 摄像头助手、虚拟摄像头
+    public static string zg() => "视频文件不存在";
+    public static string zH() => "未找到视频解码组件";
+    public static string Xa() => "无法启动解码进程";
+    public static string wp() => "-loglevel";
+    public static string zh() => "-re";
+    public static string zI() => "-ss";
+    public static string zi() => "0.###";
+    public static string XE() => "scale=";
+    public static string zJ() => ":force_original_aspect_ratio=decrease,";
+    public static string zj() => "pad=";
+    public static string zK() => ":(ow-iw)/2:(oh-ih)/2,";
+    public static string Xg() => "fps=";
+    public static string wy() => "bgr24";
+    public static string wZ() => "rawvideo";
+    public static string wz() => "-threads";
+    public static string TM() => "1";
+    public static string XA() => "pipe:1";
+    public static string aLq() => @"Duration:\s*(\d+):(\d+):(\d+(?:\.\d+)?)";
 
     // 视频处理
     public static string LazyString694() => "拖入或选择视频文件";

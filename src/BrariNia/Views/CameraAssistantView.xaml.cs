@@ -931,7 +931,7 @@ public partial class CameraAssistantView : UserControl
             string? nextVideoPath = viewModel.GetNextVideoPath();
             if (nextVideoPath is null)
             {
-                _videoPreviewService.Stop(resetFrame: true);
+                _videoPreviewService.Stop(clearPath: true);
                 _videoAudioRouter.Stop();
                 viewModel.SetVideoPlaying(false);
                 viewModel.SetStatus("播放完成", "قويۇش تاماملاندى");
@@ -1073,7 +1073,7 @@ public partial class CameraAssistantView : UserControl
     {
         ViewModel?.SetVideoPlaying(false);
         _videoProgressTimer.Stop();
-        _videoPreviewService.Stop(resetFrame: true);
+        _videoPreviewService.Stop(clearPath: true);
         _videoAudioRouter.Stop();
         VideoPreviewImage.Source = null;
         Interlocked.Exchange(ref _videoFrameSeen, 0);
