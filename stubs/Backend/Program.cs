@@ -564,6 +564,46 @@ app.MapPost("/api/phone-camera/session", async (HttpRequest req) =>
     return Results.Json(new { success = true });
 });
 
+// Phone camera relay: the latest JPEG frame per session, kept in memory; sessions last 30 minutes.
+var phoneFrames = new ConcurrentDictionary<string, (byte[] Jpeg, DateTime At)>();
+var phoneCommands = new ConcurrentDictionary<string, string>();
+IResult? PhoneSession(string id, string? token, bool phone, out DateTime expires)
+{
+    CameraSession? c;
+    lock (store.Gate) c = store.S.CameraSessions.FirstOrDefault(x => x.SessionId == id);
+    expires = c == null ? default : c.CreatedAt.AddMinutes(30);
+    if (c == null || string.IsNullOrEmpty(token) || token != (phone ? c.PhoneToken : c.DesktopToken)) return Err(403, "FORBIDDEN", "无效的会话");
+    return DateTime.Now > expires ? Err(410, "SESSION_EXPIRED", "会话已过期") : null;
+}
+
+app.MapGet("/phone-camera/{id}/{role}", (string id, string role) =>
+    role is "desktop" or "phone" ? Results.Content(PhoneCameraPage.Html, "text/html; charset=utf-8") : Err(404, "NOT_FOUND", "页面不存在"));
+
+app.MapPost("/api/phone-camera/{id}/frame", async (HttpRequest req, string id) =>
+{
+    if (PhoneSession(id, req.Query["token"], true, out _) is { } e) return e;
+    using var ms = new MemoryStream();
+    await req.Body.CopyToAsync(ms);
+    phoneFrames[id] = (ms.ToArray(), DateTime.Now);
+    return Results.Text(phoneCommands.GetValueOrDefault(id, ""));
+});
+
+app.MapGet("/api/phone-camera/{id}/frame", (HttpContext ctx, string id) =>
+{
+    var e = PhoneSession(id, ctx.Request.Query["token"], false, out var expires);
+    if (expires != default) ctx.Response.Headers["X-Expires-At"] = new DateTimeOffset(expires).ToUnixTimeSeconds().ToString();
+    if (e != null) return e;
+    return phoneFrames.TryGetValue(id, out var f) && DateTime.Now - f.At < TimeSpan.FromSeconds(3)
+        ? Results.Bytes(f.Jpeg, "image/jpeg") : Results.NoContent();
+});
+
+app.MapPost("/api/phone-camera/{id}/command", async (HttpRequest req, string id) =>
+{
+    if (PhoneSession(id, req.Query["token"], false, out _) is { } e) return e;
+    phoneCommands[id] = await new StreamReader(req.Body).ReadToEndAsync();
+    return Results.Json(new { success = true });
+});
+
 // ---- update ----
 app.MapPost("/api/client/update/check", async (HttpRequest req) =>
 {
