@@ -49,13 +49,13 @@ internal sealed class LevelMeterProvider : ISampleProvider, IDisposable
         }
     }
 
-    /// <summary>距输出端上次来读的毫秒数；尚未被读过时为 0。</summary>
+    /// <summary>距输出端上次来读的毫秒数；尚未被读过时为 long.MaxValue（与 BgmSampleProvider 一致）。</summary>
     public long MillisecondsSinceLastRead
     {
         get
         {
             long value = Interlocked.Read(ref lastReadTicks);
-            return value <= 0 ? 0 : Math.Max(0, (DateTime.UtcNow.Ticks - value) / TimeSpan.TicksPerMillisecond);
+            return value <= 0 ? long.MaxValue : Math.Max(0, (DateTime.UtcNow.Ticks - value) / TimeSpan.TicksPerMillisecond);
         }
     }
 
