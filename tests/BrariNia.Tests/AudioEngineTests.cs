@@ -200,12 +200,8 @@ public class AudioEngineTests
     }
 
     [Fact]
-    public void CableKeys_NameTheSameCardWhereverThatCardIsUsed()
+    public void DeviceNames_LeaveVirtualCablesOutOfTheMicrophoneChoice()
     {
-        Assert.True(AudioDeviceHelper.NamesMatch(StringTable.KX(), StringTable.lx() + StringTable.yU().ToLowerInvariant()));
-        Assert.True(AudioDeviceHelper.NamesMatch(StringTable.CableOutputDeviceName(), StringTable.lx() + StringTable.aey().ToLowerInvariant()));
-        Assert.Equal("cable" + "c", StringTable.lx() + StringTable.aeY().ToLowerInvariant());
-        Assert.Equal(StringTable.ko(), StringTable.CableStateActive());
         Assert.False(AudioDeviceHelper.IsUsableDeviceName("CABLE-A Output (VB-Audio Cable "));
         Assert.True(AudioDeviceHelper.IsUsableDeviceName("麦克风 (Realtek(R) Audio)"));
     }

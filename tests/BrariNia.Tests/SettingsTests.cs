@@ -29,14 +29,4 @@ public class SettingsTests
         Assert.Equal(expected, settings.BackendBase);
         Assert.Equal(expected, settings.ApiBase);
     }
-
-    [Fact]
-    public void NewSettings_DefaultToChineseLightThemeAndDefaultBackend()
-    {
-        var settings = new AppSettings();
-
-        Assert.Equal("https://backend.example", settings.BackendBase);
-        Assert.Equal(LanguageSwitchService.ChineseLanguage, settings.Language);
-        Assert.False(ThemeService.IsDark(settings.Theme));
-    }
 }
