@@ -235,12 +235,12 @@ public partial class DouyinAudioViewModel : ObservableObject, IDisposable
             {
                 StatusText = L(StringTable.aEO(), StringTable.aEo());
                 var limits = await _auth.RequireActiveSessionAsync(StringTable.kI());
-                if (!limits.Allowed)
+                if (!limits.Success)
                 {
                     StatusText = L(limits.Message);
                     OnLog(StringTable.aEP() + StatusText);
                     AlertDialog.Show(L(StringTable.aEp(), StringTable.aEQ()), StatusText, AlertDialog.AlertKind.Warning);
-                    if (limits.BackendErrorCode == StringTable.kD() || limits.BackendErrorCode == StringTable.Hx()) _auth.Logout();
+                    if (limits.ErrorCode == StringTable.kD() || limits.ErrorCode == StringTable.Hx()) _auth.Logout();
                     return;
                 }
                 if (!HasAccess)
@@ -251,7 +251,7 @@ public partial class DouyinAudioViewModel : ObservableObject, IDisposable
                     return;
                 }
                 var audio = await _auth.EnsureAudioLeaseAsync(StringTable.kI(), false);
-                if (!audio.Allowed)
+                if (!audio.Success)
                 {
                     StatusText = L(audio.Message);
                     OnLog(StringTable.aEP() + StatusText);
@@ -339,7 +339,7 @@ public partial class DouyinAudioViewModel : ObservableObject, IDisposable
         try
         {
             using var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(StringTable.Ku());
-            key?.SetValue(StringTable.KV(), SelectedAlgorithm.ToString());
+            key?.SetValue(StringTable.KV(), IsV2 ? StringTable.LazyString597() : StringTable.LazyString596());
             key?.SetValue(StringTable.Kv(), StringTable.KW());
         }
         catch { }
