@@ -1,8 +1,10 @@
 using System.Security.Cryptography;
+using App.Audio;
 using BrariNia.Models;
 using BrariNia.Services;
 using BrariNia.ViewModels;
 using Localization;
+using NAudio.Wave;
 
 namespace BrariNia.Tests;
 
@@ -62,5 +64,13 @@ public class AudioPagesTests
 
         await Assert.ThrowsAsync<InvalidDataException>(() => LiveAudioPackService.VerifyAsync(path, new VideohaoAudioProduct { Sha256 = new string('0', 64) }, default));
         Assert.False(File.Exists(path));
+    }
+
+    [Fact]
+    public void RelayOutputMeter_CountsAnOutputThatNeverReadAsStalled()
+    {
+        var meter = new LevelMeterProvider(new BufferedWaveProvider(new WaveFormat(44100, 16, 1)), 44100, Choice.Value0, new object());
+
+        Assert.Equal(long.MaxValue, meter.MillisecondsSinceLastRead);
     }
 }
