@@ -93,7 +93,7 @@ namespace BrariNia.ViewModels
  private async Task ResolveAsync()
  {
  var session = await _auth.RequireActiveSessionAsync(StringTable.SuperAdminUsernameFallback());
- if (!session.Ok) { ErrorMessage = session.Message; Views.AlertDialog.Show(Text(StringTable.Notice(), StringTable.Notice_UG()), ErrorMessage, Views.AlertDialog.AlertKind.Warning); if (session.Reason == StringTable.SessionExpired() || session.Reason == StringTable.AccountDisabledReason()) _auth.Logout(); return; }
+ if (!session.Success) { ErrorMessage = session.Message; Views.AlertDialog.Show(Text(StringTable.Notice(), StringTable.Notice_UG()), ErrorMessage, Views.AlertDialog.AlertKind.Warning); if (session.ErrorCode == StringTable.SessionExpired() || session.ErrorCode == StringTable.AccountDisabledReason()) _auth.Logout(); return; }
  var token = _auth.LoginToken;
  if (string.IsNullOrWhiteSpace(token)) { ErrorMessage = Text(StringTable.NotLoggedIn(), StringTable.NotLoggedIn_UG()); return; }
  CancelWork();
@@ -121,7 +121,7 @@ namespace BrariNia.ViewModels
  private async Task DownloadAsync()
  {
  var session = await _auth.RequireActiveSessionAsync(StringTable.SuperAdminUsernameFallback());
- if (!session.Ok) { ErrorMessage = session.Message; ClearPreview(); Views.AlertDialog.Show(Text(StringTable.Notice(), StringTable.Notice_UG()), ErrorMessage, Views.AlertDialog.AlertKind.Warning); if (session.Reason == StringTable.SessionExpired() || session.Reason == StringTable.AccountDisabledReason()) _auth.Logout(); return; }
+ if (!session.Success) { ErrorMessage = session.Message; ClearPreview(); Views.AlertDialog.Show(Text(StringTable.Notice(), StringTable.Notice_UG()), ErrorMessage, Views.AlertDialog.AlertKind.Warning); if (session.ErrorCode == StringTable.SessionExpired() || session.ErrorCode == StringTable.AccountDisabledReason()) _auth.Logout(); return; }
  var dialog = new SaveFileDialog
  {
  Title = Text(StringTable.DouyinSaveTitle(), StringTable.DouyinSaveTitle_UG()),
@@ -134,7 +134,7 @@ namespace BrariNia.ViewModels
  if (Directory.Exists(_settings.Settings.DouyinDownloadFolder)) dialog.InitialDirectory = _settings.Settings.DouyinDownloadFolder;
  if (dialog.ShowDialog() != true) return;
  var savedSession = await _auth.RequireActiveSessionAsync(StringTable.SuperAdminUsernameFallback());
- if (!savedSession.Ok) { ErrorMessage = savedSession.Message; ClearPreview(); Views.AlertDialog.Show(Text(StringTable.Notice(), StringTable.Notice_UG()), ErrorMessage, Views.AlertDialog.AlertKind.Warning); if (savedSession.Reason == StringTable.SessionExpired() || savedSession.Reason == StringTable.AccountDisabledReason()) _auth.Logout(); return; }
+ if (!savedSession.Success) { ErrorMessage = savedSession.Message; ClearPreview(); Views.AlertDialog.Show(Text(StringTable.Notice(), StringTable.Notice_UG()), ErrorMessage, Views.AlertDialog.AlertKind.Warning); if (savedSession.ErrorCode == StringTable.SessionExpired() || savedSession.ErrorCode == StringTable.AccountDisabledReason()) _auth.Logout(); return; }
  var folder = Path.GetDirectoryName(dialog.FileName); if (!string.IsNullOrWhiteSpace(folder)) { _settings.Settings.DouyinDownloadFolder = folder; _settings.SaveSettings(); }
  CancelWork();
  _workCts = new CancellationTokenSource();
