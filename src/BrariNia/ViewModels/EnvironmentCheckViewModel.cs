@@ -50,3 +50,12 @@ public partial class EnvironmentCheckItem : ObservableObject
         OnPropertyChanged(string.Empty);
     }
 }
+
+/// <summary>检测项状态；名称写入诊断报告。</summary>
+public enum CheckState
+{
+    Unknown,
+    Ok,
+    Warning,
+    Error
+}
