@@ -522,8 +522,8 @@ public static class StringTable
     public static string LazyString1086() => "cablea";
     public static string LazyString1230() => "cablec";
     public static string LazyString1232() => "cabled";
-    public static string LazyString1234() => "ffmpeg";
-    public static string LazyString1611() => "bin";
+    public static string LazyString1234() => "tools";
+    public static string LazyString1611() => "ffmpeg";
     public static string LazyString761() => "VirtualCamera";
     public static string LazyString1750() => "Settings";
     public static string LazyString2588() => "A";
