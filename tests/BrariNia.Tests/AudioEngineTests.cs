@@ -21,18 +21,18 @@ public class AudioEngineTests
     }
 
     [Theory]
-    [InlineData(Level.Value0, 0.545f, 0.545f)]
-    [InlineData(Level.Value1, 0.545f, 0f)]
-    [InlineData(Level.Value2, 0f, -0.455f)]
-    [InlineData(Level.Value3, 0.545f, -0.455f)]
-    public void EightChannelBlock_FoldsVoiceAndLiveAudioPerOutputMode(Level mode, float left, float right)
+    [InlineData(0, 0.545f, 0.545f)]
+    [InlineData(1, 0.545f, 0f)]
+    [InlineData(2, 0f, -0.455f)]
+    [InlineData(3, 0.545f, -0.455f)]
+    public void EightChannelBlock_FoldsVoiceAndLiveAudioPerOutputMode(int level, float left, float right)
     {
         var eight = new float[8];
         Pipeline.ProcessEightChannel([0.5f], [-0.5f], [0.1f], [0.1f], eight);
         Assert.Equal(new[] { 0.1f, 0.1f, 0.5f, -0.5f, 0f, 0f, 0f, 0f }, eight);
 
         var bytes = new byte[8];
-        Assert.Equal(8, new ChannelMapper(new FrameSource(eight, 8), 2, () => mode).Read(bytes, 0, bytes.Length));
+        Assert.Equal(8, new ChannelMapper(new FrameSource(eight, 8), 2, () => (Level)level).Read(bytes, 0, bytes.Length));
         Assert.Equal(left, BitConverter.ToSingle(bytes, 0), 5);
         Assert.Equal(right, BitConverter.ToSingle(bytes, 4), 5);
     }
@@ -154,10 +154,11 @@ public class AudioEngineTests
     }
 
     [Theory]
-    [InlineData(Choice.Value0)]
-    [InlineData(Choice.Value1)]
-    public void LevelMeter_ConvertsTheRelayBufferPadsUnderRunsAndHoldsBackAfterRecovery(Choice choice)
+    [InlineData(0)]
+    [InlineData(1)]
+    public void LevelMeter_ConvertsTheRelayBufferPadsUnderRunsAndHoldsBackAfterRecovery(int value)
     {
+        var choice = (Choice)value;
         int rate = choice == Choice.Value1 ? 48000 : 44100;
         var format = choice == Choice.Value1 ? WaveFormat.CreateIeeeFloatWaveFormat(rate, 1) : new WaveFormat(rate, 16, 1);
         var buffer = new BufferedWaveProvider(format) { BufferLength = rate * format.BlockAlign, ReadFully = false };
