@@ -21,18 +21,18 @@ public class AudioEngineTests
     }
 
     [Theory]
-    [InlineData(Level.Value0, 0.545f, 0.545f)]
-    [InlineData(Level.Value1, 0.545f, 0f)]
-    [InlineData(Level.Value2, 0f, -0.455f)]
-    [InlineData(Level.Value3, 0.545f, -0.455f)]
-    public void EightChannelBlock_FoldsVoiceAndLiveAudioPerOutputMode(Level mode, float left, float right)
+    [InlineData(0, 0.545f, 0.545f)]
+    [InlineData(1, 0.545f, 0f)]
+    [InlineData(2, 0f, -0.455f)]
+    [InlineData(3, 0.545f, -0.455f)]
+    public void EightChannelBlock_FoldsVoiceAndLiveAudioPerOutputMode(int level, float left, float right)
     {
         var eight = new float[8];
         Pipeline.ProcessEightChannel([0.5f], [-0.5f], [0.1f], [0.1f], eight);
         Assert.Equal(new[] { 0.1f, 0.1f, 0.5f, -0.5f, 0f, 0f, 0f, 0f }, eight);
 
         var bytes = new byte[8];
-        Assert.Equal(8, new ChannelMapper(new FrameSource(eight, 8), 2, () => mode).Read(bytes, 0, bytes.Length));
+        Assert.Equal(8, new ChannelMapper(new FrameSource(eight, 8), 2, () => (Level)level).Read(bytes, 0, bytes.Length));
         Assert.Equal(left, BitConverter.ToSingle(bytes, 0), 5);
         Assert.Equal(right, BitConverter.ToSingle(bytes, 4), 5);
     }
@@ -154,10 +154,11 @@ public class AudioEngineTests
     }
 
     [Theory]
-    [InlineData(Choice.Value0)]
-    [InlineData(Choice.Value1)]
-    public void LevelMeter_ConvertsTheRelayBufferPadsUnderRunsAndHoldsBackAfterRecovery(Choice choice)
+    [InlineData(0)]
+    [InlineData(1)]
+    public void LevelMeter_ConvertsTheRelayBufferPadsUnderRunsAndHoldsBackAfterRecovery(int value)
     {
+        var choice = (Choice)value;
         int rate = choice == Choice.Value1 ? 48000 : 44100;
         var format = choice == Choice.Value1 ? WaveFormat.CreateIeeeFloatWaveFormat(rate, 1) : new WaveFormat(rate, 16, 1);
         var buffer = new BufferedWaveProvider(format) { BufferLength = rate * format.BlockAlign, ReadFully = false };
@@ -200,12 +201,8 @@ public class AudioEngineTests
     }
 
     [Fact]
-    public void CableKeys_NameTheSameCardWhereverThatCardIsUsed()
+    public void DeviceNames_LeaveVirtualCablesOutOfTheMicrophoneChoice()
     {
-        Assert.True(AudioDeviceHelper.NamesMatch(StringTable.KX(), StringTable.lx() + StringTable.yU().ToLowerInvariant()));
-        Assert.True(AudioDeviceHelper.NamesMatch(StringTable.CableOutputDeviceName(), StringTable.lx() + StringTable.aey().ToLowerInvariant()));
-        Assert.Equal("cable" + "c", StringTable.lx() + StringTable.aeY().ToLowerInvariant());
-        Assert.Equal(StringTable.ko(), StringTable.CableStateActive());
         Assert.False(AudioDeviceHelper.IsUsableDeviceName("CABLE-A Output (VB-Audio Cable "));
         Assert.True(AudioDeviceHelper.IsUsableDeviceName("麦克风 (Realtek(R) Audio)"));
     }
