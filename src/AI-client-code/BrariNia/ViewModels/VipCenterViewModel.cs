@@ -703,7 +703,7 @@ public partial class VipCenterViewModel : ObservableObject, IDisposable
 
     private static string FormatVipPrice(string amount) =>
         decimal.TryParse(amount, out var value)
-            ? $"¥{value:0}"
+            ? $"¥{value:0.##}"
             : amount;
 
     private static void ApplyPriceQuote(
