@@ -151,15 +151,15 @@ public partial class ApiService
         }
     }
 
-    public async Task<UpdateResult> UpdateProfileAsync(int userId, string token, string oldPassword, string newPassword, string? name = null, string? smsCode = null)
+    public async Task<UpdateResult> UpdateProfileAsync(int userId, string token, string? oldPassword = null, string? password = null, string? username = null, string? smsCode = null)
     {
         try
         {
             var payload = new Dictionary<string, object?> { ["userId"] = userId, ["token"] = token };
             if (!string.IsNullOrEmpty(oldPassword)) payload["oldPassword"] = oldPassword;
-            if (!string.IsNullOrEmpty(newPassword)) payload["newPassword"] = newPassword;
+            if (!string.IsNullOrEmpty(password)) payload["newPassword"] = password;
             if (!string.IsNullOrEmpty(smsCode)) payload["code"] = smsCode;
-            if (!string.IsNullOrEmpty(name)) payload["name"] = name;
+            if (!string.IsNullOrEmpty(username)) payload["name"] = username;
             return await PostAsync<UpdateResult>($"{ApiBase}/api/auth/update", payload) ?? new UpdateResult { Success = false, Error = "更新失败" };
         }
         catch (Exception ex) { return new UpdateResult { Success = false, Error = "连接失败: " + ex.Message }; }
