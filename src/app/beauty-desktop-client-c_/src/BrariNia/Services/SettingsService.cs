@@ -11,7 +11,7 @@ public class SettingsService
 {
     private const string DpapiPrefix = "DPAPI1:";
     private const string DpapiUserPrefix = "DPAPI2:";
-    private const string DefaultBackendHost = "backend.example";
+    internal const string DefaultBackendHost = "backend.example";
     private const int DefaultBackendPort = 443;
     private const int CryptProtectUiForbidden = 1;
     private static readonly string AppDataDir = Path.Combine(
