@@ -268,7 +268,7 @@ public partial class AccountViewModel : ObservableObject
     [RelayCommand]
     private void GoToVip()
     {
-        _navigateAction?.Invoke("member");
+        _navigateAction?.Invoke("VipCenter");
     }
 
     [RelayCommand(AllowConcurrentExecutions = false)]

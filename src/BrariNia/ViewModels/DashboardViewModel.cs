@@ -7,6 +7,7 @@ using App.Audio;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using BrariNia.Models;
+using Localization;
 using NAudio.Wave;
 
 namespace BrariNia.ViewModels;
@@ -341,7 +342,7 @@ public partial class DashboardViewModel : ObservableObject, IDisposable
         _hasLoaded = true;
 
         InputDeviceCount = WaveInEvent.DeviceCount;
-        OutputDeviceCount = WaveOut.DeviceCount;
+        OutputDeviceCount = WaveInterop.waveOutGetNumDevs();
         Log(Localize($"检测到 {InputDeviceCount} 个输入设备、{OutputDeviceCount} 个输出设备", $"{InputDeviceCount} دانە كىرگۈزۈش ۋە {OutputDeviceCount} دانە چىقىرىش ئۈسكۈنىسى بايقالدى"));
         BackendStatus = Localize("检查中", "تەكشۈرۈۋاتىدۇ");
 
@@ -366,9 +367,9 @@ public partial class DashboardViewModel : ObservableObject, IDisposable
             }
             else
             {
-                IsBackendOnline = true;
-                BackendStatus = Localize("连接正常", "باغلىنىش ئادەتتىكى");
-                Log(Localize("服务端连接正常", "مۇلازىم ئۇلاندى"));
+                IsBackendOnline = false;
+                BackendStatus = Localize("未连接", "باغلىنالمىدى");
+                Log(Localize("服务端连接失败，已保留本地功能可用", "مۇلازىم ئۇلانمىدى، يەرلىك ئىقتىدار ئىشلىتىشچان ساقلاندى"));
             }
         }
         catch
@@ -378,7 +379,7 @@ public partial class DashboardViewModel : ObservableObject, IDisposable
             Log(Localize("服务端连接失败，已保留本地功能可用", "مۇلازىم ئۇلانمىدى، يەرلىك ئىقتىدار ئىشلىتىشچان ساقلاندى"));
         }
 
-        var primaryDeviceOk = AudioDeviceHelper.RenderDeviceExists("CABLE Input");
+        var primaryDeviceOk = AudioDeviceHelper.RenderDeviceExists(StringTable.KX());
         var secondaryDeviceOk = AudioDeviceHelper.RenderDeviceExists("VoiceMeeter Input");
         var neutronOk = AudioDeviceHelper.RenderDeviceExists("Neutron");
 
@@ -423,19 +424,19 @@ public partial class DashboardViewModel : ObservableObject, IDisposable
     [RelayCommand]
     private void GoDouyin()
     {
-        _navigateAction("DouyinHome");
+        _navigateAction("VideoAudioChange");
     }
 
     [RelayCommand]
     private void GoVideoLive()
     {
-        _navigateAction("VideoLive");
+        _navigateAction("LiveController");
     }
 
     [RelayCommand]
     private void GoVip()
     {
-        _navigateAction("Vip");
+        _navigateAction("VipCenter");
     }
 
     [RelayCommand]
