@@ -35,7 +35,7 @@ public partial class DashboardViewModel : ObservableObject, IDisposable
         AudioEngineStatus = Localize("停止", "توختىتىلدى");
         BackendStatus = Localize("正在连接", "باغلىنىۋاتىدۇ");
         SystemStatusText = Localize("正常工作", "نورمال ئىشلەۋاتىدۇ");
-        MonitorStatusText = Localize("停止", "停止");
+        MonitorStatusText = Localize("停止", "توختىتىلدى");
         InitializeTimers();
     }
 
@@ -194,8 +194,8 @@ public partial class DashboardViewModel : ObservableObject, IDisposable
     public string SettingsTitle => Localize("系统设置", "سىستېما تەڭشىكى");
     public string SettingsSubtitle => Localize("主题与全局配置", "ھاجەت ۋە ئۇمۇمىي سەپلىمە");
     public string WindowsSoundSettingsTooltip => Localize("Windows 声音设置", "Windows ئاۋازى تەڭشەكلىرى");
-    public string LanguageSwitchTooltip => _isUyghur ? "卙周" : "ئۇيغۇرچە";
-    public string LanguageSwitchIconText => _isUyghur ? "卙" : "ئ";
+    public string LanguageSwitchTooltip => _isUyghur ? "中文" : "ئۇيغۇرچە";
+    public string LanguageSwitchIconText => _isUyghur ? "中" : "ئ";
     public string EyebrowText => Localize("控制总台", "كونترول پۈتكۈل");
     public string PageTitle => Localize("仪表盘", "بورت مۇندەرىجىسى");
     public string PageSubtitle => Localize("授权状态、更新通道与运行概览", "ھوقۇق ھالىتى، يېڭىلاش قانىلى ۋە مەشغۇلاتقا قاراش");
@@ -556,7 +556,7 @@ public partial class DashboardViewModel : ObservableObject, IDisposable
                     OutputMeterValue = engine.IsRunning ? engine.OutputLevel * 100 : 0;
                     InputLevelText = FormatLevel(engine.InputLevel);
                     OutputLevelText = FormatLevel(engine.IsRunning ? engine.OutputLevel : 0);
-                    MonitorStatusText = engine.IsRunning ? Localize("正常工作", "正常工作") : Localize("停止", "停止");
+                    MonitorStatusText = engine.IsRunning ? Localize("正常工作", "نورمال ئىشلەۋاتىدۇ") : Localize("停止", "توختىتىلدى");
                     AudioEngineStatus = MonitorStatusText;
                 });
             }

@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace BrariNia.Views;
+
+public partial class DashboardView : UserControl
+{
+    public DashboardView()
+    {
+        InitializeComponent();
+    }
+}
