@@ -36,7 +36,7 @@ public partial class SettingsPageViewModel : ObservableObject
 
     public event Action? CloseRequested;
 
-    public string BackendSectionTitle => LText("后端 URL", "后端 URL");
+    public string BackendSectionTitle => LText("后端 URL", "ئارقا سۇپا URL");
     public string BackendHelpText => Ui.BackendHelp;
     public string BackendPreviewText => Ui.BackendPreviewPrefix + BuildApiUrl();
     public string BackendApiText =>
