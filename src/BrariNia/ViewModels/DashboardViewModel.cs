@@ -7,6 +7,7 @@ using App.Audio;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using BrariNia.Models;
+using Localization;
 using NAudio.Wave;
 
 namespace BrariNia.ViewModels;
@@ -34,7 +35,7 @@ public partial class DashboardViewModel : ObservableObject, IDisposable
         AudioEngineStatus = Localize("停止", "توختىتىلدى");
         BackendStatus = Localize("正在连接", "باغلىنىۋاتىدۇ");
         SystemStatusText = Localize("正常工作", "نورمال ئىشلەۋاتىدۇ");
-        MonitorStatusText = Localize("停止", "停止");
+        MonitorStatusText = Localize("停止", "توختىتىلدى");
         InitializeTimers();
     }
 
@@ -193,8 +194,8 @@ public partial class DashboardViewModel : ObservableObject, IDisposable
     public string SettingsTitle => Localize("系统设置", "سىستېما تەڭشىكى");
     public string SettingsSubtitle => Localize("主题与全局配置", "ھاجەت ۋە ئۇمۇمىي سەپلىمە");
     public string WindowsSoundSettingsTooltip => Localize("Windows 声音设置", "Windows ئاۋازى تەڭشەكلىرى");
-    public string LanguageSwitchTooltip => _isUyghur ? "卙周" : "ئۇيغۇرچە";
-    public string LanguageSwitchIconText => _isUyghur ? "卙" : "ئ";
+    public string LanguageSwitchTooltip => _isUyghur ? "中文" : "ئۇيغۇرچە";
+    public string LanguageSwitchIconText => _isUyghur ? "中" : "ئ";
     public string EyebrowText => Localize("控制总台", "كونترول پۈتكۈل");
     public string PageTitle => Localize("仪表盘", "بورت مۇندەرىجىسى");
     public string PageSubtitle => Localize("授权状态、更新通道与运行概览", "ھوقۇق ھالىتى، يېڭىلاش قانىلى ۋە مەشغۇلاتقا قاراش");
@@ -341,7 +342,7 @@ public partial class DashboardViewModel : ObservableObject, IDisposable
         _hasLoaded = true;
 
         InputDeviceCount = WaveInEvent.DeviceCount;
-        OutputDeviceCount = WaveOut.DeviceCount;
+        OutputDeviceCount = WaveInterop.waveOutGetNumDevs();
         Log(Localize($"检测到 {InputDeviceCount} 个输入设备、{OutputDeviceCount} 个输出设备", $"{InputDeviceCount} دانە كىرگۈزۈش ۋە {OutputDeviceCount} دانە چىقىرىش ئۈسكۈنىسى بايقالدى"));
         BackendStatus = Localize("检查中", "تەكشۈرۈۋاتىدۇ");
 
@@ -366,9 +367,9 @@ public partial class DashboardViewModel : ObservableObject, IDisposable
             }
             else
             {
-                IsBackendOnline = true;
-                BackendStatus = Localize("连接正常", "باغلىنىش ئادەتتىكى");
-                Log(Localize("服务端连接正常", "مۇلازىم ئۇلاندى"));
+                IsBackendOnline = false;
+                BackendStatus = Localize("未连接", "باغلىنالمىدى");
+                Log(Localize("服务端连接失败，已保留本地功能可用", "مۇلازىم ئۇلانمىدى، يەرلىك ئىقتىدار ئىشلىتىشچان ساقلاندى"));
             }
         }
         catch
@@ -378,7 +379,7 @@ public partial class DashboardViewModel : ObservableObject, IDisposable
             Log(Localize("服务端连接失败，已保留本地功能可用", "مۇلازىم ئۇلانمىدى، يەرلىك ئىقتىدار ئىشلىتىشچان ساقلاندى"));
         }
 
-        var primaryDeviceOk = AudioDeviceHelper.RenderDeviceExists("CABLE Input");
+        var primaryDeviceOk = AudioDeviceHelper.RenderDeviceExists(StringTable.KX());
         var secondaryDeviceOk = AudioDeviceHelper.RenderDeviceExists("VoiceMeeter Input");
         var neutronOk = AudioDeviceHelper.RenderDeviceExists("Neutron");
 
@@ -423,19 +424,19 @@ public partial class DashboardViewModel : ObservableObject, IDisposable
     [RelayCommand]
     private void GoDouyin()
     {
-        _navigateAction("DouyinHome");
+        _navigateAction("VideoAudioChange");
     }
 
     [RelayCommand]
     private void GoVideoLive()
     {
-        _navigateAction("VideoLive");
+        _navigateAction("LiveController");
     }
 
     [RelayCommand]
     private void GoVip()
     {
-        _navigateAction("Vip");
+        _navigateAction("VipCenter");
     }
 
     [RelayCommand]
@@ -555,7 +556,7 @@ public partial class DashboardViewModel : ObservableObject, IDisposable
                     OutputMeterValue = engine.IsRunning ? engine.OutputLevel * 100 : 0;
                     InputLevelText = FormatLevel(engine.InputLevel);
                     OutputLevelText = FormatLevel(engine.IsRunning ? engine.OutputLevel : 0);
-                    MonitorStatusText = engine.IsRunning ? Localize("正常工作", "正常工作") : Localize("停止", "停止");
+                    MonitorStatusText = engine.IsRunning ? Localize("正常工作", "نورمال ئىشلەۋاتىدۇ") : Localize("停止", "توختىتىلدى");
                     AudioEngineStatus = MonitorStatusText;
                 });
             }
