@@ -29,23 +29,35 @@ public partial class AppViewModel : ObservableObject, IDisposable
 
     private void ShowCurrent()
     {
-        if (!_auth.IsLoggedIn && CurrentViewModel is LoginViewModel)
+        if (_auth.IsLoggedIn ? CurrentViewModel is ShellViewModel : CurrentViewModel is LoginViewModel)
             return;
+        DisposeCurrent();
+        if (!_auth.IsLoggedIn)
+        {
+            CurrentViewModel = new LoginViewModel(_auth, _api, _settings.Settings.BackendBase, _settings.Settings.LastAdminId);
+            return;
+        }
+        var shell = new ShellViewModel(_auth, _settings, _api, _update);
+        CurrentViewModel = shell;
+        _ = shell.CheckForUpdateCommand.ExecuteAsync(null);
+    }
+
+    private void DisposeCurrent()
+    {
         (CurrentViewModel as LoginViewModel)?.Dispose();
-        CurrentViewModel = _auth.IsLoggedIn
-            ? null
-            : new LoginViewModel(_auth, _api, _settings.Settings.BackendBase, _settings.Settings.LastAdminId);
+        (CurrentViewModel as ShellViewModel)?.Dispose();
     }
 
     public void ApplyLanguage(string language)
     {
         (CurrentViewModel as LoginViewModel)?.ApplyLanguage(language);
+        (CurrentViewModel as ShellViewModel)?.ApplyLanguage(language);
     }
 
     public void Dispose()
     {
         _auth.SessionChanged -= OnSessionChanged;
-        (CurrentViewModel as LoginViewModel)?.Dispose();
+        DisposeCurrent();
         CurrentViewModel = null;
     }
 }
