@@ -46,7 +46,7 @@ if (role === 'desktop') {
   tick();
 } else {
   const v = document.getElementById('v'), c = document.createElement('canvas');
-  let command = 'settings-smooth-30';
+  let command = 'settings-hd-30'; // the camera assistant's first phone mode is HD
   v.hidden = false;
   async function loop() {
     const hd = command.includes('-hd-'), fps = Number(command.split('-')[2]) || 30;

@@ -206,7 +206,8 @@ app.MapPost("/api/auth/verify", async (HttpRequest req) =>
         if (a.Status == "banned") return No("ACCOUNT_BANNED", "该账号已被封禁");
         var (has, had) = product switch
         {
-            "monitor" or "main_client" => (true, false),
+            "monitor" => (Membership.Any(a), false),
+            "main_client" => (true, false),
             "douyin_audio" or "douyin_video" => (Membership.Trial(a) || Membership.Vip(a), a.IsTrial || a.VipExpireTime != null),
             "video_live" => (Membership.Trial(a) || Membership.Svip(a), a.IsTrial || a.SvipExpireTime != null),
             _ => (Membership.Any(a), a.IsTrial || a.VipExpireTime != null || a.SvipExpireTime != null || a.ExportPassExpire != null)
@@ -466,32 +467,35 @@ app.MapGet("/api/client/assets/videohao-audio", (HttpRequest req) =>
         var products = new List<object>();
         foreach (var product in Dirs(industry))
         {
-            if (FirstFile(product) is not { } file) continue;
-            var f = new FileInfo(file);
             string i = Path.GetFileName(industry), p = Path.GetFileName(product);
-            products.Add(new
+            // male.* and female.* are the product's two voices; otherwise its first file is the one pack.
+            var voices = Directory.EnumerateFiles(product).Where(f => Path.GetFileNameWithoutExtension(f) is "male" or "female")
+                .Order(StringComparer.Ordinal).Select(f => (p + ":" + Path.GetFileNameWithoutExtension(f), f)).ToList();
+            if (voices.Count == 0 && FirstFile(product) is { } single) voices.Add((p, single));
+            foreach (var (key, file) in voices)
             {
-                key = p, name = p,
-                version = f.LastWriteTimeUtc.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture),
-                durationSeconds = f.Extension.Equals(".wav", StringComparison.OrdinalIgnoreCase) ? WavSeconds(file) : 0,
-                fileSize = f.Length,
-                sha256 = Sha256(f),
-                downloadUrl = $"/api/client/assets/videohao-audio/download/{Uri.EscapeDataString(i)}/{Uri.EscapeDataString(p)}"
-            });
+                var f = new FileInfo(file);
+                products.Add(new
+                {
+                    key, name = p,
+                    version = f.LastWriteTimeUtc.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture),
+                    durationSeconds = f.Extension.Equals(".wav", StringComparison.OrdinalIgnoreCase) ? WavSeconds(file) : 0,
+                    fileSize = f.Length,
+                    sha256 = Sha256(f),
+                    downloadUrl = $"/api/client/assets/videohao-audio/download/{Uri.EscapeDataString(i)}/{Uri.EscapeDataString(p)}/{Uri.EscapeDataString(f.Name)}"
+                });
+            }
         }
         industries.Add(new { key = Path.GetFileName(industry), name = Path.GetFileName(industry), products });
     }
     return Results.Json(new { success = true, industries });
 });
 
-app.MapGet("/api/client/assets/videohao-audio/download/{industry}/{product}", (HttpRequest req, string industry, string product) =>
+app.MapGet("/api/client/assets/videohao-audio/download/{industry}/{product}/{file}", (HttpRequest req, string industry, string product, string file) =>
 {
     lock (store.Gate)
         if (Authorize(Bearer(req)).Error is { } err) return err;
-    var dir = Child(Child(audioRoot, industry), product);
-    return dir != null && FirstFile(dir) is { } file
-        ? Results.File(file, ContentType(file), enableRangeProcessing: true)
-        : Err(404, "NOT_FOUND", "音效文件不存在");
+    return Child(Child(audioRoot, industry), product) is { } dir ? SendFile(dir, file) : Err(404, "NOT_FOUND", "音效文件不存在");
 });
 
 var douyinRoot = Path.Combine(store.DataDir, "douyin");
@@ -553,6 +557,7 @@ app.MapPost("/api/phone-camera/session", async (HttpRequest req) =>
     if (sessionId == "") return Err(400, "INVALID_REQUEST", "缺少会话编号");
     lock (store.Gate)
     {
+        if (Authorize(S(b, "authToken")).Error is { } err) return err;
         var c = store.S.CameraSessions.FirstOrDefault(x => x.SessionId == sessionId);
         if (c == null) store.S.CameraSessions.Add(c = new CameraSession { SessionId = sessionId });
         c.DesktopToken = S(b, "desktopToken") ?? "";

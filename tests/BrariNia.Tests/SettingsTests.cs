@@ -29,4 +29,17 @@ public class SettingsTests
         Assert.Equal(expected, settings.BackendBase);
         Assert.Equal(expected, settings.ApiBase);
     }
+
+    [Fact]
+    public void SaveSettings_WritesAndReadsBackWithTheWindowPositionUnset()
+    {
+        var service = new SettingsService();
+        service.Settings.Language = "ug";
+        service.Settings.WindowLeft = double.NaN;
+        service.SaveSettings();
+
+        var reloaded = new SettingsService().Settings;
+        Assert.Equal("ug", reloaded.Language);
+        Assert.True(double.IsNaN(reloaded.WindowLeft));
+    }
 }

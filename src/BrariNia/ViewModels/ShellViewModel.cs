@@ -982,6 +982,11 @@ public partial class ShellViewModel : ObservableObject, IDisposable
         {
             _videoLiveVm.EnsureLiveAudioCatalogAsync();
         }
+
+        if (!_viewOnly && CurrentPage == _dashboardVm)
+        {
+            _dashboardVm.EnsureLoadedAsync();
+        }
     }
 
     [RelayCommand]

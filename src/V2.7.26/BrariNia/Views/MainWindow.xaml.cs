@@ -220,7 +220,7 @@ namespace BrariNia.Views
         private void Window_Closing(object sender, CancelEventArgs e)
         {
             SaveWindowPosition();
-            if (_forceQuit) return;
+            if (_forceQuit || App.SettingsService?.Settings.MinimizeToTray == false) return;
 
             e.Cancel = true;
             Hide();

@@ -3,6 +3,7 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using BrariNia.Models;
 
 namespace BrariNia.Services;
@@ -22,6 +23,11 @@ public class SettingsService
         "www.legacy-backend.example",
         "203.0.113.10",
     ];
+    private static readonly JsonSerializerOptions SettingsJsonOptions = new()
+    {
+        WriteIndented = true,
+        NumberHandling = JsonNumberHandling.AllowNamedFloatingPointLiterals,
+    };
     private readonly string _settingsFile;
     private readonly string _sessionFile;
     private readonly string _clientIdentityFile;
@@ -73,7 +79,7 @@ public class SettingsService
     {
         try
         {
-            var json = JsonSerializer.Serialize(Settings, new JsonSerializerOptions { WriteIndented = true });
+            var json = JsonSerializer.Serialize(Settings, SettingsJsonOptions);
             File.WriteAllText(_settingsFile, json);
         }
         catch { }
@@ -113,7 +119,7 @@ public class SettingsService
                 var json = File.ReadAllText(_settingsFile);
                 _migratedSensitiveConfig = json.Contains("draderex_session", StringComparison.OrdinalIgnoreCase)
                     || json.Contains("draderex_user", StringComparison.OrdinalIgnoreCase);
-                Settings = JsonSerializer.Deserialize<AppSettings>(json) ?? new();
+                Settings = JsonSerializer.Deserialize<AppSettings>(json, SettingsJsonOptions) ?? new();
             }
         }
         catch { Settings = new(); }
