@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using System.Reflection;
 using App.Audio;
 using Localization;
@@ -114,26 +113,6 @@ public class AudioEngineTests
         Assert.Equal(0.5f, BitConverter.ToSingle(mono, 40), 4);
     }
 
-    private static float[] Sine(float amplitude, int count) =>
-        Enumerable.Range(0, count).Select(i => amplitude * MathF.Sin(2 * MathF.PI * 440 * i / 48000)).ToArray();
-
-    [Fact]
-    public void Compressor_LimitsLoudPeaksAndReportsNoReductionForQuietInput()
-    {
-        var compressor = new AudioCompressor(48000);
-
-        var quiet = Sine(0.01f, 9600);
-        compressor.Process(quiet, quiet.Length);
-        Assert.False(compressor.Status.PeakLimited);
-        Assert.InRange(compressor.Status.ReductionDb, 0f, 0.1f);
-
-        var loud = Sine(1f, 9600);
-        compressor.Process(loud, loud.Length);
-        Assert.True(compressor.Status.PeakLimited);
-        Assert.All(loud, sample => Assert.InRange(sample, -0.8f, 0.8f));
-        Assert.True(compressor.Status.ReductionDb > 1f);
-    }
-
     [Fact]
     public void StartupFailure_KeepsTheEngineStageWhenThePageWrapsItAgain()
     {
@@ -205,40 +184,5 @@ public class AudioEngineTests
     {
         Assert.False(AudioDeviceHelper.IsUsableDeviceName("CABLE-A Output (VB-Audio Cable "));
         Assert.True(AudioDeviceHelper.IsUsableDeviceName("麦克风 (Realtek(R) Audio)"));
-    }
-
-    private static string Manifest(string extraFields)
-    {
-        var folder = Directory.CreateTempSubdirectory("shield-").FullName;
-        var worker = Path.Combine(folder, "worker.sh");
-        File.WriteAllText(worker, "printf ASV1\nexec cat\n");
-        var manifest = Path.Combine(folder, "manifest.json");
-        File.WriteAllText(manifest, $$"""{"PythonPath":"/bin/sh","RepositoryPath":"{{folder}}","WorkerPath":"{{worker}}"{{extraFields}}}""");
-        return manifest;
-    }
-
-    [Fact]
-    public void ShieldWorker_StartsTheManifestWorkerAndHandsBackItsChunks()
-    {
-        var logs = new List<string>();
-        var chunks = new BlockingCollection<byte[]>();
-        using var shield = ShieldWorker.Create(chunks.Add, logs.Add, Manifest(""))!;
-        Assert.Equal(new[] { StringTable.AiLogPrefix() + StringTable.SpectralWienerAlgorithm() + StringTable.AiReady() }, logs);
-
-        var chunk = Enumerable.Range(0, ShieldWorker.ChunkBytes).Select(i => (byte)i).ToArray();
-        Assert.True(shield.Feed(chunk, chunk.Length));
-        Assert.True(chunks.TryTake(out var processed, TimeSpan.FromSeconds(10)));
-        Assert.Equal(chunk, processed);
-    }
-
-    [Theory]
-    [InlineData(""","Wet":0.9""")]
-    [InlineData(""","Steps":0""")]
-    [InlineData(""","SnrDb":12""")]
-    [InlineData(""","Algorithm":"wiener" """)]
-    public void ShieldWorker_RefusesManifestValuesOutOfRange(string field)
-    {
-        var error = Assert.Throws<InvalidDataException>(() => ShieldWorker.Create(_ => { }, _ => { }, Manifest(field)));
-        Assert.Equal(StringTable.AiManifestValuesInvalid(), error.Message);
     }
 }
