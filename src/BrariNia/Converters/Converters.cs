@@ -50,7 +50,7 @@ namespace BrariNia.Converters
         {
             if (p is string disabled && double.TryParse(disabled, NumberStyles.Float, CultureInfo.InvariantCulture, out var opacity))
             {
-                return value is bool b && b ? opacity : 1.0;
+                return value is bool b && b ? 1.0 : opacity;
             }
             // Keep disabled controls legible instead of making them look hidden.
             return value is bool enabled && enabled ? 1.0 : 0.45;
@@ -217,7 +217,7 @@ namespace BrariNia.Converters
             }
 
             // 加载失败使用稳定本地兜底头像，而不是返回 null 导致列表项丢失。
-            // 失败值不缓存，下次绑定刷新时可以重新读取可能恢复的文件或地址。
+            // 本地失败值不缓存，下次绑定刷新时可以重新读取可能恢复的文件；远程地址缓存的是占位图。
             return source ?? FallbackAvatar;
         }
 
@@ -278,28 +278,41 @@ namespace BrariNia.Converters
 
         static ImageSource LoadCorrectedRemoteImage(Uri uri)
         {
-            try
+            // 界面线程不等网络：先返回显示兜底头像的占位图（随缓存复用，失败也不重复下载），
+            // 后台下载解码完成后再回到界面线程换成摆正的头像。
+            var placeholder = new DrawingImage(((DrawingImage)FallbackAvatar).Drawing);
+            Task.Run<ImageSource?>(() =>
             {
-                // 远程头像下载到内存后，复用与本地路径相同的解码、方向校正和冻结流程。
-                using var stream = new MemoryStream(Http.GetByteArrayAsync(uri).GetAwaiter().GetResult());
-                var bitmap = new BitmapImage();
-                bitmap.BeginInit();
-                bitmap.CacheOption = BitmapCacheOption.OnLoad;
-                bitmap.DecodePixelWidth = 96;
-                bitmap.StreamSource = stream;
-                bitmap.EndInit();
-
-                var source = ApplyOrientation(bitmap);
-                if (source.CanFreeze)
+                try
                 {
-                    source.Freeze();
+                    // 远程头像下载到内存后，复用与本地路径相同的解码、方向校正和冻结流程。
+                    using var stream = new MemoryStream(Http.GetByteArrayAsync(uri).GetAwaiter().GetResult());
+                    var bitmap = new BitmapImage();
+                    bitmap.BeginInit();
+                    bitmap.CacheOption = BitmapCacheOption.OnLoad;
+                    bitmap.DecodePixelWidth = 96;
+                    bitmap.StreamSource = stream;
+                    bitmap.EndInit();
+
+                    var source = ApplyOrientation(bitmap);
+                    if (source.CanFreeze)
+                    {
+                        source.Freeze();
+                    }
+                    return source;
                 }
-                return source;
-            }
-            catch
+                catch
+                {
+                    return null;
+                }
+            }).ContinueWith(task =>
             {
-                return null;
-            }
+                if (task.Result is ImageSource source)
+                {
+                    placeholder.Drawing = new ImageDrawing(source, new Rect(0, 0, source.Width, source.Height));
+                }
+            }, TaskScheduler.FromCurrentSynchronizationContext());
+            return placeholder;
         }
 
         static BitmapSource ApplyOrientation(BitmapSource source)

@@ -125,8 +125,8 @@ public static class VirtualCameraRepairService
     {
         string windows = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
         return Environment.Is64BitProcess
-            ? Path.Combine(windows, "SysWOW64", "regsvr32.exe")
-            : Path.Combine(windows, "System32", "regsvr32.exe");
+            ? Path.Combine(windows, "System32", "regsvr32.exe")
+            : Path.Combine(windows, "Sysnative", "regsvr32.exe");
     }
 
     private static bool QueryRegisteredServer(out string serverPath, out bool present)

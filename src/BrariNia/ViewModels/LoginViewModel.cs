@@ -43,10 +43,10 @@ public partial class LoginViewModel : ObservableObject
     [ObservableProperty]
     private bool _canSendCode = true;
 
-    [ObservableProperty]
+    [ObservableProperty] [NotifyPropertyChangedFor(nameof(SmsCodeButtonText))]
     private string _countdownText = BrariNia.Constants.AppStrings.Empty;
 
-    [ObservableProperty]
+    [ObservableProperty] [NotifyPropertyChangedFor(nameof(SmsCodeButtonText))]
     private bool _isSendingCode;
 
     [ObservableProperty]

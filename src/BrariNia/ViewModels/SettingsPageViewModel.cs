@@ -308,13 +308,13 @@ public partial class SettingsPageViewModel : ObservableObject
                 ("官方安装器", Path.Combine(basedir, "tools", "vbcable", "VBCABLE_Driver_Pack45", "VBCABLE_Setup_x64.exe"))
             };
 
-            if (possible.Any(item => !File.Exists(item.Item2)))
+            if (!possible.Any(item => File.Exists(item.Item2)))
             {
                 VirtualCableStatus = LText("工具包不完整", "قورال بوغچىسى تولۇق ئەمەس");
                 return;
             }
 
-            foreach (var item in possible)
+            foreach (var item in possible.Where(item => File.Exists(item.Item2)).Take(1))
             {
                 VirtualCableStatus = LText("启动安装器： " + item.Item1, item.Item1 + " قاچىلاشنى باشلاڭ");
                 using var proc = Process.Start(new ProcessStartInfo

@@ -258,7 +258,7 @@ public partial class VideoProcessViewModel : ObservableObject
         bool verified = string.Equals(originalCodec, BatchAlacCodec, StringComparison.OrdinalIgnoreCase) &&
             string.Equals(originalInitial, BatchPcmInitialMode, StringComparison.OrdinalIgnoreCase) &&
             originalSampleRate == 88200 &&
-            originalChannels == 6 &&
+            originalChannels == 2 &&
             (string.Equals(originalChannelLayout, BatchMonoLayout, StringComparison.OrdinalIgnoreCase) ||
              string.Equals(originalChannelLayout, BatchStereoLayout, StringComparison.OrdinalIgnoreCase)) &&
             durationMs >= 300_000 && durationMs <= 340_000 &&

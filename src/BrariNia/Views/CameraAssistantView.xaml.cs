@@ -402,7 +402,7 @@ public partial class CameraAssistantView : UserControl
 
     private void VideoPreviewService_BgrFrameReady(byte[] frame)
     {
-        CameraAssistantViewModel? viewModel = ViewModel;
+        CameraAssistantViewModel? viewModel = _cameraViewModel;
         if (viewModel?.IsVideoMode != true)
         {
             return;
@@ -518,7 +518,7 @@ public partial class CameraAssistantView : UserControl
                 .ToString(CultureInfo.InvariantCulture);
             url = fragmentStart >= 0
                 ? url.Insert(fragmentStart, (url.Contains('?') ? "&" : "?") + unique)
-                : url + "?" + unique;
+                : url + (url.Contains('?') ? "&" : "?") + unique;
 
             PhonePreviewBrowser.CoreWebView2.Navigate(url);
             StartPhoneFrameCapture();

@@ -1,0 +1,21 @@
+using System.Runtime.CompilerServices;
+using BrariNia.ViewModels;
+
+namespace BrariNia.Tests;
+
+public class LoginTests
+{
+    [Fact]
+    public void SmsCodeButtonFollowsSendingStateAndCountdown()
+    {
+        var login = (LoginViewModel)RuntimeHelpers.GetUninitializedObject(typeof(LoginViewModel));
+        var changed = new List<string?>();
+        login.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
+
+        login.IsSendingCode = true;
+        login.CountdownText = "60";
+
+        Assert.Equal(2, changed.Count(name => name == nameof(LoginViewModel.SmsCodeButtonText)));
+        Assert.Equal("60", login.SmsCodeButtonText);
+    }
+}
