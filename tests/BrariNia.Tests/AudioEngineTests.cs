@@ -37,6 +37,16 @@ public class AudioEngineTests
     }
 
     [Fact]
+    public void EffectChainCrossoverStage_PassesLowFrequencies()
+    {
+        var biquad = typeof(StereoEffectChain).GetNestedType("Biquad", BindingFlags.NonPublic)!;
+        var stage = biquad.GetMethod("CreateLowpass")!.Invoke(null, [StereoEffectChain.SampleRate, 180f, 0.5411961f]);
+        float output = 0f;
+        for (int i = 0; i < 4800; i++) output = (float)biquad.GetMethod("Step")!.Invoke(stage, [1f])!;
+        Assert.Equal(1f, output, 3);
+    }
+
+    [Fact]
     public void NativeCore_PassesTheMirrorCheckThenDownmixesAndSaturates()
     {
         Assert.Equal(0.095, Pipeline.DcOffset);

@@ -275,6 +275,7 @@ namespace App.Audio
             if (available < StereoEffectChain.BlockSize) paddedSilenceBlocks++;
             effectChain.Process(sourceBlock, renderedFront, renderedRear);
             ClearLiveBuffers(StereoEffectChain.BlockSize);
+            lock (lockObject) if (clipEnabled) liveAudioLoop?.MixInto(liveLeft, liveRight, StereoEffectChain.BlockSize, liveAudioGain);
             Pipeline.ProcessEightChannel(renderedFront, renderedRear, liveLeft, liveRight, output);
             sourceOffset = 0;
             renderedBlocks++;

@@ -222,7 +222,7 @@ namespace App.Audio
                 float cos = MathF.Cos(omega);
                 float alpha = MathF.Sin(omega) / (2f * q);
                 float a0 = 1f + alpha;
-                return new Biquad((1f + cos) * 0.5f / a0, -(1f + cos) / a0, (1f + cos) * 0.5f / a0, -2f * cos / a0, (1f - alpha) / a0);
+                return new Biquad((1f - cos) * 0.5f / a0, (1f - cos) / a0, (1f - cos) * 0.5f / a0, -2f * cos / a0, (1f - alpha) / a0);
             }
 
             public static Biquad CreateHighShelf(int sampleRate, float frequency, float gainDb)
