@@ -97,9 +97,9 @@ public static class UiLocalizationService
             ["主题配色"] = "ئۇسلۇپ رەڭدان",
             ["主题色"] = "ئۇسلۇپ رەڭگى",
             ["声卡密钥存储"] = "دېڭىز كارتا ئاچقۇچ ساقلاش",
-            ["客户端表单源"] = "كۆرۈنۈش تىلى",
-            ["客户端控制代码"] = "كۆرۈنۈش تىلى",
-            ["客户端表单定义"] = "كۆرۈنۈش تىلى",
+            ["客户端表单源"] = "خېرىدار جەدۋەل مەنبەسى",
+            ["客户端控制代码"] = "خېرىدار كونترول كودى",
+            ["客户端表单定义"] = "خېرىدار جەدۋەل ئېنىقلىمىسى",
             ["访问控制"] = "زىيارەت كونترول قىلىش",
             ["系统托盘"] = "سىستېما تاختا بريوكتى",
             ["识图报告"] = "رەسىم تونۇدۇرۇش دوكلاتى",
@@ -133,7 +133,7 @@ public static class UiLocalizationService
             ["附新文件"] = "يېڭى ھۆججەت قوش",
             ["界面与本地数据"] = "كۆرۈنۈش ۋە يەرلىك سانلىق مەلۇمات",
             ["运行环境与依赖"] = "ئىجرا مۇھىتى ۋە تايانچىلار",
-            ["自动刷新：关"] = "ئۆزلۈكىدىن يېڭىلا: ئوچۇق",
+            ["自动刷新：关"] = "ئۆزلۈكىدىن يېڭىلا: تاقاق",
             ["自动刷新：开"] = "ئۆزلۈكىدىن يېڭىلا: ئېچىق",
             ["复制日志"] = "خاتىرىنى كۆچۈر",
             ["$1 / $2 个网络地址"] = "$1 / $2 تور ئادرېس",
@@ -216,13 +216,13 @@ public static class UiLocalizationService
                     && environment.TryGetValue(text.Text, out var translated))
                 {
                     var original = originals.GetValue(text, _ => new LocalizedElementState());
-                    original.Text ??= text.Text;
+                    original.Text = text.Text;
                     if (!string.Equals(text.Text, translated, StringComparison.Ordinal))
                         text.SetCurrentValue(TextBlock.TextProperty, translated);
                 }
             }
             else if (originals.TryGetValue(text, out var original)
-                     && original.Text is not null)
+                     && original.Text is not null && ShowsTranslationOf(text.Text, original.Text))
             {
                 text.SetCurrentValue(TextBlock.TextProperty, original.Text);
             }
@@ -236,12 +236,12 @@ public static class UiLocalizationService
                         && environment.TryGetValue(run.Text, out var translated))
                     {
                         var original = originals.GetValue(run, _ => new LocalizedElementState());
-                        original.Text ??= run.Text;
+                        original.Text = run.Text;
                         if (!string.Equals(run.Text, translated, StringComparison.Ordinal))
                             run.SetCurrentValue(Run.TextProperty, translated);
                     }
                 }
-                else if (originals.TryGetValue(run, out var original) && original.Text != null)
+                else if (originals.TryGetValue(run, out var original) && original.Text != null && ShowsTranslationOf(run.Text, original.Text))
                 {
                     run.SetCurrentValue(Run.TextProperty, original.Text);
                 }
@@ -291,12 +291,12 @@ public static class UiLocalizationService
                 && hcc.Header is string h && environment.TryGetValue(h, out var translated))
             {
                 var original = originals.GetValue(hcc, _ => new LocalizedElementState());
-                original.Header ??= h;
+                original.Header = h;
                 if (!Equals(hcc.Header, translated))
                     hcc.SetCurrentValue(HeaderedContentControl.HeaderProperty, translated);
             }
             else if (!ug && originals.TryGetValue(hcc, out var original)
-                     && original.Header is not null)
+                     && original.Header is not null && ShowsTranslationOf(hcc.Header, original.Header))
                 hcc.SetCurrentValue(HeaderedContentControl.HeaderProperty, original.Header);
         }
         if (node is ContentControl cc)
@@ -306,12 +306,12 @@ public static class UiLocalizationService
                 && cc.Content is string c && environment.TryGetValue(c, out var translated))
             {
                 var original = originals.GetValue(cc, _ => new LocalizedElementState());
-                original.Content ??= c;
+                original.Content = c;
                 if (!Equals(cc.Content, translated))
                     cc.SetCurrentValue(ContentControl.ContentProperty, translated);
             }
             else if (!ug && originals.TryGetValue(cc, out var original)
-                     && original.Content is not null)
+                     && original.Content is not null && ShowsTranslationOf(cc.Content, original.Content))
                 cc.SetCurrentValue(ContentControl.ContentProperty, original.Content);
         }
         if (node is FrameworkElement fe)
@@ -321,15 +321,22 @@ public static class UiLocalizationService
                 && fe.ToolTip is string tip && environment.TryGetValue(tip, out var translated))
             {
                 var original = originals.GetValue(fe, _ => new LocalizedElementState());
-                original.ToolTip ??= tip;
+                original.ToolTip = tip;
                 if (!Equals(fe.ToolTip, translated))
                     fe.SetCurrentValue(FrameworkElement.ToolTipProperty, translated);
             }
             else if (!ug && originals.TryGetValue(fe, out var original)
-                     && original.ToolTip is not null)
+                     && original.ToolTip is not null && ShowsTranslationOf(fe.ToolTip, original.ToolTip))
                 fe.SetCurrentValue(FrameworkElement.ToolTipProperty, original.ToolTip);
         }
     }
+
+    /// <summary>
+    /// True while a property still shows the translation applied to its recorded
+    /// source text; text that code set afterwards is kept when switching back.
+    /// </summary>
+    private static bool ShowsTranslationOf(object? current, string source) =>
+        environment.TryGetValue(source, out var translated) && Equals(current, translated);
 
     /// <summary>
     /// Restores a formatting property to its recorded local state: UnsetValue
