@@ -1,442 +1,522 @@
-using System;
-using System.Collections.Generic;
-using System.ComponentModel.DataAnnotations;
-using System.Diagnostics;
-using System.Globalization;
-using System.IO;
-using System.Linq;
-using System.Text.RegularExpressions;
-using System.Threading;
-using System.Threading.Tasks;
+namespace BrariNia.ViewModels;
+
 using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using BrariNia.Services;
+using global::Localization;
+using Microsoft.Win32;
+using System.Collections.ObjectModel;
+using System.Diagnostics;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Windows;
 
-namespace BrariNia.ViewModels
+public partial class VideoProcessViewModel : ObservableObject
 {
-    public partial class VideoProcessViewModel : ObservableObject
+    // ===== 算法/显示相关状态 =====
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsV1), nameof(IsV2), nameof(IsV3))]
+    private VideoProcessAlgorithm selectedAlgorithm = VideoProcessAlgorithm.V3;
+
+    // ===== V3 参数 =====
+    private readonly IReadOnlyList<string> RouteOptionList = [
+        StringTable.Uo(),
+        StringTable.UP(),
+        StringTable.Up(),
+    ];
+    private readonly IReadOnlyList<string> LanguageOptionList = [StringTable.UQ(), StringTable.Uq(), StringTable.UR(), StringTable.Ur(), StringTable.US()];
+
+    private string v3Route = StringTable.Uo();
+
+    public string SelectedV3Route
     {
-        private async Task<(double?, double?, double?)> MeasureLoudnessAsync(string ffmpegPath, string inputPath)
-        {
-            var result = await RunCaptureAsync(ffmpegPath, new[]
-            {
-                Localization.StringTable.wP(),
-                Localization.StringTable.agv(),
-                Localization.StringTable.wW(),
-                inputPath,
-                Localization.StringTable.agW(),
-                Localization.StringTable.agw(),
-                Localization.StringTable.aHB(),
-                Localization.StringTable.aHb(),
-                Localization.StringTable.wS(),
-                Localization.StringTable.agY(),
-                Localization.StringTable.agy()
-            });
-            if (result.ExitCode != 0)
-                return (null, null, null);
+        get => v3Route;
+        set => SetProperty(ref v3Route, value);
+    }
 
-            var index = result.Stderr.LastIndexOf(Localization.StringTable.aHC(), StringComparison.OrdinalIgnoreCase);
-            var summary = index < 0 ? result.Stderr : result.Stderr[index..];
-            return (ParseRegexDouble(Localization.StringTable.aHc(), summary),
-                ParseRegexDouble(Localization.StringTable.aHD(), summary),
-                ParseRegexDouble(Localization.StringTable.aHd(), summary));
+    [ObservableProperty] private bool v3UseMasking = true;
+    [ObservableProperty] private bool v3UseSecondaryVoice = true;
+    [ObservableProperty] private bool v3UseThirdVoice = true;
+
+    private string v3Language = StringTable.UQ();
+
+    public string SelectedV3Language
+    {
+        get => v3Language;
+        set => SetProperty(ref v3Language, value);
+    }
+
+    [ObservableProperty] private double thirdVoiceGain = 3;
+    [ObservableProperty] private double maskFloorDb = -6;
+    [ObservableProperty] private double duckThresholdDb = -20.7;
+    [ObservableProperty] private double secondaryVoiceGain = 3;
+    [ObservableProperty] private string decoyVoice = StringTable.Us();
+    [ObservableProperty] private double maskLeadSeconds = 12;
+    [ObservableProperty] private double maskTailSeconds = 12;
+    [ObservableProperty] private bool normalizeAudio = true;
+    [ObservableProperty] private bool limitPeaks = true;
+    [ObservableProperty] private double targetLoudnessLufs = -14;
+    [ObservableProperty] private string v3OutputSuffix = "";
+    [ObservableProperty] private double truePeakDb = -7.5;
+    private readonly IReadOnlyList<string> MaskStrengthOptionList = [StringTable.UT(), StringTable.Us(), StringTable.Ut()];
+
+    // ===== 批量处理 =====
+    private readonly ObservableCollection<BatchFileItem> batchFileStore = [];
+    [ObservableProperty] private string ffmpegOutputText = "";
+    [ObservableProperty] private string v2StatusText = "";
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(TaskProgressStateText))] private string taskProgressState = "";
+    [ObservableProperty] private string previewText = "";
+    [ObservableProperty] private string lastErrorText = "";
+    [ObservableProperty] private string v2ErrorDetails = "";
+    [ObservableProperty] private string batchNoteText = "";
+    [ObservableProperty] private string reportText = "";
+    [ObservableProperty] private string progressDetailText = "";
+    private readonly ObservableCollection<LogEntry> logBuffer = [];
+
+    public VideoProcessViewModel(AuthService auth, bool isUyghur = false)
+    {
+        authService = auth;
+        isRightToLeft = isUyghur;
+        BatchStatusText = Localize(StringTable.LazyString694(), StringTable.LazyString695());
+        LoadAlgorithmSetting();
+    }
+
+    [RelayCommand]
+    private void SelectAlgorithmV1()
+    {
+        if (!IsAlgorithmSelectionEnabled) return;
+        SelectedAlgorithm = VideoProcessAlgorithm.V1;
+        SaveAlgorithmSetting();
+    }
+    [RelayCommand]
+    private void SelectAlgorithmV2()
+    {
+        if (!IsAlgorithmSelectionEnabled) return;
+        SelectedAlgorithm = VideoProcessAlgorithm.V2;
+        SaveAlgorithmSetting();
+    }
+    [RelayCommand]
+    private void SelectAlgorithmV3()
+    {
+        if (!IsAlgorithmSelectionEnabled) return;
+        SelectedAlgorithm = VideoProcessAlgorithm.V3;
+        SaveAlgorithmSetting();
+    }
+
+    [RelayCommand]
+    private void BrowseDecoyAudio()
+    {
+        if (!IsAlgorithmSelectionEnabled) return;
+        var dialog = new OpenFileDialog
+        {
+            Title = Localize("选择参考音频（仅用于模型产品化扩特征）", "سايە تاۋۇش تاللاڭ"),
+            Filter = StringTable.UV()
+        };
+        if (dialog.ShowDialog() == true)
+        {
+            V3DecoyAudioPath = dialog.FileName;
+            OnPropertyChanged(nameof(V3DecoyAudioPath));
         }
+    }
 
-        private async Task<string> ResolveOutputAsync(string source, string target, string mode)
+    [RelayCommand]
+    private void ClearDecoyAudio()
+    {
+        if (!IsAlgorithmSelectionEnabled) return;
+        V3DecoyAudioPath = "";
+        OnPropertyChanged(nameof(V3DecoyAudioPath));
+    }
+
+    private void LoadAlgorithmSetting()
+    {
+        try
         {
-            var context = new PipelineContext();
-            context.Owner = this;
-            context.FirstArgument = source;
-            context.SecondArgument = target;
-            var userId = (User ?? throw new InvalidOperationException(Localization.StringTable.QG())).Id;
-            context.Token = cancellationSource?.Token ?? CancellationToken.None;
-            return await Settlement.A(userId, context.SecondArgument, mode, SelectedAlgorithm.ToString(), new Func<string, Task>(context.RunAsync), context.Token);
+            using var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(StringTable.Ku());
+            var value = key?.GetValue(StringTable.UW()) as string;
+            SelectedAlgorithm = string.Equals(value, StringTable.LazyString597(), StringComparison.OrdinalIgnoreCase)
+                ? VideoProcessAlgorithm.V2
+                : string.Equals(value, StringTable.LazyString596(), StringComparison.OrdinalIgnoreCase)
+                    ? VideoProcessAlgorithm.V1
+                    : VideoProcessAlgorithm.V3;
         }
-
-        private async Task RunV1PipelineAsync(string ffmpegPath, string inputPath, string outputPath)
+        catch
         {
-            outputPath = BuildOutputFilePath(outputPath);
-            var duration = await ProbeDurationAsync(ffmpegPath, inputPath);
-            var streamArgs = await ParseListAsync(ffmpegPath, inputPath);
-
-            if (!await ValidateInputAsync(ffmpegPath, inputPath))
-            {
-                UpdateProgress(0d, Localize(Localization.StringTable.aHE(), Localization.StringTable.aHe()));
-                AppendLog(Localize(Localization.StringTable.aHF(), Localization.StringTable.aHf()));
-                var copyArgs = new List<string>
-                {
-                    Localization.StringTable.aHG(),
-                    Localization.StringTable.wP(),
-                    Localization.StringTable.agv(),
-                    Localization.StringTable.wW(),
-                    inputPath,
-                    Localization.StringTable.agW(),
-                    Localization.StringTable.aHg()
-                };
-                copyArgs.AddRange(streamArgs);
-                copyArgs.Add(Localization.StringTable.wX());
-                copyArgs.Add(Localization.StringTable.aHH());
-                copyArgs.Add(Localization.StringTable.aHh());
-                copyArgs.Add(outputPath);
-                await RunFfmpegAsync(ffmpegPath, copyArgs.ToArray(), duration, 0d, 100d);
-                UpdateProgress(100d, Localize(Localization.StringTable.LazyString490(), Localization.StringTable.LazyString491()));
-                return;
-            }
-
-            if (duration <= TimeSpan.Zero)
-                throw new InvalidOperationException(Localize(Localization.StringTable.aHI(), Localization.StringTable.aHi()));
-
-            AppendLog(Localize(Localization.StringTable.aHJ(), Localization.StringTable.aHj()));
-            UpdateProgress(0d, Localize(Localization.StringTable.aHK(), Localization.StringTable.aHk()));
-            var args = new[]
-            {
-                Localization.StringTable.aHG(),
-                Localization.StringTable.wP(),
-                Localization.StringTable.agv(),
-                Localization.StringTable.wW(),
-                inputPath,
-                Localization.StringTable.agW(),
-                Localization.StringTable.aHg(),
-                Localization.StringTable.agW(),
-                Localization.StringTable.agw(),
-                Localization.StringTable.agQ(),
-                Localization.StringTable.agS(),
-                Localization.StringTable.aHL(),
-                Localization.StringTable.aHl(),
-                Localization.StringTable.aHM(),
-                Localization.StringTable.aHm(),
-                Localization.StringTable.wY(),
-                Localization.StringTable.agu(),
-                Localization.StringTable.wx(),
-                streamArgs.Length >= 2 && streamArgs[0] == Localization.StringTable.wx()
-                    ? streamArgs[1] + Localization.StringTable.aHn()
-                    : Localization.StringTable.aHN(),
-                Localization.StringTable.aHO(),
-                Localization.StringTable.Ld(),
-                Localization.StringTable.agt(),
-                Localization.StringTable.aHo(),
-                Localization.StringTable.ags(),
-                Localization.StringTable.aHP(),
-                Localization.StringTable.aHp(),
-                Localization.StringTable.aHQ(),
-                Localization.StringTable.aHq(),
-                Localization.StringTable.aHR(),
-                Localization.StringTable.aHr(),
-                Localization.StringTable.aHS(),
-                Localization.StringTable.aHs(),
-                Localization.StringTable.aHT(),
-                Localization.StringTable.aHt(),
-                48000.ToString(),
-                Localization.StringTable.aHU(),
-                Localization.StringTable.KW(),
-                Localization.StringTable.aHu(),
-                Localization.StringTable.aHV(),
-                Localization.StringTable.aHv(),
-                Localization.StringTable.aHW(),
-                Localization.StringTable.aHw(),
-                Localization.StringTable.aHX(),
-                Localization.StringTable.aHH(),
-                Localization.StringTable.aHh(),
-                Localization.StringTable.aHx(),
-                outputPath
-            };
-            await RunFfmpegAsync(ffmpegPath, args, duration, 0d, 100d);
-            AppendLog(Localize(Localization.StringTable.aHY(), Localization.StringTable.aHy()));
-            UpdateProgress(100d, Localize(Localization.StringTable.LazyString490(), Localization.StringTable.LazyString491()));
+            SelectedAlgorithm = VideoProcessAlgorithm.V3;
         }
+    }
 
-        private async Task RunV2PipelineAsync(string ffmpegPath, string inputPath, string outputPath)
+    private void SaveAlgorithmSetting()
+    {
+        try
         {
-            outputPath = BuildOutputFilePath(outputPath);
-            var duration = await ProbeDurationAsync(ffmpegPath, inputPath);
-            var streamArgs = await ParseListAsync(ffmpegPath, inputPath);
-
-            if (!await ValidateInputAsync(ffmpegPath, inputPath))
-            {
-                UpdateProgress(0d, Localize(Localization.StringTable.aHE(), Localization.StringTable.aHe()));
-                AppendLog(Localize(Localization.StringTable.aHF(), Localization.StringTable.aHf()));
-                var copyArgs = new List<string>
-                {
-                    Localization.StringTable.aHG(),
-                    Localization.StringTable.wP(),
-                    Localization.StringTable.agv(),
-                    Localization.StringTable.wW(),
-                    inputPath,
-                    Localization.StringTable.agW(),
-                    Localization.StringTable.aHg()
-                };
-                copyArgs.AddRange(streamArgs);
-                copyArgs.Add(Localization.StringTable.wX());
-                copyArgs.Add(Localization.StringTable.aHH());
-                copyArgs.Add(Localization.StringTable.aHh());
-                copyArgs.Add(outputPath);
-                await RunFfmpegAsync(ffmpegPath, copyArgs.ToArray(), duration, 0d, 100d);
-                UpdateProgress(100d, Localize(Localization.StringTable.LazyString490(), Localization.StringTable.LazyString491()));
-                return;
-            }
-
-            if (duration <= TimeSpan.Zero)
-                throw new InvalidOperationException(Localize(Localization.StringTable.aHI(), Localization.StringTable.aHi()));
-
-            AppendLog(Localize(Localization.StringTable.aHZ(), Localization.StringTable.aHz()));
-            UpdateProgress(0d, Localize(Localization.StringTable.ahA(), Localization.StringTable.aha()));
-            var filter = string.Join(Localization.StringTable.XH(), new[]
-            {
-                Localization.StringTable.ahB(),
-                Localization.StringTable.ahb(),
-                Localization.StringTable.ahC(),
-                Localization.StringTable.ahc(),
-                Localization.StringTable.ahD()
-            });
-            var args = new List<string>
-            {
-                Localization.StringTable.aHG(),
-                Localization.StringTable.wP(),
-                Localization.StringTable.agv(),
-                Localization.StringTable.wW(),
-                inputPath,
-                Localization.StringTable.agW(),
-                Localization.StringTable.aHg(),
-                Localization.StringTable.agW(),
-                Localization.StringTable.agw()
-            };
-            args.AddRange(streamArgs);
-            args.Add(Localization.StringTable.agX());
-            args.Add(filter);
-            args.Add(Localization.StringTable.aHr());
-            args.Add(Localization.StringTable.aHS());
-            args.Add(Localization.StringTable.aHs());
-            args.Add(Localization.StringTable.aHT());
-            args.Add(Localization.StringTable.aHt());
-            args.Add(88200.ToString());
-            args.Add(Localization.StringTable.aHU());
-            args.Add(Localization.StringTable.ahd());
-            args.Add(Localization.StringTable.aHu());
-            args.Add(Localization.StringTable.ahE());
-            args.Add(Localization.StringTable.aHw());
-            args.Add(Localization.StringTable.aHX());
-            args.Add(Localization.StringTable.aHH());
-            args.Add(Localization.StringTable.aHh());
-            args.Add(Localization.StringTable.aHx());
-            args.Add(outputPath);
-            await RunFfmpegAsync(ffmpegPath, args.ToArray(), duration, 0d, 100d);
-
-            var verification = await VerifyOutputAsync(ffmpegPath, outputPath);
-            AppendLog(Localize(verification.SummaryZh, verification.SummaryUg));
-            if (!verification.Passed)
-                AppendLog(Localize(Localization.StringTable.ahe(), Localization.StringTable.ahF()));
-            AppendLog(Localize(Localization.StringTable.ahf(), Localization.StringTable.ahG()));
-            UpdateProgress(100d, Localize(Localization.StringTable.LazyString490(), Localization.StringTable.LazyString491()));
+            using var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(StringTable.Ku());
+            key?.SetValue(StringTable.UW(), SelectedAlgorithm.ToString());
         }
-
-        private async Task RunV3PipelineAsync(string ffmpegPath, string inputPath, string outputPath)
+        catch
         {
-            // 无可处理音轨时与 V1 相同：直接复制
-            if (!await ValidateInputAsync(ffmpegPath, inputPath))
-            {
-                await RunV1PipelineAsync(ffmpegPath, inputPath, outputPath);
-                return;
-            }
-
-            outputPath = BuildOutputFilePath(outputPath);
-            var duration = await ProbeDurationAsync(ffmpegPath, inputPath);
-            if (duration <= TimeSpan.Zero)
-                throw new InvalidOperationException(Localize(Localization.StringTable.aHI(), Localization.StringTable.aHi()));
-            var streamArgs = await ParseListAsync(ffmpegPath, inputPath);
-            AppendLog(Localize("开始 V3 处理", "V3 بىر تەرەپ قىلىش باشلاندى"));
-            UpdateProgress(0d, Localize("V3 处理中…", "V3 بىر تەرەپ قىلىنىۋاتىدۇ…"));
-
-            // 主声 + 副声（升调）+ 第三声（降调）+ 掩蔽层（参考音频或粉红噪声，随主声闪避，首尾淡入淡出），再响度归一与限幅
-            var seconds = duration.TotalSeconds;
-            var hasDecoy = V3UseMasking && File.Exists(V3DecoyAudioPath);
-            var graph = new List<string>();
-            var layers = "[main]";
-            var splits = "[main]" + (V3UseSecondaryVoice ? "[sv]" : "") + (V3UseThirdVoice ? "[tv]" : "") + (V3UseMasking ? "[sc]" : "");
-            graph.Add($"[0:a:0]aresample=48000,asplit={splits.Count(c => c == '[')}{splits}");
-            if (V3UseSecondaryVoice)
-            {
-                graph.Add(Invariant($"[sv]asetrate=49920,aresample=48000,atempo=0.961538,volume={SecondaryVoiceGain}dB[s2]"));
-                layers += "[s2]";
-            }
-            if (V3UseThirdVoice)
-            {
-                graph.Add(Invariant($"[tv]asetrate=46080,aresample=48000,atempo=1.041667,volume={ThirdVoiceGain}dB[s3]"));
-                layers += "[s3]";
-            }
-            if (V3UseMasking)
-            {
-                var level = MaskFloorDb + (DecoyVoice == Localization.StringTable.UT() ? -6 : DecoyVoice == Localization.StringTable.Ut() ? 6 : 0);
-                graph.Add(Invariant($"{(hasDecoy ? "[1:a:0]aresample=48000" : "anoisesrc=c=pink:r=48000")},atrim=duration={seconds},volume={level}dB,afade=t=in:d={MaskLeadSeconds},afade=t=out:st={Math.Max(0, seconds - MaskTailSeconds)}:d={MaskTailSeconds}[nz]"));
-                graph.Add(Invariant($"[nz][sc]sidechaincompress=threshold={Math.Pow(10, DuckThresholdDb / 20)}:ratio=8[mask]"));
-                layers += "[mask]";
-            }
-            var post = new List<string> { $"{layers}amix=inputs={layers.Count(c => c == '[')}:duration=first:normalize=0" };
-            if (NormalizeAudio)
-                post.Add(Invariant($"loudnorm=I={TargetLoudnessLufs}:TP={TruePeakDb}"));
-            if (LimitPeaks)
-                post.Add(Invariant($"alimiter=limit={Math.Pow(10, TruePeakDb / 20)}"));
-            post.Add("aresample=48000");
-            post.Add("aformat=channel_layouts=" + SelectedV3Route);
-            graph.Add(string.Join(Localization.StringTable.XH(), post) + "[aout]");
-
-            var args = new List<string> { Localization.StringTable.aHG(), Localization.StringTable.wP(), Localization.StringTable.agv(), Localization.StringTable.wW(), inputPath };
-            if (hasDecoy)
-                args.AddRange(["-stream_loop", "-1", Localization.StringTable.wW(), V3DecoyAudioPath]);
-            args.AddRange(["-filter_complex", string.Join(";", graph), Localization.StringTable.agW(), Localization.StringTable.aHg(), Localization.StringTable.agW(), "[aout]"]);
-            args.AddRange(streamArgs);
-            args.AddRange([
-                Localization.StringTable.aHu(), Localization.StringTable.aHV(), Localization.StringTable.aHv(), Localization.StringTable.aHW(),
-                "-metadata:s:a:0", "language=" + SelectedV3Language,
-                Localization.StringTable.aHH(), Localization.StringTable.aHh(), Localization.StringTable.aHx(), outputPath
-            ]);
-            await RunFfmpegAsync(ffmpegPath, args.ToArray(), duration, 0d, 100d);
-            AppendLog(Localize("V3 处理完成", "V3 بىر تەرەپ قىلىش تاماملاندى"));
-            UpdateProgress(100d, Localize(Localization.StringTable.LazyString490(), Localization.StringTable.LazyString491()));
+            // Do not interrupt local processing because a UI preference could not be persisted.
         }
+    }
 
-        private static string Invariant(FormattableString text) => FormattableString.Invariant(text);
+    /// <summary>供上层在 Service 状态变更时强制刷新 UI 绑定</summary>
+    public void NotifyMembershipProperties()
+    {
+        OnPropertyChanged(StringTable.LazyString431());
+        OnPropertyChanged(nameof(IsAlgorithmSelectionEnabled));
+        OnPropertyChanged(nameof(IsV1));
+        OnPropertyChanged(nameof(IsV2));
+        OnPropertyChanged(nameof(IsV3));
+        OnPropertyChanged(nameof(SelectedAlgorithm));
+    }
 
-        private sealed record ProcessCaptureResult(int ExitCode, string Stdout, string Stderr);
+    private void ShowErrorAlert() =>
+        BrariNia.Views.AlertDialog.Show(
+            Localize("提示", "ئەسكەرتىش"),
+            ErrorText,
+            BrariNia.Views.AlertDialog.AlertKind.Warning);
 
-        private Process StartTool(string exe, IEnumerable<string> args)
+    // ===== 输入 =====
+    [RelayCommand]
+    private void BrowseInput()
+    {
+        var dialog = new OpenFileDialog
         {
-            var info = new ProcessStartInfo(exe)
-            {
-                UseShellExecute = false,
-                CreateNoWindow = true,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true
-            };
-            foreach (var arg in args)
-                info.ArgumentList.Add(arg);
-            var process = Process.Start(info) ?? throw new InvalidOperationException(exe);
-            // 停止时取消令牌即结束子进程
-            (cancellationSource?.Token ?? CancellationToken.None).Register(() => { try { process.Kill(true); } catch { } });
-            return process;
+            Title = Localize("选择视频或音频文件", "سىن ياكى ئاۋاز ھۆججىتىنى تاللاڭ"),
+            Filter = isRightToLeft
+                ? "سىن ھۆججەتلىرى|*.mp4;*.mkv;*.avi;*.mov;*.wmv;*.flv;*.webm;*.ts;*.mts|ئاۋاز ھۆججەتلىرى|*.mp3;*.wav;*.flac;*.aac;*.ogg;*.m4a;*.wma;*.opus|بارلىق ھۆججەتلەر|*.*"
+                : "视频文件|*.mp4;*.mkv;*.avi;*.mov;*.wmv;*.flv;*.webm;*.ts;*.mts|音频文件|*.mp3;*.wav;*.flac;*.aac;*.ogg;*.m4a;*.wma;*.opus|所有文件|*.*"
+        };
+        if (dialog.ShowDialog() == true)
+        {
+            SetInput(dialog.FileName);
         }
+    }
 
-        private async Task<ProcessCaptureResult> RunCaptureAsync(string exe, IEnumerable<string> args)
+    public void SetInput(string path)
+    {
+        InputPath = path;
+        HasInput = !string.IsNullOrEmpty(path) && File.Exists(path);
+        IsComplete = false;
+        HasError = false;
+        ErrorText = "";
+        StatusText = HasInput ? (isRightToLeft ? "تۈر تۈزۈلدى: " : "已设置: ") + Path.GetFileName(path)
+            : Localize("未选择文件", "ھۆججەت تاللانمىدى");
+        RaiseStatusPropertiesChanged();
+        if (HasInput)
         {
-            using var process = StartTool(exe, args);
-            var stdout = process.StandardOutput.ReadToEndAsync();
-            var stderr = process.StandardError.ReadToEndAsync();
-            await process.WaitForExitAsync();
-            cancellationSource?.Token.ThrowIfCancellationRequested();
-            return new ProcessCaptureResult(process.ExitCode, await stdout, await stderr);
+            var dir = Path.GetDirectoryName(path) ?? "";
+            var stem = Path.GetFileNameWithoutExtension(path);
+            OutputPath = Path.Combine(dir, stem + "_processed.mp4");
+            HasOutput = true;
         }
+    }
 
-        /// <summary>运行 ffmpeg，按 stderr 的 time= 把进度映射到 fromPercent…toPercent；进程留给停止命令结束。</summary>
-        private async Task RunFfmpegAsync(string exe, string[] args, TimeSpan duration, double fromPercent, double toPercent)
+    [RelayCommand]
+    private void BrowseOutput()
+    {
+        var dialog = new SaveFileDialog
         {
-            using var process = StartTool(exe, args);
-            ffmpegProcess = process;
+            Title = Localize("保存处理后文件", "بىر تەرەپ قىلىنغان ھۆججەتنى ساقلاڭ"),
+            Filter = isRightToLeft
+                ? "سىن ھۆججەتلىرى|*.mp4;*.mkv;*.avi;*.mov|ئاۋاز ھۆججەتلىرى|*.mp3;*.wav;*.flac;*.aac;*.ogg;*.m4a|بارلىق ھۆججەتلەر|*.*"
+                : "视频文件|*.mp4;*.mkv;*.avi;*.mov|音频文件|*.mp3;*.wav;*.flac;*.aac;*.ogg;*.m4a|所有文件|*.*",
+            DefaultExt = StringTable.kr(),
+            AddExtension = true,
+            FileName = Path.GetFileName(OutputPath)
+        };
+        if (!string.IsNullOrEmpty(OutputPath))
+        {
+            dialog.InitialDirectory = Path.GetDirectoryName(OutputPath);
+        }
+        if (dialog.ShowDialog() == true)
+        {
+            OutputPath = BuildOutputFilePath(dialog.FileName);
+            HasOutput = true;
+        }
+    }
+
+    /// <summary>统一处理入口：根据当前 V1/V2/V3 模式分发到对应流程</summary>
+    private Task RouteProcessingAsync(string inputPath, string outputPath, string? tempDir)
+    {
+        return SelectedAlgorithm switch
+        {
+            VideoProcessAlgorithm.V2 => RunV2PipelineAsync(inputPath, outputPath, tempDir),
+            VideoProcessAlgorithm.V3 => RunV3PipelineAsync(inputPath, outputPath, tempDir),
+            _ => RunV1PipelineAsync(inputPath, outputPath, tempDir),
+        };
+    }
+
+    // 兼容 JSON 值的数值与字符串两种写法
+    private static string GetJsonString(System.Text.Json.JsonElement el, string name)
+    {
+        if (!el.TryGetProperty(name, out var p)) return "";
+        return p.ValueKind == System.Text.Json.JsonValueKind.String ? p.GetString() ?? "" : p.ToString();
+    }
+
+    private static int GetJsonInt(System.Text.Json.JsonElement el, string name)
+    {
+        if (el.TryGetProperty(name, out var p) && p.ValueKind == System.Text.Json.JsonValueKind.Number &&
+            p.TryGetInt32(out var intValue))
+        {
+            return intValue;
+        }
+        return int.TryParse(
+            GetJsonString(el, name),
+            System.Globalization.NumberStyles.Integer,
+            System.Globalization.CultureInfo.InvariantCulture,
+            out var parsed)
+            ? parsed
+            : 0;
+    }
+
+    private static long GetJsonLong(System.Text.Json.JsonElement el, string name)
+    {
+        if (el.TryGetProperty(name, out var p) && p.ValueKind == System.Text.Json.JsonValueKind.Number &&
+            p.TryGetInt64(out var longValue))
+        {
+            return longValue;
+        }
+        return long.TryParse(
+            GetJsonString(el, name),
+            System.Globalization.NumberStyles.Integer,
+            System.Globalization.CultureInfo.InvariantCulture,
+            out var parsed)
+            ? parsed
+            : 0;
+    }
+
+    private static double? ParseRegexDouble(string pattern, string text)
+    {
+        var match = System.Text.RegularExpressions.Regex.Match(text, pattern, System.Text.RegularExpressions.RegexOptions.Multiline);
+        if (!match.Success || !double.TryParse(
+                match.Groups[1].Value,
+                System.Globalization.NumberStyles.Float,
+                System.Globalization.CultureInfo.InvariantCulture,
+                out var value))
+        {
+            return null;
+        }
+        return value;
+    }
+
+    private static string QuoteArgument(string value)
+    {
+        if (!value.Any(char.IsWhiteSpace) && !value.Contains('"'))
+        {
+            return value;
+        }
+        return StringTable.pb() + value.Replace(StringTable.pb(), StringTable.ue()) + StringTable.pb();
+    }
+
+    private void UpdateProgress(double percent, string text)
+    {
+        Progress = Math.Min(100, Math.Max(0, percent));
+        ProgressText = text;
+        StatusText = text;
+        if (IsBatchProcessing && BatchTotal > 0)
+        {
+            BatchProgress = Math.Clamp((batchIndex + Progress / 100) / BatchTotal * 100, 0, 100);
+            BatchProgressText = BatchTotal != 1
+                ? isRightToLeft
+                    ? $"{batchIndex + 1}{StringTable.QE()}{BatchTotal}{StringTable.Mh()}{text}"
+                    : $"{batchIndex + 1}{StringTable.QE()}{BatchTotal}{StringTable.Mh()}{text}"
+                : text;
+        }
+    }
+
+    private Task StartProcessAsync(string exePath, string[] args)
+    {
+        return RunFfmpegAsync(exePath, args, TimeSpan.Zero, 0, 0);
+    }
+
+    [RelayCommand]
+    private void StopProcessing2()
+    {
+        stopRequested = true;
+        cancellationSource?.Cancel();
+        var process = ffmpegProcess;
+        if (process != null && !process.HasExited)
+        {
             try
             {
-                _ = process.StandardOutput.ReadToEndAsync();
-                var lastLine = "";
-                while (await process.StandardError.ReadLineAsync() is { } line)
-                {
-                    if (ParseFfmpegTime(line, "time=") is { } seconds)
-                    {
-                        if (duration > TimeSpan.Zero)
-                            UpdateProgress(fromPercent + (toPercent - fromPercent) * Math.Min(1, seconds / duration.TotalSeconds), ProgressText);
-                    }
-                    else if (line.Trim().Length > 0)
-                    {
-                        lastLine = line.Trim();
-                    }
-                }
-                await process.WaitForExitAsync();
-                cancellationSource?.Token.ThrowIfCancellationRequested();
-                if (process.ExitCode != 0)
-                {
-                    AppendLog(lastLine);
-                    throw new InvalidOperationException(lastLine);
-                }
+                ffmpegProcess!.Kill(true);
+                AppendLog(Localize(StringTable.uF(), StringTable.uf()));
+                StatusText = Localize(StringTable.LazyString721(), StringTable.uG());
             }
-            finally
+            catch (Exception ex)
             {
-                ffmpegProcess = null;
-            }
-        }
-
-        /// <summary>从 ffmpeg 输出行中读出 label 之后的 时:分:秒（如 time=00:01:02.50、Duration: 00:05:00.00），单位秒。</summary>
-        internal static double? ParseFfmpegTime(string line, string label)
-        {
-            var match = Regex.Match(line, Regex.Escape(label) + @"\s*(\d+):(\d{2}):(\d{2}(?:\.\d+)?)");
-            if (!match.Success)
-                return null;
-            return int.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture) * 3600
-                + int.Parse(match.Groups[2].Value, CultureInfo.InvariantCulture) * 60
-                + double.Parse(match.Groups[3].Value, CultureInfo.InvariantCulture);
-        }
-
-        private async Task<string> ProbeAsync(string ffmpegPath, string inputPath) =>
-            (await RunCaptureAsync(ffmpegPath, new[] { Localization.StringTable.wP(), Localization.StringTable.wW(), inputPath })).Stderr;
-
-        private async Task<TimeSpan> ProbeDurationAsync(string ffmpegPath, string inputPath) =>
-            TimeSpan.FromSeconds(ParseFfmpegTime(await ProbeAsync(ffmpegPath, inputPath), "Duration:") ?? 0);
-
-        /// <summary>视频流参数：隔行源去隔行（-vf），mp4 可直接容纳的编码复制，其余重编码。无视频流时为空。</summary>
-        private async Task<string[]> ParseListAsync(string ffmpegPath, string inputPath)
-        {
-            var video = Regex.Match(await ProbeAsync(ffmpegPath, inputPath), @"Stream #.*?: Video: (\w+).*");
-            if (!video.Success)
-                return [];
-            if (Regex.IsMatch(video.Value, @"\b(top|bottom) first\b|\binterlaced\b"))
-                return [Localization.StringTable.wx(), "yadif"];
-            return video.Groups[1].Value is "h264" or "hevc" or "mpeg4"
-                ? [Localization.StringTable.agQ(), "copy"]
-                : [Localization.StringTable.agQ(), Localization.StringTable.agS(), Localization.StringTable.wY(), Localization.StringTable.agu()];
-        }
-
-        /// <summary>输入含音频流才有可处理的音轨。</summary>
-        private async Task<bool> ValidateInputAsync(string ffmpegPath, string inputPath) =>
-            Regex.IsMatch(await ProbeAsync(ffmpegPath, inputPath), @"Stream #.*?: Audio: ");
-
-        /// <summary>每 50 秒一段：段内短时响度均值与整体响度之差（LU），键为段序号。</summary>
-        private async Task<Dictionary<int, double>> AnalyzeSegmentsAsync(string ffmpegPath, string outputPath)
-        {
-            var result = await RunCaptureAsync(ffmpegPath, new[]
-            {
-                Localization.StringTable.wP(), Localization.StringTable.agv(), Localization.StringTable.wW(), outputPath,
-                Localization.StringTable.agW(), Localization.StringTable.agw(),
-                Localization.StringTable.aHB(), Localization.StringTable.aHb() + ":framelog=info",
-                Localization.StringTable.wS(), Localization.StringTable.agY(), Localization.StringTable.agy()
-            });
-            var frames = Regex.Matches(result.Stderr, @"t:\s*(\d+(?:\.\d+)?)\s.*?S:\s*(-?\d+(?:\.\d+)?)\s+I:\s*(-?\d+(?:\.\d+)?)");
-            if (frames.Count == 0)
-                return new Dictionary<int, double>();
-            var integrated = double.Parse(frames[^1].Groups[3].Value, CultureInfo.InvariantCulture);
-            return frames
-                .GroupBy(m => (int)(double.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture) / 50))
-                .ToDictionary(g => g.Key, g => g.Average(m => double.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture)) - integrated);
-        }
-
-        private sealed class PipelineContext
-        {
-            public VideoProcessViewModel Owner = null!;
-            public string FirstArgument = "";
-            public string SecondArgument = "";
-            public CancellationToken Token;
-
-            public Task RunAsync(string outputPath)
-            {
-                Token.ThrowIfCancellationRequested();
-                return Owner.RouteProcessingAsync(FirstArgument, SecondArgument, outputPath);
-            }
-        }
-
-        /// <summary>视频结算：先由服务器扣减一次视频处理额度，成功后才处理；拒绝时抛出带服务器说明的 ValidationException。</summary>
-        private static class Settlement
-        {
-            public static async Task<string> A(int userId, string inputPath, string outputPath, string algorithm, Func<string, Task> run, CancellationToken token)
-            {
-                token.ThrowIfCancellationRequested();
-                var result = await App.AuthService.SettleVideoAsync(userId, Guid.NewGuid().ToString("N"), algorithm + ":" + Path.GetFileName(inputPath));
-                if (!result.Success)
-                    throw new ValidationException(result.Error ?? "视频结算失败");
-                await run(outputPath);
-                return outputPath;
+                AppendLog(isRightToLeft ? StringTable.uH() + ex.Message : StringTable.ug() + ex.Message);
             }
         }
     }
+
+    [RelayCommand]
+    private void ClearLogs()
+    {
+        Application.Current.Dispatcher.Invoke(Logs.Clear);
+    }
+
+    /// <summary>在程序目录及上级目录查找工具，找不到时尝试直接调用</summary>
+    internal static string? FindToolPath()
+    {
+        var baseDir = AppDomain.CurrentDomain.BaseDirectory;
+        var candidates = new[]
+        {
+            Path.Combine(baseDir, StringTable.lT(), StringTable.Pz(), StringTable.uh()),
+            Path.Combine(baseDir, StringTable.lT(), StringTable.uh()),
+            Path.Combine(baseDir, StringTable.uI(), StringTable.lT(), StringTable.Pz(), StringTable.uh()),
+            Path.Combine(baseDir, StringTable.uI(), StringTable.uI(), StringTable.lT(), StringTable.Pz(), StringTable.uh()),
+            Path.Combine(baseDir, StringTable.uI(), StringTable.uI(), StringTable.uI(), StringTable.lT(), StringTable.Pz(), StringTable.uh()),
+            Path.Combine(baseDir, StringTable.uI(), StringTable.uI(), StringTable.uI(), StringTable.uI(), StringTable.lT(), StringTable.Pz(), StringTable.uh()),
+            Path.Combine(baseDir, StringTable.uI(), StringTable.uI(), StringTable.uI(), StringTable.uI(), StringTable.uI(), StringTable.lT(), StringTable.Pz(), StringTable.uh()),
+        };
+        foreach (var c in candidates)
+        {
+            var full = Path.GetFullPath(c);
+            if (File.Exists(full)) return full;
+        }
+        try
+        {
+            var psi = new ProcessStartInfo { FileName = StringTable.lT(), Arguments = StringTable.ui(),
+                UseShellExecute = false, RedirectStandardOutput = true, CreateNoWindow = true };
+            using var proc = Process.Start(psi);
+            proc?.WaitForExit(3000);
+            if (proc?.ExitCode == 0) return StringTable.lT();
+        }
+        catch { }
+        return null;
+    }
+
+    private string Localize(string zh, string ug)
+    {
+        return isRightToLeft ? ug : zh;
+    }
+
+    public void ApplyLanguage(bool isUyghur)
+    {
+        if (isRightToLeft == isUyghur) return;
+        isRightToLeft = isUyghur;
+        OnPropertyChanged(string.Empty);
+    }
+
+    public void StopIfRunning()
+    {
+        stopRequested = true;
+        cancellationSource?.Cancel();
+        var process = ffmpegProcess;
+        if (process != null && !process.HasExited)
+        {
+            try
+            {
+                ffmpegProcess!.Kill(true);
+            }
+            catch
+            {
+            }
+        }
+    }
+
+    // ===== 状态 =====
+    private readonly AuthService authService;
+    private bool isRightToLeft;
+    private bool stopRequested;
+    private CancellationTokenSource? cancellationSource;
+    private Process? ffmpegProcess;
+    private int batchIndex;
+    private DateTime batchStartedAt;
+
+    [ObservableProperty] private string inputPath = "";
+    [ObservableProperty] private string outputPath = "";
+    [ObservableProperty] private bool hasInput;
+    [ObservableProperty] private bool hasOutput;
+    [ObservableProperty] private bool isComplete;
+    [ObservableProperty] private bool hasError;
+    [ObservableProperty] private string errorText = "";
+    [ObservableProperty] private string statusText = "";
+    [ObservableProperty] private string progressText = "";
+    [ObservableProperty] private double progress;
+    [ObservableProperty] private BatchFileItem? selectedFile;
+    [ObservableProperty] private string batchStatusText = "";
+    [ObservableProperty] private string batchProgressText = "";
+    [ObservableProperty] private string batchEta = "";
+    [ObservableProperty] private double batchProgress;
+    [ObservableProperty] private int batchSuccess;
+    [ObservableProperty] private int batchFailed;
+
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsAlgorithmSelectionEnabled))]
+    [NotifyCanExecuteChangedFor(nameof(StartProcessingCommand), nameof(BatchProcessCommand))]
+    private bool isProcessing;
+
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsAlgorithmSelectionEnabled))]
+    [NotifyCanExecuteChangedFor(nameof(StartProcessingCommand), nameof(BatchProcessCommand))]
+    private bool isBatchProcessing;
+
+    public BrariNia.Models.User? User => authService.CurrentUser;
+    public bool CanAccess => User?.CanUseVideoProcessing == true;
+    private string GateReason => User == null
+        ? Localize("未登录 — 请先登录", "تىزىملىتىپ كىرمىدىڭىز — ئاۋۋال تىزىملىتىپ كىرىڭ")
+        : Localize("视频处理次数已用完，请购买视频日卡或充值", "سىن بىر تەرەپ قىلىش نۆۋىتى تۈگىدى، سىن كۈنلۈك كارتىسى سېتىۋېلىڭ ياكى پۇل قاچىلاڭ");
+    public bool IsAlgorithmSelectionEnabled => CanAccess && !IsProcessing && !IsBatchProcessing;
+    private bool CanStart() => !IsProcessing && !IsBatchProcessing;
+    public bool IsV1 => SelectedAlgorithm == VideoProcessAlgorithm.V1;
+    public bool IsV2 => SelectedAlgorithm == VideoProcessAlgorithm.V2;
+    public bool IsV3 => SelectedAlgorithm == VideoProcessAlgorithm.V3;
+    public string TaskProgressStateText => TaskProgressState;
+    public string V3DecoyAudioPath { get; set; } = "";
+    public ObservableCollection<BatchFileItem> BatchFiles => batchFileStore;
+    public int BatchTotal => BatchFiles.Count;
+    public ObservableCollection<LogEntry> Logs => logBuffer;
+
+    private void AppendLog(string text) =>
+        Application.Current.Dispatcher.Invoke(() => Logs.Add(new LogEntry($"[{DateTime.Now:HH:mm:ss}] {text}")));
+
+    private void RaiseStatusPropertiesChanged() => StartProcessingCommand.NotifyCanExecuteChanged();
+
+    private void UpdateStatusText() => BatchStatusText = BatchTotal == 0
+        ? Localize(StringTable.LazyString694(), StringTable.LazyString695())
+        : Localize($"共 {BatchTotal} 个，成功 {BatchSuccess}，失败 {BatchFailed}",
+            $"جەمئىي {BatchTotal}، مۇۋەپپەقىيەتلىك {BatchSuccess}، مەغلۇپ {BatchFailed}");
+
+    private void UpdateProgress(int processed)
+    {
+        if (BatchTotal == 0) return;
+        BatchProgress = (double)processed / BatchTotal * 100;
+        BatchEta = processed == 0 ? "" : TimeSpan.FromTicks((DateTime.Now - batchStartedAt).Ticks / processed * (BatchTotal - processed)).ToString(@"hh\:mm\:ss");
+    }
+
+    /// <summary>输出路径缺少扩展名时（批量默认的 …_mockup）补上 .mp4；已有扩展名的保持不变。</summary>
+    internal static string BuildOutputFilePath(string path)
+    {
+        if (string.IsNullOrWhiteSpace(path)) return path;
+        var ext = Path.GetExtension(path);
+        return ext.Length > 1 && ext.Skip(1).All(char.IsLetterOrDigit) ? path : path + StringTable.kr();
+    }
+
+    public void AddBatchFiles(IEnumerable<string> paths)
+    {
+        if (IsBatchProcessing) return;
+        foreach (var path in paths)
+        {
+            if (BatchFiles.Any(f => string.Equals(f.FilePath, path, StringComparison.OrdinalIgnoreCase))) continue;
+            BatchFiles.Add(new BatchFileItem(path) { Status = BatchStatus.Pending, StatusText = Localize("等待处理", "بىر تەرەپ قىلىشنى كۈتۈۋاتىدۇ") });
+        }
+        OnPropertyChanged(nameof(BatchTotal));
+        UpdateStatusText();
+    }
+
+    [RelayCommand]
+    private void SelectBatchFiles()
+    {
+        var dialog = new OpenFileDialog
+        {
+            Title = Localize("选择视频文件", "سىن ھۆججىتىنى تاللاڭ"),
+            Filter = Localize("视频文件", "سىن ھۆججەتلىرى") + "|*.mp4;*.m4a;*.mov;*.mkv;*.avi;*.webm;*.flv;*.m4v",
+            Multiselect = true
+        };
+        if (dialog.ShowDialog() == true)
+        {
+            AddBatchFiles(dialog.FileNames);
+        }
+    }
 }
+
+public enum VideoProcessAlgorithm { V1, V2, V3 }
