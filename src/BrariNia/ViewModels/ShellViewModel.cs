@@ -221,13 +221,12 @@ public partial class ShellViewModel : ObservableObject, IDisposable
 
     private static string? EnsureCachedAvatarFile(string avatarUrl)
     {
-        var u = avatarUrl;
-        if (File.Exists(u))
+        if (File.Exists(avatarUrl))
         {
-            return Path.GetFullPath(u);
+            return Path.GetFullPath(avatarUrl);
         }
 
-        if (!Uri.TryCreate(u, UriKind.Absolute, out var uri)
+        if (!Uri.TryCreate(avatarUrl, UriKind.Absolute, out var uri)
             || (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps))
         {
             return null;
@@ -245,7 +244,7 @@ public partial class ShellViewModel : ObservableObject, IDisposable
             ext = ".jpg";
         }
 
-        var name = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(u))).ToLowerInvariant() + ext;
+        var name = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(avatarUrl))).ToLowerInvariant() + ext;
         var filePath = Path.Combine(cacheDir, name);
         if (File.Exists(filePath) && new FileInfo(filePath).Length > 0)
         {
@@ -307,7 +306,7 @@ public partial class ShellViewModel : ObservableObject, IDisposable
         return image;
     }
 
-    private void OpenDeviceBindingListForAdmin()
+    private void ShowAdminOnlyNotice()
     {
         AlertDialog.Show(
             L("设备管理", "ئۈسكۈنە باشقۇرۇش"),
@@ -685,9 +684,9 @@ public partial class ShellViewModel : ObservableObject, IDisposable
                 });
                 if (dialog?.ShouldUpdate == true)
                 {
-                    var progressChangelog = await Application.Current.Dispatcher.InvokeAsync(() =>
+                    var progressDialog = await Application.Current.Dispatcher.InvokeAsync(() =>
                         UpdateDialog.ShowProgress(info.Version, UpdateService.CurrentVersion, info.Changelog));
-                    await DownloadAndInstallUpdateAsync(progressChangelog);
+                    await DownloadAndInstallUpdateAsync(progressDialog);
                 }
             }
             catch
@@ -754,9 +753,9 @@ public partial class ShellViewModel : ObservableObject, IDisposable
         });
         if (dialog?.ShouldUpdate == true)
         {
-            var progressChangelog = await Application.Current.Dispatcher.InvokeAsync(() =>
+            var progressDialog = await Application.Current.Dispatcher.InvokeAsync(() =>
                 UpdateDialog.ShowProgress(_latestUpdateInfo.Version, UpdateService.CurrentVersion, _latestUpdateInfo.Changelog));
-            await DownloadAndInstallUpdateAsync(progressChangelog);
+            await DownloadAndInstallUpdateAsync(progressDialog);
         }
     }
 
@@ -766,7 +765,7 @@ public partial class ShellViewModel : ObservableObject, IDisposable
     {
         if (_viewOnly)
         {
-            OpenDeviceBindingListForAdmin();
+            ShowAdminOnlyNotice();
             return;
         }
 
@@ -787,7 +786,7 @@ public partial class ShellViewModel : ObservableObject, IDisposable
     {
         if (_viewOnly)
         {
-            OpenDeviceBindingListForAdmin();
+            ShowAdminOnlyNotice();
             return;
         }
 
@@ -855,7 +854,7 @@ public partial class ShellViewModel : ObservableObject, IDisposable
     {
         if (_viewOnly)
         {
-            OpenDeviceBindingListForAdmin();
+            ShowAdminOnlyNotice();
             return;
         }
 
@@ -902,9 +901,7 @@ public partial class ShellViewModel : ObservableObject, IDisposable
     private void RenewPayment()
     {
         IsRenewModalOpen = false;
-        var activePage = ActiveNavId;
-        var product = MapNavTagToRenewProduct(activePage);
-        OpenVipCenter(product);
+        OpenVipCenter(MapNavTagToRenewProduct(ActiveNavId));
     }
 
     /// <summary>导航标识即页面名。</summary>
@@ -913,11 +910,11 @@ public partial class ShellViewModel : ObservableObject, IDisposable
     internal static string? MapNavTagToRenewProduct(string? navId)
     {
         if (navId == Tag("VideoAudioChange") || navId == Tag("VideoDownload"))
-            return LibUuyun.ProductDrm;
+            return RenewProducts.ProductDouyinVip;
         if (navId == Tag("LiveController"))
-            return LibUuyun.ProductVideoLive;
+            return RenewProducts.ProductVideoLive;
         if (navId == Tag("VideoProcess"))
-            return AuthorizationProducts.Camera;
+            return AuthorizationProducts.VideoSmallDay;
         return null;
     }
 
@@ -946,7 +943,7 @@ public partial class ShellViewModel : ObservableObject, IDisposable
 
         if (_viewOnly && id != Tag("Dashboard"))
         {
-            OpenDeviceBindingListForAdmin();
+            ShowAdminOnlyNotice();
             id = Tag("Dashboard");
         }
 
@@ -1319,13 +1316,13 @@ public partial class ShellViewModel : ObservableObject, IDisposable
 }
 
 /// <summary>续费时会员中心认得的套餐标识（见 VipCenterViewModel.SetPaymentProduct）。</summary>
-public static class LibUuyun
+public static class RenewProducts
 {
-    public const string ProductDrm = "vip";
+    public const string ProductDouyinVip = "vip";
     public const string ProductVideoLive = "svip";
 }
 
 public static class AuthorizationProducts
 {
-    public const string Camera = "video_day_small";
+    public const string VideoSmallDay = "video_day_small";
 }
