@@ -12,15 +12,14 @@ public sealed class ClientIdentity
     public string KeyId { get; }
     public string PublicKey { get; }   // base64(SPKI DER)
 
-    private ClientIdentity(ECDsa k, string keyId, string pub)
+    private ClientIdentity(ECDsa key, string keyId, string publicKey)
     {
-        _key = k; KeyId = keyId; PublicKey = pub;
+        _key = key; KeyId = keyId; PublicKey = publicKey;
     }
 
     public static ClientIdentity Create()
     {
-        var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        return FromKey(key);
+        return FromKey(ECDsa.Create(ECCurve.NamedCurves.nistP256));
     }
 
     public static ClientIdentity FromPkcs8(byte[] privateKey)

@@ -334,13 +334,13 @@ public partial class LoginViewModel : ObservableObject
     [RelayCommand]
     private void OpenTermsPage()
     {
-        ShowAgreement(showCancelOption: false);
+        ShowAgreement(showPrivacyFirst: false);
     }
 
     [RelayCommand]
     private void OpenPrivacyPage()
     {
-        ShowAgreement(showCancelOption: true);
+        ShowAgreement(showPrivacyFirst: true);
     }
 
     [RelayCommand]
@@ -497,16 +497,16 @@ public partial class LoginViewModel : ObservableObject
         }
     }
 
-    private bool EnsureAgreementSelected(bool showCancelOption = false)
+    private bool EnsureAgreementSelected(bool showPrivacyFirst = false)
     {
         if (HasAcceptedAgreement) return true;
         Error = T(BrariNia.Constants.AppStrings.AgreementMustRead, BrariNia.Constants.AppStrings.UyghurAgreementMustRead);
-        return ShowAgreement(showCancelOption);
+        return ShowAgreement(showPrivacyFirst);
     }
 
-    private bool ShowAgreement(bool showCancelOption)
+    private bool ShowAgreement(bool showPrivacyFirst)
     {
-        var accepted = BrariNia.Views.AgreementDialog.ShowAgreement(showCancelOption);
+        var accepted = BrariNia.Views.AgreementDialog.ShowAgreement(showPrivacyFirst);
         if (!accepted) return false;
         HasAcceptedAgreement = true;
         Error = string.Empty;
