@@ -360,8 +360,8 @@ public partial class VideoLiveViewModel : ObservableObject, IDisposable
         ? device.Index
         : AudioDeviceHelper.FindWaveInDeviceIndex() is var index and >= 0 ? index : null;
 
-    public string BgmLevelText => FormatPercent(BgmLevel);
-    public string VoiceLevelText => FormatPercent(VoiceLevel);
+    public string BgmLevelText => FormatDecibels(BgmLevel);
+    public string VoiceLevelText => FormatDecibels(VoiceLevel);
     public double BgmMeterValue => MeterLevel(BgmLevel);
     public double VoiceMeterValue => MeterLevel(VoiceLevel);
 
@@ -408,17 +408,16 @@ public partial class VideoLiveViewModel : ObservableObject, IDisposable
 
         RemoveLegacySettings();
         LoadBgmSettings();
-        RestorePersistedLiveAudioSelection();
+        RestorePersistedAudioSelection();
         ResetLiveAudioSelection();
         RefreshInputDevices();
         RestoreInputDeviceSelection();
 
         Action<float> micLevelHandler = HandleMicrophoneLevel;
-        Action<float> outputLevelHandler = HandleOutputLevel;
-        playbackService.PeakLevel += outputLevelHandler;
+        playbackService.PeakLevel += HandleOutputLevel;
         playbackService.InputLevel += micLevelHandler;
         playbackService.CableStateChanged += SetCableStatus;
-        playbackService.BufferOverflowRecovered += LogBufferRecovery;
+        playbackService.BufferOverflowRecovered += UpdateBufferStatus;
         microphoneMonitor.PeakLevel += micLevelHandler;
         presenceMonitor.PresenceChanged += HandlePresenceChanged;
         microphoneMonitor.Start(SelectedInputDeviceNumber);
@@ -581,7 +580,7 @@ public partial class VideoLiveViewModel : ObservableObject, IDisposable
             HasLiveAudioDownloadError = false;
             LiveAudioProgress = IsLiveAudioReady ? 100 : 0;
             LiveAudioStatusText = IsLiveAudioReady ? L("已载入备用音频文件，加载音频后启动视屏号商品导播", "زاپاس ئاۋاز ھۆججىتى يۈكلەندى، ئاۋاز يۈكلەنگەندىن كېيىن تەشۋىقات سىنى تاۋار جانلانتۇرۇش دەسمەلەش سۇپىسىنى قوزغاتقىلى بولىدۇ") : L("请选择备用音频、下载实时音频", "زاپاس ئاۋاز تاللاڭ، يەرلىك ئاۋازنى چۈشۈرۈڭ");
-            PersistLiveAudioSelection();
+            PersistMediaFilePath();
             playbackService.ClearBgmTracks(IsLiveAudioReady ? new[] { MediaFilePath } : null, MediaGain());
             RefreshReadiness();
         }
@@ -604,7 +603,7 @@ public partial class VideoLiveViewModel : ObservableObject, IDisposable
         LiveAudioProgress = 0;
         LiveAudioStatusText = L("请选择实时音频文件", "تولۇقلىما ئاۋاز ھۆججىتىنى تاللاڭ");
         playbackService.ClearBgmTracks(null, MediaGain());
-        PersistLiveAudioSelection();
+        PersistMediaFilePath();
         RefreshReadiness();
     }
 
@@ -700,7 +699,7 @@ public partial class VideoLiveViewModel : ObservableObject, IDisposable
         return liveAudioCatalogTask;
     }
 
-    private void RestorePersistedLiveAudioSelection()
+    private void RestorePersistedAudioSelection()
     {
         try
         {
@@ -738,7 +737,7 @@ public partial class VideoLiveViewModel : ObservableObject, IDisposable
         catch { }
     }
 
-    private void PersistLiveAudioSelection()
+    private void PersistMediaFilePath()
     {
         try
         {
@@ -830,7 +829,7 @@ public partial class VideoLiveViewModel : ObservableObject, IDisposable
             audioPackHandle = handle;
             activeAudioProduct = pack;
             MediaFilePath = handle.AudioFiles.FirstOrDefault() ?? "";
-            PersistLiveAudioSelection();
+            PersistMediaFilePath();
             playbackService.ClearBgmTracks(handle.AudioFiles, MediaGain());
             IsLiveAudioReady = true;
             LiveAudioProgress = 100;
@@ -899,7 +898,7 @@ public partial class VideoLiveViewModel : ObservableObject, IDisposable
         });
     }
 
-    private void LogBufferRecovery(long overflowCount) => Dispatch(() =>
+    private void UpdateBufferStatus(long overflowCount) => Dispatch(() =>
     {
         BufferStatusText = L($"算法失败切换：{overflowCount} 次", $"ئاررىتمىكا مەغلۇپ قىلىش ئۆزگەرتىش: {overflowCount} قېتىم");
     });
@@ -1248,13 +1247,13 @@ public partial class VideoLiveViewModel : ObservableObject, IDisposable
         catch { }
     }
 
-    public string MicLevelText => FormatPercent(MicLevel);
-    public string OutputLevelText => FormatPercent(OutputLevel);
+    public string MicLevelText => FormatDecibels(MicLevel);
+    public string OutputLevelText => FormatDecibels(OutputLevel);
     public double MicScale => IsRunning ? 1.08 + MicLevel * 1.1 : 1.03 + MicLevel * 0.7;
     public double MicGlow => IsRunning ? 0.2 + MicLevel * 0.65 : 0.08 + MicLevel * 0.4;
     public double ButtonPulseOpacity => !IsRunning ? 0 : 0.3 + Math.Clamp(Math.Max(MicLevel, OutputLevel), 0, 1) * 0.7;
 
-    private static string FormatPercent(double rms) => rms <= 0.001
+    private static string FormatDecibels(double rms) => rms <= 0.001
         ? "—"
         : $"{Math.Clamp(20 * Math.Log10(rms), -60, 0):0.0} dB";
 
