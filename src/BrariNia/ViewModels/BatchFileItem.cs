@@ -4,14 +4,14 @@ using CommunityToolkit.Mvvm.ComponentModel;
 namespace BrariNia.ViewModels;
 
 /// <summary>
-/// 一括文字起こしのファイル単位状態。
+/// 批量视频处理中单个文件的状态。
 /// </summary>
 public partial class BatchFileItem : ObservableObject
 {
     public string FilePath { get; }
     public string FileName { get; }
 
-    /// <summary>出力フォルダ (デフォルトは入力と同じ、変更可)。</summary>
+    /// <summary>输出文件路径（默认在输入文件所在目录，可修改）。</summary>
     public string OutputPath { get; set; } = "";
 
     [ObservableProperty]

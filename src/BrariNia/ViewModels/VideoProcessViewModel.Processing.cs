@@ -20,8 +20,8 @@ public partial class VideoProcessViewModel : ObservableObject
             return;
         }
 
-        string? vpPath = FindToolPath();
-        if (vpPath == null)
+        string? ffmpegPath = FindToolPath();
+        if (ffmpegPath == null)
         {
             BatchStatusText = Localize("未找到视频处理组件，请确认 VP.exe 与主程序在同一目录", "Video processing component (VP.exe) not found. Please verify VP.exe is in the same folder as the app.");
             return;
@@ -68,14 +68,13 @@ public partial class VideoProcessViewModel : ObservableObject
                 item.StatusText = Localize("正在处理...", "Processing...");
                 SelectedFile = item;
                 batchIndex = processed;
-                UpdateStatusText(); UpdateProgress(processed);
+                UpdateBatchStatusText(); UpdateBatchProgress(processed);
 
                 try
                 {
                     item.OutputPath = BuildOutputFilePath(item.OutputPath);
 
-                    string effective = await ResolveOutputAsync(vpPath, item.FilePath, item.OutputPath);
-                    item.OutputPath = effective;
+                    item.OutputPath = await SettleAndProcessAsync(ffmpegPath, item.FilePath, item.OutputPath);
 
                     item.Status = BatchStatus.Success;
                     item.StatusText = Localize("完成", "Done");
@@ -102,8 +101,8 @@ public partial class VideoProcessViewModel : ObservableObject
                 }
 
                 processed++;
-                UpdateProgress(processed);
-                UpdateStatusText();
+                UpdateBatchProgress(processed);
+                UpdateBatchStatusText();
             }
 
             BatchProgress = stopRequested ? (BatchTotal > 0 ? (double)processed / BatchTotal * 100 : 0) : 100;
@@ -120,7 +119,7 @@ public partial class VideoProcessViewModel : ObservableObject
         {
             IsBatchProcessing = false; ffmpegProcess = null;
             cancellationSource?.Dispose(); cancellationSource = null;
-            UpdateStatusText();
+            UpdateBatchStatusText();
         }
     }
 
@@ -148,8 +147,8 @@ public partial class VideoProcessViewModel : ObservableObject
         }
         if (!await EnsureToolsAsync()) return;
 
-        string? vpPath = FindToolPath();
-        if (vpPath == null)
+        string? ffmpegPath = FindToolPath();
+        if (ffmpegPath == null)
         {
             HasError = true;
             ErrorText = Localize("视频处理组件不可用", "Video processing component (VP.exe) not found. Please verify VP.exe is in the same folder as the app.");
@@ -168,8 +167,7 @@ public partial class VideoProcessViewModel : ObservableObject
 
         try
         {
-            string effective = await ResolveOutputAsync(vpPath, InputPath, OutputPath);
-            OutputPath = effective;
+            OutputPath = await SettleAndProcessAsync(ffmpegPath, InputPath, OutputPath);
 
             IsComplete = true;
             StatusText = Localize("处理完成", "Processing complete");
@@ -221,10 +219,10 @@ public partial class VideoProcessViewModel : ObservableObject
         BatchAlacCodec = "alac", BatchPcmInitialMode = "pcm", BatchMonoLayout = "mono", BatchStereoLayout = "stereo";
 
     private async Task<V2OutputVerification> VerifyOutputAsync(
-        string vpPath,
+        string ffmpegPath,
         string outputPath)
     {
-        string probePath = Path.Combine(Path.GetDirectoryName(vpPath) ?? "", "ffprobe.exe");
+        string probePath = Path.Combine(Path.GetDirectoryName(ffmpegPath) ?? "", "ffprobe.exe");
         if (!File.Exists(probePath))
         {
             probePath = "ffprobe";
@@ -245,40 +243,40 @@ public partial class VideoProcessViewModel : ObservableObject
             throw new InvalidOperationException(Localize("视频响度核验缺少测量结果", "Video loudness verification is missing a measurement result"));
 
         JsonElement file = items[0];
-        string originalCodec = GetJsonString(file, "audio_codec");
-        string originalInitial = GetJsonString(file, "initial_mode");
-        int originalSampleRate = GetJsonInt(file, "sample_rate");
-        int originalChannels = GetJsonInt(file, "channels");
-        string originalChannelLayout = GetJsonString(file, "channel_layout");
+        string codec = GetJsonString(file, "audio_codec");
+        string initialMode = GetJsonString(file, "initial_mode");
+        int sampleRate = GetJsonInt(file, "sample_rate");
+        int channels = GetJsonInt(file, "channels");
+        string channelLayout = GetJsonString(file, "channel_layout");
         long durationMs = GetJsonLong(file, "duration_ms");
         (double? measuredLufs, double? measuredLra, double? measuredTp) =
-            await MeasureLoudnessAsync(vpPath, outputPath);
-        Dictionary<int, double> lowLoudnessLra = await AnalyzeSegmentsAsync(vpPath, outputPath);
+            await MeasureLoudnessAsync(ffmpegPath, outputPath);
+        Dictionary<int, double> segmentDeviations = await AnalyzeSegmentsAsync(ffmpegPath, outputPath);
 
-        bool verified = string.Equals(originalCodec, BatchAlacCodec, StringComparison.OrdinalIgnoreCase) &&
-            string.Equals(originalInitial, BatchPcmInitialMode, StringComparison.OrdinalIgnoreCase) &&
-            originalSampleRate == 88200 &&
-            originalChannels == 2 &&
-            (string.Equals(originalChannelLayout, BatchMonoLayout, StringComparison.OrdinalIgnoreCase) ||
-             string.Equals(originalChannelLayout, BatchStereoLayout, StringComparison.OrdinalIgnoreCase)) &&
+        bool verified = string.Equals(codec, BatchAlacCodec, StringComparison.OrdinalIgnoreCase) &&
+            string.Equals(initialMode, BatchPcmInitialMode, StringComparison.OrdinalIgnoreCase) &&
+            sampleRate == 88200 &&
+            channels == 2 &&
+            (string.Equals(channelLayout, BatchMonoLayout, StringComparison.OrdinalIgnoreCase) ||
+             string.Equals(channelLayout, BatchStereoLayout, StringComparison.OrdinalIgnoreCase)) &&
             durationMs >= 300_000 && durationMs <= 340_000 &&
             measuredLufs is >= -7.2 and <= -6.6 &&
             measuredLra is >= 1.5 and <= 2.1 &&
             measuredTp is >= -0.7 and <= 0 &&
             Enumerable.Range(3, 4).All(offset =>
-                lowLoudnessLra.TryGetValue(offset, out double low) &&
-                low is >= -0.5 and <= 1);
+                segmentDeviations.TryGetValue(offset, out double deviation) &&
+                deviation is >= -0.5 and <= 1);
 
         string status = verified ? "已验证" : "失败";
         string displayedLufs = measuredLufs?.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) ?? "N/A";
         string displayedLra = measuredLra?.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) ?? "N/A";
         string displayedTp = measuredTp?.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) ?? "N/A";
         string chinese = $"实测核验 {status}：{durationMs / 1000} 秒，" +
-            $"{originalSampleRate / 1000.0:0.0} kHz, " +
-            $"{originalChannelLayout}，目标 {displayedLufs} LUFS / {displayedLra} LRA / {displayedTp}";
+            $"{sampleRate / 1000.0:0.0} kHz, " +
+            $"{channelLayout}，目标 {displayedLufs} LUFS / {displayedLra} LRA / {displayedTp}";
         string english = $"Measured verification {(verified ? "passed" : "failed")}: {durationMs / 1000} seconds, " +
-            $"{originalSampleRate / 1000.0:0.0} kHz, " +
-            $"{originalChannelLayout}, target {displayedLufs} LUFS / {displayedLra} LRA / {displayedTp}";
+            $"{sampleRate / 1000.0:0.0} kHz, " +
+            $"{channelLayout}, target {displayedLufs} LUFS / {displayedLra} LRA / {displayedTp}";
         return new V2OutputVerification(verified, chinese, english);
     }
 }

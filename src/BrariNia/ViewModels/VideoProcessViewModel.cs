@@ -49,7 +49,7 @@ public partial class VideoProcessViewModel : ObservableObject
     [ObservableProperty] private double maskFloorDb = -6;
     [ObservableProperty] private double duckThresholdDb = -20.7;
     [ObservableProperty] private double secondaryVoiceGain = 3;
-    [ObservableProperty] private string decoyVoice = StringTable.Us();
+    [ObservableProperty] private string maskStrength = StringTable.Us();
     [ObservableProperty] private double maskLeadSeconds = 12;
     [ObservableProperty] private double maskTailSeconds = 12;
     [ObservableProperty] private bool normalizeAudio = true;
@@ -200,7 +200,7 @@ public partial class VideoProcessViewModel : ObservableObject
         ErrorText = "";
         StatusText = HasInput ? (isRightToLeft ? "تۈر تۈزۈلدى: " : "已设置: ") + Path.GetFileName(path)
             : Localize("未选择文件", "ھۆججەت تاللانمىدى");
-        RaiseStatusPropertiesChanged();
+        RefreshStartCommand();
         if (HasInput)
         {
             var dir = Path.GetDirectoryName(path) ?? "";
@@ -235,13 +235,13 @@ public partial class VideoProcessViewModel : ObservableObject
     }
 
     /// <summary>统一处理入口：根据当前 V1/V2/V3 模式分发到对应流程</summary>
-    private Task RouteProcessingAsync(string inputPath, string outputPath, string? tempDir)
+    private Task RouteProcessingAsync(string ffmpegPath, string inputPath, string? outputPath)
     {
         return SelectedAlgorithm switch
         {
-            VideoProcessAlgorithm.V2 => RunV2PipelineAsync(inputPath, outputPath, tempDir),
-            VideoProcessAlgorithm.V3 => RunV3PipelineAsync(inputPath, outputPath, tempDir),
-            _ => RunV1PipelineAsync(inputPath, outputPath, tempDir),
+            VideoProcessAlgorithm.V2 => RunV2PipelineAsync(ffmpegPath, inputPath, outputPath),
+            VideoProcessAlgorithm.V3 => RunV3PipelineAsync(ffmpegPath, inputPath, outputPath),
+            _ => RunV1PipelineAsync(ffmpegPath, inputPath, outputPath),
         };
     }
 
@@ -329,7 +329,7 @@ public partial class VideoProcessViewModel : ObservableObject
     }
 
     [RelayCommand]
-    private void StopProcessing2()
+    private void StopProcessing()
     {
         stopRequested = true;
         cancellationSource?.Cancel();
@@ -469,14 +469,14 @@ public partial class VideoProcessViewModel : ObservableObject
     private void AppendLog(string text) =>
         Application.Current.Dispatcher.Invoke(() => Logs.Add(new LogEntry($"[{DateTime.Now:HH:mm:ss}] {text}")));
 
-    private void RaiseStatusPropertiesChanged() => StartProcessingCommand.NotifyCanExecuteChanged();
+    private void RefreshStartCommand() => StartProcessingCommand.NotifyCanExecuteChanged();
 
-    private void UpdateStatusText() => BatchStatusText = BatchTotal == 0
+    private void UpdateBatchStatusText() => BatchStatusText = BatchTotal == 0
         ? Localize(StringTable.LazyString694(), StringTable.LazyString695())
         : Localize($"共 {BatchTotal} 个，成功 {BatchSuccess}，失败 {BatchFailed}",
             $"جەمئىي {BatchTotal}، مۇۋەپپەقىيەتلىك {BatchSuccess}، مەغلۇپ {BatchFailed}");
 
-    private void UpdateProgress(int processed)
+    private void UpdateBatchProgress(int processed)
     {
         if (BatchTotal == 0) return;
         BatchProgress = (double)processed / BatchTotal * 100;
@@ -500,7 +500,7 @@ public partial class VideoProcessViewModel : ObservableObject
             BatchFiles.Add(new BatchFileItem(path) { Status = BatchStatus.Pending, StatusText = Localize("等待处理", "بىر تەرەپ قىلىشنى كۈتۈۋاتىدۇ") });
         }
         OnPropertyChanged(nameof(BatchTotal));
-        UpdateStatusText();
+        UpdateBatchStatusText();
     }
 
     [RelayCommand]
