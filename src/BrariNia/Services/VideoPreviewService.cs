@@ -100,8 +100,7 @@ public sealed class VideoPreviewService : IDisposable
     {
         lock (sync)
         {
-            TimeSpan offset=this.positionOffset+(this.playClock?.Elapsed ?? TimeSpan.Zero);
-            this.positionOffset=offset;
+            this.positionOffset=this.positionOffset+(this.playClock?.Elapsed ?? TimeSpan.Zero);
             this.playClock?.Reset();
         }
         StopDecoder();
@@ -168,8 +167,8 @@ public sealed class VideoPreviewService : IDisposable
 
     private void StartDecoder(string path, TimeSpan from)
     {
-        string? dlDir=VideoProcessViewModel.FindToolPath();
-        if (dlDir==null)
+        string? toolPath=VideoProcessViewModel.FindToolPath();
+        if (toolPath==null)
         {
             Failed?.Invoke(StringTable.zH());
             return;
@@ -179,7 +178,7 @@ public sealed class VideoPreviewService : IDisposable
         int id=Interlocked.Increment(ref generation);
         ProcessStartInfo psiDec=new ProcessStartInfo
         {
-            FileName=dlDir,
+            FileName=toolPath,
             UseShellExecute=false,
             CreateNoWindow=true,
             RedirectStandardOutput=true,
@@ -230,7 +229,7 @@ public sealed class VideoPreviewService : IDisposable
 
         if (Duration<=TimeSpan.Zero)
         {
-            _=ProbeDurationAsync(dlDir, path, cts.Token, id);
+            _=ProbeDurationAsync(toolPath, path, cts.Token, id);
         }
 
         _=DrainStandardErrorAsync(dec, cts.Token);
@@ -291,7 +290,7 @@ public sealed class VideoPreviewService : IDisposable
 
     private async Task ReadFramesAsync(Process process, CancellationToken cancellationToken, int readerGeneration)
     {
-        int frameSize=1920*1080*3;
+        int frameSize=VirtualCameraOutputService.FrameBytes;
         byte[] buf=new byte[frameSize];
         try
         {

@@ -40,8 +40,8 @@ public partial class CameraAssistantView : UserControl
     private readonly object _videoFrameSync = new();
     private readonly object _cameraFrameSync = new();
     private readonly SemaphoreSlim _cameraPreviewChangeLock = new(1, 1);
-    private byte[] _latestVideoFrame = new byte[1080 * 1920 * 3];
-    private byte[] _latestCameraFrameBuffer = new byte[1080 * 1920 * 3];
+    private byte[] _latestVideoFrame = new byte[VirtualCameraOutputService.FrameBytes];
+    private byte[] _latestCameraFrameBuffer = new byte[VirtualCameraOutputService.FrameBytes];
     private BitmapSource? _latestCameraFrame;
     private bool _capturingPhoneFrame;
     private bool _suppressVideoAutoStart;
@@ -216,8 +216,7 @@ public partial class CameraAssistantView : UserControl
 
     private void UpdateCameraPreview()
     {
-        int request = Interlocked.Increment(ref _cameraPreviewChangeVersion);
-        _ = UpdateCameraPreviewAsync(request);
+        _ = UpdateCameraPreviewAsync(Interlocked.Increment(ref _cameraPreviewChangeVersion));
     }
 
     private async Task UpdateCameraPreviewAsync(int request)
@@ -277,8 +276,8 @@ public partial class CameraAssistantView : UserControl
             return;
         }
 
-        const int outputWidth = 1080;
-        const int outputHeight = 1920;
+        const int outputWidth = VirtualCameraOutputService.Width;
+        const int outputHeight = VirtualCameraOutputService.Height;
 
         try
         {
@@ -377,14 +376,14 @@ public partial class CameraAssistantView : UserControl
             lock (_cameraFrameSync)
             {
                 frame = BitmapSource.Create(
-                    1080,
-                    1920,
+                    VirtualCameraOutputService.Width,
+                    VirtualCameraOutputService.Height,
                     96,
                     96,
                     PixelFormats.Bgr24,
                     null,
                     _latestCameraFrameBuffer,
-                    1080 * 3);
+                    VirtualCameraOutputService.Width * 3);
             }
             frame.Freeze();
             _latestCameraFrame = frame;
@@ -465,14 +464,14 @@ public partial class CameraAssistantView : UserControl
             lock (_videoFrameSync)
             {
                 frame = BitmapSource.Create(
-                    1080,
-                    1920,
+                    VirtualCameraOutputService.Width,
+                    VirtualCameraOutputService.Height,
                     96,
                     96,
                     PixelFormats.Bgr24,
                     null,
                     _latestVideoFrame,
-                    1080 * 3);
+                    VirtualCameraOutputService.Width * 3);
             }
 
             frame.Freeze();
@@ -732,8 +731,7 @@ public partial class CameraAssistantView : UserControl
                 return;
             }
 
-            string base64 = dataUrl[(comma + 1)..];
-            byte[] imageBytes = Convert.FromBase64String(base64);
+            byte[] imageBytes = Convert.FromBase64String(dataUrl[(comma + 1)..]);
             byte[] frame = await Task.Run(() => DecodeOutputBgr24(
                 imageBytes,
                 captureWidth,
@@ -784,13 +782,13 @@ public partial class CameraAssistantView : UserControl
     }
 
     private static byte[] DecodeOutputBgr24(
-        byte[] jpeg,
+        byte[] encodedImage,
         int decodeWidth,
         int decodeHeight,
         int outputWidth,
         int outputHeight)
     {
-        using MemoryStream stream = new(jpeg, writable: false);
+        using MemoryStream stream = new(encodedImage, writable: false);
         BitmapImage image = new();
         image.BeginInit();
         image.CacheOption = BitmapCacheOption.OnLoad;
