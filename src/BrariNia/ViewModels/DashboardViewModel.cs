@@ -177,8 +177,7 @@ public partial class DashboardViewModel : ObservableObject, IDisposable
     {
         get
         {
-            var summary = $"输入 {InputDeviceCount} / 输出 {OutputDeviceCount}";
-            return Localize(summary, $"كىرگۈزۈش {InputDeviceCount} / چىقىرىش {OutputDeviceCount}");
+            return Localize($"输入 {InputDeviceCount} / 输出 {OutputDeviceCount}", $"كىرگۈزۈش {InputDeviceCount} / چىقىرىش {OutputDeviceCount}");
         }
     }
     public string MemberStatusTitle => Localize("会员权益", "ئەزالىق ھوقۇقلىرى");

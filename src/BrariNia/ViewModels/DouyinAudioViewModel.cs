@@ -154,8 +154,8 @@ public partial class DouyinAudioViewModel : ObservableObject, IDisposable
     public string OutputSignalNote => L(StringTable.Kh(), StringTable.KI());
     public string RefreshInputDeviceText => L(StringTable.hq(), StringTable.hR());
     public string RefreshInputDeviceTooltip => L(StringTable.Ki(), StringTable.KJ());
-    public string MicLevelText => FormatPercent(MicLevel);
-    public string OutputLevelText => FormatPercent(OutputLevel);
+    public string MicLevelText => FormatDecibels(MicLevel);
+    public string OutputLevelText => FormatDecibels(OutputLevel);
     public double MicScale => IsRunning ? 1.08 + MicLevel * 1.10 : 1.03 + MicLevel * 0.70;
     public double MicGlow => IsRunning ? 0.20 + MicLevel * 0.65 : 0.08 + MicLevel * 0.40;
     public double ButtonPulseOpacity => IsRunning
@@ -203,9 +203,8 @@ public partial class DouyinAudioViewModel : ObservableObject, IDisposable
         LoadSavedAlgorithm();
         RefreshInputDevices();
         LoadSavedInputDevice();
-        var appendLevel = new Action<float>(AppendLevel);
-        var appendOutputLevel = new Action<float>(value => AppendOutputLevel(value));
-        _audioBridge.PeakLevel += appendOutputLevel;
+        Action<float> appendLevel = AppendLevel;
+        _audioBridge.PeakLevel += AppendOutputLevel;
         _audioBridge.InputLevel += appendLevel;
         _inputMeter.PeakLevel += appendLevel;
         _microphoneMonitor.PresenceChanged += OnMicrophonePresenceChanged;
@@ -675,7 +674,7 @@ public partial class DouyinAudioViewModel : ObservableObject, IDisposable
         catch { }
     }
 
-    private static string FormatPercent(double value)
+    private static string FormatDecibels(double value)
     {
         if (value <= 0.001) return StringTable.Jn();
         var decibels = Math.Clamp(20 * Math.Log10(value), -60, 0);
