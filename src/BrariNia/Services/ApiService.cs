@@ -275,8 +275,7 @@ public partial class ApiService
                             Error = "服务器尚未启用云端音效库，请使用下方手动批量入库功能"
                         };
 
-                    var result = Deserialize<VideohaoAudioCatalogResult>(response, body);
-                    return result ?? new VideohaoAudioCatalogResult
+                    return Deserialize<VideohaoAudioCatalogResult>(response, body) ?? new VideohaoAudioCatalogResult
                     {
                         Success = false,
                         Error = "服务器响应为空"
@@ -430,8 +429,7 @@ public partial class ApiService
                     using var request = new HttpRequestMessage(HttpMethod.Post, $"{ApiBase}/api/auth/logout");
                     request.Content = new StringContent("{}", Encoding.UTF8, "application/json");
                     request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
-                    var bytes = Encoding.UTF8.GetBytes("{}");
-                    ApplyClientAuthHeaders(request, bytes);
+                    ApplyClientAuthHeaders(request, Encoding.UTF8.GetBytes("{}"));
                     request.Headers.Remove("X-DRADEREX-Client-Product");
                     request.Headers.TryAddWithoutValidation("X-DRADEREX-Client-Product", "client");
                     using var response = await _http.SendAsync(request);
