@@ -44,7 +44,7 @@ namespace BrariNia.Controls
 
         private readonly DispatcherTimer _phaseTimer;
         private readonly Stopwatch _phaseClock = new();
-        private double[] _lockedAudioLevels = Array.Empty<double>();
+        private double[] _levelHistory = Array.Empty<double>();
 
         public AudioWaveform()
         {
@@ -136,14 +136,14 @@ namespace BrariNia.Controls
         private void AnimatePhase(object? sender, EventArgs e)
         {
             var barCount = Math.Max(1, BarCount);
-            if (_lockedAudioLevels.Length != barCount)
+            if (_levelHistory.Length != barCount)
             {
-                _lockedAudioLevels = new double[barCount];
+                _levelHistory = new double[barCount];
             }
 
-            Array.Copy(_lockedAudioLevels, 1, _lockedAudioLevels, 0, barCount - 1);
+            Array.Copy(_levelHistory, 1, _levelHistory, 0, barCount - 1);
             var rawLevel = double.IsFinite(Level) ? Math.Clamp(Level, 0, 1) : 0;
-            _lockedAudioLevels[^1] = rawLevel < 0.001
+            _levelHistory[^1] = rawLevel < 0.001
                 ? 0
                 : Math.Clamp((20.0 * Math.Log10(rawLevel) + 60.0) / 60.0, 0, 1);
             InvalidateVisual();
@@ -163,7 +163,7 @@ namespace BrariNia.Controls
 
             for (var index = 0; index < barCount; index++)
             {
-                var audioLevel = index < _lockedAudioLevels.Length ? _lockedAudioLevels[index] : 0;
+                var audioLevel = index < _levelHistory.Length ? _levelHistory[index] : 0;
                 var personalityHeight = Math.Clamp(PersonalityHeights[index % PersonalityHeights.Length], minimumHeight, maximumHeight);
                 // 缓慢轻微起伏的呼吸波纹，有声时叠加实时音量幅度。
                 var motion = SystemParameters.ClientAreaAnimation

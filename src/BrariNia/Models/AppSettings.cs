@@ -12,20 +12,20 @@ public class AppSettings
     {
         get
         {
-            string text = (BackendHost ?? Localization.StringTable.cV()).Trim().TrimEnd('/');
-            if (text.StartsWith(Localization.StringTable.pd()) || text.StartsWith(Localization.StringTable.pD()))
+            string host = (BackendHost ?? Localization.StringTable.cV()).Trim().TrimEnd('/');
+            if (host.StartsWith(Localization.StringTable.pd()) || host.StartsWith(Localization.StringTable.pD()))
             {
-                return text;
+                return host;
             }
             if (BackendPort == 443)
             {
-                return Localization.StringTable.pD() + text;
+                return Localization.StringTable.pD() + host;
             }
             if (BackendPort == 80)
             {
-                return Localization.StringTable.pd() + text;
+                return Localization.StringTable.pd() + host;
             }
-            return $"{Localization.StringTable.pd()}{text}{Localization.StringTable.LazyString740()}{BackendPort}";
+            return $"{Localization.StringTable.pd()}{host}{Localization.StringTable.LazyString740()}{BackendPort}";
         }
     }
 

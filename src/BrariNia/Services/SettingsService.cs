@@ -13,7 +13,7 @@ public class SettingsService
     private const string DpapiPrefix = "DPAPI1:";
     private const string DpapiUserPrefix = "DPAPI2:";
     internal const string DefaultBackendHost = "backend.example";
-    private const int DefaultBackendPort = 443;
+    internal const int DefaultBackendPort = 443;
     private const int CryptProtectUiForbidden = 1;
     private static readonly string AppDataDir = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ExampleVendor");
@@ -31,7 +31,7 @@ public class SettingsService
     private readonly string _settingsFile;
     private readonly string _sessionFile;
     private readonly string _clientIdentityFile;
-    private bool _migratedSensitiveConfig;
+    private bool _hasLegacySensitiveConfig;
     private ClientIdentity? _clientIdentity;
 
     public AppSettings Settings { get; private set; } = new();
@@ -117,7 +117,7 @@ public class SettingsService
             if (File.Exists(_settingsFile))
             {
                 var json = File.ReadAllText(_settingsFile);
-                _migratedSensitiveConfig = json.Contains("draderex_session", StringComparison.OrdinalIgnoreCase)
+                _hasLegacySensitiveConfig = json.Contains("draderex_session", StringComparison.OrdinalIgnoreCase)
                     || json.Contains("draderex_user", StringComparison.OrdinalIgnoreCase);
                 Settings = JsonSerializer.Deserialize<AppSettings>(json, SettingsJsonOptions) ?? new();
             }
@@ -166,7 +166,7 @@ public class SettingsService
         Settings.BackendHost = migrated.Host;
         Settings.BackendPort = migrated.Port;
 
-        if (changed || _migratedSensitiveConfig)
+        if (changed || _hasLegacySensitiveConfig)
         {
             SaveSettings();
         }

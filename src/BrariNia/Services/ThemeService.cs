@@ -4,19 +4,19 @@ namespace BrariNia.Services;
 
 public static class ThemeService
 {
-    public static bool IsDark(string theme) => String.Equals(theme, String.Concat("da", "rk"), StringComparison.OrdinalIgnoreCase);
+    public static bool IsDark(string theme) => String.Equals(theme, "dark", StringComparison.OrdinalIgnoreCase);
 
     public static void ApplyTheme(string theme)
     {
         var merged = Application.Current.Resources.MergedDictionaries;
         // 移除旧主题资源
-        var old = merged.FirstOrDefault(m => m.Source?.OriginalString.Contains(String.Concat("Light", "Theme"), StringComparison.OrdinalIgnoreCase) == true
-                                          || m.Source?.OriginalString.Contains(String.Concat("Dark", "Theme"), StringComparison.OrdinalIgnoreCase) == true);
+        var old = merged.FirstOrDefault(m => m.Source?.OriginalString.Contains("LightTheme", StringComparison.OrdinalIgnoreCase) == true
+                                          || m.Source?.OriginalString.Contains("DarkTheme", StringComparison.OrdinalIgnoreCase) == true);
         var newTheme = new ResourceDictionary
         {
             Source = new Uri(IsDark(theme)
-                ? String.Concat("pack://application:,,,/Themes/Da", "rkTheme.xaml")
-                : String.Concat("pack://application:,,,/Themes/Lig", "htTheme.xaml"), UriKind.Absolute)
+                ? "pack://application:,,,/Themes/DarkTheme.xaml"
+                : "pack://application:,,,/Themes/LightTheme.xaml", UriKind.Absolute)
         };
         if (old != null)
         {

@@ -158,9 +158,9 @@ public partial class EnvironmentCheckViewModel : ObservableObject
             Set(StringTable.LazyString1086(), AudioDeviceHelper.RenderDeviceExists(StringTable.LazyString1086()) ? CheckState.Ok : CheckState.Error, DescribeAudioDriver(StringTable.LazyString2588()));
             Set(StringTable.LazyString1230(), AudioDeviceHelper.RenderDeviceExists(StringTable.LazyString1230()) ? CheckState.Ok : CheckState.Error, DescribeAudioDriver(StringTable.LazyString5924()));
             Set(StringTable.LazyString1232(), AudioDeviceHelper.RenderDeviceExists(StringTable.LazyString1232()) ? CheckState.Ok : CheckState.Error, DescribeAudioDriver(StringTable.LazyString5925()));
-            var latest = VideoProcessViewModel.FindToolPath();
-            Set(StringTable.LazyString1234(), latest != null ? CheckState.Ok : CheckState.Warning, latest != null
-                ? T(StringTable.LazyString5928() + latest, StringTable.LazyString5929() + latest)
+            var ffmpegPath = VideoProcessViewModel.FindToolPath();
+            Set(StringTable.LazyString1234(), ffmpegPath != null ? CheckState.Ok : CheckState.Warning, ffmpegPath != null
+                ? T(StringTable.LazyString5928() + ffmpegPath, StringTable.LazyString5929() + ffmpegPath)
                 : T(StringTable.LazyString5926(), StringTable.LazyString5927()));
             var vcamRegistered = VirtualCameraRepairService.IsRegistered(null);
             Set(StringTable.LazyString761(), vcamRegistered ? CheckState.Ok : CheckState.Warning, vcamRegistered

@@ -144,7 +144,7 @@ public partial class SettingsPageViewModel : ObservableObject
         _minimizeToTray = settings.Settings.MinimizeToTray;
         _autoStart = settings.Settings.AutoStart;
         _videoProcessingEnabled = settings.Settings.VideoProcessingEnabled;
-        _selectedLanguageIndex = NormalizeLanguage(settings.Settings.Language);
+        _selectedLanguageIndex = LanguageToIndex(settings.Settings.Language);
         _ffmpegStatus = LText("未检测", "تەكشۈرۈلمىدى");
         _virtualCableStatus = LText("未检测", "تەكشۈرۈلمىدى");
         _virtualCameraStatus = VirtualCameraRepairService.IsRegistered(null)
@@ -211,14 +211,14 @@ public partial class SettingsPageViewModel : ObservableObject
     {
         if (index is not (0 or 1))
             return;
-        var language = NormalizeLanguage(index);
+        var language = IndexToLanguage(index);
         if (string.Equals(_settings.Settings.Language, language, StringComparison.OrdinalIgnoreCase))
             return;
 
         LanguageSwitchService.ApplyLanguage(_settings, language);
     }
 
-    private static int NormalizeLanguage(string? language)
+    private static int LanguageToIndex(string? language)
     {
         return string.Equals(
             language,
@@ -228,7 +228,7 @@ public partial class SettingsPageViewModel : ObservableObject
             : 0;
     }
 
-    private static string NormalizeLanguage(int index)
+    private static string IndexToLanguage(int index)
     {
         return index switch
         {
@@ -353,7 +353,7 @@ public partial class SettingsPageViewModel : ObservableObject
     private void RestoreDefaultBackend()
     {
         BackendHost = Ui.DefaultBackendHost;
-        BackendPort = 443;
+        BackendPort = SettingsService.DefaultBackendPort;
         Save();
     }
 
@@ -483,7 +483,7 @@ public partial class SettingsPageViewModel : ObservableObject
 
     public void ApplyLanguage()
     {
-        var normalized = NormalizeLanguage(_settings.Settings.Language);
+        var normalized = LanguageToIndex(_settings.Settings.Language);
         if (_selectedLanguageIndex != normalized)
         {
             _selectedLanguageIndex = normalized;
