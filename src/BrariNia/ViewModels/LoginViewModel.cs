@@ -245,15 +245,15 @@ public partial class LoginViewModel : ObservableObject
     public System.Windows.FlowDirection LoginFlowDirection => _uyghurUi ? System.Windows.FlowDirection.RightToLeft : System.Windows.FlowDirection.LeftToRight;
     public System.Windows.Media.FontFamily LoginFontFamily => _uyghurUi ? LanguageSwitchService.UyghurFont : LanguageSwitchService.ChineseFont;
     public System.Windows.Media.FontFamily LoginBoldFontFamily => _uyghurUi ? LanguageSwitchService.UyghurBoldFont : LanguageSwitchService.ChineseFont;
-    public string BrandSubtitleText => BrariNia.Services.UpdateService.CurrentVersion + " " + T(BrariNia.Constants.AppStrings.AdminStudioHint, BrariNia.Constants.AppStrings.UyghurAdminStudioHint);
+    public string BrandSubtitleText => BrariNia.Services.UpdateService.CurrentVersion + " " + T(BrariNia.Constants.AppStrings.LiveOperationsWorkbench, BrariNia.Constants.AppStrings.UyghurLiveOperationsWorkbench);
     public string AudioServiceText => T(BrariNia.Constants.AppStrings.BuiltInAudioServiceComponent, BrariNia.Constants.AppStrings.UyghurBuiltInAudioServiceComponent);
     public string AudioServiceStatusText => T(BrariNia.Constants.AppStrings.Ready, BrariNia.Constants.AppStrings.UyghurReady);
-    public string DevicePathText => T(BrariNia.Constants.AppStrings.ProtocolHandlerComponent, BrariNia.Constants.AppStrings.UyghurProtocolHandlerComponent);
-    public string DevicePathStatusText => T(BrariNia.Constants.AppStrings.DefaultProtocol, BrariNia.Constants.AppStrings.UyghurDefaultProtocol);
-    public string ClientUpdateServiceText => T(BrariNia.Constants.AppStrings.UpdateManagerComponent, BrariNia.Constants.AppStrings.UyghurUpdateManagerComponent);
+    public string DevicePathText => T(BrariNia.Constants.AppStrings.DeviceChannel, BrariNia.Constants.AppStrings.UyghurDeviceChannel);
+    public string DevicePathStatusText => T(BrariNia.Constants.AppStrings.DefaultText, BrariNia.Constants.AppStrings.UyghurDefaultText);
+    public string ClientUpdateServiceText => T(BrariNia.Constants.AppStrings.ClientUpdate, BrariNia.Constants.AppStrings.UyghurClientUpdate);
     public string ClientUpdateStatusText => T(BrariNia.Constants.AppStrings.ClientUpdateStatus, BrariNia.Constants.AppStrings.UyghurClientUpdateStatus);
     public string AgreementJoinText => T(BrariNia.Constants.AppStrings.And, BrariNia.Constants.AppStrings.UyghurAnd);
-    public string LoginHeroTitle => T(BrariNia.Constants.AppStrings.InternetQuestionnaire, BrariNia.Constants.AppStrings.UyghurInternetQuestionnaire);
+    public string LoginHeroTitle => T(BrariNia.Constants.AppStrings.LiveAssistant, BrariNia.Constants.AppStrings.UyghurLiveAssistant);
     public string LoginHeroSubtitle => T(BrariNia.Constants.AppStrings.LoginHeroSubtitleLiveStyle, BrariNia.Constants.AppStrings.UyghurLoginHeroSubtitleLiveStyle);
     public string CodeLoginTabText => T(BrariNia.Constants.AppStrings.CodeLogin, BrariNia.Constants.AppStrings.UyghurCodeLogin);
     public string PasswordLoginTabText => T(BrariNia.Constants.AppStrings.PasswordLogin, BrariNia.Constants.AppStrings.UyghurPasswordLogin);
@@ -296,11 +296,11 @@ public partial class LoginViewModel : ObservableObject
     public string SideTitleText => T(BrariNia.Constants.AppStrings.WelcomeTitle, BrariNia.Constants.AppStrings.UyghurWelcomeTitle);
     public string SideSubtitleText => T(BrariNia.Constants.AppStrings.WelcomeSubtitle, BrariNia.Constants.AppStrings.UyghurWelcomeSubtitle);
     public string FeatureOneTitleText => T(BrariNia.Constants.AppStrings.LiveAssist, BrariNia.Constants.AppStrings.UyghurLiveAssist);
-    public string FeatureOneDescText => T(BrariNia.Constants.AppStrings.ContinuousQuestionnaireHints, BrariNia.Constants.AppStrings.UyghurContinuousQuestionnaireHints);
-    public string FeatureTwoTitleText => T(BrariNia.Constants.AppStrings.TimedExtraction, BrariNia.Constants.AppStrings.UyghurTimedExtraction);
-    public string FeatureTwoDescText => T(BrariNia.Constants.AppStrings.AutoDeliverBankNote, BrariNia.Constants.AppStrings.UyghurAutoDeliverBankNote);
+    public string FeatureOneDescText => T(BrariNia.Constants.AppStrings.LiveAssistDescription, BrariNia.Constants.AppStrings.UyghurLiveAssistDescription);
+    public string FeatureTwoTitleText => T(BrariNia.Constants.AppStrings.AudioVideoSwitch, BrariNia.Constants.AppStrings.UyghurAudioVideoSwitch);
+    public string FeatureTwoDescText => T(BrariNia.Constants.AppStrings.AudioVideoSwitchDescription, BrariNia.Constants.AppStrings.UyghurAudioVideoSwitchDescription);
     public string FeatureThreeTitleText => T(BrariNia.Constants.AppStrings.PushAndProtection, BrariNia.Constants.AppStrings.UyghurPushAndProtection);
-    public string FeatureThreeDescText => T(BrariNia.Constants.AppStrings.OwnerPushHint, BrariNia.Constants.AppStrings.UyghurOwnerPushHint);
+    public string FeatureThreeDescText => T(BrariNia.Constants.AppStrings.PushAndProtectionDescription, BrariNia.Constants.AppStrings.UyghurPushAndProtectionDescription);
 
     [RelayCommand]
     private void SwitchToLogin()
@@ -538,38 +538,38 @@ public partial class LoginViewModel : ObservableObject
             case BrariNia.Constants.AppErrorCodes.MaxDevicesReached:
             case BrariNia.Constants.AppErrorCodes.MaxActivationsReached:
                 return T(BrariNia.Constants.AppStrings.MaxBindingsReachedFriendly, BrariNia.Constants.AppStrings.UyghurMaxBindingsReachedFriendly);
-            case BrariNia.Constants.AppErrorCodes.LoginError1:
-                return T(BrariNia.Constants.AppStrings.LoginErrorMessage1, BrariNia.Constants.AppStrings.UyghurLoginErrorMessage1);
-            case BrariNia.Constants.AppErrorCodes.LoginError2:
-                return T(BrariNia.Constants.AppStrings.LoginErrorMessage2, BrariNia.Constants.AppStrings.UyghurLoginErrorMessage2);
-            case BrariNia.Constants.AppErrorCodes.LoginError3:
-                return T(BrariNia.Constants.AppStrings.LoginErrorMessage3, BrariNia.Constants.AppStrings.UyghurLoginErrorMessage3);
-            case BrariNia.Constants.AppErrorCodes.LoginError4:
-                return T(BrariNia.Constants.AppStrings.LoginErrorMessage4, BrariNia.Constants.AppStrings.UyghurLoginErrorMessage4);
-            case BrariNia.Constants.AppErrorCodes.LoginError5:
-                return T(BrariNia.Constants.AppStrings.LoginErrorMessage5, BrariNia.Constants.AppStrings.UyghurLoginErrorMessage5);
-            case BrariNia.Constants.AppErrorCodes.LoginError6:
-                return T(BrariNia.Constants.AppStrings.LoginErrorMessage6, BrariNia.Constants.AppStrings.UyghurLoginErrorMessage6);
-            case BrariNia.Constants.AppErrorCodes.LoginError7:
-                return T(BrariNia.Constants.AppStrings.LoginErrorMessage7, BrariNia.Constants.AppStrings.UyghurLoginErrorMessage7);
-            case BrariNia.Constants.AppErrorCodes.LoginError8:
-                return T(BrariNia.Constants.AppStrings.LoginErrorMessage8, BrariNia.Constants.AppStrings.UyghurLoginErrorMessage8);
-            case BrariNia.Constants.AppErrorCodes.LoginError9:
-                return T(BrariNia.Constants.AppStrings.LoginErrorMessage9, BrariNia.Constants.AppStrings.UyghurLoginErrorMessage9);
+            case BrariNia.Constants.AppErrorCodes.InvalidPassword:
+                return T(BrariNia.Constants.AppStrings.InvalidPasswordMessage, BrariNia.Constants.AppStrings.UyghurInvalidPasswordMessage);
+            case BrariNia.Constants.AppErrorCodes.InvalidSmsCode:
+                return T(BrariNia.Constants.AppStrings.InvalidSmsCodeMessage, BrariNia.Constants.AppStrings.UyghurInvalidSmsCodeMessage);
+            case BrariNia.Constants.AppErrorCodes.SmsCodeExpired:
+                return T(BrariNia.Constants.AppStrings.SmsCodeExpiredMessage, BrariNia.Constants.AppStrings.UyghurSmsCodeExpiredMessage);
+            case BrariNia.Constants.AppErrorCodes.DeviceConflict:
+                return T(BrariNia.Constants.AppStrings.DeviceConflictMessage, BrariNia.Constants.AppStrings.UyghurDeviceConflictMessage);
+            case BrariNia.Constants.AppErrorCodes.TooManyAttempts:
+                return T(BrariNia.Constants.AppStrings.TooManyAttemptsMessage, BrariNia.Constants.AppStrings.UyghurTooManyAttemptsMessage);
+            case BrariNia.Constants.AppErrorCodes.ClientVersionTooLow:
+                return T(BrariNia.Constants.AppStrings.ClientVersionTooLowMessage, BrariNia.Constants.AppStrings.UyghurClientVersionTooLowMessage);
+            case BrariNia.Constants.AppErrorCodes.AccountDisabled:
+                return T(BrariNia.Constants.AppStrings.AccountDisabledMessage, BrariNia.Constants.AppStrings.UyghurAccountDisabledMessage);
+            case BrariNia.Constants.AppErrorCodes.AccountBanned:
+                return T(BrariNia.Constants.AppStrings.AccountBannedMessage, BrariNia.Constants.AppStrings.UyghurAccountBannedMessage);
+            case BrariNia.Constants.AppErrorCodes.TokenInvalid:
+                return T(BrariNia.Constants.AppStrings.TokenInvalidMessage, BrariNia.Constants.AppStrings.UyghurTokenInvalidMessage);
             case BrariNia.Constants.AppErrorCodes.PhoneNotRegistered:
-                return T(BrariNia.Constants.AppStrings.LoginErrorMessage10, BrariNia.Constants.AppStrings.UyghurLoginErrorMessage10);
-            case BrariNia.Constants.AppErrorCodes.LoginError11:
-                return T(BrariNia.Constants.AppStrings.LoginErrorMessage11, BrariNia.Constants.AppStrings.UyghurLoginErrorMessage11);
-            case BrariNia.Constants.AppErrorCodes.LoginError12:
-                return T(BrariNia.Constants.AppStrings.LoginErrorMessage12, BrariNia.Constants.AppStrings.UyghurLoginErrorMessage12);
-            case BrariNia.Constants.AppErrorCodes.LoginError13:
-                return T(BrariNia.Constants.AppStrings.LoginErrorMessage13, BrariNia.Constants.AppStrings.UyghurLoginErrorMessage13);
+                return T(BrariNia.Constants.AppStrings.PhoneNotRegisteredMessage, BrariNia.Constants.AppStrings.UyghurPhoneNotRegisteredMessage);
+            case BrariNia.Constants.AppErrorCodes.PasswordNotSet:
+                return T(BrariNia.Constants.AppStrings.PasswordNotSetMessage, BrariNia.Constants.AppStrings.UyghurPasswordNotSetMessage);
+            case BrariNia.Constants.AppErrorCodes.PhoneAlreadyRegistered:
+                return T(BrariNia.Constants.AppStrings.PhoneAlreadyRegisteredMessage, BrariNia.Constants.AppStrings.UyghurPhoneAlreadyRegisteredMessage);
+            case BrariNia.Constants.AppErrorCodes.InvalidPhone:
+                return T(BrariNia.Constants.AppStrings.InvalidPhoneMessage, BrariNia.Constants.AppStrings.UyghurInvalidPhoneMessage);
             case BrariNia.Constants.AppErrorCodes.NotRegistered:
-                return T(BrariNia.Constants.AppStrings.LoginErrorMessage14, BrariNia.Constants.AppStrings.UyghurLoginErrorMessage14);
-            case BrariNia.Constants.AppErrorCodes.LoginError15:
-                return T(BrariNia.Constants.AppStrings.LoginErrorMessage15, BrariNia.Constants.AppStrings.UyghurLoginErrorMessage15);
-            case BrariNia.Constants.AppErrorCodes.LoginError16:
-                return T(BrariNia.Constants.AppStrings.LoginErrorMessage16, BrariNia.Constants.AppStrings.UyghurLoginErrorMessage16);
+                return T(BrariNia.Constants.AppStrings.NotRegisteredMessage, BrariNia.Constants.AppStrings.UyghurNotRegisteredMessage);
+            case BrariNia.Constants.AppErrorCodes.SignatureInvalid:
+                return T(BrariNia.Constants.AppStrings.SignatureInvalidMessage, BrariNia.Constants.AppStrings.UyghurSignatureInvalidMessage);
+            case BrariNia.Constants.AppErrorCodes.RegistrationClosed:
+                return T(BrariNia.Constants.AppStrings.RegistrationClosedMessage, BrariNia.Constants.AppStrings.UyghurRegistrationClosedMessage);
         }
 
         if (string.IsNullOrWhiteSpace(backendMessage)) return T(fallbackChinese, fallbackUyghur);
@@ -581,7 +581,7 @@ public partial class LoginViewModel : ObservableObject
         }
         if (backendMessage.Contains(BrariNia.Constants.AppStrings.Phone) || backendMessage.Contains(BrariNia.Constants.AppStrings.PhoneKeyword) || backendMessage.Contains(BrariNia.Constants.AppStrings.PhoneKeywordEn, StringComparison.OrdinalIgnoreCase))
         {
-            return T(BrariNia.Constants.AppStrings.LoginErrorMessage17, BrariNia.Constants.AppStrings.UyghurLoginErrorMessage17);
+            return T(BrariNia.Constants.AppStrings.PhoneInvalidOrNotRegisteredMessage, BrariNia.Constants.AppStrings.UyghurPhoneInvalidOrNotRegisteredMessage);
         }
         if (backendMessage.Contains(BrariNia.Constants.AppStrings.SmsCode) || backendMessage.Contains(BrariNia.Constants.AppStrings.VerifyCodeError) || backendMessage.Contains(BrariNia.Constants.AppStrings.CodeLoginMethod, StringComparison.OrdinalIgnoreCase))
         {
@@ -593,15 +593,15 @@ public partial class LoginViewModel : ObservableObject
         }
         if (backendMessage.Contains(BrariNia.Constants.AppStrings.DisabledKeyword) || backendMessage.Contains(BrariNia.Constants.AppStrings.DisabledKeywordAlt) || backendMessage.Contains(BrariNia.Constants.AppStrings.Banned))
         {
-            return T(BrariNia.Constants.AppStrings.LoginErrorMessage14, BrariNia.Constants.AppStrings.UyghurLoginErrorMessage14);
+            return T(BrariNia.Constants.AppStrings.NotRegisteredMessage, BrariNia.Constants.AppStrings.UyghurNotRegisteredMessage);
         }
         if (backendMessage.Contains(BrariNia.Constants.AppStrings.AccountNotFound) || backendMessage.Contains(BrariNia.Constants.AppStrings.NotFoundKeywordAlt) || backendMessage.Contains(BrariNia.Constants.AppStrings.NotExistAlt))
         {
-            return T(BrariNia.Constants.AppStrings.LoginErrorMessage7, BrariNia.Constants.AppStrings.UyghurLoginErrorMessage7);
+            return T(BrariNia.Constants.AppStrings.AccountDisabledMessage, BrariNia.Constants.AppStrings.UyghurAccountDisabledMessage);
         }
         if (backendMessage.Contains(BrariNia.Constants.AppStrings.NotRegistered) || backendMessage.Contains(BrariNia.Constants.AppStrings.NotFoundKeyword))
         {
-            return T(BrariNia.Constants.AppStrings.LoginErrorMessage9Alt, BrariNia.Constants.AppStrings.UyghurLoginErrorMessage9);
+            return T(BrariNia.Constants.AppStrings.NotRegisteredRegisterFirstMessage, BrariNia.Constants.AppStrings.UyghurTokenInvalidMessage);
         }
         if (backendMessage.Contains(BrariNia.Constants.AppStrings.TooFrequent) || backendMessage.Contains(BrariNia.Constants.AppStrings.TooFrequentShort))
         {
@@ -1006,7 +1006,7 @@ public partial class LoginViewModel : ObservableObject
 
     private bool ShouldStartRegisterFromSmsLogin(string? code, string backendMessage)
     {
-        var combined = (code + BrariNia.Constants.AppStrings.RegisterFailed + backendMessage).Trim();
+        var combined = (code + BrariNia.Constants.AppStrings.CodeMessageSeparator + backendMessage).Trim();
         if (string.IsNullOrWhiteSpace(combined)) return false;
         return combined.Contains(BrariNia.Constants.AppErrorCodes.PhoneNotRegistered, StringComparison.OrdinalIgnoreCase)
             || combined.Contains(BrariNia.Constants.AppErrorCodes.AccountNotFound, StringComparison.OrdinalIgnoreCase)
