@@ -232,7 +232,7 @@ public static class StringTable
     public static string EffectBlockTooShort() => "音效处理块长度须为 512";
     public static string xC() => "count";
 
-    // 音频引擎：启动失败的阶段说明（ErrorFormatter），中文 / 维吾尔文
+    // 音频引擎：启动失败的阶段说明（StartupException），中文 / 维吾尔文
     public static string StartStageGeneric() => "音频启动失败：";
     public static string StartStageGenericUg() => "ئاۋاز قوزغىتىش مەغلۇپ بولدى: ";
     public static string StartStageDevice() => "虚拟声卡不可用：";

@@ -126,20 +126,20 @@ public class AudioEngineTests
     [Fact]
     public void StartupFailure_KeepsTheEngineStageWhenThePageWrapsItAgain()
     {
-        Exception thrown = ErrorFormatter.Create(new InvalidOperationException(StringTable.abG()), Grade.Value1);
+        Exception thrown = StartupException.Create(new InvalidOperationException(StringTable.abG()), Grade.Device);
 
-        var diagnostic = ErrorFormatter.Describe(thrown, Grade.Value0);
+        var diagnostic = StartupException.Create(thrown, Grade.Unspecified);
         Assert.Same(thrown, diagnostic);
-        Assert.Equal(Grade.Value1, diagnostic.Stage);
+        Assert.Equal(Grade.Device, diagnostic.Stage);
         Assert.Equal(StringTable.StartStageDevice() + StringTable.abG(), diagnostic.ToDisplayString(false));
-        Assert.Equal(StringTable.StartStageDeviceUg() + StringTable.abG(), diagnostic.A(true));
+        Assert.Equal(StringTable.StartStageDeviceUg() + StringTable.abG(), diagnostic.ToDisplayString(true));
 
-        var fresh = ErrorFormatter.Analyze(new FileNotFoundException(StringTable.AiLibraryMissing()), Grade.Value2);
-        Assert.Equal(Grade.Value2, fresh.Stage);
-        Assert.Equal(StringTable.StartStageEngine() + StringTable.AiLibraryMissing(), fresh.Localized(false));
+        var fresh = StartupException.Create(new FileNotFoundException(StringTable.AiLibraryMissing()), Grade.Engine);
+        Assert.Equal(Grade.Engine, fresh.Stage);
+        Assert.Equal(StringTable.StartStageEngine() + StringTable.AiLibraryMissing(), fresh.ToDisplayString(false));
 
         AppLog.Error(StringTable.aAn(), diagnostic);
-        Assert.Contains($"[ERROR] [{StringTable.aAn()}] {typeof(ErrorFormatter).FullName}: {diagnostic.Message}", File.ReadAllText(AppLog.LogPath));
+        Assert.Contains($"[ERROR] [{StringTable.aAn()}] {typeof(StartupException).FullName}: {diagnostic.Message}", File.ReadAllText(AppLog.LogPath));
     }
 
     [Theory]
@@ -148,10 +148,10 @@ public class AudioEngineTests
     public void LevelMeter_ConvertsTheRelayBufferPadsUnderRunsAndHoldsBackAfterRecovery(int value)
     {
         var choice = (Choice)value;
-        int rate = choice == Choice.Value1 ? 48000 : 44100;
-        var format = choice == Choice.Value1 ? WaveFormat.CreateIeeeFloatWaveFormat(rate, 1) : new WaveFormat(rate, 16, 1);
+        int rate = choice == Choice.HighFidelity ? 48000 : 44100;
+        var format = choice == Choice.HighFidelity ? WaveFormat.CreateIeeeFloatWaveFormat(rate, 1) : new WaveFormat(rate, 16, 1);
         var buffer = new BufferedWaveProvider(format) { BufferLength = rate * format.BlockAlign, ReadFully = false };
-        byte[] half = choice == Choice.Value1 ? BitConverter.GetBytes(0.5f) : BitConverter.GetBytes((short)16384);
+        byte[] half = choice == Choice.HighFidelity ? BitConverter.GetBytes(0.5f) : BitConverter.GetBytes((short)16384);
         void Add(int samples) => buffer.AddSamples(Enumerable.Repeat(half, samples).SelectMany(x => x).ToArray(), 0, samples * half.Length);
 
         var meter = new LevelMeterProvider(buffer, rate, choice, new object());

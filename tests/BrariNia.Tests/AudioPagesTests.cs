@@ -69,7 +69,7 @@ public class AudioPagesTests
     [Fact]
     public void RelayOutputMeter_CountsAnOutputThatNeverReadAsStalled()
     {
-        var meter = new LevelMeterProvider(new BufferedWaveProvider(new WaveFormat(44100, 16, 1)), 44100, Choice.Value0, new object());
+        var meter = new LevelMeterProvider(new BufferedWaveProvider(new WaveFormat(44100, 16, 1)), 44100, Choice.Compatible, new object());
 
         Assert.Equal(long.MaxValue, meter.MillisecondsSinceLastRead);
     }

@@ -99,14 +99,14 @@ public sealed class VirtualCableBridge : IAudioMonitor
     {
         if (_running) return;
 
-        Grade lastState = Grade.Value1;
+        Grade lastState = Grade.Device;
         try
         {
             StartCore(deviceNumber, bgmOnly, state => lastState = state);
         }
         catch (Exception ex)
         {
-            ErrorFormatter error = ErrorFormatter.Create(ex, lastState);
+            StartupException error = StartupException.Create(ex, lastState);
             AppLog.Write(StringTable.CableBridgeTag(), error);
             try { Stop(); } catch { }
             throw error;
@@ -148,7 +148,7 @@ public sealed class VirtualCableBridge : IAudioMonitor
         int peakBufferedBytes = 0;
         DateTime lastReport = DateTime.Now;
 
-        var recorder = new AudioRecorder(new AudioRecorderOptions
+        var recorder = new AudioRecorder(new RecorderOptions
         {
             CanonicalSampleRate = sampleRate,
             TargetSampleRate = sampleRate,
@@ -173,7 +173,7 @@ public sealed class VirtualCableBridge : IAudioMonitor
             }
             else
             {
-                reportState(Grade.Value3);
+                reportState(Grade.Capture);
                 _recorder.Start();
                 RaiseLog(StringTable.LazyString517());
             }
@@ -181,7 +181,7 @@ public sealed class VirtualCableBridge : IAudioMonitor
             AppLog.Write(
                 StringTable.CableBridgeTag(),
                 $"{StringTable.LookupString3965()}{_recorder?.FormatInfo?.Describe() ?? StringTable.LookupString3966()}{StringTable.DeviceSeparator()}{deviceName}{StringTable.LookupString3967()}");
-            reportState(Grade.Value2);
+            reportState(Grade.Engine);
 
             _bgmProvider = new BgmSampleProvider(buffer, sampleRate, RaiseLog, bufferLock, null, 0f, 2);
             _bgmProvider.SetEnabled(_bgmEnabled, _bgmVolume);
@@ -199,7 +199,7 @@ public sealed class VirtualCableBridge : IAudioMonitor
             _player.RecoveryFailed += OnRecoveryFailed;
             _bgmProvider.OutputLevel += level => PeakLevel?.Invoke(level);
 
-            reportState(Grade.Value4);
+            reportState(Grade.Output);
             _player.Start();
             StartWatchdog(_player, _bgmProvider);
             CableStateChanged?.Invoke(StringTable.CableStateActive());

@@ -546,7 +546,7 @@ public partial class DashboardViewModel : ObservableObject, IDisposable
         _meterTimer = new System.Timers.Timer(120) { AutoReset = true };
         _meterTimer.Elapsed += (_, _) =>
         {
-            var engine = AudioEngineProvider.Instance.A();
+            var engine = AudioEngineProvider.Instance.GetSnapshot();
             try
             {
                 Application.Current?.Dispatcher.BeginInvoke(() =>

@@ -35,7 +35,7 @@ public partial class DouyinAudioViewModel : ObservableObject, IDisposable
     [NotifyPropertyChangedFor(nameof(IsV1))]
     [NotifyPropertyChangedFor(nameof(IsV2))]
     [NotifyPropertyChangedFor(nameof(MicLevelText))]
-    private Choice _selectedAlgorithm = Choice.Value0;
+    private Choice _selectedAlgorithm = Choice.Compatible;
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(SelectedInputDeviceText))]
     [NotifyPropertyChangedFor(nameof(InputDeviceSummary))]
@@ -83,8 +83,8 @@ public partial class DouyinAudioViewModel : ObservableObject, IDisposable
     private bool _disposed;
     private bool _savedInputDeviceLoaded;
 
-    public bool IsV1 => SelectedAlgorithm == Choice.Value0;
-    public bool IsV2 => SelectedAlgorithm == Choice.Value1;
+    public bool IsV1 => SelectedAlgorithm == Choice.Compatible;
+    public bool IsV2 => SelectedAlgorithm == Choice.HighFidelity;
     public string DouyinFlowDirection => _isUyghur ? StringTable.Dq() : StringTable.DQ();
     public int WorkspaceColumn => _isUyghur ? 2 : 0;
     public int MonitorColumn => _isUyghur ? 0 : 2;
@@ -296,7 +296,7 @@ public partial class DouyinAudioViewModel : ObservableObject, IDisposable
         }
         catch (Exception ex)
         {
-            var diagnostic = ErrorFormatter.Describe(ex, Grade.Value0);
+            var diagnostic = StartupException.Create(ex, Grade.Unspecified);
             AppLog.Error(StringTable.aAn(), diagnostic);
             var displayMessage = diagnostic.ToDisplayString(_isUyghur);
             Dispatch(() =>
@@ -307,17 +307,17 @@ public partial class DouyinAudioViewModel : ObservableObject, IDisposable
             IsRunning = false;
             ShowTips = true;
             StatusText = L(StringTable.aEU(), StringTable.aEu()) + displayMessage;
-            if (diagnostic.Stage == Grade.Value1)
+            if (diagnostic.Stage == Grade.Device)
                 await EnsureBlackholeRunningAsync();
         }
         finally { IsLoading = false; }
     }
 
     [RelayCommand]
-    private void SelectV1() { if (IsRunning) return; SelectedAlgorithm = Choice.Value0; SaveSelectedAlgorithm(); }
+    private void SelectV1() { if (IsRunning) return; SelectedAlgorithm = Choice.Compatible; SaveSelectedAlgorithm(); }
 
     [RelayCommand]
-    private void SelectV2() { if (IsRunning) return; SelectedAlgorithm = Choice.Value1; SaveSelectedAlgorithm(); }
+    private void SelectV2() { if (IsRunning) return; SelectedAlgorithm = Choice.HighFidelity; SaveSelectedAlgorithm(); }
 
     private void LoadSavedAlgorithm()
     {
@@ -327,10 +327,10 @@ public partial class DouyinAudioViewModel : ObservableObject, IDisposable
             var savedAlgorithm = key?.GetValue(StringTable.KV()) as string;
             var migrated = string.Equals(key?.GetValue(StringTable.Kv()) as string, StringTable.KW(), StringComparison.OrdinalIgnoreCase);
             SelectedAlgorithm = migrated
-                ? (string.Equals(savedAlgorithm, StringTable.LazyString597(), StringComparison.OrdinalIgnoreCase) ? Choice.Value1 : Choice.Value0)
-                : (string.Equals(savedAlgorithm, StringTable.LazyString598(), StringComparison.OrdinalIgnoreCase) ? Choice.Value1 : Choice.Value0);
+                ? (string.Equals(savedAlgorithm, StringTable.LazyString597(), StringComparison.OrdinalIgnoreCase) ? Choice.HighFidelity : Choice.Compatible)
+                : (string.Equals(savedAlgorithm, StringTable.LazyString598(), StringComparison.OrdinalIgnoreCase) ? Choice.HighFidelity : Choice.Compatible);
         }
-        catch { SelectedAlgorithm = Choice.Value0; }
+        catch { SelectedAlgorithm = Choice.Compatible; }
     }
 
     private void SaveSelectedAlgorithm()

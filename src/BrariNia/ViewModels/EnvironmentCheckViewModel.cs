@@ -146,9 +146,9 @@ public partial class EnvironmentCheckViewModel : ObservableObject
             }
             catch (Exception ex)
             {
-                var analysis = ErrorFormatter.Analyze(ex, Grade.Value2);
+                var analysis = StartupException.Create(ex, Grade.Engine);
                 AppLog.Warn(StringTable.LazyString5438(), analysis);
-                Set(StringTable.LazyString1182(), CheckState.Error, analysis.Localized(_isUyghur));
+                Set(StringTable.LazyString1182(), CheckState.Error, analysis.ToDisplayString(_isUyghur));
             }
             var inputs = AudioDeviceHelper.EnumerateWaveInNames().ToList();
             var hasRender = AudioDeviceHelper.HasRenderDevice();
@@ -266,7 +266,7 @@ public partial class EnvironmentCheckViewModel : ObservableObject
                 var driverSource = card == StringTable.LazyString5925() ? StringTable.LazyString820() : card == StringTable.LazyString5924()
                     ? StringTable.LazyString609()
                     : StringTable.LazyString816();
-                await DriverInstaller.InstallAsync(card, driverName, driverSource, _isUyghur);
+                await DriverInstaller.EnsureCableInstalledAsync(card, driverName, driverSource, _isUyghur);
             }
             else if (item.Key == StringTable.LazyString1234()) {
                 var folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, StringTable.LazyString1234(), StringTable.LazyString1611());

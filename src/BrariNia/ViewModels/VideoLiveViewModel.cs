@@ -104,16 +104,16 @@ public partial class VideoLiveViewModel : ObservableObject, IDisposable
     public string InvertedReferenceLabel => L("差分输出", "پەرقلىك چىقىرىش");
     public string OutputModeDescription => SelectedOutputMode switch
     {
-        Level.Value0 => StereoSamePhaseLabel,
-        Level.Value1 => LeftOnlyLabel,
-        Level.Value2 => RightOnlyLabel,
+        Level.SamePhase => StereoSamePhaseLabel,
+        Level.LeftOnly => LeftOnlyLabel,
+        Level.RightOnly => RightOnlyLabel,
         _ => InvertedReferenceLabel
     };
     public string OutputModeDetail => SelectedOutputMode switch
     {
-        Level.Value0 => L("左右声道对齐，适合单声道设备读取", "سول-ئوڭ كانالنى تەڭشەيدۇ، بىر كانال ئۈسكۈنىگە ماس"),
-        Level.Value1 => L("右声道静音，用于单声道输入校验", "ئوڭ كانال جىم، بىر كانال كىرگۈزۈش تەكشۈرۈشى ئۈچۈن"),
-        Level.Value2 => L("左声道静音，用于单声道输入校验", "سول كانال جىم، بىر كانال كىرگۈزۈش تەكشۈرۈشى ئۈچۈن"),
+        Level.SamePhase => L("左右声道对齐，适合单声道设备读取", "سول-ئوڭ كانالنى تەڭشەيدۇ، بىر كانال ئۈسكۈنىگە ماس"),
+        Level.LeftOnly => L("右声道静音，用于单声道输入校验", "ئوڭ كانال جىم، بىر كانال كىرگۈزۈش تەكشۈرۈشى ئۈچۈن"),
+        Level.RightOnly => L("左声道静音，用于单声道输入校验", "سول كانال جىم، بىر كانال كىرگۈزۈش تەكشۈرۈشى ئۈچۈن"),
         _ => L("右声道取当前输出的反相", "ئوڭ كانالدا نۆۋەتتىكى چىقىرىشنىڭ تەتۈر قىممىتى")
     };
     public string OutputSignalNote => L("当前输出为" + OutputModeDescription, "نۆۋەتتىكى چىقىرىش:" + OutputModeDescription);
@@ -490,7 +490,7 @@ public partial class VideoLiveViewModel : ObservableObject, IDisposable
             {
                 StatusText = L("请先按步骤安装声卡设备", "ئاۋال باسقۇچ بويىچە ئاۋاز كارتىسى ئۈسكۈنىسىنى ئورنىتىڭ");
                 Log(StringTable.aEr() + StatusText);
-                if (!await DriverInstaller.A(StringTable.aey(), "视屏号商品导播", "تەشۋىقات سىنى تاۋار دەسمەلەش", uyghurLanguage))
+                if (!await DriverInstaller.EnsureCableInstalledAsync(StringTable.aey(), "视屏号商品导播", "تەشۋىقات سىنى تاۋار دەسمەلەش", uyghurLanguage))
                 {
                     StatusText = L(StringTable.agb(), StringTable.agC());
                     return;
@@ -937,7 +937,7 @@ public partial class VideoLiveViewModel : ObservableObject, IDisposable
         AudioDiagnosticText = text;
     }
 
-    private string FriendlyError(Exception ex) => ErrorFormatter.A(ex, Grade.Value0).A(uyghurLanguage);
+    private string FriendlyError(Exception ex) => StartupException.Create(ex, Grade.Unspecified).ToDisplayString(uyghurLanguage);
 
     private void ResetAudioStatus()
     {
@@ -1259,26 +1259,26 @@ public partial class VideoLiveViewModel : ObservableObject, IDisposable
 
     public bool IsStereoSamePhase
     {
-        get => SelectedOutputMode == Level.Value0;
-        set { if (value) SelectedOutputMode = Level.Value0; }
+        get => SelectedOutputMode == Level.SamePhase;
+        set { if (value) SelectedOutputMode = Level.SamePhase; }
     }
     public bool IsLeftOnly
     {
-        get => SelectedOutputMode == Level.Value1;
-        set { if (value) SelectedOutputMode = Level.Value1; }
+        get => SelectedOutputMode == Level.LeftOnly;
+        set { if (value) SelectedOutputMode = Level.LeftOnly; }
     }
     public bool IsRightOnly
     {
-        get => SelectedOutputMode == Level.Value2;
-        set { if (value) SelectedOutputMode = Level.Value2; }
+        get => SelectedOutputMode == Level.RightOnly;
+        set { if (value) SelectedOutputMode = Level.RightOnly; }
     }
     public bool IsInvertedReference
     {
-        get => SelectedOutputMode == Level.Value3;
-        set { if (value) SelectedOutputMode = Level.Value3; }
+        get => SelectedOutputMode == Level.InvertedReference;
+        set { if (value) SelectedOutputMode = Level.InvertedReference; }
     }
 
-    partial void OnIsRunningChanged(bool value) => AudioEngineProvider.Instance.A(AudioRunId, value);
+    partial void OnIsRunningChanged(bool value) => AudioEngineProvider.Instance.SetToggleRunning(AudioRunId, value);
     partial void OnMediaVolumeChanged(double value)
     {
         if (suppressBgmPersistence) return;
@@ -1338,7 +1338,7 @@ public partial class VideoLiveViewModel : ObservableObject, IDisposable
     {
         isDisposed = true;
         liveAudioDownloadCts?.Cancel();
-        AudioEngineProvider.Instance.A(AudioRunId, false);
+        AudioEngineProvider.Instance.SetToggleRunning(AudioRunId, false);
         authService.StopUsageAsync(AudioRunId);
         StopElapsedTimer();
         presenceMonitor.Dispose();
@@ -1363,7 +1363,7 @@ public partial class VideoLiveViewModel : ObservableObject, IDisposable
 
     private void HandleMicrophoneLevel(float level)
     {
-        AudioEngineProvider.Instance.A(AudioRunId, level);
+        AudioEngineProvider.Instance.PublishInputLevel(AudioRunId, level);
         if (level > 0.01f) lastInputSignalAt = DateTime.UtcNow;
         if (level >= 0.98f) lastClipAt = DateTime.UtcNow;
         QueueLevel(level, true);
@@ -1371,7 +1371,7 @@ public partial class VideoLiveViewModel : ObservableObject, IDisposable
 
     private void HandleOutputLevel(float level)
     {
-        AudioEngineProvider.Instance.a(AudioRunId, level);
+        AudioEngineProvider.Instance.PublishOutputLevel(AudioRunId, level);
         if (level > 0.01f) lastOutputSignalAt = DateTime.UtcNow;
         QueueLevel(level, false);
     }

@@ -1,5 +1,3 @@
-global using AppLogger = App.Audio.AppLog;
-
 using System.IO;
 using System.Text;
 
@@ -15,8 +13,6 @@ internal static class AppLog
 
     public static string LogPath { get; } = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BrariNia", "logs", "app.log");
-
-    public static void A(string category, object? message) => Append("INFO", category, message);
 
     public static void Write(string category, object? message) => Append("INFO", category, message);
 

@@ -5,7 +5,7 @@ public readonly record struct AudioEngineSnapshot(float InputLevel, float Output
 
 /// <summary>
 /// 两个音频页面（抖音音频中转、视频号导播）按各自的引擎 id 发布运行状态与电平，
-/// 首页监控表用 <see cref="A()"/> 读取汇总：超过 500 ms 没有更新的电平按 0 计，输出电平只算运行中的页面。
+/// 首页监控表用 <see cref="GetSnapshot()"/> 读取汇总：超过 500 ms 没有更新的电平按 0 计，输出电平只算运行中的页面。
 /// </summary>
 public sealed class AudioEngineProvider
 {
@@ -30,13 +30,7 @@ public sealed class AudioEngineProvider
         lock (sources) Get(id).Output = (level, Environment.TickCount64);
     }
 
-    public void A(string id, bool isRunning) => SetToggleRunning(id, isRunning);
-
-    public void A(string id, float level) => PublishInputLevel(id, level);
-
-    public void a(string id, float level) => PublishOutputLevel(id, level);
-
-    public AudioEngineSnapshot A()
+    public AudioEngineSnapshot GetSnapshot()
     {
         long now = Environment.TickCount64;
         float Fresh((float Level, long At) value) => now - value.At <= StaleMilliseconds ? Math.Clamp(value.Level, 0f, 1f) : 0f;

@@ -4,43 +4,43 @@ namespace App.Audio;
 public enum Choice
 {
     /// <summary>兼容模式（V1）：44.1 kHz 16 位单声道，自动增益。</summary>
-    Value0 = 0,
+    Compatible = 0,
 
     /// <summary>高保真模式（V2）：48 kHz 32 位浮点单声道，低延迟。</summary>
-    Value1 = 1
+    HighFidelity = 1
 }
 
 /// <summary>音频启动所处的阶段；启动失败时随异常一起交给页面。</summary>
 public enum Grade
 {
     /// <summary>未细分（调用方的默认值）。</summary>
-    Value0 = 0,
+    Unspecified = 0,
 
     /// <summary>查找虚拟声卡输出设备。</summary>
-    Value1 = 1,
+    Device = 1,
 
     /// <summary>建立音频引擎（录音器、音效链、原生组件）。</summary>
-    Value2 = 2,
+    Engine = 2,
 
     /// <summary>启动麦克风采集。</summary>
-    Value3 = 3,
+    Capture = 3,
 
     /// <summary>启动声卡输出。</summary>
-    Value4 = 4
+    Output = 4
 }
 
 /// <summary>直播导播送往虚拟声卡的左右声道分配。</summary>
 public enum Level
 {
     /// <summary>左右输出：两个声道都送左路。</summary>
-    Value0 = 0,
+    SamePhase = 0,
 
     /// <summary>只输出左：右声道静音。</summary>
-    Value1 = 1,
+    LeftOnly = 1,
 
     /// <summary>只输出右：左声道静音。</summary>
-    Value2 = 2,
+    RightOnly = 2,
 
     /// <summary>差分输出：左路与右路（反相后路）各占一个声道。</summary>
-    Value3 = 3
+    InvertedReference = 3
 }

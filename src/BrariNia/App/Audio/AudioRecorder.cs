@@ -24,7 +24,7 @@ namespace App.Audio
         private long _lastDataTicks;
         private bool _isRecording;
         private Exception? _lastError;
-        private e? _formatInfo;
+        private RecorderFormatInfo? _formatInfo;
 
         public AudioRecorder(RecorderOptions? config = null)
         {
@@ -35,7 +35,7 @@ namespace App.Audio
 
         public event EventHandler<StoppedEventArgs>? RecordingStopped;
 
-        public e? FormatInfo
+        public RecorderFormatInfo? FormatInfo
         {
             get { return _formatInfo; }
             private set { _formatInfo = value; }
@@ -226,7 +226,7 @@ namespace App.Audio
                 waveIn.RecordingStopped += OnRecordingStopped;
 
                 _sourceFormat = waveIn.WaveFormat;
-                FormatInfo = new e(
+                FormatInfo = new RecorderFormatInfo(
                     deviceName,
                     apiName,
                     _sourceFormat.SampleRate,
@@ -744,7 +744,7 @@ namespace App.Audio
                 if ((DateTime.Now - _lastChannelSelectionLog).TotalSeconds >= 5)
                 {
                     _lastChannelSelectionLog = DateTime.Now;
-                    AppLog.A(
+                    AppLog.Write(
                         StringTable.aAn(),
                         StringTable.aBF());
                 }

@@ -34,7 +34,7 @@ namespace App.Audio
         public bool HasInputData => recorder?.HasReceivedData ?? false;
 
         public void Start(
-            Choice targetFormat = Choice.Value0,
+            Choice targetFormat = Choice.Compatible,
             int? preferredDeviceNumber = null)
         {
             if (running)
@@ -42,15 +42,15 @@ namespace App.Audio
                 return;
             }
 
-            var stage = Grade.Value1;
+            var stage = Grade.Device;
             try
             {
                 StartCore(targetFormat, preferredDeviceNumber, s => stage = s);
             }
             catch (Exception ex)
             {
-                var failure = StartupException.A(ex, stage);
-                AppLogger.A(StringTable.aAn(), failure);
+                var failure = StartupException.Create(ex, stage);
+                AppLog.Write(StringTable.aAn(), failure);
                 try { Stop(); } catch { }
                 throw failure;
             }
@@ -66,9 +66,9 @@ namespace App.Audio
                 return;
             }
 
-            var sampleRate = targetFormat == Choice.Value1 ? FloatSampleRate : CompatSampleRate;
-            var bytesPerSample = targetFormat == Choice.Value1 ? 4 : 2;
-            var bufferMilliseconds = targetFormat == Choice.Value1
+            var sampleRate = targetFormat == Choice.HighFidelity ? FloatSampleRate : CompatSampleRate;
+            var bytesPerSample = targetFormat == Choice.HighFidelity ? 4 : 2;
+            var bufferMilliseconds = targetFormat == Choice.HighFidelity
                 ? (int)Math.Ceiling(FramesPerBuffer * 1000d / sampleRate)
                 : 93;
 
@@ -83,7 +83,7 @@ namespace App.Audio
             var deviceName = device.FriendlyName;
             device.Dispose();
 
-            var format = targetFormat == Choice.Value1
+            var format = targetFormat == Choice.HighFidelity
                 ? WaveFormat.CreateIeeeFloatWaveFormat(sampleRate, 1)
                 : new WaveFormat(sampleRate, 16, 1);
             var buffer = new BufferedWaveProvider(format)
@@ -174,7 +174,7 @@ namespace App.Audio
                             buffer.AddSamples(data, offset, accepted);
                         }
 
-                        AppLogger.A(StringTable.aAn(), StringTable.alJ() + buffer.BufferedBytes + StringTable.alj() + count + StringTable.alK() + accepted);
+                        AppLog.Write(StringTable.aAn(), StringTable.alJ() + buffer.BufferedBytes + StringTable.alj() + count + StringTable.alK() + accepted);
                     }
 
                     peakBuffered = Math.Max(peakBuffered, buffer.BufferedBytes);
@@ -187,19 +187,19 @@ namespace App.Audio
                 TargetSampleRate = sampleRate,
                 UseStrictAverageDownmix = true,
                 UseLiveStereoMicProtection = false,
-                OutputFloat32Mono = targetFormat == Choice.Value1,
-                UseAdaptiveInputChannelSelection = targetFormat == Choice.Value1,
+                OutputFloat32Mono = targetFormat == Choice.HighFidelity,
+                UseAdaptiveInputChannelSelection = targetFormat == Choice.HighFidelity,
                 MaxDownmixChannels = 2,
-                BufferMilliseconds = targetFormat == Choice.Value1 ? bufferMilliseconds : 50,
+                BufferMilliseconds = targetFormat == Choice.HighFidelity ? bufferMilliseconds : 50,
                 PreferredDeviceNumber = preferredDeviceNumber
             });
             capture.DataAvailable += (data, bytesRecorded) =>
             {
                 packetCount++;
                 totalBytes += bytesRecorded;
-                InputLevel?.Invoke(ComputeLevel(data, bytesRecorded, targetFormat == Choice.Value1));
+                InputLevel?.Invoke(ComputeLevel(data, bytesRecorded, targetFormat == Choice.HighFidelity));
 
-                if (targetFormat == Choice.Value1)
+                if (targetFormat == Choice.HighFidelity)
                 {
                     EnqueueSamples(data, bytesRecorded);
                     return;
@@ -225,7 +225,7 @@ namespace App.Audio
                     : 1f;
                 agcGain += (targetAgc - agcGain) * (targetAgc < agcGain ? 0.45f : 0.04f);
 
-                var compatMode = targetFormat == Choice.Value0;
+                var compatMode = targetFormat == Choice.Compatible;
                 var sourceMono = compatMode && (capture.FormatInfo?.SourceChannels ?? 2) == 1;
                 var targetBoost = 1f;
                 if (compatMode && rms >= 0.012f && rms < 0.15f)
@@ -261,7 +261,7 @@ namespace App.Audio
                     lastReport = DateTime.Now;
                     int bytesPerSecond = sampleRate * bytesPerSample;
                     var stats = meter?.ReportAndReset() ?? StringTable.alk();
-                    AppLogger.A(StringTable.aAn(), StringTable.alL() + packetCount + StringTable.all() + (totalBytes * 1000 / Math.Max(1, bytesPerSecond)) + StringTable.alM() + dropEvents + StringTable.alm() + (bytesDropped * 1000 / Math.Max(1, bytesPerSecond)) + StringTable.alN() + addFailures + StringTable.aln() + ((peakBuffered * 1000) / Math.Max(1, bytesPerSecond)) + StringTable.Oo() + stats);
+                    AppLog.Write(StringTable.aAn(), StringTable.alL() + packetCount + StringTable.all() + (totalBytes * 1000 / Math.Max(1, bytesPerSecond)) + StringTable.alM() + dropEvents + StringTable.alm() + (bytesDropped * 1000 / Math.Max(1, bytesPerSecond)) + StringTable.alN() + addFailures + StringTable.aln() + ((peakBuffered * 1000) / Math.Max(1, bytesPerSecond)) + StringTable.Oo() + stats);
                     Log(StringTable.alO());
 
                     packetCount = 0;
@@ -286,7 +286,7 @@ namespace App.Audio
                 _ = RecoverAsync();
             };
             recorder = capture;
-            stageChanged(Grade.Value2);
+            stageChanged(Grade.Engine);
 
             var levelMeter = new LevelMeterProvider(buffer, sampleRate, targetFormat, bufferLock);
             meter = levelMeter;
@@ -297,7 +297,7 @@ namespace App.Audio
                 100,
                 null);
             player = output;
-            output.LogOutput += message => AppLogger.A(StringTable.aAn(), message);
+            output.LogOutput += message => AppLog.Write(StringTable.aAn(), message);
             output.Recovered += () =>
             {
                 meter?.AddLatencyPadding();
@@ -306,21 +306,21 @@ namespace App.Audio
             output.RecoveryFailed += e =>
             {
                 Log(StringTable.alQ());
-                AppLogger.A(StringTable.aAn(), StringTable.LookupString3933() + e.GetBaseException().Message);
+                AppLog.Write(StringTable.aAn(), StringTable.LookupString3933() + e.GetBaseException().Message);
                 _ = Task.Run(Stop);
             };
             levelMeter.OutputLevel += level => PeakLevel?.Invoke(level);
 
             running = true;
-            stageChanged(Grade.Value3);
+            stageChanged(Grade.Capture);
             capture.Start();
 
             StartMonitor(capture, preferredDeviceNumber);
 
-            AppLogger.A(
+            AppLog.Write(
                 StringTable.aAn(),
                 StringTable.abg() + targetFormat
-                    + StringTable.Oo() + (capture.FormatInfo?.A() ?? StringTable.abH())
+                    + StringTable.Oo() + (capture.FormatInfo?.Describe() ?? StringTable.abH())
                     + StringTable.abh() + deviceName
                     + StringTable.abI() + bufferMilliseconds);
 
@@ -328,7 +328,7 @@ namespace App.Audio
 
             WaitForPrebuffer(buffer, bufferLock, sampleRate, bytesPerSample);
 
-            stageChanged(Grade.Value4);
+            stageChanged(Grade.Output);
             output.Start();
 
             Log(StringTable.LazyString522());
@@ -388,13 +388,13 @@ namespace App.Audio
                         }
 
                         capture.Start();
-                        AppLogger.A(StringTable.aAn(), StringTable.LookupString3941() + attempt);
+                        AppLog.Write(StringTable.aAn(), StringTable.LookupString3941() + attempt);
                         Log(StringTable.LookupString3942());
                         return;
                     }
                     catch (Exception ex)
                     {
-                        AppLogger.A(StringTable.aAn(), StringTable.LookupString3943() + attempt + StringTable.LookupString3944() + ex.GetType().Name);
+                        AppLog.Write(StringTable.aAn(), StringTable.LookupString3943() + attempt + StringTable.LookupString3944() + ex.GetType().Name);
                         await Task.Delay(250 * attempt);
                     }
                 }
@@ -465,7 +465,7 @@ namespace App.Audio
                         var currentName = capture.FormatInfo?.DeviceName ?? string.Empty;
                         if (defaultDevice != null && !AudioDeviceHelper.NamesMatch(currentName, defaultDevice.FriendlyName))
                         {
-                            AppLogger.A(StringTable.aAn(), StringTable.LookupString3936());
+                            AppLog.Write(StringTable.aAn(), StringTable.LookupString3936());
                             Log(StringTable.LookupString3937());
                             await RecoverAsync();
                             continue;
@@ -474,7 +474,7 @@ namespace App.Audio
 
                     if (noDataYet || stalled)
                     {
-                        AppLogger.A(StringTable.aAn(), StringTable.LookupString3938());
+                        AppLog.Write(StringTable.aAn(), StringTable.LookupString3938());
                         Log(StringTable.LookupString3939());
                         await RecoverAsync();
                     }
@@ -485,7 +485,7 @@ namespace App.Audio
             }
             catch (Exception ex)
             {
-                AppLogger.A(StringTable.aAn(), StringTable.LookupString3940() + ex.GetType().Name);
+                AppLog.Write(StringTable.aAn(), StringTable.LookupString3940() + ex.GetType().Name);
             }
         }
 

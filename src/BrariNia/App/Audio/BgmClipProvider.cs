@@ -14,7 +14,7 @@ namespace App.Audio
             this.source = source;
             sourceChannels = Math.Max(1, source.WaveFormat.Channels);
             this.outputChannels = Math.Clamp(outputChannels, 1, sourceChannels);
-            this.outputMode = outputMode ?? (() => Level.Value0);
+            this.outputMode = outputMode ?? (() => Level.SamePhase);
             waveFormat = WaveFormat.CreateIeeeFloatWaveFormat(source.WaveFormat.SampleRate, this.outputChannels);
         }
         public WaveFormat WaveFormat => waveFormat;
@@ -56,10 +56,10 @@ namespace App.Audio
         }
         internal static (float Left, float Right) MapStereoPair(float left, float right, Level mode) => mode switch
         {
-            Level.Value0 => (left, left),
-            Level.Value1 => (left, 0f),
-            Level.Value2 => (0f, right),
-            Level.Value3 => (left, right),
+            Level.SamePhase => (left, left),
+            Level.LeftOnly => (left, 0f),
+            Level.RightOnly => (0f, right),
+            Level.InvertedReference => (left, right),
             _ => (left, left)
         };
     }

@@ -7,10 +7,6 @@ namespace App.Audio;
 
 public static class DriverInstaller
 {
-    public static Task<bool> A(string rawDeviceId, string displayName, string productName, bool silentMode) => EnsureCableInstalledAsync(rawDeviceId, displayName, productName, silentMode);
-
-    public static Task<bool> InstallAsync(string rawDeviceId, string displayName, string productName, bool silentMode) => EnsureCableInstalledAsync(rawDeviceId, displayName, productName, silentMode);
-
     public static async Task<bool> EnsureCableInstalledAsync(string rawDeviceId, string displayName, string productName, bool silentMode)
     {
         string Choose(string normal, string silent)

@@ -29,7 +29,7 @@ internal sealed class LevelMeterProvider : ISampleProvider, IDisposable
     {
         this.source = source;
         this.bufferLock = bufferLock;
-        bytesPerSample = format == Choice.Value1 ? sizeof(float) : sizeof(short);
+        bytesPerSample = format == Choice.HighFidelity ? sizeof(float) : sizeof(short);
         prebufferBytes = sampleRate * bytesPerSample * PrebufferMilliseconds / 1000;
         maxPaddingSamples = sampleRate * MaxPaddingMilliseconds / 1000;
         WaveFormat = WaveFormat.CreateIeeeFloatWaveFormat(sampleRate, 1);

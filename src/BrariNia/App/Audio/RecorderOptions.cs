@@ -1,5 +1,3 @@
-global using AudioRecorderOptions = App.Audio.RecorderOptions;
-
 using Localization;
 using NAudio.Wave;
 
@@ -43,8 +41,7 @@ internal sealed class RecorderOptions
 }
 
 /// <summary>录音器实际打开的采集格式，以及它交给调用方的格式。</summary>
-#pragma warning disable CS8981 // 调用方以这个名字使用它
-internal sealed record e(
+internal sealed record RecorderFormatInfo(
     string? DeviceName,
     string ApiName,
     int SourceSampleRate,
@@ -58,9 +55,6 @@ internal sealed record e(
     bool OutputFloat32Stereo)
 {
     /// <summary>一行日志文本：接口、设备、源格式 → 输出格式。</summary>
-    public string A() => Describe();
-
-    /// <summary>一行日志文本：接口、设备、源格式 → 输出格式。</summary>
     public string Describe()
     {
         string output = OutputFloat32Stereo ? "float32 x2" : OutputFloat32Mono ? "float32 x1" : "pcm16 x1";
@@ -68,4 +62,3 @@ internal sealed record e(
             + $" → {CanonicalSampleRate}{StringTable.aan()}{CanonicalChannels}{StringTable.aao()}{TargetSampleRate}{StringTable.aan()}{output}";
     }
 }
-#pragma warning restore CS8981
