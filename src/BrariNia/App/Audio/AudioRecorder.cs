@@ -847,7 +847,7 @@ namespace App.Audio
                     -1f,
                     1f);
 
-            float value = bits switch
+            return bits switch
             {
                 8 => (buffer[offset] - 128) / 128f,
                 16 => BitConverter.ToInt16(buffer, offset) / 32768f,
@@ -855,7 +855,6 @@ namespace App.Audio
                 32 => BitConverter.ToInt32(buffer, offset) / 2147483648f,
                 _ => 0f
             };
-            return value;
         }
 
         private static int ReadInt24(byte[] buffer, int offset)
