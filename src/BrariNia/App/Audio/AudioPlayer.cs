@@ -33,7 +33,7 @@ internal sealed class AudioPlayer
 
     public void Play() => _player?.Start();
 
-    public void Pause() => _player?.Pause2();
+    public void Pause() => _player?.Pause();
 
     public void Stop()
     {

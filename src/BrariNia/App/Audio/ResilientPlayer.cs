@@ -55,12 +55,10 @@ namespace App.Audio
 		{
 			get
 			{
-				object obj = this.syncRoot;
 				PlaybackState result;
-				lock (obj)
+				lock (this.syncRoot)
 				{
-					WasapiOut? wasapiOut = this.output;
-					result = ((wasapiOut != null) ? wasapiOut.PlaybackState : PlaybackState.Stopped);
+					result = this.output?.PlaybackState ?? PlaybackState.Stopped;
 				}
 				return result;
 			}
@@ -79,13 +77,11 @@ namespace App.Audio
 		{
 			peak = 0f;
 			MMDevice? mmDevice;
-			object obj = this.syncRoot;
-			lock (obj)
+			lock (this.syncRoot)
 			{
 				mmDevice = this.device;
 			}
-			bool flag = mmDevice == null;
-			if (flag)
+			if (mmDevice == null)
 			{
 				return false;
 			}
@@ -102,27 +98,15 @@ namespace App.Audio
 
 		public void Start()
 		{
-			object obj = this.syncRoot;
-			lock (obj)
+			lock (this.syncRoot)
 			{
 				this.ThrowIfDisposed();
-				bool flag = true;
-				this.playRequested = flag;
+				this.playRequested = true;
 				this.paused = false;
-				CancellationTokenSource? cancellationTokenSource = this.recoveryCts;
-				if (cancellationTokenSource != null)
-				{
-					cancellationTokenSource.Cancel();
-				}
-				CancellationTokenSource? cancellationTokenSource2 = this.recoveryCts;
-				if (cancellationTokenSource2 != null)
-				{
-					cancellationTokenSource2.Dispose();
-				}
+				this.recoveryCts?.Cancel();
+				this.recoveryCts?.Dispose();
 				this.recoveryCts = null;
-				WasapiOut? wasapiOut = this.output;
-				bool flag2 = wasapiOut == null;
-				if (flag2)
+				if (this.output == null)
 				{
 					this.CreateOutput();
 				}
@@ -130,21 +114,15 @@ namespace App.Audio
 			}
 		}
 
-		public void Pause2()
+		public void Pause()
 		{
-			object obj = this.syncRoot;
-			lock (obj)
+			lock (this.syncRoot)
 			{
-				bool flag = true;
-				this.playRequested = flag;
-				this.paused = flag;
+				this.playRequested = true;
+				this.paused = true;
 				try
 				{
-					WasapiOut? wasapiOut = this.output;
-					if (wasapiOut != null)
-					{
-						wasapiOut.Pause();
-					}
+					this.output?.Pause();
 				}
 				catch
 				{
@@ -156,23 +134,13 @@ namespace App.Audio
 		{
 			WasapiOut? wasapiOut;
 			MMDevice? mmDevice;
-			object obj = this.syncRoot;
-			lock (obj)
+			lock (this.syncRoot)
 			{
 				this.playRequested = false;
 				this.paused = false;
-				int num = this.generation + 1;
-				this.generation = num;
-				CancellationTokenSource? cancellationTokenSource = this.recoveryCts;
-				if (cancellationTokenSource != null)
-				{
-					cancellationTokenSource.Cancel();
-				}
-				CancellationTokenSource? cancellationTokenSource2 = this.recoveryCts;
-				if (cancellationTokenSource2 != null)
-				{
-					cancellationTokenSource2.Dispose();
-				}
+				this.generation++;
+				this.recoveryCts?.Cancel();
+				this.recoveryCts?.Dispose();
 				this.recoveryCts = null;
 				wasapiOut = this.output;
 				mmDevice = this.device;
@@ -211,8 +179,7 @@ namespace App.Audio
 			}
 			catch
 			{
-				bool flag = wasapiOut != null;
-				if (flag)
+				if (wasapiOut != null)
 				{
 					wasapiOut!.PlaybackStopped -= this.OnPlaybackStopped;
 				}
@@ -234,37 +201,20 @@ namespace App.Audio
 		private void OnPlaybackStopped(object? sender, StoppedEventArgs e)
 		{
 			WasapiOut? wasapiOut = sender as WasapiOut;
-			bool flag = wasapiOut == null;
-			if (!flag)
+			if (wasapiOut != null)
 			{
-				bool flag2 = e.Exception == null;
-				if (flag2)
+				if (e.Exception == null)
 				{
-					Func<bool>? func = this.isEndOfStream;
-					bool flag3 = func != null && func();
-					if (flag3)
+					if (this.isEndOfStream != null && this.isEndOfStream())
 					{
-						Action<string>? action = this.LogOutput;
-						if (action != null)
-						{
-							action(StringTable.aAW());
-						}
+						this.LogOutput?.Invoke(StringTable.aAW());
 						return;
 					}
 				}
-				bool flag4 = ResilientPlayer.IsFatalError(e.Exception);
-				if (flag4)
+				if (ResilientPlayer.IsFatalError(e.Exception))
 				{
-					Action<string>? action2 = this.LogOutput;
-					if (action2 != null)
-					{
-						action2(StringTable.aAX());
-					}
-					Action<Exception>? action3 = this.RecoveryFailed;
-					if (action3 != null)
-					{
-						action3(e.Exception!);
-					}
+					this.LogOutput?.Invoke(StringTable.aAX());
+					this.RecoveryFailed?.Invoke(e.Exception!);
 				}
 				else
 				{
@@ -277,8 +227,7 @@ namespace App.Audio
 		public bool TryRecover(string reason = "playback callback stalled")
 		{
 			WasapiOut? wasapiOut;
-			object obj = this.syncRoot;
-			lock (obj)
+			lock (this.syncRoot)
 			{
 				wasapiOut = this.output;
 			}
@@ -289,40 +238,20 @@ namespace App.Audio
 		{
 			int recoveryGeneration;
 			CancellationToken token;
-			object obj = this.syncRoot;
-			lock (obj)
+			lock (this.syncRoot)
 			{
-				bool flag = this.disposed || !this.playRequested || this.recoveryCts != null || this.output != stale;
-				if (flag)
+				if (this.disposed || !this.playRequested || this.recoveryCts != null || this.output != stale)
 				{
 					return false;
 				}
-				int num = this.generation + 1;
-				this.generation = num;
-				recoveryGeneration = num;
-				CancellationTokenSource? cancellationTokenSource = this.recoveryCts;
-				if (cancellationTokenSource != null)
-				{
-					cancellationTokenSource.Cancel();
-				}
-				CancellationTokenSource? cancellationTokenSource2 = this.recoveryCts;
-				if (cancellationTokenSource2 != null)
-				{
-					cancellationTokenSource2.Dispose();
-				}
+				recoveryGeneration = ++this.generation;
+				this.recoveryCts?.Cancel();
+				this.recoveryCts?.Dispose();
 				this.recoveryCts = new CancellationTokenSource();
 				token = this.recoveryCts.Token;
 			}
-			Action<string>? action = this.LogOutput;
-			if (action != null)
-			{
-				action(StringTable.aCm() + reason);
-			}
-			Action? action2 = this.Recovering;
-			if (action2 != null)
-			{
-				action2();
-			}
+			this.LogOutput?.Invoke(StringTable.aCm() + reason);
+			this.Recovering?.Invoke();
 			Task.Run(() => this.RecoverAsync(stale, recoveryGeneration, token), token);
 			return true;
 		}
@@ -449,9 +378,8 @@ namespace App.Audio
 
 		private static bool IsFatalError(Exception? exception)
 		{
-			bool flag = exception == null;
 			bool result;
-			if (flag)
+			if (exception == null)
 			{
 				result = false;
 			}
@@ -484,11 +412,9 @@ namespace App.Audio
 
 		public void Dispose()
 		{
-			object obj = this.syncRoot;
-			lock (obj)
+			lock (this.syncRoot)
 			{
-				bool flag2 = this.disposed;
-				if (flag2)
+				if (this.disposed)
 				{
 					return;
 				}
