@@ -32,7 +32,7 @@ namespace App.Audio
         private long paddedSilenceBlocks;
         private int peakQueuedFrames;
         private long lastSignalTicks;
-        private long firstReadUtcTicks;
+        private long lastReadUtcTicks;
         private readonly WaveFormat outputFormat;
 
         public BgmMeterSnapshot BgmStatus
@@ -65,13 +65,13 @@ namespace App.Audio
             }
         }
 
-        public bool HasRead => Interlocked.Read(ref firstReadUtcTicks) > 0L;
+        public bool HasRead => Interlocked.Read(ref lastReadUtcTicks) > 0L;
 
         public long MillisecondsSinceLastRead
         {
             get
             {
-                long value = Interlocked.Read(ref firstReadUtcTicks);
+                long value = Interlocked.Read(ref lastReadUtcTicks);
                 if (value <= 0) return long.MaxValue;
                 return Math.Max(0L, (DateTime.UtcNow.Ticks - value) / 10000L);
             }
@@ -91,7 +91,7 @@ namespace App.Audio
         private readonly float[] renderedRear = new float[StereoEffectChain.BlockSize];
         private readonly float[] output = new float[StereoEffectChain.BlockSize * DefaultChannels];
         private float[] readSourceSamples = new float[1024];
-        private float[] readContinuitySamples = new float[StereoEffectChain.BlockSize];
+        private float[] readMonoSamples = new float[StereoEffectChain.BlockSize];
         private int sourceOffset = StereoEffectChain.BlockSize;
 
         private readonly object lockObject = new();
@@ -106,7 +106,7 @@ namespace App.Audio
             this.outputSampleRate = outputSampleRate;
             channels = DefaultChannels;
             if (source.WaveFormat.Encoding != WaveFormatEncoding.IeeeFloat || source.WaveFormat.BitsPerSample != 32 ||
-                source.WaveFormat.Channels != 2 || source.WaveFormat.SampleRate != 48000)
+                source.WaveFormat.Channels != 2 || source.WaveFormat.SampleRate != StereoEffectChain.SampleRate)
             {
                 throw new InvalidOperationException(StringTable.InvalidBgmSourceFormat());
             }
@@ -160,7 +160,7 @@ namespace App.Audio
 
         public int Read(float[] buffer, int offset, int count)
         {
-            Interlocked.Exchange(ref firstReadUtcTicks, DateTime.UtcNow.Ticks);
+            Interlocked.Exchange(ref lastReadUtcTicks, DateTime.UtcNow.Ticks);
             return ReadCore(buffer, offset, count);
         }
 
@@ -229,12 +229,12 @@ namespace App.Audio
             if (readFrames > 0)
             {
                 if (readSourceSamples.Length < readFrames * 2) Array.Resize(ref readSourceSamples, readFrames * 2);
-                if (readContinuitySamples.Length < readFrames) Array.Resize(ref readContinuitySamples, readFrames);
+                if (readMonoSamples.Length < readFrames) Array.Resize(ref readMonoSamples, readFrames);
                 Buffer.BlockCopy(readBuffer, 0, readSourceSamples, 0, readFrames * 2 * sizeof(float));
-                DownmixToMono(readSourceSamples.AsSpan(0, readFrames * 2), readContinuitySamples.AsSpan(0, readFrames));
+                DownmixToMono(readSourceSamples.AsSpan(0, readFrames * 2), readMonoSamples.AsSpan(0, readFrames));
                 for (int frame = 0; frame < readFrames; frame++)
                 {
-                    float sample = readContinuitySamples[frame];
+                    float sample = readMonoSamples[frame];
                     queue.Enqueue(float.IsFinite(sample) ? Math.Clamp(sample, -1f, 1f) : 0f);
                 }
             }

@@ -16,8 +16,7 @@ namespace App.Audio
 		{
 			AudioProcessor.EnsureLoaded();
 			this.nativeHandle = FileProcessor.NativeFile.draderex_file_create(sampleRate);
-			bool flag = this.nativeHandle.IsInvalid;
-			if (flag)
+			if (this.nativeHandle.IsInvalid)
 			{
 				throw new InvalidOperationException(StringTable.aCb());
 			}
@@ -25,25 +24,20 @@ namespace App.Audio
 
 		public unsafe void Process(ReadOnlySpan<float> input, Span<float> output)
 		{
-			bool flag = (input.Length & 1) != 0 || output.Length < input.Length;
-			if (flag)
+			if ((input.Length & 1) != 0 || output.Length < input.Length)
 			{
 				throw new ArgumentException(StringTable.aCC(), StringTable.aCc());
 			}
-			bool isEmpty = input.IsEmpty;
-			if (!isEmpty)
+			if (!input.IsEmpty)
 			{
-				fixed (float* ptr = &input.GetPinnableReference())
+				fixed (float* inputPtr = &input.GetPinnableReference())
 				{
-					float* ptr2 = ptr;
-					fixed (float* ptr3 = &output.GetPinnableReference())
+					fixed (float* outputPtr = &output.GetPinnableReference())
 					{
-						float* ptr4 = ptr3;
-						int num = FileProcessor.NativeFile.draderex_file_process(this.nativeHandle, ptr2, input.Length / 2, ptr4, output.Length);
-						bool flag2 = num != 0;
-						if (flag2)
+						int result = FileProcessor.NativeFile.draderex_file_process(this.nativeHandle, inputPtr, input.Length / 2, outputPtr, output.Length);
+						if (result != 0)
 						{
-							throw new InvalidOperationException(string.Format("{0}{1}{2}", StringTable.aCD(), num, StringTable.abu()));
+							throw new InvalidOperationException(string.Format("{0}{1}{2}", StringTable.aCD(), result, StringTable.abu()));
 						}
 					}
 				}
@@ -71,13 +65,13 @@ namespace App.Audio
 		private static class NativeFile
 		{
 			[DllImport("draderex_audio_core.dll", EntryPoint = "draderex_file_create", CallingConvention = CallingConvention.Cdecl)]
-			internal static extern FileProcessor.FileHandle draderex_file_create(int p0);
+			internal static extern FileProcessor.FileHandle draderex_file_create(int sampleRate);
 
 			[DllImport("draderex_audio_core.dll", EntryPoint = "draderex_file_process", CallingConvention = CallingConvention.Cdecl)]
-			internal unsafe static extern int draderex_file_process(FileProcessor.FileHandle handle, float* p1, int p2, float* p3, int p4);
+			internal unsafe static extern int draderex_file_process(FileProcessor.FileHandle handle, float* input, int frames, float* output, int outputCapacity);
 
 			[DllImport("draderex_audio_core.dll", EntryPoint = "draderex_file_destroy", CallingConvention = CallingConvention.Cdecl)]
-			internal static extern void draderex_file_destroy(nint p0);
+			internal static extern void draderex_file_destroy(nint handle);
 		}
 	}
 }

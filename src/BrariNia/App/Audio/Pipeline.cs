@@ -23,35 +23,30 @@ namespace App.Audio
 
 		public static void Initialize()
 		{
-			bool flag = Pipeline.initialized;
-			if (!flag)
+			if (!Pipeline.initialized)
 			{
-				object obj = Pipeline.SyncRoot;
-				lock (obj)
+				lock (Pipeline.SyncRoot)
 				{
-					bool flag2 = Pipeline.initialized;
-					if (!flag2)
+					if (!Pipeline.initialized)
 					{
-						string text = Path.Combine(AppContext.BaseDirectory, StringTable.aCd());
-						bool flag3 = !File.Exists(text);
-						if (flag3)
+						string libraryPath = Path.Combine(AppContext.BaseDirectory, StringTable.aCd());
+						if (!File.Exists(libraryPath))
 						{
-							throw new FileNotFoundException(StringTable.aCE(), text);
+							throw new FileNotFoundException(StringTable.aCE(), libraryPath);
 						}
-						double[] array = new double[]
+						double[] expected = new double[]
 						{
 							44100.0, 1024.0, 0.095, 8.0, 0.05, 0.45, 0.98, 0.85, 0.0, 2.0
 						};
-						int num = 0;
-						while (num < array.Length)
+						int index = 0;
+						while (index < expected.Length)
 						{
-							double num2 = Pipeline.NativeCore.draderex_const(num);
-							bool flag4 = !double.IsFinite(num2) || Math.Abs(num2 - array[num]) > 1E-09;
-							if (flag4)
+							double value = Pipeline.NativeCore.draderex_const(index);
+							if (!double.IsFinite(value) || Math.Abs(value - expected[index]) > 1E-09)
 							{
-								throw new InvalidDataException(string.Format("{0}{1}", StringTable.aCe(), num));
+								throw new InvalidDataException(string.Format("{0}{1}", StringTable.aCe(), index));
 							}
-							num++;
+							index++;
 						}
 						Pipeline.RunSelfCheck();
 						Pipeline.initialized = true;
@@ -63,21 +58,17 @@ namespace App.Audio
 		public unsafe static void Downmix(ReadOnlySpan<float> stereo, Span<float> mono)
 		{
 			Pipeline.Initialize();
-			bool flag = stereo.Length < mono.Length * 2;
-			if (flag)
+			if (stereo.Length < mono.Length * 2)
 			{
 				throw new ArgumentException(StringTable.aCG(), StringTable.aCg());
 			}
-			bool isEmpty = mono.IsEmpty;
-			if (!isEmpty)
+			if (!mono.IsEmpty)
 			{
-				fixed (float* ptr = &stereo.GetPinnableReference())
+				fixed (float* stereoPtr = &stereo.GetPinnableReference())
 				{
-					float* ptr2 = ptr;
-					fixed (float* ptr3 = &mono.GetPinnableReference())
+					fixed (float* monoPtr = &mono.GetPinnableReference())
 					{
-						float* ptr4 = ptr3;
-						Pipeline.NativeCore.draderex_downmix(ptr2, mono.Length, 2, ptr4);
+						Pipeline.NativeCore.draderex_downmix(stereoPtr, mono.Length, 2, monoPtr);
 					}
 				}
 			}
@@ -86,28 +77,22 @@ namespace App.Audio
 		public unsafe static void RunPipeline(ReadOnlySpan<float> input, Span<float> outputA, Span<float> outputB)
 		{
 			Pipeline.Initialize();
-			bool flag = outputA.Length < input.Length || outputB.Length < input.Length;
-			if (flag)
+			if (outputA.Length < input.Length || outputB.Length < input.Length)
 			{
 				throw new ArgumentException(StringTable.aCH());
 			}
-			bool isEmpty = input.IsEmpty;
-			if (!isEmpty)
+			if (!input.IsEmpty)
 			{
-				fixed (float* ptr = &input.GetPinnableReference())
+				fixed (float* inputPtr = &input.GetPinnableReference())
 				{
-					float* ptr2 = ptr;
-					fixed (float* ptr3 = &outputA.GetPinnableReference())
+					fixed (float* outputAPtr = &outputA.GetPinnableReference())
 					{
-						float* ptr4 = ptr3;
-						fixed (float* ptr5 = &outputB.GetPinnableReference())
+						fixed (float* outputBPtr = &outputB.GetPinnableReference())
 						{
-							float* ptr6 = ptr5;
-							int num = Pipeline.NativeCore.draderex_pipeline_go(ptr2, input.Length, ptr4, ptr6, input.Length, 0.095);
-							bool flag2 = num != 0;
-							if (flag2)
+							int result = Pipeline.NativeCore.draderex_pipeline_go(inputPtr, input.Length, outputAPtr, outputBPtr, input.Length, 0.095);
+							if (result != 0)
 							{
-								throw new InvalidOperationException(string.Format("{0}{1}{2}", StringTable.aCh(), num, StringTable.abu()));
+								throw new InvalidOperationException(string.Format("{0}{1}{2}", StringTable.aCh(), result, StringTable.abu()));
 							}
 						}
 					}
@@ -115,39 +100,31 @@ namespace App.Audio
 			}
 		}
 
-		public unsafe static void ProcessEightChannel(ReadOnlySpan<float> input1, ReadOnlySpan<float> input2, ReadOnlySpan<float> input3, ReadOnlySpan<float> input4, Span<float> output)
+		public unsafe static void ProcessEightChannel(ReadOnlySpan<float> front, ReadOnlySpan<float> rear, ReadOnlySpan<float> liveLeft, ReadOnlySpan<float> liveRight, Span<float> output)
 		{
 			Pipeline.Initialize();
-			int length = input1.Length;
-			bool flag = input2.Length < length || input3.Length < length || input4.Length < length;
-			if (flag)
+			int length = front.Length;
+			if (rear.Length < length || liveLeft.Length < length || liveRight.Length < length)
 			{
 				throw new ArgumentException(StringTable.aCI());
 			}
-			bool flag2 = output.Length < length * 8;
-			if (flag2)
+			if (output.Length < length * 8)
 			{
 				throw new ArgumentException(StringTable.aCi(), StringTable.tv());
 			}
-			bool flag3 = length == 0;
-			if (!flag3)
+			if (length != 0)
 			{
-				fixed (float* ptr = &input1.GetPinnableReference())
+				fixed (float* frontPtr = &front.GetPinnableReference())
 				{
-					float* ptr2 = ptr;
-					fixed (float* ptr3 = &input2.GetPinnableReference())
+					fixed (float* rearPtr = &rear.GetPinnableReference())
 					{
-						float* ptr4 = ptr3;
-						fixed (float* ptr5 = &input3.GetPinnableReference())
+						fixed (float* liveLeftPtr = &liveLeft.GetPinnableReference())
 						{
-							float* ptr6 = ptr5;
-							fixed (float* ptr7 = &input4.GetPinnableReference())
+							fixed (float* liveRightPtr = &liveRight.GetPinnableReference())
 							{
-								float* ptr8 = ptr7;
-								fixed (float* ptr9 = &output.GetPinnableReference())
+								fixed (float* outputPtr = &output.GetPinnableReference())
 								{
-									float* ptr10 = ptr9;
-									Pipeline.NativeCore.draderex_bt8(ptr2, ptr4, ptr6, ptr8, ptr10, length);
+									Pipeline.NativeCore.draderex_bt8(frontPtr, rearPtr, liveLeftPtr, liveRightPtr, outputPtr, length);
 								}
 							}
 						}
@@ -163,16 +140,16 @@ namespace App.Audio
 		private static class NativeCore
 		{
 			[DllImport("draderex_core.dll", EntryPoint = "draderex_const", CallingConvention = CallingConvention.Cdecl)]
-			internal static extern double draderex_const(int p0);
+			internal static extern double draderex_const(int index);
 
 			[DllImport("draderex_core.dll", EntryPoint = "draderex_downmix", CallingConvention = CallingConvention.Cdecl)]
-			internal unsafe static extern void draderex_downmix(float* p0, int p1, int p2, float* p3);
+			internal unsafe static extern void draderex_downmix(float* interleaved, int frames, int channels, float* mono);
 
 			[DllImport("draderex_core.dll", EntryPoint = "draderex_pipeline_go", CallingConvention = CallingConvention.Cdecl)]
-			internal unsafe static extern int draderex_pipeline_go(float* p0, int p1, float* p2, float* p3, int p4, double p5);
+			internal unsafe static extern int draderex_pipeline_go(float* input, int length, float* outputA, float* outputB, int outputCapacity, double dcOffset);
 
 			[DllImport("draderex_core.dll", EntryPoint = "draderex_bt8", CallingConvention = CallingConvention.Cdecl)]
-			internal unsafe static extern void draderex_bt8(float* p0, float* p1, float* p2, float* p3, float* p4, int p5);
+			internal unsafe static extern void draderex_bt8(float* front, float* rear, float* liveLeft, float* liveRight, float* out8, int frames);
 		}
 	}
 }
