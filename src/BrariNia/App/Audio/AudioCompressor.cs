@@ -80,17 +80,17 @@ public sealed class AudioCompressor
         }
         _source.SetBuffer(samples, count);
         _compressor.Read(samples, 0, count);
-        bool flag = false;
+        bool peakLimited = false;
         for (int i = 0; i < count; i++)
         {
-            float num = samples[i];
-            float num2 = (float.IsFinite(num) ? Math.Clamp(num, -0.8f, 0.8f) : 0f);
-            flag |= num2 != num;
-            samples[i] = num2;
-            energyAfter += num2 * num2;
+            float compressed = samples[i];
+            float limited = (float.IsFinite(compressed) ? Math.Clamp(compressed, -0.8f, 0.8f) : 0f);
+            peakLimited |= limited != compressed;
+            samples[i] = limited;
+            energyAfter += limited * limited;
         }
 
         Volatile.Write(ref _reductionDb, (energyBefore > 1e-12 && energyAfter > 1e-12) ? (float)Math.Max(0.0, 1.0 + 10.0 * Math.Log10(energyBefore / energyAfter)) : 0f);
-        Volatile.Write(ref _peakLimited, flag ? 1 : 0);
+        Volatile.Write(ref _peakLimited, peakLimited ? 1 : 0);
     }
 }

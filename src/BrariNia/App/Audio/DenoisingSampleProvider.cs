@@ -36,17 +36,16 @@ namespace App.Audio
 
 			public int Read(float[] buffer, int offset, int count)
 			{
-				bool flag = this.byteBuffer.Length < count * 2;
-				if (flag)
+				if (this.byteBuffer.Length < count * 2)
 				{
 					this.byteBuffer = new byte[count * 2];
 				}
-				int num = this.readBytes(this.byteBuffer, 0, count * 2) / 2;
-				for (int i = 0; i < num; i++)
+				int samplesRead = this.readBytes(this.byteBuffer, 0, count * 2) / 2;
+				for (int i = 0; i < samplesRead; i++)
 				{
 					buffer[offset + i] = (float)BitConverter.ToInt16(this.byteBuffer, i * 2) / 32768f;
 				}
-				Array.Clear(buffer, offset + num, count - num);
+				Array.Clear(buffer, offset + samplesRead, count - samplesRead);
 				return count;
 			}
 		}
@@ -82,33 +81,31 @@ namespace App.Audio
 
 			public int Read(float[] buffer, int offset, int count)
 			{
-				int num = 0;
-				while (num < count)
+				int written = 0;
+				while (written < count)
 				{
-					bool flag = this.position == this.frame.Length;
-					if (flag)
+					if (this.position == this.frame.Length)
 					{
 						int i = 0;
 						while (i < this.frame.Length)
 						{
-							int num2 = this.source.Read(this.frame, i, this.frame.Length - i);
-							bool flag2 = num2 == 0;
-							if (flag2)
+							int read = this.source.Read(this.frame, i, this.frame.Length - i);
+							if (read == 0)
 							{
 								break;
 							}
-							i += num2;
+							i += read;
 						}
 						Array.Clear(this.frame, i, this.frame.Length - i);
 						this.denoiser.Denoise(this.frame, false);
 						this.position = 0;
 					}
-					int num3 = Math.Min(count - num, this.frame.Length - this.position);
-					Array.Copy(this.frame, this.position, buffer, offset + num, num3);
-					this.position += num3;
-					num += num3;
+					int toCopy = Math.Min(count - written, this.frame.Length - this.position);
+					Array.Copy(this.frame, this.position, buffer, offset + written, toCopy);
+					this.position += toCopy;
+					written += toCopy;
 				}
-				return num;
+				return written;
 			}
 		}
 

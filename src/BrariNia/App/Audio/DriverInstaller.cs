@@ -7,30 +7,30 @@ namespace App.Audio;
 
 public static class DriverInstaller
 {
-    public static async Task<bool> EnsureCableInstalledAsync(string rawDeviceId, string displayName, string productName, bool silentMode)
+    public static async Task<bool> EnsureCableInstalledAsync(string rawDeviceId, string chineseName, string uyghurName, bool isUyghur)
     {
-        string Choose(string normal, string silent)
+        string Choose(string chinese, string uyghur)
         {
-            return silentMode ? silent : normal;
+            return isUyghur ? uyghur : chinese;
         }
 
-        string text = rawDeviceId.Trim().ToUpperInvariant();
-        if (text != Localization.StringTable.yU() && text != Localization.StringTable.aeY() && text != Localization.StringTable.aey())
+        string cableLetter = rawDeviceId.Trim().ToUpperInvariant();
+        if (cableLetter != Localization.StringTable.yU() && cableLetter != Localization.StringTable.aeY() && cableLetter != Localization.StringTable.aey())
         {
             throw new ArgumentOutOfRangeException(Localization.StringTable.LookupString3972());
         }
-        string text2 = Localization.StringTable.lx() + text.ToLowerInvariant();
-        if (AudioDeviceHelper.RenderDeviceExists(text2))
+        string deviceName = Localization.StringTable.lx() + cableLetter.ToLowerInvariant();
+        if (AudioDeviceHelper.RenderDeviceExists(deviceName))
         {
             return true;
         }
-        DeviceState? deviceState = AudioDeviceHelper.GetCaptureDeviceState(text2);
+        DeviceState? deviceState = AudioDeviceHelper.GetCaptureDeviceState(deviceName);
         if (deviceState.HasValue && deviceState.Value != DeviceState.Active)
         {
-            string title = Choose(Localization.StringTable.lZ() + text + Localization.StringTable.LookupString3973(), Localization.StringTable.lZ() + text + Localization.StringTable.LookupString3974());
-            string message = Localization.StringTable.LookupString3975() + text + Localization.StringTable.LookupString3976() + text + Localization.StringTable.LookupString3977();
-            string message2 = Localization.StringTable.lZ() + text + Localization.StringTable.LookupString3978() + text + Localization.StringTable.LookupString3979();
-            if (AlertDialog.ShowConfirm(title, Choose(message, message2), Choose(Localization.StringTable.aED(), Localization.StringTable.pY()), Choose(Localization.StringTable.DZ(), Localization.StringTable.Dz())))
+            string title = Choose(Localization.StringTable.lZ() + cableLetter + Localization.StringTable.LookupString3973(), Localization.StringTable.lZ() + cableLetter + Localization.StringTable.LookupString3974());
+            string chineseMessage = Localization.StringTable.LookupString3975() + cableLetter + Localization.StringTable.LookupString3976() + cableLetter + Localization.StringTable.LookupString3977();
+            string uyghurMessage = Localization.StringTable.lZ() + cableLetter + Localization.StringTable.LookupString3978() + cableLetter + Localization.StringTable.LookupString3979();
+            if (AlertDialog.ShowConfirm(title, Choose(chineseMessage, uyghurMessage), Choose(Localization.StringTable.aED(), Localization.StringTable.pY()), Choose(Localization.StringTable.DZ(), Localization.StringTable.Dz())))
             {
                 ProcessStartInfo startInfo = new ProcessStartInfo
                 {
@@ -43,15 +43,15 @@ public static class DriverInstaller
             return false;
         }
         if (!AlertDialog.ShowConfirm(
-                Choose(Localization.StringTable.LookupString3980() + text, Localization.StringTable.lZ() + text + Localization.StringTable.LookupString3981()),
-                Choose(displayName + Localization.StringTable.LookupString3982() + text + Localization.StringTable.LookupString3983(), productName + Localization.StringTable.LookupString3984() + text + Localization.StringTable.LookupString3985()),
+                Choose(Localization.StringTable.LookupString3980() + cableLetter, Localization.StringTable.lZ() + cableLetter + Localization.StringTable.LookupString3981()),
+                Choose(chineseName + Localization.StringTable.LookupString3982() + cableLetter + Localization.StringTable.LookupString3983(), uyghurName + Localization.StringTable.LookupString3984() + cableLetter + Localization.StringTable.LookupString3985()),
                 Choose(Localization.StringTable.aEH(), Localization.StringTable.aEh()),
                 Choose(Localization.StringTable.DZ(), Localization.StringTable.Dz())))
         {
             return false;
         }
-        string text3 = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Localization.StringTable.zM(), (text == Localization.StringTable.yU()) ? Path.Combine(Localization.StringTable.aEI(), Localization.StringTable.aEi()) : Localization.StringTable.afj());
-        if (!File.Exists(text3))
+        string installerPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Localization.StringTable.zM(), (cableLetter == Localization.StringTable.yU()) ? Path.Combine(Localization.StringTable.aEI(), Localization.StringTable.aEi()) : Localization.StringTable.afj());
+        if (!File.Exists(installerPath))
         {
             AlertDialog.Show(Choose(Localization.StringTable.aEJ(), Localization.StringTable.aEj()), Choose(Localization.StringTable.LookupString3986(), Localization.StringTable.LookupString3987()), AlertDialog.AlertKind.Error);
             return false;
@@ -60,7 +60,7 @@ public static class DriverInstaller
         {
             using Process? process = Process.Start(new ProcessStartInfo
             {
-                FileName = text3,
+                FileName = installerPath,
                 Verb = Localization.StringTable.aEL(),
                 UseShellExecute = true,
                 WindowStyle = ProcessWindowStyle.Normal
@@ -70,11 +70,11 @@ public static class DriverInstaller
                 throw new InvalidOperationException(Localization.StringTable.LookupString3988());
             }
             await process.WaitForExitAsync();
-            if (AudioDeviceHelper.RenderDeviceExists(text2))
+            if (AudioDeviceHelper.RenderDeviceExists(deviceName))
             {
                 return true;
             }
-            AlertDialog.Show(Choose(Localization.StringTable.LookupString3989(), Localization.StringTable.LookupString3990()), Choose(Localization.StringTable.LookupString3991() + text + Localization.StringTable.LookupString3992(), Localization.StringTable.LookupString3993() + text + Localization.StringTable.LookupString3994()), AlertDialog.AlertKind.Warning);
+            AlertDialog.Show(Choose(Localization.StringTable.LookupString3989(), Localization.StringTable.LookupString3990()), Choose(Localization.StringTable.LookupString3991() + cableLetter + Localization.StringTable.LookupString3992(), Localization.StringTable.LookupString3993() + cableLetter + Localization.StringTable.LookupString3994()), AlertDialog.AlertKind.Warning);
         }
         catch
         {
