@@ -358,7 +358,7 @@ public sealed class VirtualCableBridge : IAudioMonitor
         try { cts?.Cancel(); } catch { }
         try { cts?.Dispose(); } catch { }
         try { _recorder?.Stop(); } catch { }
-        try { _player?.Stop2(); } catch { }
+        try { _player?.Stop(); } catch { }
 
         _recorder?.Dispose();
         _recorder = null;

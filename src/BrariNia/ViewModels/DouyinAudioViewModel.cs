@@ -403,7 +403,7 @@ public partial class DouyinAudioViewModel : ObservableObject, IDisposable
     private bool HasSelectedInputDevice()
     {
         return SelectedInputDeviceNumber is int index
-            ? AudioDeviceHelper.IsWaveInDeviceSelected(index)
+            ? AudioDeviceHelper.IsUsableWaveInDevice(index)
             : _microphoneMonitor.IsMicrophonePresent;
     }
 

@@ -1171,7 +1171,7 @@ public partial class VideoLiveViewModel : ObservableObject, IDisposable
     }
 
     private bool IsSelectedMicrophonePresent() => SelectedInputDeviceNumber is int deviceNumber
-        ? AudioDeviceHelper.IsWaveInDeviceSelected(deviceNumber)
+        ? AudioDeviceHelper.IsUsableWaveInDevice(deviceNumber)
         : presenceMonitor.IsMicrophonePresent;
 
     private void RefreshReadiness()

@@ -48,7 +48,7 @@ internal static class AudioDeviceHelper
     /// 选麦克风的采集端点：给了名称按名称找；否则 <paramref name="useDefault"/> 时取系统默认录音设备，
     /// 不然取第一个已启用的实体麦克风（跳过虚拟声卡）。
     /// </summary>
-    public static MMDevice? SelectRenderDevice(string? name, bool useDefault)
+    public static MMDevice? SelectCaptureDevice(string? name, bool useDefault)
     {
         if (!string.IsNullOrWhiteSpace(name))
             return FindEndpoint(DataFlow.Capture, name);
@@ -153,7 +153,7 @@ internal static class AudioDeviceHelper
     }
 
     /// <summary>该编号的录音设备存在且可用作麦克风。</summary>
-    public static bool IsWaveInDeviceSelected(int deviceNumber) => IsUsableDeviceName(GetWaveInProductName(deviceNumber));
+    public static bool IsUsableWaveInDevice(int deviceNumber) => IsUsableDeviceName(GetWaveInProductName(deviceNumber));
 
     /// <summary>系统默认麦克风的 WinMM 编号（默认设备不可用时取第一个可用麦克风）；没有麦克风时为 -1。</summary>
     public static int FindWaveInDeviceIndex()
@@ -164,7 +164,7 @@ internal static class AudioDeviceHelper
 
         try
         {
-            using MMDevice? defaultDevice = SelectRenderDevice(null, true);
+            using MMDevice? defaultDevice = SelectCaptureDevice(null, true);
             if (defaultDevice != null)
             {
                 string defaultName = defaultDevice.FriendlyName;

@@ -296,7 +296,7 @@ public sealed class AudioPeakMeter : IDisposable
 
     private static MMDevice? CreatePreferredCaptureDevice(int? deviceNumber)
     {
-        return AudioDeviceHelper.SelectRenderDevice(
+        return AudioDeviceHelper.SelectCaptureDevice(
             deviceNumber.HasValue ? AudioDeviceHelper.GetWaveInProductName(deviceNumber.Value) : null,
             !deviceNumber.HasValue);
     }

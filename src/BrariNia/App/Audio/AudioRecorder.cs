@@ -117,7 +117,7 @@ namespace App.Audio
             MMDevice? device = null;
             try
             {
-                device = AudioDeviceHelper.SelectRenderDevice(preferredDeviceName, string.IsNullOrWhiteSpace(preferredDeviceName));
+                device = AudioDeviceHelper.SelectCaptureDevice(preferredDeviceName, string.IsNullOrWhiteSpace(preferredDeviceName));
                 if (device == null)
                 {
                     attempts.Add(string.IsNullOrWhiteSpace(preferredDeviceName)

@@ -345,7 +345,7 @@ namespace App.Audio
             try { cts?.Dispose(); } catch { }
 
             try { recorder?.Stop(); } catch { }
-            try { player?.Stop2(); } catch { }
+            try { player?.Stop(); } catch { }
 
             var oldRecorder = Interlocked.Exchange(ref recorder, null);
             var oldPlayer = Interlocked.Exchange(ref player, null);
@@ -461,7 +461,7 @@ namespace App.Audio
                     if (useDefaultDevice && DateTime.UtcNow >= nextDeviceCheck)
                     {
                         nextDeviceCheck = DateTime.UtcNow.AddSeconds(2);
-                        using var defaultDevice = AudioDeviceHelper.SelectRenderDevice(null, true);
+                        using var defaultDevice = AudioDeviceHelper.SelectCaptureDevice(null, true);
                         var currentName = capture.FormatInfo?.DeviceName ?? string.Empty;
                         if (defaultDevice != null && !AudioDeviceHelper.NamesMatch(currentName, defaultDevice.FriendlyName))
                         {

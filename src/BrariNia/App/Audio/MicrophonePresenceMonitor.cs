@@ -66,7 +66,7 @@ internal sealed class MicrophonePresenceMonitor : IDisposable
 
     private static bool QueryPhysicalMicrophonePresence()
     {
-        using var captureDevice = AudioDeviceHelper.SelectRenderDevice(null, false);
+        using var captureDevice = AudioDeviceHelper.SelectCaptureDevice(null, false);
         if (captureDevice != null)
             return true;
 

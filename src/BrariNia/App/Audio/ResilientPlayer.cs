@@ -130,7 +130,7 @@ namespace App.Audio
 			}
 		}
 
-		public void Stop2()
+		public void Stop()
 		{
 			WasapiOut? wasapiOut;
 			MMDevice? mmDevice;
@@ -420,7 +420,7 @@ namespace App.Audio
 				}
 				this.disposed = true;
 			}
-			this.Stop2();
+			this.Stop();
 		}
 	}
 }
