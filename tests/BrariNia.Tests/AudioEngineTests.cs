@@ -126,20 +126,20 @@ public class AudioEngineTests
     [Fact]
     public void StartupFailure_KeepsTheEngineStageWhenThePageWrapsItAgain()
     {
-        Exception thrown = StartupException.Create(new InvalidOperationException(StringTable.abG()), Grade.Device);
+        Exception thrown = StartupException.Create(new InvalidOperationException(StringTable.RelayCableNotFound()), Grade.Device);
 
         var diagnostic = StartupException.Create(thrown, Grade.Unspecified);
         Assert.Same(thrown, diagnostic);
         Assert.Equal(Grade.Device, diagnostic.Stage);
-        Assert.Equal(StringTable.StartStageDevice() + StringTable.abG(), diagnostic.ToDisplayString(false));
-        Assert.Equal(StringTable.StartStageDeviceUg() + StringTable.abG(), diagnostic.ToDisplayString(true));
+        Assert.Equal(StringTable.StartStageDevice() + StringTable.RelayCableNotFound(), diagnostic.ToDisplayString(false));
+        Assert.Equal(StringTable.StartStageDeviceUg() + StringTable.RelayCableNotFound(), diagnostic.ToDisplayString(true));
 
         var fresh = StartupException.Create(new FileNotFoundException(StringTable.AiLibraryMissing()), Grade.Engine);
         Assert.Equal(Grade.Engine, fresh.Stage);
         Assert.Equal(StringTable.StartStageEngine() + StringTable.AiLibraryMissing(), fresh.ToDisplayString(false));
 
-        AppLog.Error(StringTable.aAn(), diagnostic);
-        Assert.Contains($"[ERROR] [{StringTable.aAn()}] {typeof(StartupException).FullName}: {diagnostic.Message}", File.ReadAllText(AppLog.LogPath));
+        AppLog.Error(StringTable.AudioEngineLogCategory(), diagnostic);
+        Assert.Contains($"[ERROR] [{StringTable.AudioEngineLogCategory()}] {typeof(StartupException).FullName}: {diagnostic.Message}", File.ReadAllText(AppLog.LogPath));
     }
 
     [Theory]

@@ -15,15 +15,15 @@ public class AudioPagesTests
 
     public static TheoryData<string, string, string, string> EngineLines => new()
     {
-        { StringTable.LazyString517(), "麦克风采集已启动", "مىكروفون يىغىش باشلاندى", "success" },
-        { StringTable.LazyString522(), "虚拟声卡输出已启动", "ۋىرتۇئال ئاۋاز كارتىسى چىقىرىشى باشلاندى", "success" },
-        { StringTable.alO(), "✓ 音频统计已更新（链路正常）", "✓ " + StatsUg + " (ئۇلىنىش نورمال)", "success" },
-        { StringTable.alo(), "⚠ 音频统计已更新（信号波动，正在重试）", "⚠ " + StatsUg + " (سىگنال تەۋرەندى، قايتا سىنىلىۋاتىدۇ)", "warn" },
-        { StringTable.LookupString3942(), "音频链路已恢复", "ئاۋاز ئۇلىنىشى ئەسلىگە كەلدى", "ok" },
-        { StringTable.alQ(), "音频处理失败，请检查设备后重试", "ئاۋاز بىر تەرەپ قىلىش مەغلۇپ بولدى، ئۈسكۈنىنى تەكشۈرۈپ قايتا سىناڭ", "error" },
-        { StringTable.LookupString3969(), "▶ 音频统计已更新（运行中）", "▶ " + StatsUg + " (ئىشلەۋاتىدۇ)", "success" },
-        { StringTable.abf(), "音频状态已更新", "ئاۋاز ھالىتى يېڭىلاندى", "ok" },
-        { StringTable.aEr() + "未检测到麦克风 https://h.example/a?token=1", "[提示] 设备检查：未检测到麦克风 ", "[提示] 设备检查：未检测到麦克风 ", "ok" },
+        { StringTable.MicCaptureStarted(), "麦克风采集已启动", "مىكروفون يىغىش باشلاندى", "success" },
+        { StringTable.CableOutputStarted(), "虚拟声卡输出已启动", "ۋىرتۇئال ئاۋاز كارتىسى چىقىرىشى باشلاندى", "success" },
+        { StringTable.RelayRunningNormally(), "✓ 音频统计已更新（链路正常）", "✓ " + StatsUg + " (ئۇلىنىش نورمال)", "success" },
+        { StringTable.RelayCaptureStopped(), "⚠ 音频统计已更新（信号波动，正在重试）", "⚠ " + StatsUg + " (سىگنال تەۋرەندى، قايتا سىنىلىۋاتىدۇ)", "warn" },
+        { StringTable.MicReconnected(), "音频链路已恢复", "ئاۋاز ئۇلىنىشى ئەسلىگە كەلدى", "ok" },
+        { StringTable.RelayOutputRecoveryFailed(), "音频处理失败，请检查设备后重试", "ئاۋاز بىر تەرەپ قىلىش مەغلۇپ بولدى، ئۈسكۈنىنى تەكشۈرۈپ قايتا سىناڭ", "error" },
+        { StringTable.CableBridgeStarted(), "▶ 音频统计已更新（运行中）", "▶ " + StatsUg + " (ئىشلەۋاتىدۇ)", "success" },
+        { StringTable.RelayStarting(), "音频状态已更新", "ئاۋاز ھالىتى يېڭىلاندى", "ok" },
+        { StringTable.AudioDeviceCheckLogPrefix() + "未检测到麦克风 https://h.example/a?token=1", "[提示] 设备检查：未检测到麦克风 ", "[提示] 设备检查：未检测到麦克风 ", "ok" },
         { "mediasoup transport dtlsParameters fingerprint", "[媒体服务] 内部诊断信息已隐藏", "[媒体服务] 内部诊断信息已隐藏", "ok" },
         { "mediasoup consumer resumed", "mediasoup consumer resumed", "mediasoup consumer resumed", "ok" },
     };

@@ -118,17 +118,17 @@ public sealed class VirtualCableBridge : IAudioMonitor
         if (_running) return;
 
         int sampleRate = 48000;
-        RaiseLog(StringTable.LookupString3959());
+        RaiseLog(StringTable.CableBridgeStarting());
 
         MMDevice? device = AudioDeviceHelper.FindRenderDeviceByName(StringTable.CableOutputDeviceName());
         if (device == null)
-            throw new InvalidOperationException(StringTable.LookupString3960());
+            throw new InvalidOperationException(StringTable.CableBridgeDeviceNotFound());
 
         string deviceName = device.FriendlyName;
         int channels = Math.Max(1, device.AudioClient.MixFormat.Channels);
-        RaiseLog($"{StringTable.LookupString3961()}{channels}{StringTable.LookupString3962()}");
+        RaiseLog($"{StringTable.CableBridgeOutputChannelsPrefix()}{channels}{StringTable.CableBridgeOutputChannelsSuffix()}");
         device.Dispose();
-        RaiseLog(StringTable.LazyString522());
+        RaiseLog(StringTable.CableOutputStarted());
 
         WaveFormat format = WaveFormat.CreateIeeeFloatWaveFormat(sampleRate, 2);
         var buffer = new BufferedWaveProvider(format)
@@ -166,8 +166,8 @@ public sealed class VirtualCableBridge : IAudioMonitor
             Interlocked.Exchange(ref _lastInputTicks, DateTime.UtcNow.Ticks);
             if (bgmOnly && _bgmTracks.Count > 0)
             {
-                RaiseLog(StringTable.LookupString3963());
-                AppLog.Write(StringTable.CableBridgeTag(), StringTable.LookupString3964());
+                RaiseLog(StringTable.CableBridgeBgmOnlyMode());
+                AppLog.Write(StringTable.CableBridgeTag(), StringTable.CableBridgeMicCaptureSkipped());
                 _recorder.Dispose();
                 _recorder = null;
             }
@@ -175,26 +175,26 @@ public sealed class VirtualCableBridge : IAudioMonitor
             {
                 reportState(Grade.Capture);
                 _recorder.Start();
-                RaiseLog(StringTable.LazyString517());
+                RaiseLog(StringTable.MicCaptureStarted());
             }
 
             AppLog.Write(
                 StringTable.CableBridgeTag(),
-                $"{StringTable.LookupString3965()}{_recorder?.FormatInfo?.Describe() ?? StringTable.LookupString3966()}{StringTable.DeviceSeparator()}{deviceName}{StringTable.LookupString3967()}");
+                $"{StringTable.CableBridgeCaptureFormatPrefix()}{_recorder?.FormatInfo?.Describe() ?? StringTable.CableBridgeNotCapturing()}{StringTable.DeviceSeparator()}{deviceName}{StringTable.CableBridgeFormatLogSuffix()}");
             reportState(Grade.Engine);
 
             _bgmProvider = new BgmSampleProvider(buffer, sampleRate, RaiseLog, bufferLock, null, 0f, 2);
             _bgmProvider.SetEnabled(_bgmEnabled, _bgmVolume);
-            RaiseLog(StringTable.LookupString3968());
+            RaiseLog(StringTable.CableBridgeEffectChainReady());
 
             IWaveProvider output = new ChannelMapper(_bgmProvider, 2, () => OutputMode);
             _player = new ResilientPlayer(StringTable.CableOutputDeviceName(), output, 250, 500, null);
             _player.LogOutput += message => AppLog.Write(StringTable.CableBridgeTag(), message);
-            _player.Recovering += () => CableStateChanged?.Invoke(StringTable.LazyString712());
+            _player.Recovering += () => CableStateChanged?.Invoke(StringTable.CableStateRecovering());
             _player.Recovered += () =>
             {
                 CableStateChanged?.Invoke(StringTable.CableStateActive());
-                RaiseLog(StringTable.LookupString4007());
+                RaiseLog(StringTable.CableBridgeOutputRecovered());
             };
             _player.RecoveryFailed += OnRecoveryFailed;
             _bgmProvider.OutputLevel += level => PeakLevel?.Invoke(level);
@@ -210,7 +210,7 @@ public sealed class VirtualCableBridge : IAudioMonitor
             throw;
         }
 
-        RaiseLog(StringTable.LookupString3969());
+        RaiseLog(StringTable.CableBridgeStarted());
 
         void WriteToBuffer(byte[] data, int count)
         {
@@ -299,9 +299,9 @@ public sealed class VirtualCableBridge : IAudioMonitor
                 AppLog.Write(
                     StringTable.CableBridgeTag(),
                     $"{StringTable.StatsLogChunks()}{chunkCount}" +
-                    $"{StringTable.LookupString4004()}{totalBytes}" +
-                    $"{StringTable.LookupString4005()}{totalFrames}" +
-                    $"{StringTable.LookupString4006()}{buffered * 1000 / Math.Max(1, bytesPerSecond)}" +
+                    $"{StringTable.StatsLogBytes()}{totalBytes}" +
+                    $"{StringTable.StatsLogFrames()}{totalFrames}" +
+                    $"{StringTable.StatsLogBufferedMs()}{buffered * 1000 / Math.Max(1, bytesPerSecond)}" +
                     $"{StringTable.StatsLogPeakMs()}{peakBufferedBytes * 1000 / Math.Max(1, bytesPerSecond)}" +
                     $"{StringTable.StatsLogDiscards()}{discardCount}" +
                     $"{StringTable.StatsLogDiscardedMs()}{discardedBytes * 1000L / Math.Max(1, bytesPerSecond)}" +
@@ -330,9 +330,9 @@ public sealed class VirtualCableBridge : IAudioMonitor
 
     private void OnRecoveryFailed(Exception ex)
     {
-        CableStateChanged?.Invoke(StringTable.LazyString714());
-        RaiseLog(StringTable.LookupString4008());
-        AppLog.Write(StringTable.CableBridgeTag(), StringTable.LookupString3933() + ex.GetBaseException().Message);
+        CableStateChanged?.Invoke(StringTable.LogKindError());
+        RaiseLog(StringTable.CableBridgeOutputRecoveryFailed());
+        AppLog.Write(StringTable.CableBridgeTag(), StringTable.OutputRecoveryFailedLogPrefix() + ex.GetBaseException().Message);
         Task.Run(Stop);
     }
 
@@ -367,7 +367,7 @@ public sealed class VirtualCableBridge : IAudioMonitor
         _bgmProvider?.Dispose();
         _bgmProvider = null;
 
-        RaiseLog(StringTable.LookupString3970());
+        RaiseLog(StringTable.CableBridgeStopped());
         Stopped?.Invoke();
     }
 
@@ -390,22 +390,22 @@ public sealed class VirtualCableBridge : IAudioMonitor
 
                     recorder.Start();
                     Interlocked.Exchange(ref _lastInputTicks, DateTime.UtcNow.Ticks);
-                    AppLog.Write(StringTable.CableBridgeTag(), $"{StringTable.LookupString3941()}{attempt}");
-                    RaiseLog(StringTable.LookupString3942());
+                    AppLog.Write(StringTable.CableBridgeTag(), $"{StringTable.MicCaptureRestartedAttemptPrefix()}{attempt}");
+                    RaiseLog(StringTable.MicReconnected());
                     return;
                 }
                 catch (Exception ex)
                 {
                     AppLog.Write(
                         StringTable.CableBridgeTag(),
-                        $"{StringTable.LookupString3943()}{attempt}{StringTable.LookupString3944()}{ex.GetType().Name}");
+                        $"{StringTable.MicRestartFailedAttemptPrefix()}{attempt}{StringTable.MicRestartFailedAttemptMiddle()}{ex.GetType().Name}");
                     await Task.Delay(250 * attempt);
                 }
             }
 
             if (_running)
             {
-                RaiseLog(StringTable.LookupString4009());
+                RaiseLog(StringTable.CableBridgeMicRestartGaveUp());
                 Stop();
             }
         }
@@ -452,10 +452,10 @@ public sealed class VirtualCableBridge : IAudioMonitor
                 {
                     // 出力側が読み出しに来ていない。
                     silentSince = null;
-                    if (player.TryRecover(StringTable.LookupString4010()))
+                    if (player.TryRecover(StringTable.CableBridgeOutputNotReadingReason()))
                     {
-                        AppLog.Write(StringTable.CableBridgeTag(), StringTable.LookupString4000());
-                        RaiseLog(StringTable.LookupString4011());
+                        AppLog.Write(StringTable.CableBridgeTag(), StringTable.CableBridgeOutputStallLog());
+                        RaiseLog(StringTable.CableBridgeOutputStallRecovering());
                     }
                 }
                 else if (source.HasRecentOutputSignal && player.TryGetPeakLevel(out float peak) && peak <= 0.0001f)
@@ -463,10 +463,10 @@ public sealed class VirtualCableBridge : IAudioMonitor
                     // 信号を渡しているのに出力が 3 秒以上無音。
                     silentSince ??= DateTime.UtcNow;
                     if ((DateTime.UtcNow - silentSince.Value).TotalSeconds >= 3d &&
-                        player.TryRecover(StringTable.LookupString4012()))
+                        player.TryRecover(StringTable.CableBridgeOutputSilentReason()))
                     {
-                        AppLog.Write(StringTable.CableBridgeTag(), StringTable.LookupString4002());
-                        RaiseLog(StringTable.LookupString4013());
+                        AppLog.Write(StringTable.CableBridgeTag(), StringTable.CableBridgeOutputSilentLog());
+                        RaiseLog(StringTable.CableBridgeOutputSilentRecovering());
                         silentSince = null;
                     }
                 }
@@ -481,7 +481,7 @@ public sealed class VirtualCableBridge : IAudioMonitor
         }
         catch (Exception ex)
         {
-            AppLog.Write(StringTable.CableBridgeTag(), StringTable.LookupString4003() + ex.GetType().Name);
+            AppLog.Write(StringTable.CableBridgeTag(), StringTable.CableBridgeMonitorErrorPrefix() + ex.GetType().Name);
         }
     }
 

@@ -5,31 +5,31 @@ namespace BrariNia.Models;
 public class AppSettings
 {
     [JsonIgnore]
-    public string ApiBase => BackendBase + Localization.StringTable.OY();
+    public string ApiBase => BackendBase + Localization.StringTable.ApiBasePathSuffix();
 
     [JsonIgnore]
     public string BackendBase
     {
         get
         {
-            string host = (BackendHost ?? Localization.StringTable.cV()).Trim().TrimEnd('/');
-            if (host.StartsWith(Localization.StringTable.pd()) || host.StartsWith(Localization.StringTable.pD()))
+            string host = (BackendHost ?? Localization.StringTable.EmptyFieldDefault()).Trim().TrimEnd('/');
+            if (host.StartsWith(Localization.StringTable.HttpScheme()) || host.StartsWith(Localization.StringTable.HttpsScheme()))
             {
                 return host;
             }
             if (BackendPort == 443)
             {
-                return Localization.StringTable.pD() + host;
+                return Localization.StringTable.HttpsScheme() + host;
             }
             if (BackendPort == 80)
             {
-                return Localization.StringTable.pd() + host;
+                return Localization.StringTable.HttpScheme() + host;
             }
-            return $"{Localization.StringTable.pd()}{host}{Localization.StringTable.LazyString740()}{BackendPort}";
+            return $"{Localization.StringTable.HttpScheme()}{host}{Localization.StringTable.ColonSeparator()}{BackendPort}";
         }
     }
 
-    public string BackendHost { get; set; } = Localization.StringTable.pA();
+    public string BackendHost { get; set; } = Localization.StringTable.SettingsDefaultBackendHost();
 
     public int BackendPort { get; set; } = 443;
 
@@ -49,11 +49,11 @@ public class AppSettings
 
     public bool WindowMaximized { get; set; }
 
-    public string Theme { get; set; } = Localization.StringTable.qO();
+    public string Theme { get; set; } = Localization.StringTable.SettingsDefaultTheme();
 
-    public string Language { get; set; } = Localization.StringTable.cy();
+    public string Language { get; set; } = Localization.StringTable.SettingsDefaultLanguage();
 
-    public string DouyinDownloadFolder { get; set; } = Localization.StringTable.cV();
+    public string DouyinDownloadFolder { get; set; } = Localization.StringTable.EmptyFieldDefault();
 
     public int? LastAdminId { get; set; }
 }

@@ -20,10 +20,10 @@ public sealed class VideohaoAudioCatalogResult
 public sealed class VideohaoAudioIndustry
 {
     [JsonPropertyName("key")]
-    public string Key { get; set; } = Localization.StringTable.cV();
+    public string Key { get; set; } = Localization.StringTable.EmptyFieldDefault();
 
     [JsonPropertyName("name")]
-    public string Name { get; set; } = Localization.StringTable.cV();
+    public string Name { get; set; } = Localization.StringTable.EmptyFieldDefault();
 
     [JsonPropertyName("products")]
     public List<VideohaoAudioProduct> Products { get; set; } = new();
@@ -34,13 +34,13 @@ public sealed class VideohaoAudioProduct
     private readonly Dictionary<string, VideohaoAudioProduct> _voicePacks = new(StringComparer.Ordinal);
 
     [JsonPropertyName("key")]
-    public string Key { get; set; } = Localization.StringTable.cV();
+    public string Key { get; set; } = Localization.StringTable.EmptyFieldDefault();
 
     [JsonPropertyName("name")]
-    public string Name { get; set; } = Localization.StringTable.cV();
+    public string Name { get; set; } = Localization.StringTable.EmptyFieldDefault();
 
     [JsonPropertyName("version")]
-    public string Version { get; set; } = Localization.StringTable.cV();
+    public string Version { get; set; } = Localization.StringTable.EmptyFieldDefault();
 
     /// <summary>
     /// 本地/预览目录使用 snake_case；服务端介绍 API 使用 camelCase，两者均接受。
@@ -66,10 +66,10 @@ public sealed class VideohaoAudioProduct
     }
 
     [JsonPropertyName("sha256")]
-    public string Sha256 { get; set; } = Localization.StringTable.cV();
+    public string Sha256 { get; set; } = Localization.StringTable.EmptyFieldDefault();
 
     [JsonPropertyName("download_url")]
-    public string DownloadUrl { get; set; } = Localization.StringTable.cV();
+    public string DownloadUrl { get; set; } = Localization.StringTable.EmptyFieldDefault();
 
     [JsonIgnore]
     public bool IsPreviewOnly { get; set; }

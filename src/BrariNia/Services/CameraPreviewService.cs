@@ -38,7 +38,7 @@ public sealed class CameraPreviewService
     {
         using Process process = StartTool(
             new ProcessStartInfo { RedirectStandardError = true },
-            StringTable.wP(), "-list_devices", "true", StringTable.wS(), DirectShowFormat, StringTable.wW(), "dummy");
+            StringTable.FfmpegHideBannerOption(), "-list_devices", "true", StringTable.FfmpegFormatOption(), DirectShowFormat, StringTable.FfmpegInputOption(), "dummy");
         string listing = process.StandardError.ReadToEnd();
         process.WaitForExit();
         return Regex.Matches(listing, "\"([^\"]+)\" \\(video\\)")
@@ -60,10 +60,10 @@ public sealed class CameraPreviewService
         };
         Process process = StartTool(
             new ProcessStartInfo { RedirectStandardOutput = true, RedirectStandardError = true },
-            StringTable.wP(), StringTable.wp(), StringTable.LazyString714(), StringTable.wS(), DirectShowFormat,
-            StringTable.wW(), "video=" + deviceName, StringTable.wX(), StringTable.wx(),
-            $"{rotate}{StringTable.XE()}1080{StringTable.LazyString740()}1920{StringTable.zJ()}{StringTable.zj()}1080{StringTable.LazyString740()}1920{StringTable.zK()}{StringTable.Xg()}30",
-            StringTable.wY(), StringTable.wy(), StringTable.wS(), StringTable.wZ(), StringTable.XA());
+            StringTable.FfmpegHideBannerOption(), StringTable.FfmpegLogLevelOption(), StringTable.LogKindError(), StringTable.FfmpegFormatOption(), DirectShowFormat,
+            StringTable.FfmpegInputOption(), "video=" + deviceName, StringTable.FfmpegNoAudioOption(), StringTable.FfmpegVideoFilterOption(),
+            $"{rotate}{StringTable.FfmpegScaleFilterPrefix()}1080{StringTable.ColonSeparator()}1920{StringTable.FfmpegScaleFitDecreaseSuffix()}{StringTable.FfmpegPadFilterPrefix()}1080{StringTable.ColonSeparator()}1920{StringTable.FfmpegPadCenterSuffix()}{StringTable.FfmpegFpsFilterPrefix()}30",
+            StringTable.FfmpegPixelFormatOption(), StringTable.FfmpegBgr24PixelFormat(), StringTable.FfmpegFormatOption(), StringTable.FfmpegRawVideoFormat(), StringTable.FfmpegStdoutPipeOutput());
         CancellationTokenSource cancellation = new();
         lock (_sync)
         {
@@ -101,7 +101,7 @@ public sealed class CameraPreviewService
 
     private static Process StartTool(ProcessStartInfo info, params string[] arguments)
     {
-        info.FileName = VideoProcessViewModel.FindToolPath() ?? throw new InvalidOperationException(StringTable.zH());
+        info.FileName = VideoProcessViewModel.FindToolPath() ?? throw new InvalidOperationException(StringTable.CameraPreviewDecoderMissing());
         info.UseShellExecute = false;
         info.CreateNoWindow = true;
         foreach (string argument in arguments)
@@ -109,7 +109,7 @@ public sealed class CameraPreviewService
             info.ArgumentList.Add(argument);
         }
 
-        return Process.Start(info) ?? throw new InvalidOperationException(StringTable.Xa());
+        return Process.Start(info) ?? throw new InvalidOperationException(StringTable.CameraPreviewDecoderStartFailed());
     }
 
     private async Task ReadFramesAsync(Process process, CancellationToken cancellationToken)

@@ -81,7 +81,7 @@ public sealed class VideoPreviewService : IDisposable
     {
         if (string.IsNullOrWhiteSpace(path) || !File.Exists(path))
         {
-            Failed?.Invoke(StringTable.zg());
+            Failed?.Invoke(StringTable.CameraPreviewFileMissing());
             return;
         }
 
@@ -170,7 +170,7 @@ public sealed class VideoPreviewService : IDisposable
         string? toolPath=VideoProcessViewModel.FindToolPath();
         if (toolPath==null)
         {
-            Failed?.Invoke(StringTable.zH());
+            Failed?.Invoke(StringTable.CameraPreviewDecoderMissing());
             return;
         }
 
@@ -184,33 +184,33 @@ public sealed class VideoPreviewService : IDisposable
             RedirectStandardOutput=true,
             RedirectStandardError=true
         };
-        psiDec.ArgumentList.Add(StringTable.wP());
-        psiDec.ArgumentList.Add(StringTable.wp());
-        psiDec.ArgumentList.Add(StringTable.LazyString714());
-        psiDec.ArgumentList.Add(StringTable.zh());
+        psiDec.ArgumentList.Add(StringTable.FfmpegHideBannerOption());
+        psiDec.ArgumentList.Add(StringTable.FfmpegLogLevelOption());
+        psiDec.ArgumentList.Add(StringTable.LogKindError());
+        psiDec.ArgumentList.Add(StringTable.FfmpegRealtimeInputOption());
         if (from>TimeSpan.Zero)
         {
-            psiDec.ArgumentList.Add(StringTable.zI());
-            psiDec.ArgumentList.Add(from.TotalSeconds.ToString(StringTable.zi(), CultureInfo.InvariantCulture));
+            psiDec.ArgumentList.Add(StringTable.FfmpegSeekOption());
+            psiDec.ArgumentList.Add(from.TotalSeconds.ToString(StringTable.CameraPreviewSeekSecondsFormat(), CultureInfo.InvariantCulture));
         }
 
-        psiDec.ArgumentList.Add(StringTable.wW());
+        psiDec.ArgumentList.Add(StringTable.FfmpegInputOption());
         psiDec.ArgumentList.Add(path);
-        psiDec.ArgumentList.Add(StringTable.wX());
-        psiDec.ArgumentList.Add(StringTable.wx());
-        psiDec.ArgumentList.Add($"{StringTable.XE()}1080{StringTable.LazyString740()}1920{StringTable.zJ()}{StringTable.zj()}1080{StringTable.LazyString740()}1920{StringTable.zK()}{StringTable.Xg()}30");
-        psiDec.ArgumentList.Add(StringTable.wY());
-        psiDec.ArgumentList.Add(StringTable.wy());
-        psiDec.ArgumentList.Add(StringTable.wS());
-        psiDec.ArgumentList.Add(StringTable.wZ());
-        psiDec.ArgumentList.Add(StringTable.wz());
-        psiDec.ArgumentList.Add(StringTable.TM());
-        psiDec.ArgumentList.Add(StringTable.XA());
+        psiDec.ArgumentList.Add(StringTable.FfmpegNoAudioOption());
+        psiDec.ArgumentList.Add(StringTable.FfmpegVideoFilterOption());
+        psiDec.ArgumentList.Add($"{StringTable.FfmpegScaleFilterPrefix()}1080{StringTable.ColonSeparator()}1920{StringTable.FfmpegScaleFitDecreaseSuffix()}{StringTable.FfmpegPadFilterPrefix()}1080{StringTable.ColonSeparator()}1920{StringTable.FfmpegPadCenterSuffix()}{StringTable.FfmpegFpsFilterPrefix()}30");
+        psiDec.ArgumentList.Add(StringTable.FfmpegPixelFormatOption());
+        psiDec.ArgumentList.Add(StringTable.FfmpegBgr24PixelFormat());
+        psiDec.ArgumentList.Add(StringTable.FfmpegFormatOption());
+        psiDec.ArgumentList.Add(StringTable.FfmpegRawVideoFormat());
+        psiDec.ArgumentList.Add(StringTable.FfmpegThreadsOption());
+        psiDec.ArgumentList.Add(StringTable.NumberOneString());
+        psiDec.ArgumentList.Add(StringTable.FfmpegStdoutPipeOutput());
 
         Process dec;
         try
         {
-            dec=Process.Start(psiDec) ?? throw new InvalidOperationException(StringTable.Xa());
+            dec=Process.Start(psiDec) ?? throw new InvalidOperationException(StringTable.CameraPreviewDecoderStartFailed());
         }
         catch (Exception ex)
         {
@@ -257,8 +257,8 @@ public sealed class VideoPreviewService : IDisposable
             RedirectStandardOutput=true,
             RedirectStandardError=true
         };
-        psiProbe.ArgumentList.Add(StringTable.wP());
-        psiProbe.ArgumentList.Add(StringTable.wW());
+        psiProbe.ArgumentList.Add(StringTable.FfmpegHideBannerOption());
+        psiProbe.ArgumentList.Add(StringTable.FfmpegInputOption());
         psiProbe.ArgumentList.Add(mediaPath);
         try
         {
@@ -267,7 +267,7 @@ public sealed class VideoPreviewService : IDisposable
             {
                 string stderr=await probe.StandardError.ReadToEndAsync(cancellationToken).ConfigureAwait(false);
                 await probe.WaitForExitAsync(cancellationToken).ConfigureAwait(false);
-                Match match=Regex.Match(stderr, StringTable.aLq());
+                Match match=Regex.Match(stderr, StringTable.CameraPreviewDurationRegex());
                 if (match.Success&&probeGeneration==Volatile.Read(in generation))
                 {
                     TimeSpan ts=TimeSpan.FromHours(double.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture))+TimeSpan.FromMinutes(double.Parse(match.Groups[2].Value, CultureInfo.InvariantCulture))+TimeSpan.FromSeconds(double.Parse(match.Groups[3].Value, CultureInfo.InvariantCulture));

@@ -9,25 +9,25 @@ internal static class AudioLogSanitizer
 {
     private static readonly string[] FatalLeakMarkers =
     {
-        StringTable.LazyString541(), StringTable.LazyString542(), StringTable.LazyString543(), StringTable.LazyString544(),
-        StringTable.LazyString545(), StringTable.LazyString546(), StringTable.LazyString547(), StringTable.LazyString548(),
-        StringTable.LazyString549(), StringTable.LazyString550(), StringTable.LazyString551(), StringTable.LazyString552(),
-        StringTable.LazyString553(), StringTable.LazyString554(), StringTable.LazyString555(), StringTable.LazyString556(),
-        StringTable.LazyString557(), StringTable.LazyString558(), StringTable.LazyString559(), StringTable.LazyString560(),
-        StringTable.LazyString561(), StringTable.LazyString562(), StringTable.LazyString563(), StringTable.LazyString564(),
-        StringTable.LazyString565(), StringTable.LazyString566(), StringTable.LazyString567(), StringTable.LazyString568(),
-        StringTable.LazyString569(), StringTable.LazyString570(), StringTable.LazyString571(), StringTable.LazyString572(),
-        StringTable.LazyString573(), StringTable.LazyString574(), StringTable.LazyString575(), StringTable.LazyString576(),
-        StringTable.LazyString577(), StringTable.LazyString578(), StringTable.LazyString579(), StringTable.LazyString580(),
-        StringTable.LazyString581(), StringTable.LazyString582(), StringTable.LazyString583(), StringTable.LazyString584(),
-        StringTable.LazyString585(), StringTable.LazyString586(), StringTable.LazyString587(), StringTable.LazyString588(),
-        StringTable.LazyString589(), StringTable.LazyString590(), StringTable.LazyString591(), StringTable.LazyString592(),
-        StringTable.LazyString593(), StringTable.LazyString594(), StringTable.LazyString595(), StringTable.LazyString596(),
-        StringTable.LazyString597(), StringTable.LazyString598()
+        StringTable.LeakMarkerDraderex(), StringTable.LeakMarkerDraderexCore(), StringTable.LeakMarkerDraderexAudioCore(), StringTable.LeakMarkerDllExtension(),
+        StringTable.LeakMarkerDllNotFound(), StringTable.LeakMarkerEntryPointNotFound(), StringTable.LeakMarkerBadImageFormat(), StringTable.LeakMarkerSehException(),
+        StringTable.LeakMarkerAccessViolation(), StringTable.LeakMarkerStackTrace(), StringTable.LeakMarkerStackFrameAt(), StringTable.LeakMarkerSourceLine(),
+        StringTable.LeakMarkerSystemNamespace(), StringTable.LeakMarkerMicrosoftNamespace(), StringTable.LeakMarkerNAudio(), StringTable.LeakMarkerWasapi(),
+        StringTable.LeakMarkerWaveIn(), StringTable.LeakMarkerMmDevice(), StringTable.LeakMarkerAudClnt(), StringTable.LeakMarkerHresult(),
+        StringTable.LeakMarkerComException(), StringTable.LeakMarkerWin32HresultPrefix(), StringTable.LeakMarkerLease(), StringTable.LeakMarkerPayload(),
+        StringTable.LeakMarkerSignature(), StringTable.LeakMarkerToken(), StringTable.LeakMarkerBearer(), StringTable.LeakMarkerSecret(),
+        StringTable.LeakMarkerSha256(), StringTable.LeakMarkerClientKey(), StringTable.LeakMarkerDeviceId(), StringTable.LeakMarkerApiPath(),
+        StringTable.LeakMarkerRnnoise(), StringTable.LeakMarkerSpectralWiener(), StringTable.LeakMarkerAudioShield(), StringTable.LeakMarkerPython(),
+        StringTable.LeakMarkerUsernameFragment(), StringTable.LeakMarkerPassword(), StringTable.LeakMarkerFingerprint(), StringTable.LeakMarkerIceParameters(),
+        StringTable.LeakMarkerDtlsParameters(), StringTable.LeakMarkerIceCandidates(), StringTable.LeakMarkerCandidate(), StringTable.LeakMarkerSsrc(),
+        StringTable.FfmpegDisplayName(), StringTable.LeakMarkerRtpParameters(), StringTable.LeakMarkerTransportId(), StringTable.LeakMarkerProducerId(),
+        StringTable.LeakMarkerConsumerId(), StringTable.LeakMarkerRouterId(), StringTable.LeakMarkerVbAudio(), StringTable.LeakMarkerCablePrefix(),
+        StringTable.LeakMarkerVoiceMeeter(), StringTable.LeakMarkerLanAddress192(), StringTable.LeakMarkerLanAddress10(), StringTable.AlgorithmV1Name(),
+        StringTable.AlgorithmV2Name(), StringTable.DouyinLegacyAlgorithmV3()
     };
 
     private static readonly Regex UrlPattern = new(
-        StringTable.LazyString599(),
+        StringTable.AudioLogUrlRegex(),
         RegexOptions.Compiled);
 
     public static string SanitizeLine(string line, string redactedStatusText)
@@ -40,7 +40,7 @@ internal static class AudioLogSanitizer
         var trimmed = line.Trim();
         var sanitized = UrlPattern.Replace(trimmed, string.Empty);
         var isArabicUi = redactedStatusText.Any(static c => c >= '\u0600' && c <= '\u06FF');
-        if (sanitized.Contains(StringTable.LazyString476(), StringComparison.OrdinalIgnoreCase))
+        if (sanitized.Contains(StringTable.AudioLogMediasoupMarker(), StringComparison.OrdinalIgnoreCase))
         {
             return SanitizeMediaSoupInternal(sanitized);
         }
@@ -50,13 +50,13 @@ internal static class AudioLogSanitizer
             return sanitized;
         }
 
-        if (sanitized.Contains(StringTable.LazyString477(), StringComparison.OrdinalIgnoreCase)
-            || sanitized.Contains(StringTable.LazyString478(), StringComparison.OrdinalIgnoreCase)
-            || sanitized.Contains(StringTable.LazyString479(), StringComparison.OrdinalIgnoreCase))
+        if (sanitized.Contains(StringTable.LogMarkerFailed(), StringComparison.OrdinalIgnoreCase)
+            || sanitized.Contains(StringTable.AudioLogErrorMarker(), StringComparison.OrdinalIgnoreCase)
+            || sanitized.Contains(StringTable.AudioLogErrorMarkerEnglish(), StringComparison.OrdinalIgnoreCase))
         {
             return isArabicUi
-                ? StringTable.LazyString481()
-                : StringTable.LazyString480();
+                ? StringTable.AudioLogProcessingFailedCheckDeviceUg()
+                : StringTable.AudioLogProcessingFailedCheckDevice();
         }
 
         return SanitizeInternal(sanitized, redactedStatusText, isArabicUi);
@@ -71,58 +71,58 @@ internal static class AudioLogSanitizer
 
         var trimmed = line.Trim();
         var sanitized = UrlPattern.Replace(trimmed, string.Empty);
-        if (sanitized.Contains(StringTable.LazyString477(), StringComparison.OrdinalIgnoreCase)
-            || sanitized.Contains(StringTable.LazyString482(), StringComparison.OrdinalIgnoreCase)
-            || sanitized.Contains(StringTable.LazyString483(), StringComparison.OrdinalIgnoreCase))
+        if (sanitized.Contains(StringTable.LogMarkerFailed(), StringComparison.OrdinalIgnoreCase)
+            || sanitized.Contains(StringTable.AudioLogExceptionMarker(), StringComparison.OrdinalIgnoreCase)
+            || sanitized.Contains(StringTable.AudioLogExitCodeMarker(), StringComparison.OrdinalIgnoreCase))
         {
             return isArabicUi
-                ? StringTable.LazyString485()
-                : StringTable.LazyString484();
+                ? StringTable.AudioLogProcessingFailedTryOtherFileUg()
+                : StringTable.AudioLogProcessingFailedTryOtherFile();
         }
 
-        if (sanitized.Contains(StringTable.LazyString486(), StringComparison.OrdinalIgnoreCase)
-            || sanitized.Contains(StringTable.LazyString487(), StringComparison.OrdinalIgnoreCase))
+        if (sanitized.Contains(StringTable.AudioLogBeginMarker(), StringComparison.OrdinalIgnoreCase)
+            || sanitized.Contains(StringTable.AudioLogBeginMarkerUg(), StringComparison.OrdinalIgnoreCase))
         {
             return isArabicUi
-                ? StringTable.LazyString489()
-                : StringTable.LazyString488();
+                ? StringTable.AudioLogProcessingStartedUg()
+                : StringTable.AudioLogProcessingStarted();
         }
 
-        if (sanitized.Contains(StringTable.LazyString490(), StringComparison.OrdinalIgnoreCase)
-            || sanitized.Contains(StringTable.LazyString491(), StringComparison.OrdinalIgnoreCase))
+        if (sanitized.Contains(StringTable.VideoProcessCompleted(), StringComparison.OrdinalIgnoreCase)
+            || sanitized.Contains(StringTable.VideoProcessCompletedUg(), StringComparison.OrdinalIgnoreCase))
         {
             return isArabicUi
-                ? StringTable.LazyString493()
-                : StringTable.LazyString492();
+                ? StringTable.AudioLogProcessingCompletedUg()
+                : StringTable.AudioLogProcessingCompleted();
         }
 
-        if (sanitized.Contains(StringTable.LazyString494(), StringComparison.OrdinalIgnoreCase)
-            || sanitized.Contains(StringTable.LazyString495(), StringComparison.OrdinalIgnoreCase))
+        if (sanitized.Contains(StringTable.AudioLogOngoingMarker(), StringComparison.OrdinalIgnoreCase)
+            || sanitized.Contains(StringTable.AudioLogWarningMarkerUg(), StringComparison.OrdinalIgnoreCase))
         {
             return isArabicUi
-                ? StringTable.LazyString497()
-                : StringTable.LazyString496();
+                ? StringTable.AudioLogProcessingWarningUg()
+                : StringTable.AudioLogProcessingWarning();
         }
 
         return isArabicUi
-            ? StringTable.LazyString499()
-            : StringTable.LazyString498();
+            ? StringTable.AudioLogProcessingInProgressUg()
+            : StringTable.AudioLogProcessingInProgress();
     }
     private static bool IsAllowlistedInternalDiagnostic(string text)
     {
-        return text.StartsWith(StringTable.LazyString500(), StringComparison.OrdinalIgnoreCase) ||
-            text.StartsWith(StringTable.LazyString501(), StringComparison.OrdinalIgnoreCase) ||
-            text.StartsWith(StringTable.LazyString502(), StringComparison.OrdinalIgnoreCase) ||
-            text.StartsWith(StringTable.LazyString503(), StringComparison.OrdinalIgnoreCase) ||
-            text.StartsWith(StringTable.LazyString504(), StringComparison.OrdinalIgnoreCase) ||
-            text.StartsWith(StringTable.LazyString505(), StringComparison.OrdinalIgnoreCase);
+        return text.StartsWith(StringTable.AudioLogHintTag(), StringComparison.OrdinalIgnoreCase) ||
+            text.StartsWith(StringTable.AudioLogDiagnosticTag(), StringComparison.OrdinalIgnoreCase) ||
+            text.StartsWith(StringTable.MicrophoneNotDetected(), StringComparison.OrdinalIgnoreCase) ||
+            text.StartsWith(StringTable.MicrophoneConnected(), StringComparison.OrdinalIgnoreCase) ||
+            text.StartsWith(StringTable.MicrophoneNotDetectedUg(), StringComparison.OrdinalIgnoreCase) ||
+            text.StartsWith(StringTable.MicrophoneConnectedUg(), StringComparison.OrdinalIgnoreCase);
     }
 
     private static string SanitizeMediaSoupInternal(string sanitized)
     {
         if (IsFatalLeakDiagnostic(sanitized))
         {
-            return StringTable.LazyString506();
+            return StringTable.AudioLogMediaDiagnosticsHidden();
         }
 
         return sanitized;
@@ -130,60 +130,60 @@ internal static class AudioLogSanitizer
 
     private static string SanitizeInternal(string sanitized, string redactedStatusText, bool isArabicUi)
     {
-        if (sanitized.Contains(StringTable.LazyString507())
-            || sanitized.Contains(StringTable.LazyString508())
-            || sanitized.Contains(StringTable.LazyString509()))
+        if (sanitized.Contains(StringTable.AudioLogRunningNormallyMarker())
+            || sanitized.Contains(StringTable.AudioLogStatsMarker())
+            || sanitized.Contains(StringTable.LogMarkerConnected()))
         {
             return isArabicUi
-                ? StringTable.LazyString512() + redactedStatusText + StringTable.LazyString513()
-                : StringTable.LazyString510() + redactedStatusText + StringTable.LazyString511();
+                ? StringTable.AudioLogLinkOkPrefixUg() + redactedStatusText + StringTable.AudioLogLinkOkSuffixUg()
+                : StringTable.AudioLogLinkOkPrefix() + redactedStatusText + StringTable.AudioLogLinkOkSuffix();
         }
 
-        if (sanitized.Contains(StringTable.LazyString514())
-            || sanitized.Contains(StringTable.LazyString515())
-            || sanitized.Contains(StringTable.LazyString516()))
+        if (sanitized.Contains(StringTable.AudioLogCaptureStartedMarker())
+            || sanitized.Contains(StringTable.AudioLogCaptureStartedMarkerEnglish())
+            || sanitized.Contains(StringTable.AudioDevicesLabel()))
         {
             return isArabicUi
-                ? StringTable.LazyString518()
-                : StringTable.LazyString517();
+                ? StringTable.MicCaptureStartedUg()
+                : StringTable.MicCaptureStarted();
         }
 
-        if (sanitized.Contains(StringTable.LazyString519())
-            || sanitized.Contains(StringTable.LazyString520())
-            || sanitized.Contains(StringTable.LazyString521()))
+        if (sanitized.Contains(StringTable.AudioLogOutputStartedMarker())
+            || sanitized.Contains(StringTable.AudioLogOutputStartedMarkerEnglish())
+            || sanitized.Contains(StringTable.AudioLogPlaybackStartedMarker()))
         {
             return isArabicUi
-                ? StringTable.LazyString523()
-                : StringTable.LazyString522();
+                ? StringTable.CableOutputStartedUg()
+                : StringTable.CableOutputStarted();
         }
 
-        if (sanitized.Contains(StringTable.LazyString524())
-            || sanitized.Contains(StringTable.LazyString525()))
+        if (sanitized.Contains(StringTable.AudioLogRecoveredMarker())
+            || sanitized.Contains(StringTable.AudioLogReconnectedMarker()))
         {
             return isArabicUi
-                ? StringTable.LazyString527()
-                : StringTable.LazyString526();
+                ? StringTable.AudioLogLinkRecoveredUg()
+                : StringTable.AudioLogLinkRecovered();
         }
 
-        if (sanitized.Contains(StringTable.LazyString528())
-            || sanitized.Contains(StringTable.LazyString494()))
+        if (sanitized.Contains(StringTable.LogMarkerNotice())
+            || sanitized.Contains(StringTable.AudioLogOngoingMarker()))
         {
             return isArabicUi
-                ? StringTable.LazyString531() + redactedStatusText + StringTable.LazyString532()
-                : StringTable.LazyString529() + redactedStatusText + StringTable.LazyString530();
+                ? StringTable.AudioLogSignalUnstablePrefixUg() + redactedStatusText + StringTable.AudioLogSignalUnstableSuffixUg()
+                : StringTable.AudioLogSignalUnstablePrefix() + redactedStatusText + StringTable.AudioLogSignalUnstableSuffix();
         }
 
-        if (sanitized.Contains(StringTable.LazyString533())
-            || sanitized.Contains(StringTable.LazyString534()))
+        if (sanitized.Contains(StringTable.AudioLogLaunchedMarker())
+            || sanitized.Contains(StringTable.StatusRunning()))
         {
             return isArabicUi
-                ? StringTable.LazyString537() + redactedStatusText + StringTable.LazyString538()
-                : StringTable.LazyString535() + redactedStatusText + StringTable.LazyString536();
+                ? StringTable.AudioLogRunningPrefixUg() + redactedStatusText + StringTable.AudioLogRunningSuffixUg()
+                : StringTable.AudioLogRunningPrefix() + redactedStatusText + StringTable.AudioLogRunningSuffix();
         }
 
         return isArabicUi
-            ? StringTable.LazyString540()
-            : StringTable.LazyString539();
+            ? StringTable.AudioLogStatusUpdatedUg()
+            : StringTable.AudioLogStatusUpdated();
     }
 
     private static bool IsFatalLeakDiagnostic(string text)

@@ -378,7 +378,7 @@ public partial class DashboardViewModel : ObservableObject, IDisposable
             Log(Localize("服务端连接失败，已保留本地功能可用", "مۇلازىم ئۇلانمىدى، يەرلىك ئىقتىدار ئىشلىتىشچان ساقلاندى"));
         }
 
-        var primaryDeviceOk = AudioDeviceHelper.RenderDeviceExists(StringTable.KX());
+        var primaryDeviceOk = AudioDeviceHelper.RenderDeviceExists(StringTable.DouyinCableDeviceName());
         var secondaryDeviceOk = AudioDeviceHelper.RenderDeviceExists("VoiceMeeter Input");
         var neutronOk = AudioDeviceHelper.RenderDeviceExists("Neutron");
 

@@ -59,10 +59,10 @@ public partial class DouyinAudioViewModel : ObservableObject, IDisposable
     [NotifyPropertyChangedFor(nameof(EngineReadyText))]
     [NotifyPropertyChangedFor(nameof(DeviceStateText))]
     private bool _isDeviceReady;
-    [ObservableProperty] private string _uptime = StringTable.cV();
-    [ObservableProperty] private string _statusText = StringTable.cV();
+    [ObservableProperty] private string _uptime = StringTable.EmptyFieldDefault();
+    [ObservableProperty] private string _statusText = StringTable.EmptyFieldDefault();
     [ObservableProperty] private bool _showTips = true;
-    [ObservableProperty] private string _frequencyText = StringTable.Jd();
+    [ObservableProperty] private string _frequencyText = StringTable.DouyinFrequencyPlaceholder();
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(MicLevelText))]
     [NotifyPropertyChangedFor(nameof(MicScale))]
@@ -85,7 +85,7 @@ public partial class DouyinAudioViewModel : ObservableObject, IDisposable
 
     public bool IsV1 => SelectedAlgorithm == Choice.Compatible;
     public bool IsV2 => SelectedAlgorithm == Choice.HighFidelity;
-    public string DouyinFlowDirection => _isUyghur ? StringTable.Dq() : StringTable.DQ();
+    public string DouyinFlowDirection => _isUyghur ? StringTable.DouyinFlowRightToLeft() : StringTable.DouyinFlowLeftToRight();
     public int WorkspaceColumn => _isUyghur ? 2 : 0;
     public int MonitorColumn => _isUyghur ? 0 : 2;
     public GridLength FirstPageColumnWidth => _isUyghur ? new GridLength(310) : new GridLength(1, GridUnitType.Star);
@@ -98,62 +98,62 @@ public partial class DouyinAudioViewModel : ObservableObject, IDisposable
     public HorizontalAlignment DouyinTitleAlignment => _isUyghur ? HorizontalAlignment.Right : HorizontalAlignment.Left;
     public HorizontalAlignment DouyinControlsAlignment => _isUyghur ? HorizontalAlignment.Left : HorizontalAlignment.Right;
     public TextAlignment DouyinTitleTextAlignment => TextAlignment.Left;
-    public string DouyinStatusFlowDirection => _isUyghur ? StringTable.Dq() : StringTable.DQ();
+    public string DouyinStatusFlowDirection => _isUyghur ? StringTable.DouyinFlowRightToLeft() : StringTable.DouyinFlowLeftToRight();
     public TextAlignment DouyinStatusTextAlignment => _isUyghur ? TextAlignment.Right : TextAlignment.Left;
     public TextAlignment DouyinTipsTextAlignment => DouyinStatusTextAlignment;
     public TextAlignment DouyinOutputTextAlignment => _isUyghur ? TextAlignment.Right : TextAlignment.Left;
     public FontFamily DouyinFontFamily => _isUyghur ? LanguageSwitchService.UyghurFont : LanguageSwitchService.ChineseFont;
     public FontFamily DouyinBoldFontFamily => _isUyghur ? LanguageSwitchService.UyghurBoldFont : LanguageSwitchService.ChineseFont;
-    public string V1Label => StringTable.LazyString596();
-    public string V2Label => StringTable.LazyString597();
-    public string V1Tooltip => L(StringTable.JR(), StringTable.Jr());
-    public string V2Tooltip => L(StringTable.JS(), StringTable.Js());
-    public string OpenCompanionTooltip => L(StringTable.JT(), StringTable.Jt());
-    public string CompanionText => L(StringTable.JU(), StringTable.Ju());
-    public string OpenCompanionText => L(StringTable.JV(), StringTable.Jv());
-    public string RunningPrefix => L(StringTable.JW(), StringTable.Jw());
-    public string PageTitle => L(StringTable.hr(), StringTable.hS());
-    public string EngineTitle => L(StringTable.JX(), StringTable.Jx());
-    public string EngineHeadline => L(StringTable.JY(), StringTable.Jy());
-    public string EngineDescription => L(StringTable.JZ(), StringTable.Jz());
-    public string InputSummaryLabel => L(StringTable.iB(), StringTable.ib());
-    public string OutputSummaryLabel => L(StringTable.jA(), StringTable.ja());
-    public string DeviceStateLabel => L(StringTable.jB(), StringTable.jb());
-    public string LiveStateLabel => L(StringTable.jC(), StringTable.jc());
-    public string AlgorithmLabel => L(StringTable.jD(), StringTable.jd());
+    public string V1Label => StringTable.AlgorithmV1Name();
+    public string V2Label => StringTable.AlgorithmV2Name();
+    public string V1Tooltip => L(StringTable.DouyinV1CompatibleModeTooltip(), StringTable.DouyinV1CompatibleModeTooltipUg());
+    public string V2Tooltip => L(StringTable.DouyinV2HighFidelityTooltip(), StringTable.DouyinV2HighFidelityTooltipUg());
+    public string OpenCompanionTooltip => L(StringTable.DouyinOpenCompanionTooltip(), StringTable.DouyinOpenCompanionTooltipUg());
+    public string CompanionText => L(StringTable.DouyinLiveCompanion(), StringTable.DouyinLiveCompanionUg());
+    public string OpenCompanionText => L(StringTable.DouyinOpenCompanion(), StringTable.DouyinOpenCompanionUg());
+    public string RunningPrefix => L(StringTable.DouyinRunningPrefix(), StringTable.DouyinRunningPrefixUg());
+    public string PageTitle => L(StringTable.DouyinAudioPageTitle(), StringTable.DouyinAudioPageTitleUg());
+    public string EngineTitle => L(StringTable.DouyinEngineTitle(), StringTable.DouyinEngineTitleUg());
+    public string EngineHeadline => L(StringTable.DouyinRealtimeMicProcessing(), StringTable.DouyinRealtimeMicProcessingUg());
+    public string EngineDescription => L(StringTable.DouyinEngineDescription(), StringTable.DouyinEngineDescriptionUg());
+    public string InputSummaryLabel => L(StringTable.DouyinInputSummaryLabel(), StringTable.DouyinInputSummaryLabelUg());
+    public string OutputSummaryLabel => L(StringTable.DouyinOutputSummaryLabel(), StringTable.DouyinOutputSummaryLabelUg());
+    public string DeviceStateLabel => L(StringTable.DouyinDeviceStateLabel(), StringTable.DouyinDeviceStateLabelUg());
+    public string LiveStateLabel => L(StringTable.DouyinLiveStateLabel(), StringTable.DouyinLiveStateLabelUg());
+    public string AlgorithmLabel => L(StringTable.DouyinAlgorithmLabel(), StringTable.DouyinAlgorithmLabelUg());
     public string EngineStateText =>
-        IsLoading ? L(StringTable.jg(), StringTable.jH()) : IsRunning ? L(StringTable.LazyString534(), StringTable.jG()) : IsDeviceReady ? L(StringTable.jF(), StringTable.jf()) : L(StringTable.jE(), StringTable.je());
+        IsLoading ? L(StringTable.DouyinProcessing(), StringTable.DouyinProcessingUg()) : IsRunning ? L(StringTable.StatusRunning(), StringTable.StatusRunningUg()) : IsDeviceReady ? L(StringTable.DouyinStandby(), StringTable.DouyinStandbyUg()) : L(StringTable.DouyinEngineStateDeviceNotReady(), StringTable.DouyinEngineStateDeviceNotReadyUg());
     public string EngineReadyText =>
-        IsLoading ? L(StringTable.jg(), StringTable.jH()) : IsRunning ? L(StringTable.jj(), StringTable.jK()) : IsDeviceReady ? L(StringTable.ji(), StringTable.jJ()) : L(StringTable.jh(), StringTable.jI());
-    public string DeviceStateText => IsDeviceReady ? L(StringTable.jl(), StringTable.IY()) : L(StringTable.jk(), StringTable.jL());
-    public string LiveStateText => IsLoading ? L(StringTable.jg(), StringTable.jH()) : IsRunning ? L(StringTable.jm(), StringTable.jN()) : L(StringTable.jF(), StringTable.jM());
-    public string FeatureOne => L(StringTable.jn(), StringTable.jO());
-    public string FeatureTwo => L(StringTable.jo(), StringTable.jP());
-    public string FeatureThree => L(StringTable.jp(), StringTable.jQ());
-    public string FeatureFour => L(StringTable.jq(), StringTable.jR());
-    public string RunningIndicatorText => L(StringTable.jr(), StringTable.jS());
-    public string TipsTitle => L(StringTable.js(), StringTable.jT());
-    public string Tip1Prefix => L(StringTable.jt(), StringTable.jU());
-    public string Tip2Text => L(StringTable.ju(), StringTable.jV());
-    public string Tip3Text => L(StringTable.jv(), StringTable.jW());
-    public string ClearLogsText => L(StringTable.jw(), StringTable.jX());
-    public string LogsTitle => L(StringTable.jx(), StringTable.jY());
-    public string GateTitle => L(StringTable.jy(), StringTable.jZ());
-    public string GateSubtitle => L(StringTable.jz(), StringTable.KA());
-    public string GateActionText => L(StringTable.Ka(), StringTable.KB());
-    public string InputDeviceLabel => L(StringTable.Kb(), StringTable.KC());
-    public string MicDynamicsLabel => L(StringTable.Kc(), StringTable.KD());
+        IsLoading ? L(StringTable.DouyinProcessing(), StringTable.DouyinProcessingUg()) : IsRunning ? L(StringTable.DouyinEngineRunning(), StringTable.DouyinEngineRunningUg()) : IsDeviceReady ? L(StringTable.DouyinEngineReadyToStart(), StringTable.DouyinEngineReadyToStartUg()) : L(StringTable.DouyinWaitingForDevice(), StringTable.DouyinWaitingForDeviceUg());
+    public string DeviceStateText => IsDeviceReady ? L(StringTable.DouyinDeviceReady(), StringTable.DouyinDeviceReadyUg()) : L(StringTable.DouyinDeviceNotReady(), StringTable.DouyinDeviceNotReadyUg());
+    public string LiveStateText => IsLoading ? L(StringTable.DouyinProcessing(), StringTable.DouyinProcessingUg()) : IsRunning ? L(StringTable.DouyinLiveOnAir(), StringTable.DouyinLiveOnAirUg()) : L(StringTable.DouyinStandby(), StringTable.DouyinLiveStandbyUg());
+    public string FeatureOne => L(StringTable.DouyinFeatureAutoGain(), StringTable.DouyinFeatureAutoGainUg());
+    public string FeatureTwo => L(StringTable.DouyinFeaturePopProtection(), StringTable.DouyinFeaturePopProtectionUg());
+    public string FeatureThree => L(StringTable.DouyinFeatureLowLatency(), StringTable.DouyinFeatureLowLatencyUg());
+    public string FeatureFour => L(StringTable.DouyinFeatureVirtualMicOutput(), StringTable.DouyinFeatureVirtualMicOutputUg());
+    public string RunningIndicatorText => L(StringTable.DouyinRealtimeProcessingActive(), StringTable.DouyinRealtimeProcessingActiveUg());
+    public string TipsTitle => L(StringTable.DouyinTipsTitle(), StringTable.DouyinTipsTitleUg());
+    public string Tip1Prefix => L(StringTable.DouyinTipSetCableAsMic(), StringTable.DouyinTipSetCableAsMicUg());
+    public string Tip2Text => L(StringTable.DouyinTipKeepAppRunning(), StringTable.DouyinTipKeepAppRunningUg());
+    public string Tip3Text => L(StringTable.DouyinTipRestartAfterMicChange(), StringTable.DouyinTipRestartAfterMicChangeUg());
+    public string ClearLogsText => L(StringTable.DouyinClearLogs(), StringTable.DouyinClearLogsUg());
+    public string LogsTitle => L(StringTable.DouyinLogsTitle(), StringTable.DouyinLogsTitleUg());
+    public string GateTitle => L(StringTable.DouyinGateTitle(), StringTable.DouyinGateTitleUg());
+    public string GateSubtitle => L(StringTable.DouyinGateNeedsTrialOrVip(), StringTable.DouyinGateNeedsTrialOrVipUg());
+    public string GateActionText => L(StringTable.DouyinGateActivateVip(), StringTable.DouyinGateActivateVipUg());
+    public string InputDeviceLabel => L(StringTable.DouyinInputDeviceLabel(), StringTable.DouyinInputDeviceLabelUg());
+    public string MicDynamicsLabel => L(StringTable.DouyinMicDynamicsLabel(), StringTable.DouyinMicDynamicsLabelUg());
     public string MicLevelLabel => MicDynamicsLabel;
-    public string AlgorithmDynamicsLabel => L(StringTable.Kd(), StringTable.KE());
+    public string AlgorithmDynamicsLabel => L(StringTable.DouyinAlgorithmDynamicsLabel(), StringTable.DouyinAlgorithmDynamicsLabelUg());
     public string MicSignalNote =>
         IsRunning
-            ? L(StringTable.Kg(), StringTable.KH())
+            ? L(StringTable.DouyinMicCapturingAnalyzing(), StringTable.DouyinMicCapturingAnalyzingUg())
             : MicLevel >= 0.010
-                ? L(StringTable.Kf(), StringTable.KG())
-                : L(StringTable.Ke(), StringTable.KF());
-    public string OutputSignalNote => L(StringTable.Kh(), StringTable.KI());
-    public string RefreshInputDeviceText => L(StringTable.hq(), StringTable.hR());
-    public string RefreshInputDeviceTooltip => L(StringTable.Ki(), StringTable.KJ());
+                ? L(StringTable.DouyinMicSignalReady(), StringTable.DouyinMicSignalReadyUg())
+                : L(StringTable.DouyinWaitingForAudioStream(), StringTable.DouyinWaitingForAudioStreamUg());
+    public string OutputSignalNote => L(StringTable.DouyinOutputIsVirtualCable(), StringTable.DouyinOutputIsVirtualCableUg());
+    public string RefreshInputDeviceText => L(StringTable.DouyinRefreshInputButton(), StringTable.DouyinRefreshInputButtonUg());
+    public string RefreshInputDeviceTooltip => L(StringTable.DouyinRefreshInputDeviceTooltip(), StringTable.DouyinRefreshInputDeviceTooltipUg());
     public string MicLevelText => FormatDecibels(MicLevel);
     public string OutputLevelText => FormatDecibels(OutputLevel);
     public double MicScale => IsRunning ? 1.08 + MicLevel * 1.10 : 1.03 + MicLevel * 0.70;
@@ -161,10 +161,10 @@ public partial class DouyinAudioViewModel : ObservableObject, IDisposable
     public double ButtonPulseOpacity => IsRunning
         ? 0.30 + Math.Clamp(Math.Max(MicLevel, OutputLevel), 0, 1) * 0.70
         : 0;
-    public string SelectedInputDeviceText => SelectedInputDevice?.DisplayName ?? L(StringTable.Kj(), StringTable.KK());
+    public string SelectedInputDeviceText => SelectedInputDevice?.DisplayName ?? L(StringTable.DouyinSystemDefaultMic(), StringTable.DouyinSystemDefaultMicUg());
     public string InputDeviceSummary => SelectedInputDevice?.Index >= 0
         ? SelectedInputDeviceText
-        : L(StringTable.iE(), StringTable.Kk());
+        : L(StringTable.DouyinFollowSystemDefault(), StringTable.DouyinFollowSystemDefaultUg());
     private int? SelectedInputDeviceNumber =>
         SelectedInputDevice?.Index >= 0
             ? SelectedInputDevice.Index
@@ -174,7 +174,7 @@ public partial class DouyinAudioViewModel : ObservableObject, IDisposable
     public ObservableCollection<LogEntry> Logs => _logs;
     public ObservableCollection<AudioInputDeviceOption> InputDevices => _inputDevices;
     public User User => _auth.CurrentUser;
-    public string VipDisplay => User?.IsTrialActive == true ? L(StringTable.Kl(), StringTable.KM()) : StringTable.KL() + User?.VipExpireDisplay;
+    public string VipDisplay => User?.IsTrialActive == true ? L(StringTable.VipFreeTrialActive(), StringTable.VipFreeTrialActiveUg()) : StringTable.VipLabelPrefix() + User?.VipExpireDisplay;
     public string HeaderExpiryText
     {
         get
@@ -182,10 +182,10 @@ public partial class DouyinAudioViewModel : ObservableObject, IDisposable
             var isTrial = User?.IsTrialActive == true;
             var expiry = isTrial ? (string.IsNullOrWhiteSpace(User?.TrialExpireTime) ? User?.VipExpireTime : User.TrialExpireTime) : User?.VipExpireTime;
             if (!DateTime.TryParse(expiry?.Replace(' ', 'T'), out var dt))
-                return L(isTrial ? StringTable.KN() : StringTable.Km(), isTrial ? StringTable.KO() : StringTable.Kn());
+                return L(isTrial ? StringTable.VipTrialActive() : StringTable.VipNotActivated(), isTrial ? StringTable.VipTrialActiveUg() : StringTable.VipNotActivatedUg());
             return isTrial
-                ? L($"{StringTable.KQ()}{dt.ToString(StringTable.KP())}", $"{StringTable.Kq()}{dt.ToString(StringTable.KP())}")
-                : L($"{StringTable.Ko()}{dt.ToString(StringTable.KP())}", $"{StringTable.Kp()}{dt.ToString(StringTable.KP())}");
+                ? L($"{StringTable.VipTrialUntilPrefix()}{dt.ToString(StringTable.VipExpiryDateFormat())}", $"{StringTable.VipTrialUntilPrefixUg()}{dt.ToString(StringTable.VipExpiryDateFormat())}")
+                : L($"{StringTable.VipMemberUntilPrefix()}{dt.ToString(StringTable.VipExpiryDateFormat())}", $"{StringTable.VipMemberUntilPrefixUg()}{dt.ToString(StringTable.VipExpiryDateFormat())}");
         }
     }
 
@@ -197,7 +197,7 @@ public partial class DouyinAudioViewModel : ObservableObject, IDisposable
     {
         _auth = auth;
         _isUyghur = isUyghur;
-        StatusText = L(StringTable.KR(), StringTable.Kr());
+        StatusText = L(StringTable.DouyinNotStarted(), StringTable.DouyinNotStartedUg());
         _audioBridge.LogOutput += msg => OnLog(msg);
         _audioBridge.Stopped += OnAudioStopped;
         LoadSavedAlgorithm();
@@ -215,12 +215,12 @@ public partial class DouyinAudioViewModel : ObservableObject, IDisposable
 
     public void NotifyMembershipProperties()
     {
-        OnPropertyChanged(StringTable.LazyString431());
-        OnPropertyChanged(StringTable.KS());
-        OnPropertyChanged(StringTable.Ks());
-        OnPropertyChanged(StringTable.KT());
-        OnPropertyChanged(StringTable.Kt());
-        OnPropertyChanged(StringTable.KU());
+        OnPropertyChanged(StringTable.UserPropertyName());
+        OnPropertyChanged(StringTable.DouyinVipDisplayProperty());
+        OnPropertyChanged(StringTable.DouyinHeaderExpiryTextProperty());
+        OnPropertyChanged(StringTable.DouyinIsVipProperty());
+        OnPropertyChanged(StringTable.DouyinHasAccessProperty());
+        OnPropertyChanged(StringTable.DouyinIsGatedProperty());
     }
 
     [RelayCommand]
@@ -232,43 +232,43 @@ public partial class DouyinAudioViewModel : ObservableObject, IDisposable
         {
             if (!IsRunning)
             {
-                StatusText = L(StringTable.aEO(), StringTable.aEo());
-                var limits = await _auth.RequireActiveSessionAsync(StringTable.kI());
+                StatusText = L(StringTable.DouyinVerifyingAccountStarting(), StringTable.DouyinVerifyingAccountStartingUg());
+                var limits = await _auth.RequireActiveSessionAsync(StringTable.DouyinAudioProductId());
                 if (!limits.Success)
                 {
                     StatusText = L(limits.Message);
-                    OnLog(StringTable.aEP() + StatusText);
-                    AlertDialog.Show(L(StringTable.aEp(), StringTable.aEQ()), StatusText, AlertDialog.AlertKind.Warning);
-                    if (limits.ErrorCode == StringTable.kD() || limits.ErrorCode == StringTable.Hx()) _auth.Logout();
+                    OnLog(StringTable.AudioStartRestrictedLogPrefix() + StatusText);
+                    AlertDialog.Show(L(StringTable.DouyinStartFailedTitle(), StringTable.DouyinStartFailedTitleUg()), StatusText, AlertDialog.AlertKind.Warning);
+                    if (limits.ErrorCode == StringTable.AccountSessionKickedCode() || limits.ErrorCode == StringTable.AccountSessionRevokedCode()) _auth.Logout();
                     return;
                 }
                 if (!HasAccess)
                 {
-                    StatusText = L(StringTable.aEq(), StringTable.aER());
-                    OnLog(StringTable.aEP() + StatusText);
+                    StatusText = L(StringTable.DouyinStartNeedsVipOrTrial(), StringTable.DouyinStartNeedsVipOrTrialUg());
+                    OnLog(StringTable.AudioStartRestrictedLogPrefix() + StatusText);
                     AlertDialog.Show(GateTitle, StatusText, AlertDialog.AlertKind.Warning);
                     return;
                 }
-                var audio = await _auth.EnsureAudioLeaseAsync(StringTable.kI(), false);
+                var audio = await _auth.EnsureAudioLeaseAsync(StringTable.DouyinAudioProductId(), false);
                 if (!audio.Success)
                 {
                     StatusText = L(audio.Message);
-                    OnLog(StringTable.aEP() + StatusText);
-                    AlertDialog.Show(L(StringTable.aEp(), StringTable.aEQ()), StatusText, AlertDialog.AlertKind.Warning);
+                    OnLog(StringTable.AudioStartRestrictedLogPrefix() + StatusText);
+                    AlertDialog.Show(L(StringTable.DouyinStartFailedTitle(), StringTable.DouyinStartFailedTitleUg()), StatusText, AlertDialog.AlertKind.Warning);
                     return;
                 }
-                if (!AudioDeviceHelper.RenderDeviceExists(StringTable.KX()))
+                if (!AudioDeviceHelper.RenderDeviceExists(StringTable.DouyinCableDeviceName()))
                 {
                     await EnsureBlackholeRunningAsync();
                     return;
                 }
                 if (!HasSelectedInputDevice())
                 {
-                    StatusText = L(StringTable.Kx(), StringTable.KY());
-                    OnLog(StringTable.aEr() + StatusText);
+                    StatusText = L(StringTable.AudioMicNotDetected(), StringTable.AudioMicNotDetectedUg());
+                    OnLog(StringTable.AudioDeviceCheckLogPrefix() + StatusText);
                     return;
                 }
-                StatusText = L(StringTable.aES(), StringTable.aEs());
+                StatusText = L(StringTable.DouyinRequestingAudioHardware(), StringTable.DouyinRequestingAudioHardwareUg());
                 var selectedAlgorithm = SelectedAlgorithm;
                 int? selectedInputDeviceNumber = SelectedInputDeviceNumber;
                 await Task.Run(() =>
@@ -277,36 +277,36 @@ public partial class DouyinAudioViewModel : ObservableObject, IDisposable
                     _audioBridge.Start(selectedAlgorithm, selectedInputDeviceNumber);
                 });
                 IsRunning = true;
-                _auth.StartUsageAsync(StringTable.kI());
+                _auth.StartUsageAsync(StringTable.DouyinAudioProductId());
                 ShowTips = false;
-                StatusText = L(StringTable.adZ(), StringTable.adz());
+                StatusText = L(StringTable.DouyinRunningSelectVirtualMic(), StringTable.DouyinRunningSelectVirtualMicUg());
                 _startTime = DateTime.Now;
                 StartUptimeTimer();
             }
             else
             {
-                StatusText = L(StringTable.aET(), StringTable.aEt());
+                StatusText = L(StringTable.DouyinStopping(), StringTable.DouyinStoppingUg());
                 await Task.Run(StopAndRestartMonitoring);
                 IsRunning = false;
-                _auth.StopUsageAsync(StringTable.kI());
+                _auth.StopUsageAsync(StringTable.DouyinAudioProductId());
                 ShowTips = true;
-                StatusText = L(StringTable.ki(), StringTable.kJ());
+                StatusText = L(StringTable.DouyinStopped(), StringTable.DouyinStoppedUg());
                 StopUptimeTimer();
             }
         }
         catch (Exception ex)
         {
             var diagnostic = StartupException.Create(ex, Grade.Unspecified);
-            AppLog.Error(StringTable.aAn(), diagnostic);
+            AppLog.Error(StringTable.AudioEngineLogCategory(), diagnostic);
             var displayMessage = diagnostic.ToDisplayString(_isUyghur);
             Dispatch(() =>
             {
-                Logs.Add(new LogEntry(StringTable.adt() + diagnostic.ToDisplayString(_isUyghur)));
+                Logs.Add(new LogEntry(StringTable.DouyinHintLogPrefix() + diagnostic.ToDisplayString(_isUyghur)));
                 while (Logs.Count > 300) Logs.RemoveAt(0);
             });
             IsRunning = false;
             ShowTips = true;
-            StatusText = L(StringTable.aEU(), StringTable.aEu()) + displayMessage;
+            StatusText = L(StringTable.DouyinStartFailedPrefix(), StringTable.DouyinStartFailedPrefixUg()) + displayMessage;
             if (diagnostic.Stage == Grade.Device)
                 await EnsureBlackholeRunningAsync();
         }
@@ -323,12 +323,12 @@ public partial class DouyinAudioViewModel : ObservableObject, IDisposable
     {
         try
         {
-            using var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(StringTable.Ku());
-            var savedAlgorithm = key?.GetValue(StringTable.KV()) as string;
-            var migrated = string.Equals(key?.GetValue(StringTable.Kv()) as string, StringTable.KW(), StringComparison.OrdinalIgnoreCase);
+            using var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(StringTable.SettingsRegistryKeyPath());
+            var savedAlgorithm = key?.GetValue(StringTable.DouyinAlgorithmRegistryValue()) as string;
+            var migrated = string.Equals(key?.GetValue(StringTable.DouyinAlgorithmVersionRegistryValue()) as string, StringTable.NumberTwoString(), StringComparison.OrdinalIgnoreCase);
             SelectedAlgorithm = migrated
-                ? (string.Equals(savedAlgorithm, StringTable.LazyString597(), StringComparison.OrdinalIgnoreCase) ? Choice.HighFidelity : Choice.Compatible)
-                : (string.Equals(savedAlgorithm, StringTable.LazyString598(), StringComparison.OrdinalIgnoreCase) ? Choice.HighFidelity : Choice.Compatible);
+                ? (string.Equals(savedAlgorithm, StringTable.AlgorithmV2Name(), StringComparison.OrdinalIgnoreCase) ? Choice.HighFidelity : Choice.Compatible)
+                : (string.Equals(savedAlgorithm, StringTable.DouyinLegacyAlgorithmV3(), StringComparison.OrdinalIgnoreCase) ? Choice.HighFidelity : Choice.Compatible);
         }
         catch { SelectedAlgorithm = Choice.Compatible; }
     }
@@ -337,9 +337,9 @@ public partial class DouyinAudioViewModel : ObservableObject, IDisposable
     {
         try
         {
-            using var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(StringTable.Ku());
-            key?.SetValue(StringTable.KV(), IsV2 ? StringTable.LazyString597() : StringTable.LazyString596());
-            key?.SetValue(StringTable.Kv(), StringTable.KW());
+            using var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(StringTable.SettingsRegistryKeyPath());
+            key?.SetValue(StringTable.DouyinAlgorithmRegistryValue(), IsV2 ? StringTable.AlgorithmV2Name() : StringTable.AlgorithmV1Name());
+            key?.SetValue(StringTable.DouyinAlgorithmVersionRegistryValue(), StringTable.NumberTwoString());
         }
         catch { }
     }
@@ -349,7 +349,7 @@ public partial class DouyinAudioViewModel : ObservableObject, IDisposable
     {
         var preferredIndex = SelectedInputDevice?.Index ?? -1;
         InputDevices.Clear();
-        InputDevices.Add(new AudioInputDeviceOption(-1, L(StringTable.Kj(), StringTable.KK())));
+        InputDevices.Add(new AudioInputDeviceOption(-1, L(StringTable.DouyinSystemDefaultMic(), StringTable.DouyinSystemDefaultMicUg())));
         foreach (var (index, name) in AudioDeviceHelper.EnumerateWaveInNames())
             InputDevices.Add(new AudioInputDeviceOption(index, name));
         SelectedInputDevice = InputDevices.FirstOrDefault(item => item.Index == preferredIndex) ?? InputDevices.FirstOrDefault();
@@ -365,8 +365,8 @@ public partial class DouyinAudioViewModel : ObservableObject, IDisposable
     {
         try
         {
-            using var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(StringTable.Ku());
-            if (int.TryParse(key?.GetValue(StringTable.Kw()) as string, out var index))
+            using var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(StringTable.SettingsRegistryKeyPath());
+            if (int.TryParse(key?.GetValue(StringTable.DouyinInputDeviceRegistryValue()) as string, out var index))
                 SelectedInputDevice = InputDevices.FirstOrDefault(item => item.Index == index) ?? InputDevices.FirstOrDefault();
         }
         catch { }
@@ -379,8 +379,8 @@ public partial class DouyinAudioViewModel : ObservableObject, IDisposable
             return;
         try
         {
-            using var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(StringTable.Ku());
-            key?.SetValue(StringTable.Kw(), (SelectedInputDevice?.Index ?? -1).ToString());
+            using var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(StringTable.SettingsRegistryKeyPath());
+            key?.SetValue(StringTable.DouyinInputDeviceRegistryValue(), (SelectedInputDevice?.Index ?? -1).ToString());
         }
         catch { }
     }
@@ -397,7 +397,7 @@ public partial class DouyinAudioViewModel : ObservableObject, IDisposable
 
     partial void OnIsRunningChanged(bool value)
     {
-        AudioEngineProvider.Instance.SetToggleRunning(StringTable.JJ(), value);
+        AudioEngineProvider.Instance.SetToggleRunning(StringTable.DouyinAudioEngineToggleId(), value);
     }
 
     private bool HasSelectedInputDevice()
@@ -415,37 +415,37 @@ public partial class DouyinAudioViewModel : ObservableObject, IDisposable
     private void OnMicrophonePresenceChanged(bool isPresent, bool announce)
     {
         var hasDevice = isPresent || HasSelectedInputDevice();
-        IsDeviceReady = hasDevice && AudioDeviceHelper.RenderDeviceExists(StringTable.KX());
+        IsDeviceReady = hasDevice && AudioDeviceHelper.RenderDeviceExists(StringTable.DouyinCableDeviceName());
         if (hasDevice)
         {
-            if (announce) OnLog(L(StringTable.LazyString503(), StringTable.LazyString505()));
+            if (announce) OnLog(L(StringTable.MicrophoneConnected(), StringTable.MicrophoneConnectedUg()));
             if (!IsRunning)
             {
-                StatusText = L(StringTable.KR(), StringTable.Kr());
+                StatusText = L(StringTable.DouyinNotStarted(), StringTable.DouyinNotStartedUg());
                 _inputMeter.Start(SelectedInputDeviceNumber);
             }
             return;
         }
 
-        if (announce) OnLog(L(StringTable.LazyString502(), StringTable.LazyString504()));
-        StatusText = L(StringTable.Kx(), StringTable.KY());
-        FrequencyText = L(StringTable.Jd(), StringTable.Jg());
+        if (announce) OnLog(L(StringTable.MicrophoneNotDetected(), StringTable.MicrophoneNotDetectedUg()));
+        StatusText = L(StringTable.AudioMicNotDetected(), StringTable.AudioMicNotDetectedUg());
+        FrequencyText = L(StringTable.DouyinFrequencyPlaceholder(), StringTable.DouyinFrequencyPlaceholderUg());
         if (IsRunning)
             StopAudioIfRunning();
     }
 
     private string L(string message)
     {
-        if (string.IsNullOrWhiteSpace(message)) return L(StringTable.Ky(), StringTable.KZ());
-        if (message.Contains(StringTable.LazyString713(), StringComparison.OrdinalIgnoreCase) || message.Contains(StringTable.Kz()) || message.Contains(StringTable.kA()))
-            return L(StringTable.ka(), StringTable.kB());
-        if (message.Contains(StringTable.Hx(), StringComparison.OrdinalIgnoreCase) || message.Contains(StringTable.kb()))
-            return L(StringTable.kC(), StringTable.kc());
-        if (message.Contains(StringTable.kD(), StringComparison.OrdinalIgnoreCase) || message.Contains(StringTable.kd()))
-            return L(StringTable.kE(), StringTable.ke());
-        if (message.Contains(StringTable.kF(), StringComparison.OrdinalIgnoreCase) || message.Contains(StringTable.kf()))
-            return L(StringTable.kG(), StringTable.kg());
-        return L(StringTable.kH(), StringTable.kh());
+        if (string.IsNullOrWhiteSpace(message)) return L(StringTable.DouyinVerifyFailedRetryLater(), StringTable.DouyinVerifyFailedRetryLaterUg());
+        if (message.Contains(StringTable.DouyinErrorTimeoutCode(), StringComparison.OrdinalIgnoreCase) || message.Contains(StringTable.DouyinErrorTimeoutKeyword()) || message.Contains(StringTable.DouyinErrorNetworkKeyword()))
+            return L(StringTable.DouyinNetworkUnstable(), StringTable.DouyinNetworkUnstableUg());
+        if (message.Contains(StringTable.AccountSessionRevokedCode(), StringComparison.OrdinalIgnoreCase) || message.Contains(StringTable.DouyinErrorInvalidatedKeyword()))
+            return L(StringTable.DouyinLoginExpired(), StringTable.DouyinLoginExpiredUg());
+        if (message.Contains(StringTable.AccountSessionKickedCode(), StringComparison.OrdinalIgnoreCase) || message.Contains(StringTable.DouyinErrorOtherDeviceKeyword()))
+            return L(StringTable.DouyinLoggedInElsewhere(), StringTable.DouyinLoggedInElsewhereUg());
+        if (message.Contains(StringTable.DouyinErrorExpiredCode(), StringComparison.OrdinalIgnoreCase) || message.Contains(StringTable.DouyinErrorExpiredKeyword()))
+            return L(StringTable.DouyinVipExpiredRenew(), StringTable.DouyinVipExpiredRenewUg());
+        return L(StringTable.DouyinAccountCheckFailed(), StringTable.DouyinAccountCheckFailedUg());
     }
 
     [RelayCommand]
@@ -455,38 +455,38 @@ public partial class DouyinAudioViewModel : ObservableObject, IDisposable
     {
         if (_audioBridge.IsRunning)
             _audioBridge.Stop();
-        _auth.StopUsageAsync(StringTable.kI());
+        _auth.StopUsageAsync(StringTable.DouyinAudioProductId());
     }
 
     private async Task EnsureBlackholeRunningAsync()
     {
-        var deviceState = AudioDeviceHelper.GetCaptureDeviceState(StringTable.KX());
+        var deviceState = AudioDeviceHelper.GetCaptureDeviceState(StringTable.DouyinCableDeviceName());
         if (deviceState != null && deviceState != NAudio.CoreAudioApi.DeviceState.Active)
         {
-            StatusText = L(StringTable.aEA(), StringTable.aEa());
-            OnLog(StringTable.adt() + StatusText);
+            StatusText = L(StringTable.DouyinCableDisabled(), StringTable.DouyinCableDisabledUg());
+            OnLog(StringTable.DouyinHintLogPrefix() + StatusText);
             var openModule = AlertDialog.ShowConfirm(
-                L(StringTable.aEB(), StringTable.aEb()),
-                L(StringTable.aEC(), StringTable.aEc()),
-                L(StringTable.aED(), StringTable.pY()),
-                L(StringTable.DZ(), StringTable.Dz()));
-            if (openModule) Process.Start(new ProcessStartInfo { FileName = StringTable.JL(), Arguments = StringTable.aEd(), UseShellExecute = true });
+                L(StringTable.DouyinCableNotEnabledTitle(), StringTable.DouyinCableNotEnabledTitleUg()),
+                L(StringTable.DouyinEnableCableInSoundSettings(), StringTable.DouyinEnableCableInSoundSettingsUg()),
+                L(StringTable.OpenSoundSettingsButton(), StringTable.OpenSoundSettingsButtonUg()),
+                L(StringTable.DialogCancelButton(), StringTable.DialogCancelButtonUg()));
+            if (openModule) Process.Start(new ProcessStartInfo { FileName = StringTable.ControlPanelExe(), Arguments = StringTable.SoundRecordingTabArguments(), UseShellExecute = true });
             return;
         }
-        StatusText = L(StringTable.aEE(), StringTable.aEe());
-        OnLog(StringTable.adt() + StatusText);
+        StatusText = L(StringTable.DouyinCableNotDetected(), StringTable.DouyinCableNotDetectedUg());
+        OnLog(StringTable.DouyinHintLogPrefix() + StatusText);
         var installDriver = AlertDialog.ShowConfirm(
-            L(StringTable.aEF(), StringTable.aEf()),
-            L(StringTable.aEG(), StringTable.aEg()),
-            L(StringTable.aEH(), StringTable.aEh()),
-            L(StringTable.DZ(), StringTable.Dz()));
+            L(StringTable.DouyinInstallCableTitle(), StringTable.DouyinInstallCableTitleUg()),
+            L(StringTable.DouyinInstallCablePrompt(), StringTable.DouyinInstallCablePromptUg()),
+            L(StringTable.CableInstallNowButton(), StringTable.CableInstallNowButtonUg()),
+            L(StringTable.DialogCancelButton(), StringTable.DialogCancelButtonUg()));
         if (!installDriver) return;
-        var voicePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, StringTable.zM(), StringTable.aEI(), StringTable.aEi());
+        var voicePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, StringTable.DriverToolsFolderName(), StringTable.VbCableFolderName(), StringTable.VbCableSetupFileName());
         if (!File.Exists(voicePath))
         {
             AlertDialog.Show(
-                L(StringTable.aEJ(), StringTable.aEj()),
-                L(StringTable.aEK(), StringTable.aEk()),
+                L(StringTable.CableInstallerMissingTitle(), StringTable.CableInstallerMissingTitleUg()),
+                L(StringTable.DouyinDriverInstallerMissing(), StringTable.DouyinDriverInstallerMissingUg()),
                 AlertDialog.AlertKind.Error);
             return;
         }
@@ -495,21 +495,21 @@ public partial class DouyinAudioViewModel : ObservableObject, IDisposable
             var startInfo = new ProcessStartInfo();
             startInfo.FileName = voicePath;
             startInfo.UseShellExecute = true;
-            startInfo.Verb = StringTable.aEL();
+            startInfo.Verb = StringTable.RunAsAdminVerb();
             startInfo.WindowStyle = ProcessWindowStyle.Normal;
             using var proc = Process.Start(startInfo);
-            if (proc == null) throw new InvalidOperationException(StringTable.aEl());
+            if (proc == null) throw new InvalidOperationException(StringTable.DouyinInstallerStartFailed());
             await proc.WaitForExitAsync();
-            StatusText = L(StringTable.aEM(), StringTable.aEm());
+            StatusText = L(StringTable.DouyinDriverInstalledRestartPc(), StringTable.DouyinDriverInstalledRestartPcUg());
         }
-        catch { StatusText = L(StringTable.aEN(), StringTable.aEn()); }
+        catch { StatusText = L(StringTable.DouyinDriverInstallFailed(), StringTable.DouyinDriverInstallFailedUg()); }
     }
 
     private void OnLog(string message)
     {
         Dispatch(() =>
         {
-            Logs.Add(new LogEntry(AudioLogSanitizer.SanitizeLine(message, L(StringTable.adU(), StringTable.adu()))));
+            Logs.Add(new LogEntry(AudioLogSanitizer.SanitizeLine(message, L(StringTable.DouyinAudioStatsUpdated(), StringTable.DouyinAudioStatsUpdatedUg()))));
             while (Logs.Count > 300) Logs.RemoveAt(0);
         });
     }
@@ -528,9 +528,9 @@ public partial class DouyinAudioViewModel : ObservableObject, IDisposable
     private void HandleExpectedAudioStopped()
     {
         IsRunning = false;
-        _auth.StopUsageAsync(StringTable.kI());
+        _auth.StopUsageAsync(StringTable.DouyinAudioProductId());
         ShowTips = true;
-        StatusText = L(StringTable.ki(), StringTable.kJ());
+        StatusText = L(StringTable.DouyinStopped(), StringTable.DouyinStoppedUg());
         MicLevel = 0;
         OutputLevel = 0;
         StopUptimeTimer();
@@ -554,14 +554,14 @@ public partial class DouyinAudioViewModel : ObservableObject, IDisposable
         _uptimeTimer?.Stop();
         _uptimeTimer?.Dispose();
         _uptimeTimer = null;
-        Uptime = StringTable.cV();
+        Uptime = StringTable.EmptyFieldDefault();
     }
 
     public void Dispose()
     {
         _disposed = true;
-        AudioEngineProvider.Instance.SetToggleRunning(StringTable.JJ(), false);
-        _auth.StopUsageAsync(StringTable.kI());
+        AudioEngineProvider.Instance.SetToggleRunning(StringTable.DouyinAudioEngineToggleId(), false);
+        _auth.StopUsageAsync(StringTable.DouyinAudioProductId());
         StopUptimeTimer();
         _microphoneMonitor.Dispose();
         _inputMeter.Dispose();
@@ -570,13 +570,13 @@ public partial class DouyinAudioViewModel : ObservableObject, IDisposable
 
     private void AppendLevel(float peak)
     {
-        AudioEngineProvider.Instance.PublishInputLevel(StringTable.JJ(), peak);
+        AudioEngineProvider.Instance.PublishInputLevel(StringTable.DouyinAudioEngineToggleId(), peak);
         AppendLevel(peak, true);
     }
 
     private void AppendOutputLevel(float peak)
     {
-        AudioEngineProvider.Instance.PublishOutputLevel(StringTable.JJ(), peak);
+        AudioEngineProvider.Instance.PublishOutputLevel(StringTable.DouyinAudioEngineToggleId(), peak);
         AppendLevel(peak, false);
     }
 
@@ -655,20 +655,20 @@ public partial class DouyinAudioViewModel : ObservableObject, IDisposable
             var hours = (int)diff.TotalHours;
             var minutes = diff.Minutes;
             var seconds = diff.Seconds;
-            var text = hours > 0 ? hours + StringTable.kk() + minutes + StringTable.kK() + seconds + StringTable.kj()
-                : minutes > 0 ? minutes + StringTable.kK() + seconds + StringTable.kj()
-                : seconds + StringTable.kj();
+            var text = hours > 0 ? hours + StringTable.DouyinUptimeHoursUnit() + minutes + StringTable.DouyinUptimeMinutesUnit() + seconds + StringTable.DouyinUptimeSecondsUnit()
+                : minutes > 0 ? minutes + StringTable.DouyinUptimeMinutesUnit() + seconds + StringTable.DouyinUptimeSecondsUnit()
+                : seconds + StringTable.DouyinUptimeSecondsUnit();
             Dispatch(() =>
             {
                 Uptime = text;
                 if (IsRunning && !_audioBridge.HasRecentOutputSignal)
-                    StatusText = _audioBridge.HasInputData ? L(StringTable.adW(), StringTable.adw()) : L(StringTable.adV(), StringTable.adv());
+                    StatusText = _audioBridge.HasInputData ? L(StringTable.DouyinMicAudioWaitingOutput(), StringTable.DouyinMicAudioWaitingOutputUg()) : L(StringTable.DouyinWaitingMicAudio(), StringTable.DouyinWaitingMicAudioUg());
                 else if (IsRunning && _audioBridge.HasRecentOutputSignal
-                         && (StatusText.Contains(StringTable.adX(), StringComparison.Ordinal)
-                             || StatusText.Contains(StringTable.adx(), StringComparison.Ordinal)
-                             || StatusText.Contains(StringTable.adY(), StringComparison.Ordinal)
-                             || StatusText.Contains(StringTable.ady(), StringComparison.Ordinal)))
-                    StatusText = L(StringTable.adZ(), StringTable.adz());
+                         && (StatusText.Contains(StringTable.DouyinWaitingMicMarker(), StringComparison.Ordinal)
+                             || StatusText.Contains(StringTable.DouyinWaitingMicMarkerUg(), StringComparison.Ordinal)
+                             || StatusText.Contains(StringTable.DouyinWaitingOutputMarker(), StringComparison.Ordinal)
+                             || StatusText.Contains(StringTable.DouyinWaitingOutputMarkerUg(), StringComparison.Ordinal)))
+                    StatusText = L(StringTable.DouyinRunningSelectVirtualMic(), StringTable.DouyinRunningSelectVirtualMicUg());
             });
         }
         catch { }
@@ -676,9 +676,9 @@ public partial class DouyinAudioViewModel : ObservableObject, IDisposable
 
     private static string FormatDecibels(double value)
     {
-        if (value <= 0.001) return StringTable.Jn();
+        if (value <= 0.001) return StringTable.DouyinDecibelPlaceholder();
         var decibels = Math.Clamp(20 * Math.Log10(value), -60, 0);
-        return $"{StringTable.JO()}{decibels.ToString(StringTable.Jo())}{StringTable.JP()}";
+        return $"{StringTable.DouyinDecibelPrefix()}{decibels.ToString(StringTable.DouyinDecibelNumberFormat())}{StringTable.DouyinDecibelSuffix()}";
     }
 
     private string L(string cn, string ug) => _isUyghur ? ug : cn;

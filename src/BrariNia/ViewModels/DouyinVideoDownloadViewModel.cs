@@ -40,24 +40,24 @@ namespace BrariNia.ViewModels
  _api = api;
  _settings = settings;
  _languageIsUyghur = isUyghur;
- _statusText = Text(StringTable.Ready(), StringTable.Ready_UG());
+ _statusText = Text(StringTable.Ready(), StringTable.ReadyUg());
  }
- public string PageTitle => Text(StringTable.DouyinVideoPageTitle(), StringTable.DouyinVideoPageTitle_UG());
- public string PageSubtitle => Text(StringTable.DouyinVideoPageSubtitle(), StringTable.DouyinVideoPageSubtitle_UG());
- public string LinkLabel => Text(StringTable.DouyinLinkLabel(), StringTable.DouyinLinkLabel_UG());
- public string LinkHint => Text(StringTable.DouyinLinkHint(), StringTable.DouyinLinkHint_UG());
- public string SaveFolderLabel => Text(StringTable.DouyinSaveFolderLabel(), StringTable.DouyinSaveFolderLabel_UG());
- public string SaveFolderDisplay => Directory.Exists(_settings.Settings.DouyinDownloadFolder) ? _settings.Settings.DouyinDownloadFolder : Text(StringTable.ScreenRecordSaveFolderUnset(), StringTable.ScreenRecordSaveFolderUnset_UG());
- public string SelectFolderToolTip => Text(StringTable.DouyinSelectFolderTip(), StringTable.DouyinSelectFolderTip_UG());
- public string ResolveButtonText => IsResolving ? Text(StringTable.DouyinResolving(), StringTable.DouyinResolving_UG()) : Text(StringTable.DouyinResolveButton(), StringTable.DouyinResolveButton_UG());
- public string DownloadButtonText => IsDownloading ? Text($"{StringTable.DouyinDownloading()}  {DownloadProgress:0}%", $"{StringTable.DouyinDownloading_UG()}  {DownloadProgress:0}%") : Text(StringTable.DouyinDownloadButton(), StringTable.DouyinDownloadButton_UG());
- public string PreviewTitle => Text(StringTable.DouyinPreviewTitle(), StringTable.DouyinPreviewTitle_UG());
- public string EmptyPreviewText => Text(StringTable.DouyinEmptyPreview(), StringTable.DouyinEmptyPreview_UG());
- public string UnsupportedPreviewText => Text(StringTable.DouyinPreviewUnsupported(), StringTable.DouyinPreviewUnsupported_UG());
- public string FullScreenToolTip => Text(StringTable.LazyString669(), StringTable.DesktopPreview_FullScreen_UG());
- public string ExitFullScreenText => Text(StringTable.LazyString671(), StringTable.LazyString672());
- public string MuteToolTip => Text(StringTable.DouyinMute(), StringTable.DouyinMute_UG());
- public string PlayToolTip => Text(StringTable.DouyinPlay(), StringTable.DouyinPlay_UG());
+ public string PageTitle => Text(StringTable.DouyinVideoPageTitle(), StringTable.DouyinVideoPageTitleUg());
+ public string PageSubtitle => Text(StringTable.DouyinVideoPageSubtitle(), StringTable.DouyinVideoPageSubtitleUg());
+ public string LinkLabel => Text(StringTable.DouyinLinkLabel(), StringTable.DouyinLinkLabelUg());
+ public string LinkHint => Text(StringTable.DouyinLinkHint(), StringTable.DouyinLinkHintUg());
+ public string SaveFolderLabel => Text(StringTable.DouyinSaveFolderLabel(), StringTable.DouyinSaveFolderLabelUg());
+ public string SaveFolderDisplay => Directory.Exists(_settings.Settings.DouyinDownloadFolder) ? _settings.Settings.DouyinDownloadFolder : Text(StringTable.DouyinSaveFolderUnset(), StringTable.DouyinSaveFolderUnsetUg());
+ public string SelectFolderToolTip => Text(StringTable.DouyinSelectFolderTip(), StringTable.DouyinSelectFolderTipUg());
+ public string ResolveButtonText => IsResolving ? Text(StringTable.DouyinResolving(), StringTable.DouyinResolvingUg()) : Text(StringTable.DouyinResolveButton(), StringTable.DouyinResolveButtonUg());
+ public string DownloadButtonText => IsDownloading ? Text($"{StringTable.DouyinDownloading()}  {DownloadProgress:0}%", $"{StringTable.DouyinDownloadingUg()}  {DownloadProgress:0}%") : Text(StringTable.DouyinDownloadButton(), StringTable.DouyinDownloadButtonUg());
+ public string PreviewTitle => Text(StringTable.DouyinPreviewTitle(), StringTable.DouyinPreviewTitleUg());
+ public string EmptyPreviewText => Text(StringTable.DouyinEmptyPreview(), StringTable.DouyinEmptyPreviewUg());
+ public string UnsupportedPreviewText => Text(StringTable.DouyinPreviewUnsupported(), StringTable.DouyinPreviewUnsupportedUg());
+ public string FullScreenToolTip => Text(StringTable.DouyinFullScreenTip(), StringTable.DouyinFullScreenTipUg());
+ public string ExitFullScreenText => Text(StringTable.DouyinExitFullScreen(), StringTable.DouyinExitFullScreenUg());
+ public string MuteToolTip => Text(StringTable.DouyinMute(), StringTable.DouyinMuteUg());
+ public string PlayToolTip => Text(StringTable.DouyinPlay(), StringTable.DouyinPlayUg());
  public FlowDirection PageFlowDirection => _languageIsUyghur ? FlowDirection.RightToLeft : FlowDirection.LeftToRight;
  public int WorkspaceColumn => _languageIsUyghur ? 2 : 0;
  public int MonitorColumn => _languageIsUyghur ? 0 : 2;
@@ -70,8 +70,8 @@ namespace BrariNia.ViewModels
  {
  get
  {
- var size = FileSize > 0 ? FormatSize(FileSize) : Text(StringTable.Unknown(), StringTable.Unknown_UG());
- var duration = Duration <= 0 ? StringTable.LazyString605() : TimeSpan.FromSeconds(Duration).ToString(StringTable.Gdu05());
+ var size = FileSize > 0 ? FormatSize(FileSize) : Text(StringTable.Unknown(), StringTable.UnknownUg());
+ var duration = Duration <= 0 ? StringTable.DouyinUnknownDuration() : TimeSpan.FromSeconds(Duration).ToString(StringTable.DouyinDurationFormat());
  return $"{size}{StringTable.VideoInfoSeparator()}{duration}{StringTable.VideoInfoSeparator()}{Extension.TrimStart('.').ToUpperInvariant()}";
  }
  }
@@ -92,27 +92,27 @@ namespace BrariNia.ViewModels
  [RelayCommand(CanExecute = nameof(CanResolve))]
  private async Task ResolveAsync()
  {
- var session = await _auth.RequireActiveSessionAsync(StringTable.SuperAdminUsernameFallback());
- if (!session.Success) { ErrorMessage = session.Message; Views.AlertDialog.Show(Text(StringTable.Notice(), StringTable.Notice_UG()), ErrorMessage, Views.AlertDialog.AlertKind.Warning); if (session.ErrorCode == StringTable.SessionExpired() || session.ErrorCode == StringTable.AccountDisabledReason()) _auth.Logout(); return; }
+ var session = await _auth.RequireActiveSessionAsync(StringTable.DouyinVideoProductId());
+ if (!session.Success) { ErrorMessage = session.Message; Views.AlertDialog.Show(Text(StringTable.Notice(), StringTable.NoticeUg()), ErrorMessage, Views.AlertDialog.AlertKind.Warning); if (session.ErrorCode == StringTable.DouyinSessionRevokedErrorCode() || session.ErrorCode == StringTable.DouyinAccountDisabledErrorCode()) _auth.Logout(); return; }
  var token = _auth.LoginToken;
- if (string.IsNullOrWhiteSpace(token)) { ErrorMessage = Text(StringTable.NotLoggedIn(), StringTable.NotLoggedIn_UG()); return; }
+ if (string.IsNullOrWhiteSpace(token)) { ErrorMessage = Text(StringTable.NotLoggedIn(), StringTable.NotLoggedInUg()); return; }
  CancelWork();
  _workCts = new CancellationTokenSource();
  IsResolving = true;
  ErrorMessage = StringTable.Empty();
  ClearPreview();
- StatusText = Text(StringTable.DouyinResolveStarted(), StringTable.DouyinResolveStarted_UG());
+ StatusText = Text(StringTable.DouyinResolveStarted(), StringTable.DouyinResolveStartedUg());
  try
  {
  var result = await _api.ResolveDouyinVideoAsync(ShareText.Trim(), token, _workCts!.Token);
- if (!result.Success) { ErrorMessage = result.Error ?? Text(StringTable.DouyinResolveFailed(), StringTable.DouyinResolveFailed_UG()); StatusText = ErrorMessage; return; }
- VideoTitle = string.IsNullOrWhiteSpace(result.Title) ? Text(StringTable.DouyinUntitled(), StringTable.DouyinUntitled_UG()) : result.Title;
+ if (!result.Success) { ErrorMessage = result.Error ?? Text(StringTable.DouyinResolveFailed(), StringTable.DouyinResolveFailedUg()); StatusText = ErrorMessage; return; }
+ VideoTitle = string.IsNullOrWhiteSpace(result.Title) ? Text(StringTable.DouyinUntitled(), StringTable.DouyinUntitledUg()) : result.Title;
  CoverUrl = result.CoverUrl; PreviewUrl = result.PreviewUrl; DownloadUrl = result.DownloadUrl; Extension = NormalizeExtension(result.Extension);
  FileSize = result.FileSize; Duration = result.Duration; OnPropertyChanged(nameof(VideoInfoText));
- StatusText = Text(StringTable.DouyinParsingFinished(), StringTable.DouyinParsingFinished_UG());
+ StatusText = Text(StringTable.DouyinParsingFinished(), StringTable.DouyinParsingFinishedUg());
  }
- catch (OperationCanceledException) { StatusText = Text(StringTable.DouyinResolveCancelled(), StringTable.DouyinResolveCancelled_UG()); }
- catch (Exception e) { ErrorMessage = Text(StringTable.DouyinResolveException(), StringTable.DouyinResolveException_UG()) + e.Message; StatusText = ErrorMessage; }
+ catch (OperationCanceledException) { StatusText = Text(StringTable.DouyinResolveCancelled(), StringTable.DouyinResolveCancelledUg()); }
+ catch (Exception e) { ErrorMessage = Text(StringTable.DouyinResolveException(), StringTable.DouyinResolveExceptionUg()) + e.Message; StatusText = ErrorMessage; }
  finally { IsResolving = false; }
  }
 
@@ -120,37 +120,37 @@ namespace BrariNia.ViewModels
  [RelayCommand(CanExecute = nameof(CanDownload))]
  private async Task DownloadAsync()
  {
- var session = await _auth.RequireActiveSessionAsync(StringTable.SuperAdminUsernameFallback());
- if (!session.Success) { ErrorMessage = session.Message; ClearPreview(); Views.AlertDialog.Show(Text(StringTable.Notice(), StringTable.Notice_UG()), ErrorMessage, Views.AlertDialog.AlertKind.Warning); if (session.ErrorCode == StringTable.SessionExpired() || session.ErrorCode == StringTable.AccountDisabledReason()) _auth.Logout(); return; }
+ var session = await _auth.RequireActiveSessionAsync(StringTable.DouyinVideoProductId());
+ if (!session.Success) { ErrorMessage = session.Message; ClearPreview(); Views.AlertDialog.Show(Text(StringTable.Notice(), StringTable.NoticeUg()), ErrorMessage, Views.AlertDialog.AlertKind.Warning); if (session.ErrorCode == StringTable.DouyinSessionRevokedErrorCode() || session.ErrorCode == StringTable.DouyinAccountDisabledErrorCode()) _auth.Logout(); return; }
  var dialog = new SaveFileDialog
  {
- Title = Text(StringTable.DouyinSaveTitle(), StringTable.DouyinSaveTitle_UG()),
+ Title = Text(StringTable.DouyinSaveTitle(), StringTable.DouyinSaveTitleUg()),
  FileName = SanitizeFileName(VideoTitle) + Extension,
  DefaultExt = Extension,
- Filter = Text(StringTable.DouyinSaveVideoFilter(), StringTable.DouyinSaveVideoFilter_UG()) + $"{StringTable.SaveFilterOpen()}{Extension}{StringTable.SaveFilterMiddle()}{Extension}{StringTable.SaveFilterClose()}" + Text(StringTable.DouyinSaveAllFilter(), StringTable.DouyinSaveAllFilter_UG()) + "|*.*",
+ Filter = Text(StringTable.DouyinSaveVideoFilter(), StringTable.DouyinSaveVideoFilterUg()) + $"{StringTable.SaveFilterOpen()}{Extension}{StringTable.SaveFilterMiddle()}{Extension}{StringTable.SaveFilterClose()}" + Text(StringTable.DouyinSaveAllFilter(), StringTable.DouyinSaveAllFilterUg()) + "|*.*",
  AddExtension = true,
  OverwritePrompt = true
  };
  if (Directory.Exists(_settings.Settings.DouyinDownloadFolder)) dialog.InitialDirectory = _settings.Settings.DouyinDownloadFolder;
  if (dialog.ShowDialog() != true) return;
- var savedSession = await _auth.RequireActiveSessionAsync(StringTable.SuperAdminUsernameFallback());
- if (!savedSession.Success) { ErrorMessage = savedSession.Message; ClearPreview(); Views.AlertDialog.Show(Text(StringTable.Notice(), StringTable.Notice_UG()), ErrorMessage, Views.AlertDialog.AlertKind.Warning); if (savedSession.ErrorCode == StringTable.SessionExpired() || savedSession.ErrorCode == StringTable.AccountDisabledReason()) _auth.Logout(); return; }
+ var savedSession = await _auth.RequireActiveSessionAsync(StringTable.DouyinVideoProductId());
+ if (!savedSession.Success) { ErrorMessage = savedSession.Message; ClearPreview(); Views.AlertDialog.Show(Text(StringTable.Notice(), StringTable.NoticeUg()), ErrorMessage, Views.AlertDialog.AlertKind.Warning); if (savedSession.ErrorCode == StringTable.DouyinSessionRevokedErrorCode() || savedSession.ErrorCode == StringTable.DouyinAccountDisabledErrorCode()) _auth.Logout(); return; }
  var folder = Path.GetDirectoryName(dialog.FileName); if (!string.IsNullOrWhiteSpace(folder)) { _settings.Settings.DouyinDownloadFolder = folder; _settings.SaveSettings(); }
  CancelWork();
  _workCts = new CancellationTokenSource();
  IsDownloading = true;
  DownloadProgress = 0;
  ErrorMessage = StringTable.Empty();
- StatusText = Text(StringTable.DouyinDownloadStarted(), StringTable.DouyinDownloadStarted_UG());
+ StatusText = Text(StringTable.DouyinDownloadStarted(), StringTable.DouyinDownloadStartedUg());
  try
  {
  var progress = new Progress<double>(p => DownloadProgress = p);
  await _api.DownloadDouyinVideoAsync(DownloadUrl, dialog.FileName, progress, _workCts!.Token);
- StatusText = Text(StringTable.DouyinDownloadFinished(), StringTable.DouyinDownloadFinished_UG());
- Views.AlertDialog.Show(Text(StringTable.AlertSuccess(), StringTable.AlertSuccess_UG()), Text(StringTable.DouyinFileSaved(), StringTable.DouyinFileSaved_UG()) + dialog.FileName, Views.AlertDialog.AlertKind.Success);
+ StatusText = Text(StringTable.DouyinDownloadFinished(), StringTable.DouyinDownloadFinishedUg());
+ Views.AlertDialog.Show(Text(StringTable.AlertSuccess(), StringTable.AlertSuccessUg()), Text(StringTable.DouyinFileSaved(), StringTable.DouyinFileSavedUg()) + dialog.FileName, Views.AlertDialog.AlertKind.Success);
  }
- catch (OperationCanceledException) { StatusText = Text(StringTable.DouyinDownloadCancelled(), StringTable.DouyinDownloadCancelled_UG()); }
- catch (Exception e) { ErrorMessage = Text(StringTable.DouyinDownloadFailed(), StringTable.DouyinDownloadFailed_UG()) + e.Message; StatusText = ErrorMessage; }
+ catch (OperationCanceledException) { StatusText = Text(StringTable.DouyinDownloadCancelled(), StringTable.DouyinDownloadCancelledUg()); }
+ catch (Exception e) { ErrorMessage = Text(StringTable.DouyinDownloadFailed(), StringTable.DouyinDownloadFailedUg()) + e.Message; StatusText = ErrorMessage; }
  finally { IsDownloading = false; }
  }
 
@@ -161,7 +161,7 @@ namespace BrariNia.ViewModels
  ShareText = StringTable.Empty();
  ErrorMessage = StringTable.Empty();
  ClearPreview();
- StatusText = Text(StringTable.Ready(), StringTable.Ready_UG());
+ StatusText = Text(StringTable.Ready(), StringTable.ReadyUg());
  }
 
  private void ClearPreview()
@@ -170,7 +170,7 @@ namespace BrariNia.ViewModels
  FileSize = 0; Duration = 0; Extension = StringTable.DotMp4(); OnPropertyChanged(nameof(VideoInfoText));
  }
  private void CancelWork() { try { _workCts?.Cancel(); } catch { } _workCts?.Dispose(); _workCts = null; }
- private static string NormalizeExtension(string? value) { var e = (value ?? StringTable.Empty()).Trim().ToLowerInvariant(); if (!e.StartsWith('.')) e = StringTable.LazyString429() + e; return e == StringTable.DotMp4() || e == StringTable.DotMov() || e == StringTable.DotM4v() || e == StringTable.DotWebm() ? e : StringTable.DotMp4(); }
+ private static string NormalizeExtension(string? value) { var e = (value ?? StringTable.Empty()).Trim().ToLowerInvariant(); if (!e.StartsWith('.')) e = StringTable.DouyinExtensionDot() + e; return e == StringTable.DotMp4() || e == StringTable.DotMov() || e == StringTable.DotM4v() || e == StringTable.DotWebm() ? e : StringTable.DotMp4(); }
  private static string SanitizeFileName(string? value)
  {
  var name = string.IsNullOrWhiteSpace(value) ? StringTable.DouyinDefaultFileName() : value.Trim();

@@ -35,20 +35,20 @@ public partial class EnvironmentCheckViewModel : ObservableObject
         _auth = auth; _api = api; _settings = settings; _camera = camera;
         _isUyghur = isUyghur;
         _navigate = navigate;
-        StatusText = T(StringTable.LazyString1220(), StringTable.LazyString1221());
+        StatusText = T(StringTable.EnvCheckClickStartHint(), StringTable.EnvCheckClickStartHintUg());
         var entries = new[]
         {
-            (StringTable.LazyString1222(), StringTable.LazyString827()),
-            (StringTable.LazyString957(), StringTable.LazyString1223()),
-            (StringTable.LazyString430(), StringTable.LazyString1224()),
-            (StringTable.LazyString1225(), StringTable.LazyString1226()),
-            (StringTable.LazyString1182(), StringTable.LazyString1227()),
-            (StringTable.LazyString1228(), StringTable.LazyString516()),
-            (StringTable.LazyString1086(), StringTable.LazyString1229()),
-            (StringTable.LazyString1230(), StringTable.LazyString1231()),
-            (StringTable.LazyString1232(), StringTable.LazyString1233()),
-            (StringTable.LazyString1234(), StringTable.LazyString585()),
-            (StringTable.LazyString761(), StringTable.LazyString1235())
+            (StringTable.EnvCheckServerKey(), StringTable.EnvCheckServerTitle()),
+            (StringTable.EnvCheckLoginKey(), StringTable.EnvCheckLoginTitle()),
+            (StringTable.EnvCheckVipCenterKey(), StringTable.EnvCheckVipTitle()),
+            (StringTable.EnvCheckSvipKey(), StringTable.EnvCheckSvipTitle()),
+            (StringTable.EnvCheckAudioCoreKey(), StringTable.EnvCheckAudioCoreTitle()),
+            (StringTable.EnvCheckAudioDevicesKey(), StringTable.AudioDevicesLabel()),
+            (StringTable.EnvCheckCableAKey(), StringTable.EnvCheckCableATitle()),
+            (StringTable.EnvCheckCableCKey(), StringTable.EnvCheckCableCTitle()),
+            (StringTable.EnvCheckCableDKey(), StringTable.EnvCheckCableDTitle()),
+            (StringTable.EnvCheckToolsKey(), StringTable.FfmpegDisplayName()),
+            (StringTable.EnvCheckVirtualCameraKey(), StringTable.EnvCheckVirtualCameraTitle())
         };
         foreach (var entry in entries)
         {
@@ -56,32 +56,32 @@ public partial class EnvironmentCheckViewModel : ObservableObject
         }
     }
     public ObservableCollection<EnvironmentCheckItem> Items => _items;
-    [ObservableProperty] private string _statusText = StringTable.LazyString1220();
-    [ObservableProperty] private string _diagnosisPath = StringTable.LazyString302();
+    [ObservableProperty] private string _statusText = StringTable.EnvCheckClickStartHint();
+    [ObservableProperty] private string _diagnosisPath = StringTable.EnvCheckDefaultDiagnosisPath();
 
-    public string PageTitle => T(StringTable.LazyString1196(), StringTable.LazyString1197());
-    public string PageSubtitle => T(StringTable.LazyString1198(), StringTable.LazyString1199());
-    public string DescriptionText => T(StringTable.LazyString1200(), StringTable.LazyString1201());
-    public string FooterText => T(StringTable.LazyString1202(), StringTable.LazyString1203());
-    public string FlowDirectionText => _isUyghur ? StringTable.LazyString345() : StringTable.LazyString344();
+    public string PageTitle => T(StringTable.EnvCheckPageTitle(), StringTable.EnvCheckPageTitleUg());
+    public string PageSubtitle => T(StringTable.EnvCheckPageSubtitle(), StringTable.EnvCheckPageSubtitleUg());
+    public string DescriptionText => T(StringTable.EnvCheckDescription(), StringTable.EnvCheckDescriptionUg());
+    public string FooterText => T(StringTable.EnvCheckExportFooterHint(), StringTable.EnvCheckExportFooterHintUg());
+    public string FlowDirectionText => _isUyghur ? StringTable.EnvCheckFlowRightToLeft() : StringTable.EnvCheckFlowLeftToRight();
     public int WorkspaceColumn => _isUyghur ? 2 : 0;
     public int MonitorColumn => _isUyghur ? 0 : 2;
     public GridLength FirstPageColumnWidth => _isUyghur ? new GridLength(310) : new GridLength(1, GridUnitType.Star);
     public GridLength ThirdPageColumnWidth => _isUyghur ? new GridLength(1, GridUnitType.Star) : new GridLength(310);
     public string CheckButtonText => IsChecking
-        ? T(StringTable.LazyString1206(), StringTable.LazyString1207())
-        : T(StringTable.LazyString1204(), StringTable.LazyString1205());
-    public string ExportButtonText => T(StringTable.LazyString1208(), StringTable.LazyString1209());
-    public string TestButtonText => T(StringTable.LazyString1210(), StringTable.LazyString1211());
+        ? T(StringTable.EnvCheckCheckingButton(), StringTable.EnvCheckCheckingButtonUg())
+        : T(StringTable.EnvCheckStartButton(), StringTable.EnvCheckStartButtonUg());
+    public string ExportButtonText => T(StringTable.EnvCheckExportButton(), StringTable.EnvCheckExportButtonUg());
+    public string TestButtonText => T(StringTable.EnvCheckTestMicButton(), StringTable.EnvCheckTestMicButtonUg());
 
     public string ReadyText
     {
         get
         {
-            if (Items.Any(x => x.State == CheckState.Error)) return T(StringTable.LazyString1212(), StringTable.LazyString1213());
-            if (Items.Any(x => x.State == CheckState.Unknown)) return T(StringTable.LazyString1214(), StringTable.LazyString1215());
-            if (Items.Any(x => x.State == CheckState.Warning)) return T(StringTable.LazyString1216(), StringTable.LazyString1217());
-            return T(StringTable.LazyString1218(), StringTable.LazyString1219());
+            if (Items.Any(x => x.State == CheckState.Error)) return T(StringTable.EnvCheckErrorsFound(), StringTable.EnvCheckErrorsFoundUg());
+            if (Items.Any(x => x.State == CheckState.Unknown)) return T(StringTable.EnvCheckNotFinished(), StringTable.EnvCheckNotFinishedUg());
+            if (Items.Any(x => x.State == CheckState.Warning)) return T(StringTable.EnvCheckUsableWithWarnings(), StringTable.EnvCheckUsableWithWarningsUg());
+            return T(StringTable.EnvCheckAllReady(), StringTable.EnvCheckAllReadyUg());
         }
     }
 
@@ -96,17 +96,17 @@ public partial class EnvironmentCheckViewModel : ObservableObject
 
     internal static string ResolveLabel(string text)
     {
-        if (text == StringTable.LazyString827()) return StringTable.LazyString828();
-        if (text == StringTable.LazyString1223()) return StringTable.LazyString1236();
-        if (text == StringTable.LazyString1224()) return StringTable.LazyString1237();
-        if (text == StringTable.LazyString1226()) return StringTable.LazyString1238();
-        if (text == StringTable.LazyString516()) return StringTable.LazyString908();
-        if (text == StringTable.LazyString1229()) return StringTable.LazyString1229();
-        if (text == StringTable.LazyString1227()) return StringTable.LazyString1239();
-        if (text == StringTable.LazyString1231()) return StringTable.LazyString1231();
-        if (text == StringTable.LazyString1233()) return StringTable.LazyString1233();
-        if (text == StringTable.LazyString585()) return StringTable.LazyString585();
-        return StringTable.LazyString1240();
+        if (text == StringTable.EnvCheckServerTitle()) return StringTable.EnvCheckServerTitleUg();
+        if (text == StringTable.EnvCheckLoginTitle()) return StringTable.EnvCheckLoginTitleUg();
+        if (text == StringTable.EnvCheckVipTitle()) return StringTable.EnvCheckVipTitleUg();
+        if (text == StringTable.EnvCheckSvipTitle()) return StringTable.EnvCheckSvipTitleUg();
+        if (text == StringTable.AudioDevicesLabel()) return StringTable.AudioDevicesLabelUg();
+        if (text == StringTable.EnvCheckCableATitle()) return StringTable.EnvCheckCableATitle();
+        if (text == StringTable.EnvCheckAudioCoreTitle()) return StringTable.EnvCheckAudioCoreTitleUg();
+        if (text == StringTable.EnvCheckCableCTitle()) return StringTable.EnvCheckCableCTitle();
+        if (text == StringTable.EnvCheckCableDTitle()) return StringTable.EnvCheckCableDTitle();
+        if (text == StringTable.FfmpegDisplayName()) return StringTable.FfmpegDisplayName();
+        return StringTable.EnvCheckVirtualCameraTitleUg();
     }
 
     [RelayCommand]
@@ -116,59 +116,59 @@ public partial class EnvironmentCheckViewModel : ObservableObject
         _refreshCts?.Cancel();
         _refreshCts = new CancellationTokenSource();
         IsChecking = true;
-        StatusText = T(StringTable.LazyString5900(), StringTable.LazyString5901());
+        StatusText = T(StringTable.EnvCheckCheckingStatus(), StringTable.EnvCheckCheckingStatusUg());
         try
         {
             var dashboard = await _api.GetClientDashboardAsync(_auth.CurrentUser?.Id, _auth.LoginToken);
-            Set(StringTable.LazyString1222(), dashboard.Success ? CheckState.Ok : CheckState.Error, dashboard.Success
-                ? T(StringTable.LazyString5904(), StringTable.LazyString832())
-                : T(StringTable.LazyString5902(), StringTable.LazyString5903()));
+            Set(StringTable.EnvCheckServerKey(), dashboard.Success ? CheckState.Ok : CheckState.Error, dashboard.Success
+                ? T(StringTable.EnvCheckServerOk(), StringTable.EnvCheckServerOkUg())
+                : T(StringTable.EnvCheckServerUnreachable(), StringTable.EnvCheckServerUnreachableUg()));
             var user = _auth.CurrentUser;
-            Set(StringTable.LazyString957(), user != null ? CheckState.Ok : CheckState.Error, user != null
-                ? T(StringTable.LazyString5907() + user.Username, StringTable.LazyString5908() + user.Username)
-                : T(StringTable.LazyString5905(), StringTable.LazyString5906()));
+            Set(StringTable.EnvCheckLoginKey(), user != null ? CheckState.Ok : CheckState.Error, user != null
+                ? T(StringTable.EnvCheckLoggedInPrefix() + user.Username, StringTable.EnvCheckLoggedInPrefixUg() + user.Username)
+                : T(StringTable.EnvCheckNotLoggedIn(), StringTable.EnvCheckNotLoggedInUg()));
             var hasVip = user?.IsTrialActive == true || (user?.IsVipActive ?? false);
-            Set(StringTable.LazyString430(), hasVip ? CheckState.Ok : CheckState.Warning, user?.IsTrialActive == true
-                ? T(StringTable.LazyString5914(), StringTable.LazyString5915())
+            Set(StringTable.EnvCheckVipCenterKey(), hasVip ? CheckState.Ok : CheckState.Warning, user?.IsTrialActive == true
+                ? T(StringTable.EnvCheckTrialActive(), StringTable.EnvCheckTrialActiveUg())
                 : user?.IsVipActive == true
-                    ? T($"{StringTable.LazyString5911()}{user.VipDaysLeft}{StringTable.LazyString5912()}", $"{StringTable.LazyString5913()}{user.VipDaysLeft}{StringTable.LazyString2256()}")
-                    : T(StringTable.LazyString5909(), StringTable.LazyString5910()));
+                    ? T($"{StringTable.EnvCheckDaysLeftPrefix()}{user.VipDaysLeft}{StringTable.EnvCheckDaysLeftSuffix()}", $"{StringTable.EnvCheckDaysLeftPrefixUg()}{user.VipDaysLeft}{StringTable.EnvCheckDaysLeftSuffixUg()}")
+                    : T(StringTable.EnvCheckVipInactive(), StringTable.EnvCheckVipInactiveUg()));
             var hasSvip = user?.IsTrialActive == true || (user?.IsSvipActive ?? false);
-            Set(StringTable.LazyString1225(), hasSvip ? CheckState.Ok : CheckState.Warning, user?.IsTrialActive == true
-                ? T(StringTable.LazyString5914(), StringTable.LazyString5915())
+            Set(StringTable.EnvCheckSvipKey(), hasSvip ? CheckState.Ok : CheckState.Warning, user?.IsTrialActive == true
+                ? T(StringTable.EnvCheckTrialActive(), StringTable.EnvCheckTrialActiveUg())
                 : user?.IsSvipActive == true
-                    ? T($"{StringTable.LazyString5911()}{user.SvipDaysLeft}{StringTable.LazyString5912()}", $"{StringTable.LazyString5913()}{user.SvipDaysLeft}{StringTable.LazyString2256()}")
-                    : T(StringTable.LazyString5916(), StringTable.LazyString5917()));
+                    ? T($"{StringTable.EnvCheckDaysLeftPrefix()}{user.SvipDaysLeft}{StringTable.EnvCheckDaysLeftSuffix()}", $"{StringTable.EnvCheckDaysLeftPrefixUg()}{user.SvipDaysLeft}{StringTable.EnvCheckDaysLeftSuffixUg()}")
+                    : T(StringTable.EnvCheckSvipInactive(), StringTable.EnvCheckSvipInactiveUg()));
             try
             {
                 await Task.Run(AudioProcessor.EnsureLoaded);
-                Set(StringTable.LazyString1182(), CheckState.Ok, T(StringTable.LazyString5918(), StringTable.LazyString5919()));
+                Set(StringTable.EnvCheckAudioCoreKey(), CheckState.Ok, T(StringTable.EnvCheckAudioCoreLoaded(), StringTable.EnvCheckAudioCoreLoadedUg()));
             }
             catch (Exception ex)
             {
                 var analysis = StartupException.Create(ex, Grade.Engine);
-                AppLog.Warn(StringTable.LazyString5438(), analysis);
-                Set(StringTable.LazyString1182(), CheckState.Error, analysis.ToDisplayString(_isUyghur));
+                AppLog.Warn(StringTable.EnvCheckLogCategory(), analysis);
+                Set(StringTable.EnvCheckAudioCoreKey(), CheckState.Error, analysis.ToDisplayString(_isUyghur));
             }
             var inputs = AudioDeviceHelper.EnumerateWaveInNames().ToList();
             var hasRender = AudioDeviceHelper.HasRenderDevice();
-            Set(StringTable.LazyString1228(), hasRender ? CheckState.Ok : CheckState.Error, hasRender
-                ? T($"{StringTable.LazyString5921()}{Math.Max(1, inputs.Count)}{StringTable.LazyString5922()}", $"{Math.Max(1, inputs.Count)}{StringTable.LazyString5923()}")
-                : T(StringTable.LazyString1872(), StringTable.LazyString5920()));
-            Set(StringTable.LazyString1086(), AudioDeviceHelper.RenderDeviceExists(StringTable.LazyString1086()) ? CheckState.Ok : CheckState.Error, DescribeAudioDriver(StringTable.LazyString2588()));
-            Set(StringTable.LazyString1230(), AudioDeviceHelper.RenderDeviceExists(StringTable.LazyString1230()) ? CheckState.Ok : CheckState.Error, DescribeAudioDriver(StringTable.LazyString5924()));
-            Set(StringTable.LazyString1232(), AudioDeviceHelper.RenderDeviceExists(StringTable.LazyString1232()) ? CheckState.Ok : CheckState.Error, DescribeAudioDriver(StringTable.LazyString5925()));
+            Set(StringTable.EnvCheckAudioDevicesKey(), hasRender ? CheckState.Ok : CheckState.Error, hasRender
+                ? T($"{StringTable.EnvCheckInputDevicesPrefix()}{Math.Max(1, inputs.Count)}{StringTable.EnvCheckInputDevicesSuffix()}", $"{Math.Max(1, inputs.Count)}{StringTable.EnvCheckInputDevicesSuffixUg()}")
+                : T(StringTable.EnvCheckNoPlaybackDevice(), StringTable.EnvCheckNoPlaybackDeviceUg()));
+            Set(StringTable.EnvCheckCableAKey(), AudioDeviceHelper.RenderDeviceExists(StringTable.EnvCheckCableAKey()) ? CheckState.Ok : CheckState.Error, DescribeAudioDriver(StringTable.EnvCheckCableALetter()));
+            Set(StringTable.EnvCheckCableCKey(), AudioDeviceHelper.RenderDeviceExists(StringTable.EnvCheckCableCKey()) ? CheckState.Ok : CheckState.Error, DescribeAudioDriver(StringTable.EnvCheckCableCLetter()));
+            Set(StringTable.EnvCheckCableDKey(), AudioDeviceHelper.RenderDeviceExists(StringTable.EnvCheckCableDKey()) ? CheckState.Ok : CheckState.Error, DescribeAudioDriver(StringTable.EnvCheckCableDLetter()));
             var ffmpegPath = VideoProcessViewModel.FindToolPath();
-            Set(StringTable.LazyString1234(), ffmpegPath != null ? CheckState.Ok : CheckState.Warning, ffmpegPath != null
-                ? T(StringTable.LazyString5928() + ffmpegPath, StringTable.LazyString5929() + ffmpegPath)
-                : T(StringTable.LazyString5926(), StringTable.LazyString5927()));
+            Set(StringTable.EnvCheckToolsKey(), ffmpegPath != null ? CheckState.Ok : CheckState.Warning, ffmpegPath != null
+                ? T(StringTable.EnvCheckFfmpegFoundPrefix() + ffmpegPath, StringTable.EnvCheckFfmpegFoundPrefixUg() + ffmpegPath)
+                : T(StringTable.EnvCheckFfmpegNotFound(), StringTable.EnvCheckFfmpegNotFoundUg()));
             var vcamRegistered = VirtualCameraRepairService.IsRegistered(null);
-            Set(StringTable.LazyString761(), vcamRegistered ? CheckState.Ok : CheckState.Warning, vcamRegistered
-                ? T(StringTable.LazyString5932(), StringTable.LazyString5933())
-                : T(StringTable.LazyString5930(), StringTable.LazyString5931()));
+            Set(StringTable.EnvCheckVirtualCameraKey(), vcamRegistered ? CheckState.Ok : CheckState.Warning, vcamRegistered
+                ? T(StringTable.EnvCheckVirtualCameraRegistered(), StringTable.EnvCheckVirtualCameraRegisteredUg())
+                : T(StringTable.EnvCheckVirtualCameraNotRegistered(), StringTable.EnvCheckVirtualCameraNotRegisteredUg()));
             StatusText = ReadyText;
         }
-        catch (Exception ex) { StatusText = T(StringTable.LazyString5716() + ex.Message, StringTable.LazyString5717() + ex.Message); }
+        catch (Exception ex) { StatusText = T(StringTable.EnvCheckFailedPrefix() + ex.Message, StringTable.EnvCheckFailedPrefixUg() + ex.Message); }
         finally { IsChecking = false; }
     }
     [RelayCommand]
@@ -177,14 +177,14 @@ public partial class EnvironmentCheckViewModel : ObservableObject
         try
         {
             SystemSounds.Beep.Play();
-            var tempPath = Path.Combine(Path.GetTempPath(), $"{StringTable.LazyString5963()}{Guid.NewGuid().ToString(StringTable.LazyString2664())}{StringTable.LazyString2433()}");
+            var tempPath = Path.Combine(Path.GetTempPath(), $"{StringTable.EnvCheckMicTestFilePrefix()}{Guid.NewGuid().ToString(StringTable.EnvCheckGuidFormatN())}{StringTable.EnvCheckWavExtension()}");
             await Task.Run(() => RecordOneSecondTest(tempPath));
             await Task.Run(() => { using var player = new SoundPlayer(tempPath); player.Load(); player.PlaySync(); });
             try { File.Delete(tempPath); } catch { }
-            StatusText = T(StringTable.LazyString5964(), StringTable.LazyString5965());
-            Set(StringTable.LazyString1228(), CheckState.Ok, T(StringTable.LazyString5966(), StringTable.LazyString5967()));
+            StatusText = T(StringTable.EnvCheckMicTestDone(), StringTable.EnvCheckMicTestDoneUg());
+            Set(StringTable.EnvCheckAudioDevicesKey(), CheckState.Ok, T(StringTable.EnvCheckMicRecordPlaybackOk(), StringTable.EnvCheckMicRecordPlaybackOkUg()));
         }
-        catch { StatusText = T(StringTable.LazyString5968(), StringTable.LazyString5969()); }
+        catch { StatusText = T(StringTable.EnvCheckMicTestFailed(), StringTable.EnvCheckMicTestFailedUg()); }
     }
 
     private static void RecordOneSecondTest(string path)
@@ -198,7 +198,7 @@ public partial class EnvironmentCheckViewModel : ObservableObject
         Thread.Sleep(1000);
         waveIn.StopRecording();
         stopped.Wait(TimeSpan.FromSeconds(2));
-        if (!File.Exists(path) || new FileInfo(path).Length <= 44) throw new InvalidOperationException(StringTable.LazyString1241());
+        if (!File.Exists(path) || new FileInfo(path).Length <= 44) throw new InvalidOperationException(StringTable.EnvCheckMicNoSoundRecorded());
     }
     [RelayCommand]
     private async Task ExportDiagnosisAsync()
@@ -206,37 +206,37 @@ public partial class EnvironmentCheckViewModel : ObservableObject
         try
         {
             await CheckAsync();
-            var root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), StringTable.LazyString5934());
+            var root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), StringTable.EnvCheckDiagnosisFolderName());
             Directory.CreateDirectory(root);
-            var stamp = DateTime.Now.ToString(StringTable.LazyString5935());
+            var stamp = DateTime.Now.ToString(StringTable.EnvCheckDiagnosisStampFormat());
             var folder = Path.Combine(root, stamp);
             Directory.CreateDirectory(folder);
-            var sb = new StringBuilder().AppendLine(StringTable.LazyString5936())
-                .AppendLine($"{StringTable.LazyString5937()}{UpdateService.CurrentVersion}")
-                .AppendLine($"{StringTable.LazyString5938()}{Environment.OSVersion.VersionString}")
-                .AppendLine($"{StringTable.LazyString5939()}{_settings.Settings.BackendBase}")
-                .AppendLine($"{StringTable.LazyString5940()}{string.Join(StringTable.LazyString5941(), AudioDeviceHelper.EnumerateWaveInNames().Select(x => x.Item2))}")
-                .AppendLine($"{StringTable.LazyString5942()}{string.Join(StringTable.LazyString5941(), AudioDeviceHelper.EnumerateWaveOutNames().Select(x => x.Item2))}")
-                .AppendLine($"{StringTable.LazyString5943()}{(_camera.HasPhoneSession ? _camera.PhoneConnectionStateText + StringTable.LazyString5945() + _camera.PhoneSessionRemainingText : StringTable.LazyString5944())}")
-                .AppendLine($"{StringTable.LazyString5946()}{DateTimeOffset.Now.ToString(StringTable.LazyString5947())}");
-            foreach (var item in Items) sb.AppendLine($"{item.Title}{StringTable.LazyString2612()}{item.State}{StringTable.LazyString5948()}{item.Detail}");
-            File.WriteAllText(Path.Combine(folder, StringTable.LazyString5949()), sb.ToString(), Encoding.UTF8);
+            var sb = new StringBuilder().AppendLine(StringTable.EnvCheckReportTitle())
+                .AppendLine($"{StringTable.EnvCheckReportVersionLabel()}{UpdateService.CurrentVersion}")
+                .AppendLine($"{StringTable.EnvCheckReportSystemLabel()}{Environment.OSVersion.VersionString}")
+                .AppendLine($"{StringTable.EnvCheckReportServerLabel()}{_settings.Settings.BackendBase}")
+                .AppendLine($"{StringTable.EnvCheckReportInputDevicesLabel()}{string.Join(StringTable.EnvCheckReportListSeparator(), AudioDeviceHelper.EnumerateWaveInNames().Select(x => x.Item2))}")
+                .AppendLine($"{StringTable.EnvCheckReportOutputDevicesLabel()}{string.Join(StringTable.EnvCheckReportListSeparator(), AudioDeviceHelper.EnumerateWaveOutNames().Select(x => x.Item2))}")
+                .AppendLine($"{StringTable.EnvCheckReportPhoneSessionLabel()}{(_camera.HasPhoneSession ? _camera.PhoneConnectionStateText + StringTable.EnvCheckReportPhoneSeparator() + _camera.PhoneSessionRemainingText : StringTable.EnvCheckReportNoPhoneSession())}")
+                .AppendLine($"{StringTable.EnvCheckReportTimeLabel()}{DateTimeOffset.Now.ToString(StringTable.EnvCheckReportTimeFormat())}");
+            foreach (var item in Items) sb.AppendLine($"{item.Title}{StringTable.EnvCheckReportStateSeparator()}{item.State}{StringTable.EnvCheckReportDetailSeparator()}{item.Detail}");
+            File.WriteAllText(Path.Combine(folder, StringTable.EnvCheckDiagnosisFileName()), sb.ToString(), Encoding.UTF8);
             var log = AppLog.LogPath;
-            if (File.Exists(log)) File.Copy(log, Path.Combine(folder, StringTable.LazyString5430()), true);
-            var zip = Path.Combine(root, StringTable.LazyString5950() + stamp + StringTable.LazyString2632());
+            if (File.Exists(log)) File.Copy(log, Path.Combine(folder, StringTable.EnvCheckAppLogFileName()), true);
+            var zip = Path.Combine(root, StringTable.EnvCheckDiagnosisZipPrefix() + stamp + StringTable.EnvCheckZipExtension());
             System.IO.Compression.ZipFile.CreateFromDirectory(folder, zip);
             Directory.Delete(folder, true);
             DiagnosisPath = zip;
-            StatusText = T(StringTable.LazyString5951() + zip, StringTable.LazyString5952() + zip);
+            StatusText = T(StringTable.EnvCheckDiagnosisExportedPrefix() + zip, StringTable.EnvCheckDiagnosisExportedPrefixUg() + zip);
         }
-        catch (Exception ex) { StatusText = T(StringTable.LazyString5886() + ex.Message, StringTable.LazyString5887() + ex.Message); }
+        catch (Exception ex) { StatusText = T(StringTable.EnvCheckExportFailedPrefix() + ex.Message, StringTable.EnvCheckExportFailedPrefixUg() + ex.Message); }
     }
 
     private void Set(string key, CheckState state, string detail)
     {
         var item = Items.FirstOrDefault(x => x.Key == key);
         item?.Set(state, detail);
-        OnPropertyChanged(StringTable.LazyString1242());
+        OnPropertyChanged(StringTable.EnvCheckReadyTextProperty());
     }
     [RelayCommand]
     private async Task RepairAsync(EnvironmentCheckItem item)
@@ -244,50 +244,50 @@ public partial class EnvironmentCheckViewModel : ObservableObject
         if (item == null) return;
         try
         {
-            if (item.Key == StringTable.LazyString1222()) { _navigate?.Invoke(StringTable.LazyString1750()); return; }
-            if (item.Key == StringTable.LazyString957()) { _navigate?.Invoke(StringTable.LazyString957()); return; }
-            if (item.Key == StringTable.LazyString430() || item.Key == StringTable.LazyString1225())
+            if (item.Key == StringTable.EnvCheckServerKey()) { _navigate?.Invoke(StringTable.EnvCheckSettingsPageKey()); return; }
+            if (item.Key == StringTable.EnvCheckLoginKey()) { _navigate?.Invoke(StringTable.EnvCheckLoginKey()); return; }
+            if (item.Key == StringTable.EnvCheckVipCenterKey() || item.Key == StringTable.EnvCheckSvipKey())
             {
-                _navigate?.Invoke(StringTable.LazyString430());
+                _navigate?.Invoke(StringTable.EnvCheckVipCenterKey());
                 return;
             }
-            if (item.Key == StringTable.LazyString1228()) {
-                Process.Start(new ProcessStartInfo(StringTable.LazyString5953()) { UseShellExecute = true });
-                StatusText = T(StringTable.LazyString5954(), StringTable.LazyString5955());
+            if (item.Key == StringTable.EnvCheckAudioDevicesKey()) {
+                Process.Start(new ProcessStartInfo(StringTable.EnvCheckSoundControlPanel()) { UseShellExecute = true });
+                StatusText = T(StringTable.EnvCheckSoundSettingsOpened(), StringTable.EnvCheckSoundSettingsOpenedUg());
                 return;
             }
-            if (item.Key == StringTable.LazyString1086() || item.Key == StringTable.LazyString1230() || item.Key == StringTable.LazyString1232())
+            if (item.Key == StringTable.EnvCheckCableAKey() || item.Key == StringTable.EnvCheckCableCKey() || item.Key == StringTable.EnvCheckCableDKey())
             {
                 var card = item.Key[^1].ToString().ToUpperInvariant();
-                StatusText = T(StringTable.LazyString5956() + card + StringTable.LazyString5957(), StringTable.LazyString1246() + card + StringTable.LazyString5958());
-                var driverName = card == StringTable.LazyString5925() ? StringTable.LazyString819() : card == StringTable.LazyString5924()
-                    ? StringTable.LazyString608()
-                    : StringTable.LazyString815();
-                var driverSource = card == StringTable.LazyString5925() ? StringTable.LazyString820() : card == StringTable.LazyString5924()
-                    ? StringTable.LazyString609()
-                    : StringTable.LazyString816();
+                StatusText = T(StringTable.EnvCheckCableInstallingPrefix() + card + StringTable.EnvCheckCableInstallingSuffix(), StringTable.EnvCheckCableNamePrefix() + card + StringTable.EnvCheckCableInstallingSuffixUg());
+                var driverName = card == StringTable.EnvCheckCableDLetter() ? StringTable.EnvCheckVideoLiveName() : card == StringTable.EnvCheckCableCLetter()
+                    ? StringTable.EnvCheckCameraAssistantName()
+                    : StringTable.EnvCheckDouyinRelayName();
+                var driverSource = card == StringTable.EnvCheckCableDLetter() ? StringTable.EnvCheckVideoLiveNameUg() : card == StringTable.EnvCheckCableCLetter()
+                    ? StringTable.EnvCheckCameraAssistantNameUg()
+                    : StringTable.EnvCheckDouyinRelayNameUg();
                 await DriverInstaller.EnsureCableInstalledAsync(card, driverName, driverSource, _isUyghur);
             }
-            else if (item.Key == StringTable.LazyString1234()) {
-                var folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, StringTable.LazyString1234(), StringTable.LazyString1611());
+            else if (item.Key == StringTable.EnvCheckToolsKey()) {
+                var folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, StringTable.EnvCheckToolsKey(), StringTable.EnvCheckFfmpegFolderName());
                 Directory.CreateDirectory(folder);
                 Process.Start(new ProcessStartInfo { FileName = folder, UseShellExecute = true });
             }
-            else if (item.Key == StringTable.LazyString761())
+            else if (item.Key == StringTable.EnvCheckVirtualCameraKey())
             {
-                StatusText = T(StringTable.LazyString5959(), StringTable.LazyString5960());
-                var result = await VirtualCameraRepairService.RepairAsync(_isUyghur ? StringTable.LazyString308() : StringTable.LazyString309(), default);
+                StatusText = T(StringTable.EnvCheckVirtualCameraRepairing(), StringTable.EnvCheckVirtualCameraRepairingUg());
+                var result = await VirtualCameraRepairService.RepairAsync(_isUyghur ? StringTable.EnvCheckUyghurLanguageCode() : StringTable.EnvCheckChineseLanguageCode(), default);
                 StatusText = result.Detail;
             }
             await CheckAsync();
         }
-        catch (Exception ex) { StatusText = T(StringTable.LazyString5961() + ex.Message, StringTable.LazyString5962() + ex.Message);
+        catch (Exception ex) { StatusText = T(StringTable.EnvCheckRepairFailedPrefix() + ex.Message, StringTable.EnvCheckRepairFailedPrefixUg() + ex.Message);
         }
     }
 
     public void NotifyMembershipProperties()
     {
-        OnPropertyChanged(StringTable.LazyString1242());
+        OnPropertyChanged(StringTable.EnvCheckReadyTextProperty());
     }
 
     public void Dispose()
@@ -299,12 +299,12 @@ public partial class EnvironmentCheckViewModel : ObservableObject
 
     private string DescribeAudioDriver(string card)
     {
-        if (!AudioDeviceHelper.RenderDeviceExists(StringTable.LazyString1243() + card.ToLowerInvariant()))
+        if (!AudioDeviceHelper.RenderDeviceExists(StringTable.EnvCheckCableDevicePrefix() + card.ToLowerInvariant()))
         {
-            return T(StringTable.LazyString1244() + card + StringTable.LazyString1245(), StringTable.LazyString1246() + card + StringTable.LazyString1247());
+            return T(StringTable.EnvCheckCableMissingPrefix() + card + StringTable.EnvCheckCableMissingSuffix(), StringTable.EnvCheckCableNamePrefix() + card + StringTable.EnvCheckCableMissingSuffixUg());
         }
-        return T(StringTable.LazyString1246() + card + StringTable.LazyString1248(), StringTable.LazyString1246() + card + StringTable.LazyString1249());
+        return T(StringTable.EnvCheckCableNamePrefix() + card + StringTable.EnvCheckCableInstalledSuffix(), StringTable.EnvCheckCableNamePrefix() + card + StringTable.EnvCheckCableInstalledSuffixUg());
     }
 
-    partial void OnIsCheckingChanged(bool value) => OnPropertyChanged(StringTable.LazyString1250());
+    partial void OnIsCheckingChanged(bool value) => OnPropertyChanged(StringTable.EnvCheckCheckButtonTextProperty());
 }

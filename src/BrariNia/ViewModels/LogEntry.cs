@@ -4,9 +4,9 @@ namespace BrariNia.ViewModels;
 
 public record LogEntry(string Text)
 {
-    public string Kind => Text.Contains(StringTable.LazyString477()) || Text.Contains(StringTable.kL()) ? StringTable.LazyString714()
-        : (Text.Contains(StringTable.kl()) || Text.Contains(StringTable.LazyString528()) || Text.Contains(StringTable.kM()))
-            ? StringTable.kp()
-            : (Text.Contains(StringTable.LazyString534()) || Text.Contains(StringTable.LazyString509()) || Text.Contains(StringTable.km()) || Text.Contains(StringTable.kN()) || Text.Contains(StringTable.kn()) || Text.Contains(StringTable.kO()) ? StringTable.kP()
-                : StringTable.ko());
+    public string Kind => Text.Contains(StringTable.LogMarkerFailed()) || Text.Contains(StringTable.LogMarkerError()) ? StringTable.LogKindError()
+        : (Text.Contains(StringTable.LogMarkerWarning()) || Text.Contains(StringTable.LogMarkerNotice()) || Text.Contains(StringTable.LogMarkerRetry()))
+            ? StringTable.LogKindWarn()
+            : (Text.Contains(StringTable.StatusRunning()) || Text.Contains(StringTable.LogMarkerConnected()) || Text.Contains(StringTable.LogMarkerDone()) || Text.Contains(StringTable.LogMarkerStarted()) || Text.Contains(StringTable.LogMarkerSaved()) || Text.Contains(StringTable.LogMarkerCheckMark()) ? StringTable.LogKindSuccess()
+                : StringTable.LogKindOk());
 }

@@ -56,7 +56,7 @@ public partial class VideoLiveViewModel : ObservableObject, IDisposable
     private DateTime lastInputSignalAt;
     private DateTime lastOutputSignalAt;
     private DateTime lastClipAt;
-    private string lastCableState = StringTable.sE();
+    private string lastCableState = StringTable.CableStateIdle();
     private float pendingMicLevel;
     private float pendingOutputLevel;
     private int _micDispatchQueued;
@@ -64,7 +64,7 @@ public partial class VideoLiveViewModel : ObservableObject, IDisposable
     private bool isDisposed;
     private bool inputDeviceSelectionLoaded;
 
-    private static string AudioRunId => StringTable.To();
+    private static string AudioRunId => StringTable.VideoLiveAudioProductId();
 
     public string VideoLiveFlowDirection => uyghurLanguage ? FlowDirection.LeftToRight.ToString() : FlowDirection.RightToLeft.ToString();
     public int WorkspaceColumn => uyghurLanguage ? 2 : 0;
@@ -226,10 +226,10 @@ public partial class VideoLiveViewModel : ObservableObject, IDisposable
     private string frequencyText = "频率：—";
 
     [ObservableProperty]
-    private string audioDiagnosticText = StringTable.sF();
+    private string audioDiagnosticText = StringTable.VideoLiveDiagNotRunning();
 
     [ObservableProperty]
-    private string cableStatusText = StringTable.sf();
+    private string cableStatusText = StringTable.VideoLiveCableOutputUnchecked();
 
     [ObservableProperty]
     private string bufferStatusText = "算法失败切换：0 次";
@@ -375,8 +375,8 @@ public partial class VideoLiveViewModel : ObservableObject, IDisposable
     public bool IsGated => !HasAccess;
     public bool IsAdmin => false;
     public string SvipExpire => !(User?.IsTrialActive ?? false)
-        ? StringTable.sb() + User?.SvipExpireDisplay
-        : L(StringTable.Kl(), StringTable.KM());
+        ? StringTable.SvipLabelPrefix() + User?.SvipExpireDisplay
+        : L(StringTable.VipFreeTrialActive(), StringTable.VipFreeTrialActiveUg());
     public string HeaderExpiryText
     {
         get
@@ -386,11 +386,11 @@ public partial class VideoLiveViewModel : ObservableObject, IDisposable
                 ? string.IsNullOrWhiteSpace(User?.TrialExpireTime) ? User?.VipExpireTime : User.TrialExpireTime
                 : User?.SvipExpireTime;
             if (!DateTime.TryParse(expiry?.Replace(' ', 'T'), out var date))
-                return L(trial ? StringTable.KN() : StringTable.sC(), trial ? StringTable.KO() : StringTable.sc());
-            var dateText = date.ToString(StringTable.KP());
+                return L(trial ? StringTable.VipTrialActive() : StringTable.SvipNotActivated(), trial ? StringTable.VipTrialActiveUg() : StringTable.SvipNotActivatedUg());
+            var dateText = date.ToString(StringTable.VipExpiryDateFormat());
             return trial
-                ? L(StringTable.KQ() + dateText, StringTable.Kq() + dateText)
-                : L(StringTable.sD() + dateText, StringTable.sd() + dateText);
+                ? L(StringTable.VipTrialUntilPrefix() + dateText, StringTable.VipTrialUntilPrefixUg() + dateText)
+                : L(StringTable.SvipUntilPrefix() + dateText, StringTable.SvipUntilPrefixUg() + dateText);
         }
     }
     public int SvipDaysLeft => User?.SvipDaysLeft ?? 0;
@@ -436,7 +436,7 @@ public partial class VideoLiveViewModel : ObservableObject, IDisposable
         OnPropertyChanged(nameof(HeaderExpiryText));
         OnPropertyChanged(nameof(SvipDaysLeft));
         OnPropertyChanged(nameof(SvipWarnSoon));
-        OnPropertyChanged(StringTable.bk());
+        OnPropertyChanged(StringTable.VideoLiveReadinessTextProperty());
     }
 
     [RelayCommand]
@@ -449,7 +449,7 @@ public partial class VideoLiveViewModel : ObservableObject, IDisposable
         {
             if (IsRunning)
             {
-                StatusText = L(StringTable.agG(), StringTable.agg());
+                StatusText = L(StringTable.VideoLiveStopping(), StringTable.VideoLiveStoppingUg());
                 await Task.Run(StopActiveMonitor);
                 IsRunning = false;
                 RefreshReadiness();
@@ -466,15 +466,15 @@ public partial class VideoLiveViewModel : ObservableObject, IDisposable
             if (!sessionOk)
             {
                 StatusText = sessionMessage;
-                Log(StringTable.aEP() + sessionMessage);
+                Log(StringTable.AudioStartRestrictedLogPrefix() + sessionMessage);
                 AlertDialog.Show(L("启动失败", "قوزغىتىش مەغلۇبىيەتلىك"), StatusText, AlertDialog.AlertKind.Warning);
-                if (sessionErrorCode is "SESSION_KICKED" || sessionErrorCode == StringTable.Hx()) authService.Logout();
+                if (sessionErrorCode is "SESSION_KICKED" || sessionErrorCode == StringTable.AccountSessionRevokedCode()) authService.Logout();
                 return;
             }
             if (!HasAccess)
             {
                 StatusText = L("开通会员或免费试用后可使用直播导播台", "ئەزالىقنى ئېچىش ياكى ھەقسىز سىناقتىن ئۆتكەندىن كېيىن جانلانتۇرۇش باشقۇرۇش سۇپىسىنى ئىشلىتەلەيسىز");
-                Log(StringTable.aEP() + StatusText);
+                Log(StringTable.AudioStartRestrictedLogPrefix() + StatusText);
                 AlertDialog.Show(GateTitle, StatusText, AlertDialog.AlertKind.Warning);
                 return;
             }
@@ -482,24 +482,24 @@ public partial class VideoLiveViewModel : ObservableObject, IDisposable
             if (!leaseOk)
             {
                 StatusText = leaseMessage;
-                Log(StringTable.aEP() + StatusText);
+                Log(StringTable.AudioStartRestrictedLogPrefix() + StatusText);
                 AlertDialog.Show(L("启动失败", "قوزغىتىش مەغلۇبىيەتلىك"), StatusText, AlertDialog.AlertKind.Warning);
                 return;
             }
-            if (!AudioDeviceHelper.RenderDeviceExists(StringTable.lS()))
+            if (!AudioDeviceHelper.RenderDeviceExists(StringTable.VideoLiveCableDeviceName()))
             {
                 StatusText = L("请先按步骤安装声卡设备", "ئاۋال باسقۇچ بويىچە ئاۋاز كارتىسى ئۈسكۈنىسىنى ئورنىتىڭ");
-                Log(StringTable.aEr() + StatusText);
-                if (!await DriverInstaller.EnsureCableInstalledAsync(StringTable.aey(), "视屏号商品导播", "تەشۋىقات سىنى تاۋار دەسمەلەش", uyghurLanguage))
+                Log(StringTable.AudioDeviceCheckLogPrefix() + StatusText);
+                if (!await DriverInstaller.EnsureCableInstalledAsync(StringTable.VideoLiveCableId(), "视屏号商品导播", "تەشۋىقات سىنى تاۋار دەسمەلەش", uyghurLanguage))
                 {
-                    StatusText = L(StringTable.agb(), StringTable.agC());
+                    StatusText = L(StringTable.VideoLiveCableMissingStartCancelled(), StringTable.VideoLiveCableMissingStartCancelledUg());
                     return;
                 }
             }
             if (!IsSelectedMicrophonePresent())
             {
-                StatusText = L(StringTable.Kx(), StringTable.KY());
-                Log(StringTable.aEr() + StatusText);
+                StatusText = L(StringTable.AudioMicNotDetected(), StringTable.AudioMicNotDetectedUg());
+                Log(StringTable.AudioDeviceCheckLogPrefix() + StatusText);
                 return;
             }
 
@@ -520,7 +520,7 @@ public partial class VideoLiveViewModel : ObservableObject, IDisposable
             catch (TimeoutException)
             {
                 _ = startTask.ContinueWith(StopAfterLateStart, TaskScheduler.Default);
-                throw new TimeoutException(StringTable.agd());
+                throw new TimeoutException(StringTable.VideoLiveAudioDeviceStartTimeout());
             }
             IsRunning = true;
             RefreshReadiness();
@@ -531,7 +531,7 @@ public partial class VideoLiveViewModel : ObservableObject, IDisposable
             BufferStatusText = L("算法失败切换：0 次", "ئاررىتمىكا مەغلۇپ قىلىش ئۆزگەرتىش: 0 قېتىم");
             authService.StartUsageAsync(AudioRunId);
             ShowTips = false;
-            StatusText = L(StringTable.agF(), StringTable.agf());
+            StatusText = L(StringTable.VideoLiveRunning(), StringTable.VideoLiveRunningUg());
             startedAt = DateTime.Now;
             StartElapsedTimer();
             UpdateAudioDiagnostic();
@@ -868,7 +868,7 @@ public partial class VideoLiveViewModel : ObservableObject, IDisposable
         RefreshReadiness();
         if (microphonePresent || IsSelectedMicrophonePresent())
         {
-            if (announce) Log(L(StringTable.LazyString503(), StringTable.LazyString505()));
+            if (announce) Log(L(StringTable.MicrophoneConnected(), StringTable.MicrophoneConnectedUg()));
             if (!IsRunning)
             {
                 StatusText = L("未启动", "ئىشلەتمىگەن");
@@ -876,8 +876,8 @@ public partial class VideoLiveViewModel : ObservableObject, IDisposable
             }
             return;
         }
-        if (announce) Log(L(StringTable.LazyString502(), StringTable.LazyString504()));
-        StatusText = L(StringTable.sr(), StringTable.sS());
+        if (announce) Log(L(StringTable.MicrophoneNotDetected(), StringTable.MicrophoneNotDetectedUg()));
+        StatusText = L(StringTable.VideoLiveMicDisconnectedStopped(), StringTable.VideoLiveMicDisconnectedStoppedUg());
         FrequencyText = L("频率：—", "جىلى تىزلىقى: —");
         MicLevel = 0;
         if (IsRunning) StopAudioIfRunning();
@@ -889,11 +889,11 @@ public partial class VideoLiveViewModel : ObservableObject, IDisposable
         Dispatch(() =>
         {
             RefreshReadiness();
-            CableStatusText = text == StringTable.ko()
-                ? L(StringTable.aGG(), StringTable.aGg())
-                : text == StringTable.LazyString712()
-                    ? L(StringTable.aGH(), StringTable.aGh())
-                    : L(StringTable.aGI(), StringTable.aGi());
+            CableStatusText = text == StringTable.LogKindOk()
+                ? L(StringTable.VideoLiveCableOutputNormal(), StringTable.VideoLiveCableOutputNormalUg())
+                : text == StringTable.CableStateRecovering()
+                    ? L(StringTable.VideoLiveCableOutputAutoRecovering(), StringTable.VideoLiveCableOutputAutoRecoveringUg())
+                    : L(StringTable.VideoLiveCableOutputAbnormal(), StringTable.VideoLiveCableOutputAbnormalUg());
             UpdateAudioDiagnostic();
         });
     }
@@ -907,33 +907,33 @@ public partial class VideoLiveViewModel : ObservableObject, IDisposable
     {
         if (!IsRunning)
         {
-            AudioDiagnosticText = L(StringTable.sF(), StringTable.ss());
+            AudioDiagnosticText = L(StringTable.VideoLiveDiagNotRunning(), StringTable.VideoLiveDiagNotRunningUg());
             return;
         }
         var now = DateTime.UtcNow;
         string text;
-        if (lastCableState == StringTable.LazyString712())
-            text = L(StringTable.sT(), StringTable.st());
-        else if (lastCableState == StringTable.LazyString714())
-            text = L(StringTable.sU(), StringTable.su());
+        if (lastCableState == StringTable.CableStateRecovering())
+            text = L(StringTable.VideoLiveDiagCableRecovering(), StringTable.VideoLiveDiagCableRecoveringUg());
+        else if (lastCableState == StringTable.LogKindError())
+            text = L(StringTable.VideoLiveDiagCableFailed(), StringTable.VideoLiveDiagCableFailedUg());
         else if (!playbackService.IsOutputPlaying)
-            text = L(StringTable.sV(), StringTable.sv());
+            text = L(StringTable.VideoLiveDiagOutputNotPlaying(), StringTable.VideoLiveDiagOutputNotPlayingUg());
         else if (!playbackService.HasRecentOutputSignal && playbackService.HasMediaSource && !playbackService.HasInputData)
-            text = L(StringTable.sW(), StringTable.sw());
+            text = L(StringTable.VideoLiveDiagMediaNoOutput(), StringTable.VideoLiveDiagMediaNoOutputUg());
         else if (!playbackService.HasRecentOutputSignal && playbackService.HasInputData)
-            text = L(StringTable.sX(), StringTable.sx());
+            text = L(StringTable.VideoLiveDiagMicNoOutput(), StringTable.VideoLiveDiagMicNoOutputUg());
         else if (!playbackService.HasRecentOutputSignal && !playbackService.HasInputData && !playbackService.HasMediaSource)
-            text = L(StringTable.sY(), StringTable.sy());
+            text = L(StringTable.VideoLiveDiagNoInputNoMedia(), StringTable.VideoLiveDiagNoInputNoMediaUg());
         else if (playbackService.InputStreamStalled)
-            text = L(StringTable.sZ(), StringTable.sz());
+            text = L(StringTable.VideoLiveDiagMicStalled(), StringTable.VideoLiveDiagMicStalledUg());
         else if ((now - lastClipAt).TotalSeconds < 2)
-            text = L(StringTable.TA(), StringTable.Ta());
+            text = L(StringTable.VideoLiveDiagInputClipping(), StringTable.VideoLiveDiagInputClippingUg());
         else if ((now - lastInputSignalAt).TotalSeconds >= 5)
-            text = L(StringTable.TB(), StringTable.Tb());
+            text = L(StringTable.VideoLiveDiagNoMicSignal(), StringTable.VideoLiveDiagNoMicSignalUg());
         else if ((now - lastOutputSignalAt).TotalSeconds >= 5)
-            text = L(StringTable.TC(), StringTable.Tc());
+            text = L(StringTable.VideoLiveDiagNoOutputSignal(), StringTable.VideoLiveDiagNoOutputSignalUg());
         else
-            text = L(StringTable.TD(), StringTable.Td());
+            text = L(StringTable.VideoLiveDiagAudioChainOk(), StringTable.VideoLiveDiagAudioChainOkUg());
         AudioDiagnosticText = text;
     }
 
@@ -941,10 +941,10 @@ public partial class VideoLiveViewModel : ObservableObject, IDisposable
 
     private void ResetAudioStatus()
     {
-        lastCableState = StringTable.sE();
+        lastCableState = StringTable.CableStateIdle();
         MicLevel = 0;
         OutputLevel = 0;
-        CableStatusText = L(StringTable.sf(), StringTable.TE());
+        CableStatusText = L(StringTable.VideoLiveCableOutputUnchecked(), StringTable.VideoLiveCableOutputUncheckedUg());
         BufferStatusText = L("算法失败切换：0 次", "ئاررىتمىكا مەغلۇپ قىلىش ئۆزگەرتىش: 0 قېتىم");
         RefreshReadiness();
         UpdateAudioDiagnostic();
@@ -975,7 +975,7 @@ public partial class VideoLiveViewModel : ObservableObject, IDisposable
         playbackService.ClearBgmTracks(null, MediaGain());
         CalibrateBgm();
         ResetAudioStatus();
-        StatusText = L(StringTable.TH(), StringTable.Th());
+        StatusText = L(StringTable.VideoLiveDefaultsRestored(), StringTable.VideoLiveDefaultsRestoredUg());
     }
 
     private static float ToGain(double volume) => (float)Math.Clamp(volume / 100d, 0d, 2d);
@@ -1107,9 +1107,9 @@ public partial class VideoLiveViewModel : ObservableObject, IDisposable
             if (key is null) return;
             key.DeleteValue(AlgorithmValue, false);
             key.DeleteValue(MediaVolumeValue, false);
-            key.SetValue(V2MediaVolumeValue, Math.Clamp(MediaVolume, 0, 200).ToString(StringTable.Tl(), CultureInfo.InvariantCulture));
-            key.SetValue(AutomaticBgmValue, AutomaticBgm ? StringTable.TM() : "0");
-            key.SetValue(BgmReferenceValue, restoredBgmReference.ToString(StringTable.Tl(), CultureInfo.InvariantCulture));
+            key.SetValue(V2MediaVolumeValue, Math.Clamp(MediaVolume, 0, 200).ToString(StringTable.VideoLiveRoundTripNumberFormat(), CultureInfo.InvariantCulture));
+            key.SetValue(AutomaticBgmValue, AutomaticBgm ? StringTable.NumberOneString() : "0");
+            key.SetValue(BgmReferenceValue, restoredBgmReference.ToString(StringTable.VideoLiveRoundTripNumberFormat(), CultureInfo.InvariantCulture));
         }
         catch { }
     }
@@ -1177,10 +1177,10 @@ public partial class VideoLiveViewModel : ObservableObject, IDisposable
     private void RefreshReadiness()
     {
         IsMicrophoneReady = IsSelectedMicrophonePresent();
-        var cableFailed = lastCableState == StringTable.LazyString712() || lastCableState == StringTable.LazyString714();
-        IsCableReady = !cableFailed && AudioDeviceHelper.RenderDeviceExists(StringTable.lS());
-        if (lastCableState == StringTable.sE())
-            CableStatusText = IsCableReady ? L(StringTable.Tn(), StringTable.TO()) : L(StringTable.Tm(), StringTable.TN());
+        var cableFailed = lastCableState == StringTable.CableStateRecovering() || lastCableState == StringTable.LogKindError();
+        IsCableReady = !cableFailed && AudioDeviceHelper.RenderDeviceExists(StringTable.VideoLiveCableDeviceName());
+        if (lastCableState == StringTable.CableStateIdle())
+            CableStatusText = IsCableReady ? L(StringTable.VideoLiveCableDeviceReady(), StringTable.VideoLiveCableDeviceReadyUg()) : L(StringTable.VideoLiveCableDeviceNotFound(), StringTable.VideoLiveCableDeviceNotFoundUg());
     }
 
     [RelayCommand]
@@ -1195,15 +1195,15 @@ public partial class VideoLiveViewModel : ObservableObject, IDisposable
 
     private void Log(string message)
     {
-        var isDialogue = message.StartsWith(StringTable.TP(), StringComparison.Ordinal);
-        var isSecondary = message.StartsWith(StringTable.Tp(), StringComparison.Ordinal);
-        var updatesModel = isDialogue | isSecondary || message.StartsWith(StringTable.TQ(), StringComparison.Ordinal);
-        var modelName = isDialogue ? StringTable.TS() : isSecondary ? StringTable.Tr() : L(StringTable.Tq(), StringTable.TR());
-        var modelActive = updatesModel && message.Contains(StringTable.Ts(), StringComparison.Ordinal);
+        var isDialogue = message.StartsWith(StringTable.VideoLiveAiRnnoiseLogMarker(), StringComparison.Ordinal);
+        var isSecondary = message.StartsWith(StringTable.VideoLiveAiAudioShieldLogMarker(), StringComparison.Ordinal);
+        var updatesModel = isDialogue | isSecondary || message.StartsWith(StringTable.VideoLiveAiLogMarker(), StringComparison.Ordinal);
+        var modelName = isDialogue ? StringTable.VideoLiveDialogueDenoiseModel() : isSecondary ? StringTable.VideoLiveSecondaryDenoiseModel() : L(StringTable.VideoLiveAiAudioModel(), StringTable.VideoLiveAiAudioModelUg());
+        var modelActive = updatesModel && message.Contains(StringTable.VideoLiveAiReadyMarker(), StringComparison.Ordinal);
         var line = updatesModel
             ? modelActive
-                ? StringTable.cz() + modelName + StringTable.Da() + L(StringTable.TV(), StringTable.Tv())
-                : StringTable.cz() + modelName + StringTable.Da() + L(StringTable.TU(), StringTable.Tu())
+                ? StringTable.VideoLiveModelNameOpenBracket() + modelName + StringTable.VideoLiveModelNameCloseBracket() + L(StringTable.VideoLiveModelEnabled(), StringTable.VideoLiveModelEnabledUg())
+                : StringTable.VideoLiveModelNameOpenBracket() + modelName + StringTable.VideoLiveModelNameCloseBracket() + L(StringTable.VideoLiveModelDisabledPassthrough(), StringTable.VideoLiveModelDisabledPassthroughUg())
             : AudioLogSanitizer.SanitizeLine(message, L("音频统计已更新", "ئاۋاز سانلىق مەلۇماتى يېڭىلاندى"));
         Dispatch(() =>
         {

@@ -19,13 +19,13 @@ public partial class VideoProcessViewModel : ObservableObject
 
     // ===== V3 参数 =====
     private readonly IReadOnlyList<string> RouteOptionList = [
-        StringTable.Uo(),
-        StringTable.UP(),
-        StringTable.Up(),
+        StringTable.VideoProcessRouteStereo(),
+        StringTable.VideoProcessRouteMono(),
+        StringTable.VideoProcessRouteSurround51(),
     ];
-    private readonly IReadOnlyList<string> LanguageOptionList = [StringTable.UQ(), StringTable.Uq(), StringTable.UR(), StringTable.Ur(), StringTable.US()];
+    private readonly IReadOnlyList<string> LanguageOptionList = [StringTable.VideoProcessLanguageChinese(), StringTable.VideoProcessLanguageUyghur(), StringTable.VideoProcessLanguageEnglish(), StringTable.VideoProcessLanguageJapanese(), StringTable.VideoProcessLanguageKorean()];
 
-    private string v3Route = StringTable.Uo();
+    private string v3Route = StringTable.VideoProcessRouteStereo();
 
     public string SelectedV3Route
     {
@@ -37,7 +37,7 @@ public partial class VideoProcessViewModel : ObservableObject
     [ObservableProperty] private bool v3UseSecondaryVoice = true;
     [ObservableProperty] private bool v3UseThirdVoice = true;
 
-    private string v3Language = StringTable.UQ();
+    private string v3Language = StringTable.VideoProcessLanguageChinese();
 
     public string SelectedV3Language
     {
@@ -49,7 +49,7 @@ public partial class VideoProcessViewModel : ObservableObject
     [ObservableProperty] private double maskFloorDb = -6;
     [ObservableProperty] private double duckThresholdDb = -20.7;
     [ObservableProperty] private double secondaryVoiceGain = 3;
-    [ObservableProperty] private string maskStrength = StringTable.Us();
+    [ObservableProperty] private string maskStrength = StringTable.VideoProcessMaskMedium();
     [ObservableProperty] private double maskLeadSeconds = 12;
     [ObservableProperty] private double maskTailSeconds = 12;
     [ObservableProperty] private bool normalizeAudio = true;
@@ -57,7 +57,7 @@ public partial class VideoProcessViewModel : ObservableObject
     [ObservableProperty] private double targetLoudnessLufs = -14;
     [ObservableProperty] private string v3OutputSuffix = "";
     [ObservableProperty] private double truePeakDb = -7.5;
-    private readonly IReadOnlyList<string> MaskStrengthOptionList = [StringTable.UT(), StringTable.Us(), StringTable.Ut()];
+    private readonly IReadOnlyList<string> MaskStrengthOptionList = [StringTable.VideoProcessMaskLight(), StringTable.VideoProcessMaskMedium(), StringTable.VideoProcessMaskStrong()];
 
     // ===== 批量处理 =====
     private readonly ObservableCollection<BatchFileItem> batchFileStore = [];
@@ -76,7 +76,7 @@ public partial class VideoProcessViewModel : ObservableObject
     {
         authService = auth;
         isRightToLeft = isUyghur;
-        BatchStatusText = Localize(StringTable.LazyString694(), StringTable.LazyString695());
+        BatchStatusText = Localize(StringTable.VideoProcessDropOrSelectHint(), StringTable.VideoProcessDropOrSelectHintUg());
         LoadAlgorithmSetting();
     }
 
@@ -109,7 +109,7 @@ public partial class VideoProcessViewModel : ObservableObject
         var dialog = new OpenFileDialog
         {
             Title = Localize("选择参考音频（仅用于模型产品化扩特征）", "سايە تاۋۇش تاللاڭ"),
-            Filter = StringTable.UV()
+            Filter = StringTable.VideoProcessDecoyAudioFilter()
         };
         if (dialog.ShowDialog() == true)
         {
@@ -130,11 +130,11 @@ public partial class VideoProcessViewModel : ObservableObject
     {
         try
         {
-            using var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(StringTable.Ku());
-            var value = key?.GetValue(StringTable.UW()) as string;
-            SelectedAlgorithm = string.Equals(value, StringTable.LazyString597(), StringComparison.OrdinalIgnoreCase)
+            using var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(StringTable.SettingsRegistryKeyPath());
+            var value = key?.GetValue(StringTable.VideoProcessAlgorithmRegistryValue()) as string;
+            SelectedAlgorithm = string.Equals(value, StringTable.AlgorithmV2Name(), StringComparison.OrdinalIgnoreCase)
                 ? VideoProcessAlgorithm.V2
-                : string.Equals(value, StringTable.LazyString596(), StringComparison.OrdinalIgnoreCase)
+                : string.Equals(value, StringTable.AlgorithmV1Name(), StringComparison.OrdinalIgnoreCase)
                     ? VideoProcessAlgorithm.V1
                     : VideoProcessAlgorithm.V3;
         }
@@ -148,8 +148,8 @@ public partial class VideoProcessViewModel : ObservableObject
     {
         try
         {
-            using var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(StringTable.Ku());
-            key?.SetValue(StringTable.UW(), SelectedAlgorithm.ToString());
+            using var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(StringTable.SettingsRegistryKeyPath());
+            key?.SetValue(StringTable.VideoProcessAlgorithmRegistryValue(), SelectedAlgorithm.ToString());
         }
         catch
         {
@@ -160,7 +160,7 @@ public partial class VideoProcessViewModel : ObservableObject
     /// <summary>供上层在 Service 状态变更时强制刷新 UI 绑定</summary>
     public void NotifyMembershipProperties()
     {
-        OnPropertyChanged(StringTable.LazyString431());
+        OnPropertyChanged(StringTable.UserPropertyName());
         OnPropertyChanged(nameof(IsAlgorithmSelectionEnabled));
         OnPropertyChanged(nameof(IsV1));
         OnPropertyChanged(nameof(IsV2));
@@ -219,7 +219,7 @@ public partial class VideoProcessViewModel : ObservableObject
             Filter = isRightToLeft
                 ? "سىن ھۆججەتلىرى|*.mp4;*.mkv;*.avi;*.mov|ئاۋاز ھۆججەتلىرى|*.mp3;*.wav;*.flac;*.aac;*.ogg;*.m4a|بارلىق ھۆججەتلەر|*.*"
                 : "视频文件|*.mp4;*.mkv;*.avi;*.mov|音频文件|*.mp3;*.wav;*.flac;*.aac;*.ogg;*.m4a|所有文件|*.*",
-            DefaultExt = StringTable.kr(),
+            DefaultExt = StringTable.VideoProcessDefaultExtension(),
             AddExtension = true,
             FileName = Path.GetFileName(OutputPath)
         };
@@ -304,7 +304,7 @@ public partial class VideoProcessViewModel : ObservableObject
         {
             return value;
         }
-        return StringTable.pb() + value.Replace(StringTable.pb(), StringTable.ue()) + StringTable.pb();
+        return StringTable.DoubleQuote() + value.Replace(StringTable.DoubleQuote(), StringTable.EscapedQuoteArgument()) + StringTable.DoubleQuote();
     }
 
     private void UpdateProgress(double percent, string text)
@@ -317,8 +317,8 @@ public partial class VideoProcessViewModel : ObservableObject
             BatchProgress = Math.Clamp((batchIndex + Progress / 100) / BatchTotal * 100, 0, 100);
             BatchProgressText = BatchTotal != 1
                 ? isRightToLeft
-                    ? $"{batchIndex + 1}{StringTable.QE()}{BatchTotal}{StringTable.Mh()}{text}"
-                    : $"{batchIndex + 1}{StringTable.QE()}{BatchTotal}{StringTable.Mh()}{text}"
+                    ? $"{batchIndex + 1}{StringTable.VideoProcessBatchCountSeparator()}{BatchTotal}{StringTable.VideoProcessBatchTextSeparator()}{text}"
+                    : $"{batchIndex + 1}{StringTable.VideoProcessBatchCountSeparator()}{BatchTotal}{StringTable.VideoProcessBatchTextSeparator()}{text}"
                 : text;
         }
     }
@@ -339,12 +339,12 @@ public partial class VideoProcessViewModel : ObservableObject
             try
             {
                 ffmpegProcess!.Kill(true);
-                AppendLog(Localize(StringTable.uF(), StringTable.uf()));
-                StatusText = Localize(StringTable.LazyString721(), StringTable.uG());
+                AppendLog(Localize(StringTable.VideoProcessTerminated(), StringTable.VideoProcessTerminatedUg()));
+                StatusText = Localize(StringTable.VideoProcessStopped(), StringTable.VideoProcessStoppedUg());
             }
             catch (Exception ex)
             {
-                AppendLog(isRightToLeft ? StringTable.uH() + ex.Message : StringTable.ug() + ex.Message);
+                AppendLog(isRightToLeft ? StringTable.VideoProcessTerminateFailedPrefixUg() + ex.Message : StringTable.VideoProcessTerminateFailedPrefix() + ex.Message);
             }
         }
     }
@@ -361,13 +361,13 @@ public partial class VideoProcessViewModel : ObservableObject
         var baseDir = AppDomain.CurrentDomain.BaseDirectory;
         var candidates = new[]
         {
-            Path.Combine(baseDir, StringTable.lT(), StringTable.Pz(), StringTable.uh()),
-            Path.Combine(baseDir, StringTable.lT(), StringTable.uh()),
-            Path.Combine(baseDir, StringTable.uI(), StringTable.lT(), StringTable.Pz(), StringTable.uh()),
-            Path.Combine(baseDir, StringTable.uI(), StringTable.uI(), StringTable.lT(), StringTable.Pz(), StringTable.uh()),
-            Path.Combine(baseDir, StringTable.uI(), StringTable.uI(), StringTable.uI(), StringTable.lT(), StringTable.Pz(), StringTable.uh()),
-            Path.Combine(baseDir, StringTable.uI(), StringTable.uI(), StringTable.uI(), StringTable.uI(), StringTable.lT(), StringTable.Pz(), StringTable.uh()),
-            Path.Combine(baseDir, StringTable.uI(), StringTable.uI(), StringTable.uI(), StringTable.uI(), StringTable.uI(), StringTable.lT(), StringTable.Pz(), StringTable.uh()),
+            Path.Combine(baseDir, StringTable.ToolsFolderName(), StringTable.FfmpegFolderName(), StringTable.FfmpegExeFileName()),
+            Path.Combine(baseDir, StringTable.ToolsFolderName(), StringTable.FfmpegExeFileName()),
+            Path.Combine(baseDir, StringTable.ParentDirectoryName(), StringTable.ToolsFolderName(), StringTable.FfmpegFolderName(), StringTable.FfmpegExeFileName()),
+            Path.Combine(baseDir, StringTable.ParentDirectoryName(), StringTable.ParentDirectoryName(), StringTable.ToolsFolderName(), StringTable.FfmpegFolderName(), StringTable.FfmpegExeFileName()),
+            Path.Combine(baseDir, StringTable.ParentDirectoryName(), StringTable.ParentDirectoryName(), StringTable.ParentDirectoryName(), StringTable.ToolsFolderName(), StringTable.FfmpegFolderName(), StringTable.FfmpegExeFileName()),
+            Path.Combine(baseDir, StringTable.ParentDirectoryName(), StringTable.ParentDirectoryName(), StringTable.ParentDirectoryName(), StringTable.ParentDirectoryName(), StringTable.ToolsFolderName(), StringTable.FfmpegFolderName(), StringTable.FfmpegExeFileName()),
+            Path.Combine(baseDir, StringTable.ParentDirectoryName(), StringTable.ParentDirectoryName(), StringTable.ParentDirectoryName(), StringTable.ParentDirectoryName(), StringTable.ParentDirectoryName(), StringTable.ToolsFolderName(), StringTable.FfmpegFolderName(), StringTable.FfmpegExeFileName()),
         };
         foreach (var c in candidates)
         {
@@ -376,11 +376,11 @@ public partial class VideoProcessViewModel : ObservableObject
         }
         try
         {
-            var psi = new ProcessStartInfo { FileName = StringTable.lT(), Arguments = StringTable.ui(),
+            var psi = new ProcessStartInfo { FileName = StringTable.ToolsFolderName(), Arguments = StringTable.FfmpegVersionOption(),
                 UseShellExecute = false, RedirectStandardOutput = true, CreateNoWindow = true };
             using var proc = Process.Start(psi);
             proc?.WaitForExit(3000);
-            if (proc?.ExitCode == 0) return StringTable.lT();
+            if (proc?.ExitCode == 0) return StringTable.ToolsFolderName();
         }
         catch { }
         return null;
@@ -472,7 +472,7 @@ public partial class VideoProcessViewModel : ObservableObject
     private void RefreshStartCommand() => StartProcessingCommand.NotifyCanExecuteChanged();
 
     private void UpdateBatchStatusText() => BatchStatusText = BatchTotal == 0
-        ? Localize(StringTable.LazyString694(), StringTable.LazyString695())
+        ? Localize(StringTable.VideoProcessDropOrSelectHint(), StringTable.VideoProcessDropOrSelectHintUg())
         : Localize($"共 {BatchTotal} 个，成功 {BatchSuccess}，失败 {BatchFailed}",
             $"جەمئىي {BatchTotal}، مۇۋەپپەقىيەتلىك {BatchSuccess}، مەغلۇپ {BatchFailed}");
 
@@ -488,7 +488,7 @@ public partial class VideoProcessViewModel : ObservableObject
     {
         if (string.IsNullOrWhiteSpace(path)) return path;
         var ext = Path.GetExtension(path);
-        return ext.Length > 1 && ext.Skip(1).All(char.IsLetterOrDigit) ? path : path + StringTable.kr();
+        return ext.Length > 1 && ext.Skip(1).All(char.IsLetterOrDigit) ? path : path + StringTable.VideoProcessDefaultExtension();
     }
 
     public void AddBatchFiles(IEnumerable<string> paths)

@@ -61,10 +61,10 @@ public sealed class AudioCompressor
 
     public void Process(float[] samples, int count)
     {
-        ArgumentOutOfRangeException.ThrowIfNegative(count, Localization.StringTable.xC());
+        ArgumentOutOfRangeException.ThrowIfNegative(count, Localization.StringTable.CompressorCountParamName());
         if (count > samples.Length)
         {
-            throw new ArgumentOutOfRangeException(Localization.StringTable.xC());
+            throw new ArgumentOutOfRangeException(Localization.StringTable.CompressorCountParamName());
         }
         if (count == 0)
         {

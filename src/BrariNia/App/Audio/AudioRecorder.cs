@@ -10,7 +10,7 @@ namespace App.Audio
 {
     internal sealed class AudioRecorder : IDisposable
     {
-        private static readonly Guid FloatSubFormat = new Guid(StringTable.aBf());
+        private static readonly Guid FloatSubFormat = new Guid(StringTable.RecorderFloatSubFormatGuid());
         private readonly RecorderOptions _options;
         private IWaveIn _waveIn;
         private WaveFormat _sourceFormat;
@@ -75,9 +75,9 @@ namespace App.Audio
                     return;
 
                 string preferredDetails = attempts.Count > 0
-                    ? string.Join(StringTable.aaY(), attempts)
-                    : StringTable.aax();
-                throw new InvalidOperationException(StringTable.aay() + preferredDetails, _lastError);
+                    ? string.Join(StringTable.RecorderAttemptSeparator(), attempts)
+                    : StringTable.RecorderSelectedMicNoAttempts();
+                throw new InvalidOperationException(StringTable.SelectedMicStartFailedPrefix() + preferredDetails, _lastError);
             }
 
             if (TryStartWasapi(attempts))
@@ -87,9 +87,9 @@ namespace App.Audio
                 return;
 
             string details = attempts.Count > 0
-                ? string.Join(StringTable.aaY(), attempts)
-                : StringTable.aaZ();
-            throw new InvalidOperationException(StringTable.aaz() + details, _lastError);
+                ? string.Join(StringTable.RecorderAttemptSeparator(), attempts)
+                : StringTable.RecorderNoAttempts();
+            throw new InvalidOperationException(StringTable.AllMicsStartFailedPrefix() + details, _lastError);
         }
 
         public void Stop()
@@ -121,8 +121,8 @@ namespace App.Audio
                 if (device == null)
                 {
                     attempts.Add(string.IsNullOrWhiteSpace(preferredDeviceName)
-                        ? StringTable.aBa()
-                        : StringTable.aBA() + preferredDeviceName);
+                        ? StringTable.RecorderWasapiDefaultMicNotFound()
+                        : StringTable.RecorderWasapiMicNotFoundPrefix() + preferredDeviceName);
                     return false;
                 }
 
@@ -134,7 +134,7 @@ namespace App.Audio
                 bool started = TryStartCapture(
                     wasapi,
                     device.FriendlyName,
-                    StringTable.aBB(),
+                    StringTable.RecorderWasapiApiName(),
                     attempts);
                 if (started)
                     device = null;
@@ -144,7 +144,7 @@ namespace App.Audio
             catch (Exception ex)
             {
                 _lastError = ex;
-                attempts.Add(StringTable.aBb() + ex.Message);
+                attempts.Add(StringTable.RecorderWasapiStartErrorPrefix() + ex.Message);
                 return false;
             }
             finally
@@ -157,7 +157,7 @@ namespace App.Audio
         {
             if (WaveInEvent.DeviceCount <= 0)
             {
-                attempts.Add(StringTable.aBC());
+                attempts.Add(StringTable.RecorderWaveInNoDevices());
                 return false;
             }
 
@@ -165,8 +165,8 @@ namespace App.Audio
             if (deviceNumber < 0 || deviceNumber >= WaveInEvent.DeviceCount)
             {
                 attempts.Add(preferredDeviceNumber.HasValue
-                    ? StringTable.aBD()
-                    : StringTable.aBc());
+                    ? StringTable.RecorderWaveInInvalidDeviceNumber()
+                    : StringTable.RecorderWaveInMicNotFound());
                 return false;
             }
 
@@ -194,7 +194,7 @@ namespace App.Audio
                     if (TryStartCapture(
                         waveIn,
                         deviceName,
-                        StringTable.aBd(),
+                        StringTable.RecorderWaveInApiName(),
                         attempts))
                     {
                         return true;
@@ -204,10 +204,10 @@ namespace App.Audio
                 {
                     _lastError = ex;
                     attempts.Add(
-                        StringTable.aBE() +
-                        format.SampleRate + StringTable.aan() +
-                        format.BitsPerSample + StringTable.aaO() +
-                        format.Channels + StringTable.aBe() + ex.Message);
+                        StringTable.RecorderWaveInFormatPrefix() +
+                        format.SampleRate + StringTable.AudioFormatHzSuffix() +
+                        format.BitsPerSample + StringTable.AudioFormatBitsSuffix() +
+                        format.Channels + StringTable.RecorderWaveInFormatFailedMiddle() + ex.Message);
                 }
             }
 
@@ -264,8 +264,8 @@ namespace App.Audio
                 _isRecording = false;
                 attempts.Add(
                     apiName +
-                    StringTable.Oo() + attemptedFormat +
-                    StringTable.ZG() + ex.Message);
+                    StringTable.AudioLogFieldSeparator() + attemptedFormat +
+                    StringTable.RecorderAttemptFailedMiddle() + ex.Message);
                 return false;
             }
         }
@@ -745,8 +745,8 @@ namespace App.Audio
                 {
                     _lastChannelSelectionLog = DateTime.Now;
                     AppLog.Write(
-                        StringTable.aAn(),
-                        StringTable.aBF());
+                        StringTable.AudioEngineLogCategory(),
+                        StringTable.RecorderChannelsAutoSelected());
                 }
             }
 

@@ -50,7 +50,7 @@ namespace App.Audio
             catch (Exception ex)
             {
                 var failure = StartupException.Create(ex, stage);
-                AppLog.Write(StringTable.aAn(), failure);
+                AppLog.Write(StringTable.AudioEngineLogCategory(), failure);
                 try { Stop(); } catch { }
                 throw failure;
             }
@@ -72,12 +72,12 @@ namespace App.Audio
                 ? (int)Math.Ceiling(FramesPerBuffer * 1000d / sampleRate)
                 : 93;
 
-            Log(StringTable.abf());
+            Log(StringTable.RelayStarting());
 
-            var device = AudioDeviceHelper.FindRenderDeviceByName(StringTable.KX());
+            var device = AudioDeviceHelper.FindRenderDeviceByName(StringTable.DouyinCableDeviceName());
             if (device == null)
             {
-                throw new InvalidOperationException(StringTable.abG());
+                throw new InvalidOperationException(StringTable.RelayCableNotFound());
             }
 
             var deviceName = device.FriendlyName;
@@ -174,7 +174,7 @@ namespace App.Audio
                             buffer.AddSamples(data, offset, accepted);
                         }
 
-                        AppLog.Write(StringTable.aAn(), StringTable.alJ() + buffer.BufferedBytes + StringTable.alj() + count + StringTable.alK() + accepted);
+                        AppLog.Write(StringTable.AudioEngineLogCategory(), StringTable.RelayOverflowLogPrefix() + buffer.BufferedBytes + StringTable.RelayOverflowLogIncoming() + count + StringTable.RelayOverflowLogAccepted() + accepted);
                     }
 
                     peakBuffered = Math.Max(peakBuffered, buffer.BufferedBytes);
@@ -260,9 +260,9 @@ namespace App.Audio
                 {
                     lastReport = DateTime.Now;
                     int bytesPerSecond = sampleRate * bytesPerSample;
-                    var stats = meter?.ReportAndReset() ?? StringTable.alk();
-                    AppLog.Write(StringTable.aAn(), StringTable.alL() + packetCount + StringTable.all() + (totalBytes * 1000 / Math.Max(1, bytesPerSecond)) + StringTable.alM() + dropEvents + StringTable.alm() + (bytesDropped * 1000 / Math.Max(1, bytesPerSecond)) + StringTable.alN() + addFailures + StringTable.aln() + ((peakBuffered * 1000) / Math.Max(1, bytesPerSecond)) + StringTable.Oo() + stats);
-                    Log(StringTable.alO());
+                    var stats = meter?.ReportAndReset() ?? StringTable.RelayNoOutputStats();
+                    AppLog.Write(StringTable.AudioEngineLogCategory(), StringTable.RelayStatsLogPackets() + packetCount + StringTable.RelayStatsLogInputMs() + (totalBytes * 1000 / Math.Max(1, bytesPerSecond)) + StringTable.RelayStatsLogDiscards() + dropEvents + StringTable.RelayStatsLogDiscardedMs() + (bytesDropped * 1000 / Math.Max(1, bytesPerSecond)) + StringTable.RelayStatsLogWriteFailures() + addFailures + StringTable.RelayStatsLogPeakMs() + ((peakBuffered * 1000) / Math.Max(1, bytesPerSecond)) + StringTable.AudioLogFieldSeparator() + stats);
+                    Log(StringTable.RelayRunningNormally());
 
                     packetCount = 0;
                     totalBytes = 0;
@@ -280,8 +280,8 @@ namespace App.Audio
                 }
 
                 Log(e.Exception != null
-                    ? StringTable.alP()
-                    : StringTable.alo());
+                    ? StringTable.RelayCaptureStoppedWithError()
+                    : StringTable.RelayCaptureStopped());
 
                 _ = RecoverAsync();
             };
@@ -291,22 +291,22 @@ namespace App.Audio
             var levelMeter = new LevelMeterProvider(buffer, sampleRate, targetFormat, bufferLock);
             meter = levelMeter;
             var output = new ResilientPlayer(
-                StringTable.KX(),
+                StringTable.DouyinCableDeviceName(),
                 levelMeter.ToWaveProvider(),
                 bufferMilliseconds,
                 100,
                 null);
             player = output;
-            output.LogOutput += message => AppLog.Write(StringTable.aAn(), message);
+            output.LogOutput += message => AppLog.Write(StringTable.AudioEngineLogCategory(), message);
             output.Recovered += () =>
             {
                 meter?.AddLatencyPadding();
-                Log(StringTable.alp());
+                Log(StringTable.RelayOutputRecovered());
             };
             output.RecoveryFailed += e =>
             {
-                Log(StringTable.alQ());
-                AppLog.Write(StringTable.aAn(), StringTable.LookupString3933() + e.GetBaseException().Message);
+                Log(StringTable.RelayOutputRecoveryFailed());
+                AppLog.Write(StringTable.AudioEngineLogCategory(), StringTable.OutputRecoveryFailedLogPrefix() + e.GetBaseException().Message);
                 _ = Task.Run(Stop);
             };
             levelMeter.OutputLevel += level => PeakLevel?.Invoke(level);
@@ -318,21 +318,21 @@ namespace App.Audio
             StartMonitor(capture, preferredDeviceNumber);
 
             AppLog.Write(
-                StringTable.aAn(),
-                StringTable.abg() + targetFormat
-                    + StringTable.Oo() + (capture.FormatInfo?.Describe() ?? StringTable.abH())
-                    + StringTable.abh() + deviceName
-                    + StringTable.abI() + bufferMilliseconds);
+                StringTable.AudioEngineLogCategory(),
+                StringTable.RelayStartedModePrefix() + targetFormat
+                    + StringTable.AudioLogFieldSeparator() + (capture.FormatInfo?.Describe() ?? StringTable.RelayFormatUnknown())
+                    + StringTable.RelayStartedLogDevice() + deviceName
+                    + StringTable.RelayStartedLogBufferMs() + bufferMilliseconds);
 
-            Log(StringTable.LazyString517());
+            Log(StringTable.MicCaptureStarted());
 
             WaitForPrebuffer(buffer, bufferLock, sampleRate, bytesPerSample);
 
             stageChanged(Grade.Output);
             output.Start();
 
-            Log(StringTable.LazyString522());
-            Log(StringTable.abi());
+            Log(StringTable.CableOutputStarted());
+            Log(StringTable.RelayReadyToGoLive());
         }
 
         public void Stop()
@@ -356,7 +356,7 @@ namespace App.Audio
 
             if (wasRunning)
             {
-                Log(StringTable.abJ());
+                Log(StringTable.RelayStopped());
                 Stopped?.Invoke();
             }
         }
@@ -388,20 +388,20 @@ namespace App.Audio
                         }
 
                         capture.Start();
-                        AppLog.Write(StringTable.aAn(), StringTable.LookupString3941() + attempt);
-                        Log(StringTable.LookupString3942());
+                        AppLog.Write(StringTable.AudioEngineLogCategory(), StringTable.MicCaptureRestartedAttemptPrefix() + attempt);
+                        Log(StringTable.MicReconnected());
                         return;
                     }
                     catch (Exception ex)
                     {
-                        AppLog.Write(StringTable.aAn(), StringTable.LookupString3943() + attempt + StringTable.LookupString3944() + ex.GetType().Name);
+                        AppLog.Write(StringTable.AudioEngineLogCategory(), StringTable.MicRestartFailedAttemptPrefix() + attempt + StringTable.MicRestartFailedAttemptMiddle() + ex.GetType().Name);
                         await Task.Delay(250 * attempt);
                     }
                 }
 
                 if (running)
                 {
-                    Log(StringTable.LookupString3945());
+                    Log(StringTable.RelayMicRestartGaveUp());
                     Stop();
                 }
             }
@@ -453,9 +453,9 @@ namespace App.Audio
                         && currentPlayer.PlaybackState == PlaybackState.Playing
                         && currentMeter != null
                         && currentMeter.MillisecondsSinceLastRead >= 750
-                        && currentPlayer.TryRecover(StringTable.LookupString3934()))
+                        && currentPlayer.TryRecover(StringTable.RelayOutputStalledReason()))
                     {
-                        Log(StringTable.LookupString3935());
+                        Log(StringTable.RelayOutputStallRecovering());
                     }
 
                     if (useDefaultDevice && DateTime.UtcNow >= nextDeviceCheck)
@@ -465,8 +465,8 @@ namespace App.Audio
                         var currentName = capture.FormatInfo?.DeviceName ?? string.Empty;
                         if (defaultDevice != null && !AudioDeviceHelper.NamesMatch(currentName, defaultDevice.FriendlyName))
                         {
-                            AppLog.Write(StringTable.aAn(), StringTable.LookupString3936());
-                            Log(StringTable.LookupString3937());
+                            AppLog.Write(StringTable.AudioEngineLogCategory(), StringTable.RelayDefaultMicChangedLog());
+                            Log(StringTable.RelayMicSwitchReconnecting());
                             await RecoverAsync();
                             continue;
                         }
@@ -474,8 +474,8 @@ namespace App.Audio
 
                     if (noDataYet || stalled)
                     {
-                        AppLog.Write(StringTable.aAn(), StringTable.LookupString3938());
-                        Log(StringTable.LookupString3939());
+                        AppLog.Write(StringTable.AudioEngineLogCategory(), StringTable.RelayMicDataStalledLog());
+                        Log(StringTable.RelayMicNoDataReconnecting());
                         await RecoverAsync();
                     }
                 }
@@ -485,7 +485,7 @@ namespace App.Audio
             }
             catch (Exception ex)
             {
-                AppLog.Write(StringTable.aAn(), StringTable.LookupString3940() + ex.GetType().Name);
+                AppLog.Write(StringTable.AudioEngineLogCategory(), StringTable.RelayMonitorErrorPrefix() + ex.GetType().Name);
             }
         }
 

@@ -318,7 +318,7 @@ namespace App.Audio
             {
                 List<float> leftSamples = new(), rightSamples = new();
                 foreach (string path in paths.Where(File.Exists)) Decode(path, sampleRate, leftSamples, rightSamples);
-                if (leftSamples.Count == 0) throw new InvalidDataException(StringTable.LookupString3971());
+                if (leftSamples.Count == 0) throw new InvalidDataException(StringTable.BgmNoDecodableFiles());
                 left = leftSamples.ToArray();
                 right = rightSamples.ToArray();
             }

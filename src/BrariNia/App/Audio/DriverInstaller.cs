@@ -15,11 +15,11 @@ public static class DriverInstaller
         }
 
         string cableLetter = rawDeviceId.Trim().ToUpperInvariant();
-        if (cableLetter != Localization.StringTable.yU() && cableLetter != Localization.StringTable.aeY() && cableLetter != Localization.StringTable.aey())
+        if (cableLetter != Localization.StringTable.DouyinCableId() && cableLetter != Localization.StringTable.CameraCableId() && cableLetter != Localization.StringTable.VideoLiveCableId())
         {
-            throw new ArgumentOutOfRangeException(Localization.StringTable.LookupString3972());
+            throw new ArgumentOutOfRangeException(Localization.StringTable.CableInstallDeviceIdParamName());
         }
-        string deviceName = Localization.StringTable.lx() + cableLetter.ToLowerInvariant();
+        string deviceName = Localization.StringTable.CableDeviceLookupPrefix() + cableLetter.ToLowerInvariant();
         if (AudioDeviceHelper.RenderDeviceExists(deviceName))
         {
             return true;
@@ -27,15 +27,15 @@ public static class DriverInstaller
         DeviceState? deviceState = AudioDeviceHelper.GetCaptureDeviceState(deviceName);
         if (deviceState.HasValue && deviceState.Value != DeviceState.Active)
         {
-            string title = Choose(Localization.StringTable.lZ() + cableLetter + Localization.StringTable.LookupString3973(), Localization.StringTable.lZ() + cableLetter + Localization.StringTable.LookupString3974());
-            string chineseMessage = Localization.StringTable.LookupString3975() + cableLetter + Localization.StringTable.LookupString3976() + cableLetter + Localization.StringTable.LookupString3977();
-            string uyghurMessage = Localization.StringTable.lZ() + cableLetter + Localization.StringTable.LookupString3978() + cableLetter + Localization.StringTable.LookupString3979();
-            if (AlertDialog.ShowConfirm(title, Choose(chineseMessage, uyghurMessage), Choose(Localization.StringTable.aED(), Localization.StringTable.pY()), Choose(Localization.StringTable.DZ(), Localization.StringTable.Dz())))
+            string title = Choose(Localization.StringTable.CableNamePrefix() + cableLetter + Localization.StringTable.CableDisabledTitleSuffix(), Localization.StringTable.CableNamePrefix() + cableLetter + Localization.StringTable.CableDisabledTitleSuffixUg());
+            string chineseMessage = Localization.StringTable.CableDisabledMessagePrefix() + cableLetter + Localization.StringTable.CableDisabledMessageMiddle() + cableLetter + Localization.StringTable.CableDisabledMessageSuffix();
+            string uyghurMessage = Localization.StringTable.CableNamePrefix() + cableLetter + Localization.StringTable.CableDisabledMessageMiddleUg() + cableLetter + Localization.StringTable.CableDisabledMessageSuffixUg();
+            if (AlertDialog.ShowConfirm(title, Choose(chineseMessage, uyghurMessage), Choose(Localization.StringTable.OpenSoundSettingsButton(), Localization.StringTable.OpenSoundSettingsButtonUg()), Choose(Localization.StringTable.DialogCancelButton(), Localization.StringTable.DialogCancelButtonUg())))
             {
                 ProcessStartInfo startInfo = new ProcessStartInfo
                 {
-                    FileName = Localization.StringTable.JL(),
-                    Arguments = Localization.StringTable.aEd(),
+                    FileName = Localization.StringTable.ControlPanelExe(),
+                    Arguments = Localization.StringTable.SoundRecordingTabArguments(),
                     UseShellExecute = true
                 };
                 Process.Start(startInfo);
@@ -43,17 +43,17 @@ public static class DriverInstaller
             return false;
         }
         if (!AlertDialog.ShowConfirm(
-                Choose(Localization.StringTable.LookupString3980() + cableLetter, Localization.StringTable.lZ() + cableLetter + Localization.StringTable.LookupString3981()),
-                Choose(chineseName + Localization.StringTable.LookupString3982() + cableLetter + Localization.StringTable.LookupString3983(), uyghurName + Localization.StringTable.LookupString3984() + cableLetter + Localization.StringTable.LookupString3985()),
-                Choose(Localization.StringTable.aEH(), Localization.StringTable.aEh()),
-                Choose(Localization.StringTable.DZ(), Localization.StringTable.Dz())))
+                Choose(Localization.StringTable.CableInstallTitle() + cableLetter, Localization.StringTable.CableNamePrefix() + cableLetter + Localization.StringTable.CableInstallTitleUg()),
+                Choose(chineseName + Localization.StringTable.CableInstallPromptMiddle() + cableLetter + Localization.StringTable.CableInstallPromptSuffix(), uyghurName + Localization.StringTable.CableInstallPromptMiddleUg() + cableLetter + Localization.StringTable.CableInstallPromptSuffixUg()),
+                Choose(Localization.StringTable.CableInstallNowButton(), Localization.StringTable.CableInstallNowButtonUg()),
+                Choose(Localization.StringTable.DialogCancelButton(), Localization.StringTable.DialogCancelButtonUg())))
         {
             return false;
         }
-        string installerPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Localization.StringTable.zM(), (cableLetter == Localization.StringTable.yU()) ? Path.Combine(Localization.StringTable.aEI(), Localization.StringTable.aEi()) : Localization.StringTable.afj());
+        string installerPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Localization.StringTable.DriverToolsFolderName(), (cableLetter == Localization.StringTable.DouyinCableId()) ? Path.Combine(Localization.StringTable.VbCableFolderName(), Localization.StringTable.VbCableSetupFileName()) : Localization.StringTable.VbCableCdSetupRelativePath());
         if (!File.Exists(installerPath))
         {
-            AlertDialog.Show(Choose(Localization.StringTable.aEJ(), Localization.StringTable.aEj()), Choose(Localization.StringTable.LookupString3986(), Localization.StringTable.LookupString3987()), AlertDialog.AlertKind.Error);
+            AlertDialog.Show(Choose(Localization.StringTable.CableInstallerMissingTitle(), Localization.StringTable.CableInstallerMissingTitleUg()), Choose(Localization.StringTable.CableInstallerMissingMessage(), Localization.StringTable.CableInstallerMissingMessageUg()), AlertDialog.AlertKind.Error);
             return false;
         }
         try
@@ -61,24 +61,24 @@ public static class DriverInstaller
             using Process? process = Process.Start(new ProcessStartInfo
             {
                 FileName = installerPath,
-                Verb = Localization.StringTable.aEL(),
+                Verb = Localization.StringTable.RunAsAdminVerb(),
                 UseShellExecute = true,
                 WindowStyle = ProcessWindowStyle.Normal
             });
             if (process == null)
             {
-                throw new InvalidOperationException(Localization.StringTable.LookupString3988());
+                throw new InvalidOperationException(Localization.StringTable.CableInstallerStartFailed());
             }
             await process.WaitForExitAsync();
             if (AudioDeviceHelper.RenderDeviceExists(deviceName))
             {
                 return true;
             }
-            AlertDialog.Show(Choose(Localization.StringTable.LookupString3989(), Localization.StringTable.LookupString3990()), Choose(Localization.StringTable.LookupString3991() + cableLetter + Localization.StringTable.LookupString3992(), Localization.StringTable.LookupString3993() + cableLetter + Localization.StringTable.LookupString3994()), AlertDialog.AlertKind.Warning);
+            AlertDialog.Show(Choose(Localization.StringTable.CableInstallIncompleteTitle(), Localization.StringTable.CableInstallIncompleteTitleUg()), Choose(Localization.StringTable.CableStillMissingPrefix() + cableLetter + Localization.StringTable.CableStillMissingSuffix(), Localization.StringTable.CableStillMissingPrefixUg() + cableLetter + Localization.StringTable.CableStillMissingSuffixUg()), AlertDialog.AlertKind.Warning);
         }
         catch
         {
-            AlertDialog.Show(Choose(Localization.StringTable.LookupString3995(), Localization.StringTable.LookupString3996()), Choose(Localization.StringTable.LookupString3997(), Localization.StringTable.LookupString3998()), AlertDialog.AlertKind.Error);
+            AlertDialog.Show(Choose(Localization.StringTable.CableInstallFailedTitle(), Localization.StringTable.CableInstallFailedTitleUg()), Choose(Localization.StringTable.CableInstallFailedMessage(), Localization.StringTable.CableInstallFailedMessageUg()), AlertDialog.AlertKind.Error);
         }
         return false;
     }

@@ -18,7 +18,7 @@ namespace App.Audio
 			this.nativeHandle = FileProcessor.NativeFile.draderex_file_create(sampleRate);
 			if (this.nativeHandle.IsInvalid)
 			{
-				throw new InvalidOperationException(StringTable.aCb());
+				throw new InvalidOperationException(StringTable.FileProcessorCreateFailed());
 			}
 		}
 
@@ -26,7 +26,7 @@ namespace App.Audio
 		{
 			if ((input.Length & 1) != 0 || output.Length < input.Length)
 			{
-				throw new ArgumentException(StringTable.aCC(), StringTable.aCc());
+				throw new ArgumentException(StringTable.FileProcessorInvalidBuffers(), StringTable.FileProcessorInputParamName());
 			}
 			if (!input.IsEmpty)
 			{
@@ -37,7 +37,7 @@ namespace App.Audio
 						int result = FileProcessor.NativeFile.draderex_file_process(this.nativeHandle, inputPtr, input.Length / 2, outputPtr, output.Length);
 						if (result != 0)
 						{
-							throw new InvalidOperationException(string.Format("{0}{1}{2}", StringTable.aCD(), result, StringTable.abu()));
+							throw new InvalidOperationException(string.Format("{0}{1}{2}", StringTable.FileProcessorFailedCodePrefix(), result, StringTable.NativeErrorCodeSuffix()));
 						}
 					}
 				}

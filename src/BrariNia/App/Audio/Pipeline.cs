@@ -29,10 +29,10 @@ namespace App.Audio
 				{
 					if (!Pipeline.initialized)
 					{
-						string libraryPath = Path.Combine(AppContext.BaseDirectory, StringTable.aCd());
+						string libraryPath = Path.Combine(AppContext.BaseDirectory, StringTable.NativeCoreLibraryFileName());
 						if (!File.Exists(libraryPath))
 						{
-							throw new FileNotFoundException(StringTable.aCE(), libraryPath);
+							throw new FileNotFoundException(StringTable.NativeCoreLibraryMissing(), libraryPath);
 						}
 						double[] expected = new double[]
 						{
@@ -44,7 +44,7 @@ namespace App.Audio
 							double value = Pipeline.NativeCore.draderex_const(index);
 							if (!double.IsFinite(value) || Math.Abs(value - expected[index]) > 1E-09)
 							{
-								throw new InvalidDataException(string.Format("{0}{1}", StringTable.aCe(), index));
+								throw new InvalidDataException(string.Format("{0}{1}", StringTable.PipelineParameterCheckFailedPrefix(), index));
 							}
 							index++;
 						}
@@ -60,7 +60,7 @@ namespace App.Audio
 			Pipeline.Initialize();
 			if (stereo.Length < mono.Length * 2)
 			{
-				throw new ArgumentException(StringTable.aCG(), StringTable.aCg());
+				throw new ArgumentException(StringTable.PipelineStereoInputTooShort(), StringTable.PipelineStereoParamName());
 			}
 			if (!mono.IsEmpty)
 			{
@@ -79,7 +79,7 @@ namespace App.Audio
 			Pipeline.Initialize();
 			if (outputA.Length < input.Length || outputB.Length < input.Length)
 			{
-				throw new ArgumentException(StringTable.aCH());
+				throw new ArgumentException(StringTable.PipelineOutputBufferTooShort());
 			}
 			if (!input.IsEmpty)
 			{
@@ -92,7 +92,7 @@ namespace App.Audio
 							int result = Pipeline.NativeCore.draderex_pipeline_go(inputPtr, input.Length, outputAPtr, outputBPtr, input.Length, 0.095);
 							if (result != 0)
 							{
-								throw new InvalidOperationException(string.Format("{0}{1}{2}", StringTable.aCh(), result, StringTable.abu()));
+								throw new InvalidOperationException(string.Format("{0}{1}{2}", StringTable.PipelineFailedCodePrefix(), result, StringTable.NativeErrorCodeSuffix()));
 							}
 						}
 					}
@@ -106,11 +106,11 @@ namespace App.Audio
 			int length = front.Length;
 			if (rear.Length < length || liveLeft.Length < length || liveRight.Length < length)
 			{
-				throw new ArgumentException(StringTable.aCI());
+				throw new ArgumentException(StringTable.PipelineQuadInputLengthMismatch());
 			}
 			if (output.Length < length * 8)
 			{
-				throw new ArgumentException(StringTable.aCi(), StringTable.tv());
+				throw new ArgumentException(StringTable.PipelineEightChannelOutputTooSmall(), StringTable.PipelineOutputParamName());
 			}
 			if (length != 0)
 			{

@@ -58,7 +58,7 @@ internal sealed record RecorderFormatInfo(
     public string Describe()
     {
         string output = OutputFloat32Stereo ? "float32 x2" : OutputFloat32Mono ? "float32 x1" : "pcm16 x1";
-        return $"{ApiName} {DeviceName}{StringTable.Oo()}{SourceSampleRate}{StringTable.aan()}{SourceBitsPerSample}{StringTable.aaO()}{SourceChannels}{StringTable.aao()}{SourceEncoding}"
-            + $" → {CanonicalSampleRate}{StringTable.aan()}{CanonicalChannels}{StringTable.aao()}{TargetSampleRate}{StringTable.aan()}{output}";
+        return $"{ApiName} {DeviceName}{StringTable.AudioLogFieldSeparator()}{SourceSampleRate}{StringTable.AudioFormatHzSuffix()}{SourceBitsPerSample}{StringTable.AudioFormatBitsSuffix()}{SourceChannels}{StringTable.AudioFormatChannelsSuffix()}{SourceEncoding}"
+            + $" → {CanonicalSampleRate}{StringTable.AudioFormatHzSuffix()}{CanonicalChannels}{StringTable.AudioFormatChannelsSuffix()}{TargetSampleRate}{StringTable.AudioFormatHzSuffix()}{output}";
     }
 }

@@ -152,7 +152,7 @@ namespace App.Audio
 
 		private void CreateOutput()
 		{
-			MMDevice mmDevice = AudioDeviceHelper.FindRenderDeviceByName(this.deviceName) ?? throw new InvalidOperationException(StringTable.aCJ() + this.deviceName.ToUpperInvariant() + StringTable.aCj());
+			MMDevice mmDevice = AudioDeviceHelper.FindRenderDeviceByName(this.deviceName) ?? throw new InvalidOperationException(StringTable.OutputDeviceNotFoundPrefix() + this.deviceName.ToUpperInvariant() + StringTable.OutputDeviceNotFoundSuffix());
 			WasapiOut? wasapiOut = null;
 			try
 			{
@@ -168,11 +168,11 @@ namespace App.Audio
 				{
 					action(string.Format("{0}{1}{2}{3}{4}{5}", new object[]
 					{
-						StringTable.aCK(),
+						StringTable.OutputCreatedLogPrefix(),
 						mmDevice.FriendlyName,
-						StringTable.aCk(),
+						StringTable.OutputCreatedLogSourceFormat(),
 						ResilientPlayer.Describe(waveFormat),
-						StringTable.aCL(),
+						StringTable.OutputCreatedLogMixFormat(),
 						ResilientPlayer.Describe(mixFormat)
 					}));
 				}
@@ -207,18 +207,18 @@ namespace App.Audio
 				{
 					if (this.isEndOfStream != null && this.isEndOfStream())
 					{
-						this.LogOutput?.Invoke(StringTable.aAW());
+						this.LogOutput?.Invoke(StringTable.OutputEndOfStream());
 						return;
 					}
 				}
 				if (ResilientPlayer.IsFatalError(e.Exception))
 				{
-					this.LogOutput?.Invoke(StringTable.aAX());
+					this.LogOutput?.Invoke(StringTable.OutputFatalError());
 					this.RecoveryFailed?.Invoke(e.Exception!);
 				}
 				else
 				{
-					string reason = (e.Exception == null) ? StringTable.aCM() : (StringTable.aCl() + e.Exception.GetBaseException().GetType().Name);
+					string reason = (e.Exception == null) ? StringTable.OutputStoppedUnexpectedly() : (StringTable.OutputErrorReasonPrefix() + e.Exception.GetBaseException().GetType().Name);
 					this.BeginRecovery(wasapiOut!, reason);
 				}
 			}
@@ -250,7 +250,7 @@ namespace App.Audio
 				this.recoveryCts = new CancellationTokenSource();
 				token = this.recoveryCts.Token;
 			}
-			this.LogOutput?.Invoke(StringTable.aCm() + reason);
+			this.LogOutput?.Invoke(StringTable.OutputRecoveringReasonPrefix() + reason);
 			this.Recovering?.Invoke();
 			Task.Run(() => this.RecoverAsync(stale, recoveryGeneration, token), token);
 			return true;
@@ -290,7 +290,7 @@ namespace App.Audio
 						this.recoveryCts?.Dispose();
 						this.recoveryCts = null;
 					}
-					this.LogOutput?.Invoke(string.Format("{0}{1}", StringTable.LookupString3955(), attempt));
+					this.LogOutput?.Invoke(string.Format("{0}{1}", StringTable.OutputRecoveredAttemptPrefix(), attempt));
 					this.Recovered?.Invoke();
 					return;
 				}
@@ -320,11 +320,11 @@ namespace App.Audio
 					}
 					this.LogOutput?.Invoke(string.Format("{0}{1}{2}{3}{4}", new object[]
 					{
-						StringTable.LookupString3956(),
+						StringTable.OutputRecoveryAttemptFailedPrefix(),
 						attempt,
-						StringTable.LookupString3957(),
+						StringTable.OutputRecoveryAttemptFailedMiddle(),
 						ex.GetBaseException().Message,
-						StringTable.pb()
+						StringTable.DoubleQuote()
 					}));
 				}
 			}
@@ -386,7 +386,7 @@ namespace App.Audio
 			else
 			{
 				string message = exception!.GetBaseException().Message;
-				result = (message.Contains(StringTable.aCN(), StringComparison.OrdinalIgnoreCase) || message.Contains(StringTable.aCn(), StringComparison.OrdinalIgnoreCase) || message.Contains(StringTable.aCO(), StringComparison.OrdinalIgnoreCase));
+				result = (message.Contains(StringTable.FatalHresultUnsupportedFormat(), StringComparison.OrdinalIgnoreCase) || message.Contains(StringTable.FatalHresultServiceNotRunning(), StringComparison.OrdinalIgnoreCase) || message.Contains(StringTable.FatalHresultAccessDenied(), StringComparison.OrdinalIgnoreCase));
 			}
 			return result;
 		}
@@ -396,11 +396,11 @@ namespace App.Audio
 			return string.Format("{0}{1}{2}{3}{4}{5}{6}", new object[]
 			{
 				format.SampleRate,
-				StringTable.aan(),
+				StringTable.AudioFormatHzSuffix(),
 				format.BitsPerSample,
-				StringTable.aaO(),
+				StringTable.AudioFormatBitsSuffix(),
 				format.Channels,
-				StringTable.aao(),
+				StringTable.AudioFormatChannelsSuffix(),
 				format.Encoding
 			});
 		}

@@ -38,7 +38,7 @@ internal sealed class ShieldWorker : IDisposable
     internal static ShieldWorker? Create(Action<byte[]> output, Action<string> log, string? explicitPath = null, string? requireAlgorithm = null)
     {
         string manifest = string.IsNullOrWhiteSpace(explicitPath) ? Path.Combine(AppContext.BaseDirectory, StringTable.NNoiseManifestFileName()) : explicitPath;
-        if (string.IsNullOrWhiteSpace(explicitPath) && !File.Exists(manifest)) manifest = Path.Combine(AppContext.BaseDirectory, StringTable.AiDenyManifestFileName());
+        if (string.IsNullOrWhiteSpace(explicitPath) && !File.Exists(manifest)) manifest = Path.Combine(AppContext.BaseDirectory, StringTable.AiDenoiseManifestFileName());
         if (!File.Exists(manifest)) return null;
         ShieldOptions configuration = JsonSerializer.Deserialize<ShieldOptions>(File.ReadAllText(manifest))
             ?? throw new InvalidDataException(StringTable.AiManifestInvalid());
@@ -53,13 +53,13 @@ internal sealed class ShieldWorker : IDisposable
         this.log = log;
         algorithm = configuration.Algorithm;
         bool invalid = !File.Exists(configuration.PythonPath) || !File.Exists(configuration.WorkerPath) || !Directory.Exists(configuration.RepositoryPath)
-            || !double.IsFinite(configuration.Wet) || configuration.Wet is < 0 or > .5 || (algorithm != StringTable.RnnoiseAlgorithm() && algorithm != StringTable.SpectralWienerAlgorithm())
+            || !double.IsFinite(configuration.Wet) || configuration.Wet is < 0 or > .5 || (algorithm != StringTable.RnnoiseAlgorithm() && algorithm != StringTable.AudioShieldAlgorithm())
             || configuration.Steps is < 1 or > 24 || !double.IsFinite(configuration.SnrDb) || configuration.SnrDb is < 24 or > 45;
         if (invalid) throw new InvalidDataException(StringTable.AiManifestValuesInvalid());
         ProcessStartInfo start = new(configuration.PythonPath) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-        string[] arguments = algorithm != StringTable.SpectralWienerAlgorithm()
-            ? [StringTable.AiWorkerArgument(), configuration.WorkerPath, StringTable.AiRepoArgument(), configuration.RepositoryPath, StringTable.AiWetArgument(), configuration.Wet.ToString(CultureInfo.InvariantCulture)]
-            : [StringTable.AiWorkerArgument(), configuration.WorkerPath, StringTable.AiRepoArgument(), configuration.RepositoryPath, StringTable.AiStepsArgument(), configuration.Steps.ToString(CultureInfo.InvariantCulture), StringTable.AiSnrArgument(), configuration.SnrDb.ToString(CultureInfo.InvariantCulture)];
+        string[] arguments = algorithm != StringTable.AudioShieldAlgorithm()
+            ? [StringTable.AiPythonUnbufferedArgument(), configuration.WorkerPath, StringTable.AiRepoArgument(), configuration.RepositoryPath, StringTable.AiWetArgument(), configuration.Wet.ToString(CultureInfo.InvariantCulture)]
+            : [StringTable.AiPythonUnbufferedArgument(), configuration.WorkerPath, StringTable.AiRepoArgument(), configuration.RepositoryPath, StringTable.AiStepsArgument(), configuration.Steps.ToString(CultureInfo.InvariantCulture), StringTable.AiSnrArgument(), configuration.SnrDb.ToString(CultureInfo.InvariantCulture)];
         foreach (string argument in arguments) start.ArgumentList.Add(argument);
         companion = new Process { StartInfo = start };
         try
@@ -68,7 +68,7 @@ internal sealed class ShieldWorker : IDisposable
             companion.ErrorDataReceived += static (_, _) => { };
             companion.BeginErrorReadLine();
             byte[] magic = new byte[4];
-            using CancellationTokenSource startupCancellation = new(TimeSpan.FromSeconds(algorithm == StringTable.SpectralWienerAlgorithm() ? 60 : 30));
+            using CancellationTokenSource startupCancellation = new(TimeSpan.FromSeconds(algorithm == StringTable.AudioShieldAlgorithm() ? 60 : 30));
             companion.StandardOutput.BaseStream.ReadExactlyAsync(magic, startupCancellation.Token).AsTask().GetAwaiter().GetResult();
             if (!magic.AsSpan().SequenceEqual("ASV1"u8.ToArray())) throw new InvalidDataException(StringTable.AiMagicInvalid());
             worker = Task.Run(RunWorkerAsync);
