@@ -573,7 +573,7 @@ public partial class ShellViewModel : ObservableObject, IDisposable
         _settings = settings;
         _api = api;
         _update = update;
-        _uyghur = string.Equals(settings.Settings.Language, LanguageSwitchService.Uyghur, StringComparison.OrdinalIgnoreCase);
+        _uyghur = string.Equals(settings.Settings.Language, LanguageSwitchService.UyghurLanguage, StringComparison.OrdinalIgnoreCase);
         _viewOnly = viewOnly;
         _returnToLogin = returnToLogin;
         NavItems = BuildNavItems();
@@ -993,7 +993,7 @@ public partial class ShellViewModel : ObservableObject, IDisposable
             L("退出登录", "تىزىمدىن چىق"),
             L("确定要退出登录吗？", "تىزىمدىن چىقاملا؟"),
             L("退出", "تىزىمدىن چىق"),
-            LanguageSwitchService.ConfirmButtonFont))
+            LanguageSwitchService.CancelButtonText))
         {
             return;
         }

@@ -51,7 +51,7 @@ public static class UiLocalizationService
     /// Weight-normalized environment text only; no substitution of the
     /// acknowledged source language.
     /// </summary>
-    private static readonly IReadOnlyDictionary<string, string> environment =
+    private static readonly IReadOnlyDictionary<string, string> uyghurTexts =
         new Dictionary<string, string>
         {
             ["设置"] = "تەڭشەك",
@@ -213,7 +213,7 @@ public static class UiLocalizationService
             {
                 if (BindingOperations.GetBindingExpressionBase(
                         text, TextBlock.TextProperty) is null
-                    && environment.TryGetValue(text.Text, out var translated))
+                    && uyghurTexts.TryGetValue(text.Text, out var translated))
                 {
                     var original = originals.GetValue(text, _ => new LocalizedElementState());
                     original.Text = text.Text;
@@ -233,7 +233,7 @@ public static class UiLocalizationService
                 {
                     if (BindingOperations.GetBindingExpressionBase(
                             run, Run.TextProperty) is null
-                        && environment.TryGetValue(run.Text, out var translated))
+                        && uyghurTexts.TryGetValue(run.Text, out var translated))
                     {
                         var original = originals.GetValue(run, _ => new LocalizedElementState());
                         original.Text = run.Text;
@@ -288,7 +288,7 @@ public static class UiLocalizationService
         {
             if (ug && BindingOperations.GetBindingExpressionBase(
                     hcc, HeaderedContentControl.HeaderProperty) is null
-                && hcc.Header is string h && environment.TryGetValue(h, out var translated))
+                && hcc.Header is string h && uyghurTexts.TryGetValue(h, out var translated))
             {
                 var original = originals.GetValue(hcc, _ => new LocalizedElementState());
                 original.Header = h;
@@ -303,7 +303,7 @@ public static class UiLocalizationService
         {
             if (ug && BindingOperations.GetBindingExpressionBase(
                     cc, ContentControl.ContentProperty) is null
-                && cc.Content is string c && environment.TryGetValue(c, out var translated))
+                && cc.Content is string c && uyghurTexts.TryGetValue(c, out var translated))
             {
                 var original = originals.GetValue(cc, _ => new LocalizedElementState());
                 original.Content = c;
@@ -318,7 +318,7 @@ public static class UiLocalizationService
         {
             if (ug && BindingOperations.GetBindingExpressionBase(
                     fe, FrameworkElement.ToolTipProperty) is null
-                && fe.ToolTip is string tip && environment.TryGetValue(tip, out var translated))
+                && fe.ToolTip is string tip && uyghurTexts.TryGetValue(tip, out var translated))
             {
                 var original = originals.GetValue(fe, _ => new LocalizedElementState());
                 original.ToolTip = tip;
@@ -336,7 +336,7 @@ public static class UiLocalizationService
     /// source text; text that code set afterwards is kept when switching back.
     /// </summary>
     private static bool ShowsTranslationOf(object? current, string source) =>
-        environment.TryGetValue(source, out var translated) && Equals(current, translated);
+        uyghurTexts.TryGetValue(source, out var translated) && Equals(current, translated);
 
     /// <summary>
     /// Restores a formatting property to its recorded local state: UnsetValue
@@ -381,9 +381,8 @@ public static class LanguageSwitchService
 {
     public const string ChineseLanguage = "zh-CN";
     public const string UyghurLanguage = "ug-CN";
-    public const string Uyghur = UyghurLanguage;
     /// <summary>确认弹窗的取消按钮文字；AlertDialog 会在维吾尔语界面自行换成译文。</summary>
-    public const string ConfirmButtonFont = "取消";
+    public const string CancelButtonText = "取消";
 
     public static readonly FontFamily ChineseFont = new("Microsoft YaHei UI, Microsoft YaHei");
     public static readonly FontFamily ChineseHeadingFont = new("Microsoft YaHei, Microsoft YaHei UI");
