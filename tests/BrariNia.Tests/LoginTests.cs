@@ -18,4 +18,14 @@ public class LoginTests
         Assert.Equal(2, changed.Count(name => name == nameof(LoginViewModel.SmsCodeButtonText)));
         Assert.Equal("60", login.SmsCodeButtonText);
     }
+
+    [Fact]
+    public void SmsLoginOpensRegistrationOnlyForUnknownAccounts()
+    {
+        var login = (LoginViewModel)RuntimeHelpers.GetUninitializedObject(typeof(LoginViewModel));
+
+        Assert.True(login.ShouldStartRegisterFromSmsLogin("PHONE_NOT_REGISTERED", "该手机号未注册"));
+        Assert.False(login.ShouldStartRegisterFromSmsLogin("ACCOUNT_BANNED", "该账号已被封禁"));
+        Assert.False(login.ShouldStartRegisterFromSmsLogin("ACCOUNT_DISABLED", "账号已禁用"));
+    }
 }

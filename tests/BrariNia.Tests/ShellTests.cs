@@ -21,4 +21,15 @@ public class ShellTests
         Assert.Equal("期限已到", shell.FormatSimpleRemaining(DateTime.Now.AddMinutes(-1).ToString("yyyy-MM-dd HH:mm:ss")));
         Assert.Equal("2天3时", shell.FormatSimpleRemaining(DateTime.Now.AddDays(2).AddHours(3).AddMinutes(5).ToString("yyyy-MM-dd HH:mm:ss")));
     }
+
+    [Fact]
+    public void DashboardBackendStatusFollowsALanguageSwitch()
+    {
+        var dashboard = (DashboardViewModel)RuntimeHelpers.GetUninitializedObject(typeof(DashboardViewModel));
+        dashboard.BackendStatus = "连接正常";
+
+        dashboard.ApplyLanguage(true);
+
+        Assert.Equal("مۇلازىمەت نورمال ئىشلەۋاتىدۇ", dashboard.BackendServiceReadyText);
+    }
 }

@@ -83,6 +83,18 @@ public class UserTests
     }
 
     [Fact]
+    public void ServerUpdate_TakesTheServersExportLaunchCountEvenAtZero()
+    {
+        var settings = new SettingsService();
+        settings.SaveSession(new Session { LoginToken = "t", User = new User { Id = 5, ExportLaunchRemaining = 2 } });
+        var auth = new AuthService(null!, settings);
+
+        auth.UpdateUser(new User { Id = 5, ExportLaunchRemaining = 0 });
+
+        Assert.Equal(0, auth.CurrentUser!.ExportLaunchRemaining);
+    }
+
+    [Fact]
     public void MainClientAccess_NeedsAnyActiveMembership()
     {
         Assert.False(AuthService.HasActiveMainClientAccess(new User()));

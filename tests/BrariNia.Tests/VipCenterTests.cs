@@ -21,6 +21,8 @@ public class VipCenterTests
         Assert.Equal("video_day_small", vm.SelectedPlanType);
         vm.SelectVideoDayCommand.Execute(null);
         Assert.True(vm.IsVideoDaySelected);
+        vm.SetPaymentProduct(" Video_Day ");
+        Assert.True(vm.IsVideoDaySelected);
 
         vm.SetPaymentProduct(null);
         Assert.True(vm.IsVipSelected);

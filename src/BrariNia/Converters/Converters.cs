@@ -340,9 +340,9 @@ namespace BrariNia.Converters
                 2 => new ScaleTransform(-1, 1),
                 3 => new RotateTransform(180),
                 4 => new ScaleTransform(1, -1),
-                5 => CreateTransformGroup(new ScaleTransform(-1, 1), new RotateTransform(90)),
+                5 => CreateTransformGroup(new ScaleTransform(-1, 1), new RotateTransform(270)),
                 6 => new RotateTransform(90),
-                7 => CreateTransformGroup(new ScaleTransform(-1, 1), new RotateTransform(270)),
+                7 => CreateTransformGroup(new ScaleTransform(-1, 1), new RotateTransform(90)),
                 8 => new RotateTransform(270),
                 _ => null
             };

@@ -338,8 +338,16 @@ public class AuthService
         {
             _ = Task.Run(async () =>
             {
-                if (!string.IsNullOrWhiteSpace(activeUsageProduct))
-                    await _api.SendUsageHeartbeatAsync(token, activeUsageProduct, false);
+                await _usageHeartbeatGate.WaitAsync();
+                try
+                {
+                    if (!string.IsNullOrWhiteSpace(activeUsageProduct))
+                        await _api.SendUsageHeartbeatAsync(token, activeUsageProduct, false);
+                }
+                finally
+                {
+                    _usageHeartbeatGate.Release();
+                }
                 await _api.LogoutAsync(token);
             });
         }
@@ -412,7 +420,16 @@ public class AuthService
             return;
 
         await EnsureAudioLeaseAsync(product, preserveCurrentOnTransientFailure: true);
-        await _api.SendUsageHeartbeatAsync(token, product, true);
+        await _usageHeartbeatGate.WaitAsync();
+        try
+        {
+            if (_activeUsageProduct == product)
+                await _api.SendUsageHeartbeatAsync(token, product, true);
+        }
+        finally
+        {
+            _usageHeartbeatGate.Release();
+        }
     }
 
     /// <summary>
@@ -549,9 +566,12 @@ public class AuthService
     public async Task RefreshUserAsync()
     {
         if (CurrentUser == null) return;
+        var token = LoginToken;
         try
         {
-            var result = await _api.GetClientDashboardAsync(CurrentUser.Id, LoginToken);
+            var result = await _api.GetClientDashboardAsync(CurrentUser.Id, token);
+            if (!string.Equals(LoginToken, token, StringComparison.Ordinal))
+                return;
             if (result?.Success == true && result.User != null)
             {
                 if (HandleLowPrivilegedPlatformUser(result.User))
@@ -587,9 +607,7 @@ public class AuthService
             CanExport = server.CanExport ?? local.CanExport,
             ExportLaunchLimit = server.ExportLaunchLimit > 0 ? server.ExportLaunchLimit : local.ExportLaunchLimit,
             ExportLaunchUsed = server.ExportLaunchUsed,
-            ExportLaunchRemaining = server.ExportLaunchRemaining > 0
-                ? server.ExportLaunchRemaining
-                : local.ExportLaunchRemaining,
+            ExportLaunchRemaining = server.ExportLaunchRemaining,
             VideoDayPassActive = server.VideoDayPassActive,
             VideoDayPassExpireAt = server.VideoDayPassExpireAt ?? local.VideoDayPassExpireAt,
             VideoDayPassDownloadsRemaining = server.VideoDayPassDownloadsRemaining ?? local.VideoDayPassDownloadsRemaining,

@@ -118,6 +118,7 @@ public sealed class VideoPreviewService : IDisposable
 
         if (!string.IsNullOrWhiteSpace(path) && File.Exists(path))
         {
+            StopDecoder();
             StartDecoder(path, from);
         }
     }

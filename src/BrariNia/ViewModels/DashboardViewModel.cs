@@ -25,6 +25,14 @@ public partial class DashboardViewModel : ObservableObject, IDisposable
     private bool _hasLoaded;
     private Task? _loadTask;
 
+    private static readonly (string Zh, string Ug)[] BackendStatusTexts =
+    [
+        ("正在连接", "باغلىنىۋاتىدۇ"),
+        ("检查中", "تەكشۈرۈۋاتىدۇ"),
+        ("连接正常", "باغلىنىش ئادەتتىكى"),
+        ("未连接", "باغلىنالمىدى")
+    ];
+
     public DashboardViewModel(AuthService auth, ApiService api, SettingsService settings, Func<string, bool> navigateAction, bool isUyghur = false)
     {
         _auth = auth;
@@ -347,7 +355,8 @@ public partial class DashboardViewModel : ObservableObject, IDisposable
 
         try
         {
-            var dashboard = await _api.GetClientDashboardAsync(User?.Id, _auth.LoginToken);
+            var token = _auth.LoginToken;
+            var dashboard = await _api.GetClientDashboardAsync(User?.Id, token);
             if (dashboard.Success)
             {
                 IsBackendOnline = true;
@@ -358,7 +367,7 @@ public partial class DashboardViewModel : ObservableObject, IDisposable
                 ActiveMembers = dashboard.ActiveMembers;
                 Announcement = dashboard.Announcement?.Trim() ?? string.Empty;
                 HasAnnouncement = !string.IsNullOrWhiteSpace(Announcement);
-                if (dashboard.User != null)
+                if (dashboard.User != null && string.Equals(_auth.LoginToken, token, StringComparison.Ordinal))
                     _auth.UpdateUser(dashboard.User);
                 Log(Localize("账号校验完成", "ھېسابات تەكشۈرۈش تامام بولدى"));
                 Log(Localize($"服务端连接正常，时间 {dashboard.ServerTime}", $"مۇلازىم ئۇلاندى، ۋاقت {dashboard.ServerTime}"));
@@ -487,7 +496,13 @@ public partial class DashboardViewModel : ObservableObject, IDisposable
         if (_isUyghur == isUyghur)
             return;
 
+        var backendStatus = BackendStatus;
         _isUyghur = isUyghur;
+        foreach (var (zh, ug) in BackendStatusTexts)
+        {
+            if (backendStatus == zh || backendStatus == ug)
+                BackendStatus = Localize(zh, ug);
+        }
         OnPropertyChanged(string.Empty);
     }
 

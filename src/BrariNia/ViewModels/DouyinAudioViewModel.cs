@@ -306,6 +306,7 @@ public partial class DouyinAudioViewModel : ObservableObject, IDisposable
             });
             IsRunning = false;
             ShowTips = true;
+            _ = Task.Run(RestartInputMeter);
             StatusText = L(StringTable.DouyinStartFailedPrefix(), StringTable.DouyinStartFailedPrefixUg()) + displayMessage;
             if (diagnostic.Stage == Grade.Device)
                 await EnsureBlackholeRunningAsync();

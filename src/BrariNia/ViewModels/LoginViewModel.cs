@@ -1004,7 +1004,7 @@ public partial class LoginViewModel : ObservableObject
         _registerTimer = null;
     }
 
-    private bool ShouldStartRegisterFromSmsLogin(string? code, string backendMessage)
+    internal bool ShouldStartRegisterFromSmsLogin(string? code, string backendMessage)
     {
         var combined = (code + BrariNia.Constants.AppStrings.CodeMessageSeparator + backendMessage).Trim();
         if (string.IsNullOrWhiteSpace(combined)) return false;
@@ -1013,7 +1013,7 @@ public partial class LoginViewModel : ObservableObject
             || combined.Contains(BrariNia.Constants.AppErrorCodes.NotRegistered, StringComparison.OrdinalIgnoreCase)
             || combined.Contains(BrariNia.Constants.AppErrorCodes.UserNotFound, StringComparison.OrdinalIgnoreCase)
             || combined.Contains(BrariNia.Constants.AppErrorCodes.NotFoundLower, StringComparison.OrdinalIgnoreCase)
-            || combined.Contains(BrariNia.Constants.AppStrings.AccountDisabled) || combined.Contains(BrariNia.Constants.AppStrings.NotExist) || combined.Contains(BrariNia.Constants.AppStrings.Banned)
+            || combined.Contains(BrariNia.Constants.AppStrings.NotExist)
             || combined.Contains(BrariNia.Constants.AppStrings.NotRegistered) || combined.Contains(BrariNia.Constants.AppStrings.NotFoundKeyword);
     }
 }

@@ -609,7 +609,7 @@ public partial class VideoLiveViewModel : ObservableObject, IDisposable
 
     public Task EnsureLiveAudioCatalogAsync()
     {
-        if (isDisposed || Industries.Count > 0 || !string.IsNullOrWhiteSpace(liveAudioLoginToken))
+        if (isDisposed || Industries.Count > 0 || !string.IsNullOrWhiteSpace(liveAudioLoginToken) && liveAudioLoginToken == authService.LoginToken)
             return liveAudioCatalogTask;
         liveAudioCatalogTask = LoadLiveAudioCatalogAsync();
         return liveAudioCatalogTask;

@@ -15,6 +15,7 @@ public partial class VipCenterViewModel : ObservableObject, IDisposable
     private string _currentPlanType = "vip";
     private string? _paymentProductType;
     private CancellationTokenSource? _paymentPollCancellation;
+    private bool _configLoadFailed;
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(SelectedPlanEnabled))]
@@ -379,7 +380,8 @@ public partial class VipCenterViewModel : ObservableObject, IDisposable
 
     public void SetPaymentProduct(string? planType)
     {
-        _paymentProductType = (planType ?? string.Empty).Trim().ToLowerInvariant() switch
+        planType = (planType ?? string.Empty).Trim().ToLowerInvariant();
+        _paymentProductType = planType switch
         {
             "vip" => "vip",
             "svip" => "svip",
@@ -533,7 +535,13 @@ public partial class VipCenterViewModel : ObservableObject, IDisposable
                     return;
                 }
 
-                if (result.Status is "pending" or "待支付" or "EXPIRED" or "CANCELLED" or "FAILED")
+                if (result.Status is "EXPIRED" or "CANCELLED" or "FAILED")
+                {
+                    AlipayStatusText = L("订单已失效，请重新下单", "زاكاز ئىناۋەتسىز بولدى، قايتا زاكاز قۇرۇڭ");
+                    return;
+                }
+
+                if (result.Status is "pending" or "待支付")
                     AlipayStatusText = L("订单待支付中...", "زاكاز تۆلىنىپ بولغۇچە كۈتۈلمەكتە...");
                 else
                     AlipayStatusText = L("支付状态确认中...", "تۆلەم ھالىتى جەزملىنىۋاتىدۇ...");
@@ -622,6 +630,9 @@ public partial class VipCenterViewModel : ObservableObject, IDisposable
             var pricing = pricingTask.Result;
 
             ApplyMembershipPricing(pricing);
+            _configLoadFailed = !string.IsNullOrWhiteSpace(pricing.Error);
+            if (_configLoadFailed)
+                RefreshStatusText = pricing.Error!;
 
             AlipayEnabled = payment.EffectiveAlipayEnabled;
             WechatpayEnabled = payment.EffectiveWechatpayEnabled;
@@ -647,16 +658,21 @@ public partial class VipCenterViewModel : ObservableObject, IDisposable
             OnPropertyChanged(nameof(CanStartWechatPayment));
             NotifyMembershipProperties();
         }
-        catch { }
+        catch
+        {
+            _configLoadFailed = true;
+            RefreshStatusText = L("刷新失败，请稍后重试", "يېڭىلاش مەغلۇپ بولدى، كېيىنچە قايتا سىناڭ");
+        }
         finally { IsLoading = false; }
     }
 
     [RelayCommand]
     public async Task RefreshAsync()
     {
-        await ForceRefreshMembershipStatusAsync();
+        var refreshed = await ForceRefreshMembershipStatusAsync();
         await LoadDataAsync();
-        RefreshStatusText = L("配置已刷新", "تەڭشەك يېڭىلاندى");
+        if (refreshed && !_configLoadFailed)
+            RefreshStatusText = L("配置已刷新", "تەڭشەك يېڭىلاندى");
     }
 
     private void ApplyMembershipPricing(MembershipPricingResult result)
@@ -723,7 +739,7 @@ public partial class VipCenterViewModel : ObservableObject, IDisposable
         setPrice(emptyQuote);
         setEnabled(emptyQuote);
     }
-    private async Task ForceRefreshMembershipStatusAsync()
+    private async Task<bool> ForceRefreshMembershipStatusAsync()
     {
         IsRefreshingStatus = true;
         RefreshStatusText = L("正在刷新会员状态...", "ئەزالىق ھالىتى يېڭىلىنىۋاتىدۇ...");
@@ -732,10 +748,12 @@ public partial class VipCenterViewModel : ObservableObject, IDisposable
             await _auth.RefreshUserAsync();
             NotifyMembershipProperties();
             RefreshStatusText = L("配置已刷新", "تەڭشەك يېڭىلاندى");
+            return true;
         }
         catch
         {
             RefreshStatusText = L("刷新失败，请稍后重试", "يېڭىلاش مەغلۇپ بولدى، كېيىنچە قايتا سىناڭ");
+            return false;
         }
         finally
         {
