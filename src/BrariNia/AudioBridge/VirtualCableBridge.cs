@@ -351,8 +351,7 @@ public sealed class VirtualCableBridge : IAudioMonitor
 
     public void Stop()
     {
-        if (!_running) return;
-        _running = false;
+        if (!Interlocked.Exchange(ref _running, false)) return;
 
         CancellationTokenSource? cts = Interlocked.Exchange(ref _watchdogCts, null);
         try { cts?.Cancel(); } catch { }

@@ -199,6 +199,22 @@ namespace App.Audio
                 totalBytes += bytesRecorded;
                 InputLevel?.Invoke(ComputeLevel(data, bytesRecorded, targetFormat == Choice.HighFidelity));
 
+                if ((DateTime.Now - lastReport).TotalSeconds >= 30)
+                {
+                    lastReport = DateTime.Now;
+                    int bytesPerSecond = sampleRate * bytesPerSample;
+                    var stats = meter?.ReportAndReset() ?? StringTable.RelayNoOutputStats();
+                    AppLog.Write(StringTable.AudioEngineLogCategory(), StringTable.RelayStatsLogPackets() + packetCount + StringTable.RelayStatsLogInputMs() + (totalBytes * 1000 / Math.Max(1, bytesPerSecond)) + StringTable.RelayStatsLogDiscards() + dropEvents + StringTable.RelayStatsLogDiscardedMs() + (bytesDropped * 1000 / Math.Max(1, bytesPerSecond)) + StringTable.RelayStatsLogWriteFailures() + addFailures + StringTable.RelayStatsLogPeakMs() + ((peakBuffered * 1000) / Math.Max(1, bytesPerSecond)) + StringTable.AudioLogFieldSeparator() + stats);
+                    Log(StringTable.RelayRunningNormally());
+
+                    packetCount = 0;
+                    totalBytes = 0;
+                    dropEvents = 0;
+                    bytesDropped = 0;
+                    addFailures = 0;
+                    peakBuffered = 0;
+                }
+
                 if (targetFormat == Choice.HighFidelity)
                 {
                     EnqueueSamples(data, bytesRecorded);
@@ -255,22 +271,6 @@ namespace App.Audio
                 }
 
                 EnqueueSamples(outputBuffer, bytesRecorded);
-
-                if ((DateTime.Now - lastReport).TotalSeconds >= 30)
-                {
-                    lastReport = DateTime.Now;
-                    int bytesPerSecond = sampleRate * bytesPerSample;
-                    var stats = meter?.ReportAndReset() ?? StringTable.RelayNoOutputStats();
-                    AppLog.Write(StringTable.AudioEngineLogCategory(), StringTable.RelayStatsLogPackets() + packetCount + StringTable.RelayStatsLogInputMs() + (totalBytes * 1000 / Math.Max(1, bytesPerSecond)) + StringTable.RelayStatsLogDiscards() + dropEvents + StringTable.RelayStatsLogDiscardedMs() + (bytesDropped * 1000 / Math.Max(1, bytesPerSecond)) + StringTable.RelayStatsLogWriteFailures() + addFailures + StringTable.RelayStatsLogPeakMs() + ((peakBuffered * 1000) / Math.Max(1, bytesPerSecond)) + StringTable.AudioLogFieldSeparator() + stats);
-                    Log(StringTable.RelayRunningNormally());
-
-                    packetCount = 0;
-                    totalBytes = 0;
-                    dropEvents = 0;
-                    bytesDropped = 0;
-                    addFailures = 0;
-                    peakBuffered = 0;
-                }
             };
             capture.RecordingStopped += (_, e) =>
             {
@@ -337,8 +337,7 @@ namespace App.Audio
 
         public void Stop()
         {
-            var wasRunning = running;
-            running = false;
+            var wasRunning = Interlocked.Exchange(ref running, false);
 
             var cts = Interlocked.Exchange(ref monitorCts, null);
             try { cts?.Cancel(); } catch { }

@@ -103,6 +103,7 @@ namespace App.Audio
 				this.ThrowIfDisposed();
 				this.playRequested = true;
 				this.paused = false;
+				this.generation++;
 				this.recoveryCts?.Cancel();
 				this.recoveryCts?.Dispose();
 				this.recoveryCts = null;
@@ -179,6 +180,8 @@ namespace App.Audio
 			}
 			catch
 			{
+				this.output = null;
+				this.device = null;
 				if (wasapiOut != null)
 				{
 					wasapiOut!.PlaybackStopped -= this.OnPlaybackStopped;
